@@ -1,0 +1,176 @@
+using System;
+using System.IO;
+using Xamarin.Forms;
+using System.Diagnostics;
+using System.Reflection;
+using BeldaTra.Interfaces;
+
+namespace BeldaTra.Analytics
+{
+	/// <summary>
+	/// Holds the on-disk diagnostic log; every write reads the whole file and rewrites it with one
+	/// more line appended, so cost grows with log size.
+	/// </summary>
+	public class Dispatch
+	{
+		private static Dispatch _MainDispatch;
+
+		public Dispatch ()
+		{
+
+		}
+
+		/// <summary>
+		/// Created lazily on first access with no locking, so two threads reading it at once can
+		/// each build a separate instance.
+		/// </summary>
+		public static Dispatch MainDispatch
+		{
+			get
+			{
+				if (_MainDispatch == null)
+				{
+					_MainDispatch = new Dispatch();
+					return _MainDispatch;
+				}
+				else
+					return _MainDispatch;
+			}
+			private set
+			{
+				_MainDispatch = value;
+			}
+		}
+
+		/// <summary>
+		/// Getting this path has a side effect: it creates the "dispatch" folder and an empty
+		/// log.txt when they are missing, so callers can read at once.
+		/// </summary>
+		public static string LogPath
+		{
+			get
+			{
+				if (Directory.Exists(Path.Combine(DependencyService.Get<ILocalStorage> ().PathToDocumentFolder (), "dispatch")))
+				{
+					if (File.Exists(Path.Combine(DependencyService.Get<ILocalStorage> ().PathToDocumentFolder (), "dispatch", "log.txt")))
+					{
+						return Path.Combine(DependencyService.Get<ILocalStorage> ().PathToDocumentFolder (), "dispatch", "log.txt");
+					}
+					else
+					{
+						StreamWriter writer = File.CreateText(Path.Combine(DependencyService.Get<ILocalStorage> ().PathToDocumentFolder (), "dispatch", "log.txt"));
+						writer.Flush();
+						writer.Close();
+
+						return string.Format("{0}", Path.Combine(DependencyService.Get<ILocalStorage> ().PathToDocumentFolder (), "dispatch", "log.txt"));
+					}
+				}
+				else
+				{
+					Directory.CreateDirectory(Path.Combine(DependencyService.Get<ILocalStorage> ().PathToDocumentFolder (), "dispatch"));
+					StreamWriter writer = File.CreateText(Path.Combine(DependencyService.Get<ILocalStorage> ().PathToDocumentFolder (), "dispatch", "log.txt"));
+					writer.Flush();
+					writer.Close();
+
+					return string.Format("{0}", Path.Combine(DependencyService.Get<ILocalStorage> ().PathToDocumentFolder (), "dispatch", "log.txt"));
+				}
+			}
+		}
+
+		/// <summary>
+		/// Also sets the CRASHED_LAST_RUN flag, but only after the log write succeeds; any failure
+		/// is swallowed so logging never throws.
+		/// </summary>
+		public void LogCrash(Exception cause)
+		{
+			var message = string.Format("[DISPATCH {0}] CRASH: {1}", DateTime.Now.ToString("O"), cause.ToString());
+
+			WriteToConsole(message);
+
+			try
+			{
+				string log = LogPath;
+				string contents = File.ReadAllText(log);
+				contents = string.Format("{0}\n{1}", contents, message);
+				File.WriteAllText(log, contents);
+
+				DependencyService.Get<ILocalStorage> ().SaveBool (true, "CRASHED_LAST_RUN");
+			} catch {
+			}
+		}
+
+		public void LogInfo(object obj)
+		{
+			// Frame 1 is the caller of this method, so the message names the type that asked to
+			// log, not Dispatch.
+			StackFrame frame = new StackFrame (1);
+
+			var method = frame.GetMethod ();
+			var type = method.DeclaringType;
+			var name = method.Name;
+			var message = string.Format("[DISPATCH {1}] INFO: [Called by {0}] {2}", type, DateTime.Now.ToString("O"), obj.ToString());
+
+			WriteToConsole(message);
+
+			try
+			{
+				string log = LogPath;
+				string contents = File.ReadAllText(log);
+				contents = string.Format("{0}\n{1}", contents, message);
+				File.WriteAllText(log, contents);
+			} catch {
+
+			}
+		}
+
+		public void LogError(object obj)
+		{
+			StackFrame frame = new StackFrame (1);
+
+			var method = frame.GetMethod ();
+			var type = method.DeclaringType;
+			var name = method.Name;
+			var message = string.Format("[DISPATCH {1}] ERROR: [Called by {0}] {2}", type, DateTime.Now.ToString("O"), obj.ToString());
+
+			WriteToConsole(message);
+
+			try
+			{
+				string log = LogPath;
+				string contents = File.ReadAllText(log);
+				contents = string.Format("{0}\n{1}", contents, message);
+				File.WriteAllText(log, contents);
+			} catch {
+
+			}
+		}
+
+		/// <summary>
+		/// Since LogPath recreates a missing file, this returns an empty string for a fresh log
+		/// rather than throwing.
+		/// </summary>
+		public string ReadLog()
+		{
+			if (File.Exists(Dispatch.LogPath))
+			{
+				return File.ReadAllText(Dispatch.LogPath);
+			}
+			else
+			{
+				return string.Empty;
+			}
+		}
+
+		/// <summary>
+		/// The next log call or LogPath read recreates an empty file.
+		/// </summary>
+		public void ClearDispatch()
+		{
+			File.Delete(Dispatch.LogPath);
+		}
+
+		private void WriteToConsole(string s)
+		{
+		}
+	}
+}

@@ -1,0 +1,23 @@
+using Xamarin.Forms;
+using Xamarin.Forms.Platform.Android;
+
+using BeldaTra.Analytics.Dispatch;
+using BeldaTra.Controls;
+
+namespace BeldaTra.Android.Renderers
+{
+    /// <summary>
+    /// Keeps the stock list renderer behaviour; row gestures come from FeedImageCellRenderer.
+    /// </summary>
+    public class RefreshableListViewRenderer : ListViewRenderer
+    {
+        public RefreshableListViewRenderer() : base()
+        {
+        }
+
+        protected override void OnElementChanged(ElementChangedEventArgs<ListView> e)
+        {
+            base.OnElementChanged(e);
+        }
+    }
+}

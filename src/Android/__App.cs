@@ -1,0 +1,23 @@
+using BeldaTra.Core;
+using BeldaTra.Misc;
+using BeldaTra.Interfaces;
+using Xamarin.Forms;
+using System.IO;
+
+using Xamarin.Auth;
+using Xamarin.Mobile;
+
+using BeldaTra.Messaging;
+
+namespace BeldaTra.Android
+{
+	/// <summary>
+	/// Static holders for a file and a directory shared across the Android app; both start null
+	/// until assigned.
+	/// </summary>
+	public static class __App
+	{
+		public static Java.IO.File _file;
+		public static Java.IO.File _dir;
+	}
+}

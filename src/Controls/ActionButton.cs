@@ -1,0 +1,6 @@
+using System.Runtime.CompilerServices;
+using BeldaTra.Enums;
+
+namespace BeldaTra.Controls
+{
+}

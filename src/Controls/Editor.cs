@@ -1,0 +1,6 @@
+using Xamarin.Forms;
+using System.Runtime.CompilerServices;
+
+namespace BeldaTra.Controls
+{
+}

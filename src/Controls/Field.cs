@@ -1,0 +1,7 @@
+using Xamarin.Forms;
+using BeldaTra.Misc;
+using BeldaTra.Extensions;
+
+namespace BeldaTra.Controls
+{
+}

@@ -1,0 +1,7 @@
+using Xamarin.Forms;
+
+using BeldaTra.Controls;
+
+namespace BeldaTra.Controls
+{
+}

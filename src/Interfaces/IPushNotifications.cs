@@ -1,0 +1,12 @@
+namespace BeldaTra.Interfaces
+{
+	public interface IPushNotifications
+	{
+		/// <summary>
+		/// Registers for push notifications.
+		/// </summary>
+		void Subscribe();
+
+		void Unsubscribe();
+	}
+}
