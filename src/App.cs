@@ -1,7 +1,7 @@
 using Xamarin.Forms;
 using BeldaTra.Pages;
 using BeldaTra.Analytics;
-using BeldaTra.Analytics.Dispatch;
+using static BeldaTra.Analytics.Dispatch;
 using BeldaTra.Interfaces;
 using Newtonsoft.Json.Linq;
 using System;

@@ -2,7 +2,7 @@ using System;
 using System.IO;
 using System.Text;
 using System.Threading;
-using Dispatch;
+using static BeldaTra.Analytics.Dispatch;
 using BeldaTra.Interfaces;
 using Parse;
 using Xamarin.Forms;

@@ -2,7 +2,7 @@ using System;
 using Xamarin.Forms;
 using Android.Views;
 
-using BeldaTra.Analytics.Dispatch;
+using static BeldaTra.Analytics.Dispatch;
 using BeldaTra.Controls;
 
 namespace BeldaTra.Android

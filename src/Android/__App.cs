@@ -5,9 +5,7 @@ using Xamarin.Forms;
 using System.IO;
 
 using Xamarin.Auth;
-using Xamarin.Mobile;
 
-using BeldaTra.Messaging;
 
 namespace BeldaTra.Android
 {

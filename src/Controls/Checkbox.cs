@@ -1,5 +1,4 @@
 using Xamarin.Forms;
-using BeldaTra.Extensions;
 using System.Runtime.CompilerServices;
 
 namespace BeldaTra.Controls

@@ -2,11 +2,6 @@ using System;using Xamarin.Forms;
 namespace BeldaTra.Controls
 {
 	#region M <-> V communication
-	public delegate void MinDateChangedDelegate (DateTime newDate);
-	public delegate void MaxDateChangedDelegate (DateTime newDate);
-	public delegate void HidePickerDelegate ();
-	public delegate void DateSelectedDelegate (DateTime newDate);
-	public delegate void PickerAppearedDelegate ();
 	#endregion 
 
 	public class DateTimePicker : Button

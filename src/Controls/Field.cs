@@ -1,6 +1,5 @@
 using Xamarin.Forms;
 using BeldaTra.Misc;
-using BeldaTra.Extensions;
 
 namespace BeldaTra.Controls
 {

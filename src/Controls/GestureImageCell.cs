@@ -3,8 +3,6 @@ using Xamarin.Forms;
 
 namespace BeldaTra.Controls
 {
-	public delegate void ImageCellLongPressDelegate();
-	public delegate void WillSetAlphaDelegate(float alpha);
 
 	public class GestureImageCell : ImageCell
 	{

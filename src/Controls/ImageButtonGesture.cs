@@ -3,6 +3,8 @@ using BeldaTra.Core;
 using BeldaTra.Enums;
 
 using XLabs.Forms.Controls;
+using SwipeDirection = BeldaTra.Enums.SwipeDirection;
+using ImageButton = XLabs.Forms.Controls.ImageButton;
 
 namespace BeldaTra.Controls
 {

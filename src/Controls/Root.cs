@@ -3,7 +3,6 @@ using Xamarin.Forms;
 using BeldaTra.Misc;
 using System.Runtime.CompilerServices;
 using BeldaTra.Core;
-using BeldaTra.Extensions;
 
 namespace BeldaTra.Controls
 {

@@ -1,6 +1,5 @@
 using System.Runtime.CompilerServices;
 using BeldaTra.Core;
-using BeldaTra.Extensions;
 using BeldaTra.Enums;
 
 namespace BeldaTra.Controls

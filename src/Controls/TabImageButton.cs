@@ -4,7 +4,6 @@ using BeldaTra.Core;
 using BeldaTra.Misc;
 using BeldaTra.Pages;
 using XLabs.Forms.Controls;
-using BeldaTra.Pages.Hub;
 
 namespace BeldaTra.Controls
 {

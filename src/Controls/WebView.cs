@@ -1,5 +1,4 @@
 using Xamarin.Forms;
-using BeldaTra.Simulator;
 using BeldaTra.Misc;
 using BeldaTra.Interfaces;
 

@@ -10,10 +10,9 @@ using System.Collections.Generic;
 using BeldaTra.Enums;
 using BeldaTra.Misc;
 using BeldaTra.Controls;
-using BeldaTra.Models;
 using RestSharp;
 using System.Security.Cryptography;
-using BeldaTra.Analytics.Dispatch;
+using static BeldaTra.Analytics.Dispatch;
 using BeldaTra.Facebook.Analytics;
 
 namespace BeldaTra.Core

@@ -20,9 +20,8 @@ using RestSharp;
 using BeldaTra.Interfaces;
 using BeldaTra.Misc;
 using BeldaTra.Utils;
-using BeldaTra.Managers;
 
-using BeldaTra.Analytics.Dispatch;
+using static BeldaTra.Analytics.Dispatch;
 
 namespace BeldaTra.Core
 {

@@ -6,9 +6,8 @@ using System.Net;
 using Newtonsoft.Json.Linq;
 using System.Web;
 using BeldaTra.Interfaces;
-using BeldaTra.Managers;
 using System.Globalization;
-using BeldaTra.Analytics.Dispatch;
+using static BeldaTra.Analytics.Dispatch;
 using BeldaTra.Misc;
 using BeldaTra.Utils;
 

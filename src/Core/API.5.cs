@@ -3,13 +3,11 @@ using System.IO;
 using System.Net;
 using System.Threading;
 using System.Collections.Generic;
-using BeldaTra.Auth;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using BeldaTra.Enums;
-using BeldaTra.Analytics.Parse;
 using RestSharp;
-using BeldaTra.Analytics.Dispatch;
+using static BeldaTra.Analytics.Dispatch;
 using BeldaTra.Interfaces;
 using Xamarin.Forms;
 

@@ -12,9 +12,8 @@ using BCrypt.Net;
 using Xamarin.Forms;
 using System.Runtime.CompilerServices;
 using BeldaTra.Interfaces;
-using Xamarin.Facebook.AppEvents;
 using BeldaTra.Misc;
-using BeldaTra.Analytics.Dispatch;
+using static BeldaTra.Analytics.Dispatch;
 using System.Linq;
 using Android.Content.PM;
 using Android.Content;
@@ -727,8 +726,6 @@ namespace BeldaTra.Core {
 
         #endregion
     }
-
-    public delegate void DidLoadInboxDelegate(List<InboxData> inboxData);
 
     public enum Environments {
         DEV,

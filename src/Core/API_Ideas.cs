@@ -10,12 +10,10 @@ using System.Threading;
 using System.Collections.Generic;
 using BeldaTra.Pages;
 using RestSharp;
-using BeldaTra.Cells;
 using BeldaTra.Interfaces;
-using BeldaTra.Custom;
 using Newtonsoft.Json.Linq;
 using System.Collections.ObjectModel;
-using BeldaTra.Analytics.Dispatch;
+using static BeldaTra.Analytics.Dispatch;
 
 namespace BeldaTra.Core
 {

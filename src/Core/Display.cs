@@ -1,4 +1,4 @@
-using BeldaTra.Analytics.Dispatch;
+using static BeldaTra.Analytics.Dispatch;
 using Xamarin.Forms;
 
 namespace BeldaTra.Core

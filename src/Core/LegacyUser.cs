@@ -1,5 +1,5 @@
 using Xamarin.Forms;
-using BeldaTra.Analytics.Dispatch;
+using static BeldaTra.Analytics.Dispatch;
 
 
 namespace BeldaTra.Core

@@ -10,7 +10,6 @@ using BeldaTra.Analytics;
 
 namespace BeldaTra.Core
 {
-	public delegate void ShouldRefreshPendingPostsDelegate();
 
 	/// <summary>
 	/// The shared pending posts manager.

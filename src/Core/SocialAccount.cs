@@ -1,5 +1,5 @@
 using System;
-using BeldaTra.Analytics.Dispatch;
+using static BeldaTra.Analytics.Dispatch;
 using BeldaTra.Enums;
 
 namespace BeldaTra.Core

@@ -1,5 +1,6 @@
 using Xamarin.Forms;
 using BeldaTra.Enums;
+using SwipeDirection = BeldaTra.Enums.SwipeDirection;
 
 namespace BeldaTra.Core
 {

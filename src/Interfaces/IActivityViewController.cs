@@ -1,7 +1,6 @@
  
 using Xamarin.Forms;
 using BeldaTra.Core;
-using BeldaTra.Extensions;
 
 namespace BeldaTra.Interfaces
 {

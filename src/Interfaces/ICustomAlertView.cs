@@ -1,5 +1,4 @@
 using Xamarin.Forms;
-using BeldaTra.Extensions;
 
 namespace BeldaTra.Interfaces
 {

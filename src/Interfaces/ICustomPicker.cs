@@ -1,5 +1,4 @@
 using Xamarin.Forms;
-using BeldaTra.Extensions;
 using BeldaTra.Core;
 
 namespace BeldaTra.Interfaces

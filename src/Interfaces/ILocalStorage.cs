@@ -1,6 +1,5 @@
 using System.Threading.Tasks;
 using BeldaTra.Core;
-using BeldaTra.Extensions;
 using BeldaTra.Misc;
 using BeldaTra.Pages;
 

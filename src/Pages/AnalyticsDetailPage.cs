@@ -3,7 +3,7 @@ using Xamarin.Forms;
 using BeldaTra.Facebook.Analytics;
 using BeldaTra.Utils;
 using BeldaTra.Core;
-using BeldaTra.Analytics.Dispatch;
+using static BeldaTra.Analytics.Dispatch;
 
 namespace BeldaTra.Pages
 {

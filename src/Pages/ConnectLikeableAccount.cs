@@ -3,7 +3,6 @@ using Xamarin.Forms;
 using BeldaTra.Core;
 using XLabs.Forms.Controls;
 using BeldaTra.Interfaces;
-using BeldaTra.Core.API_OBJECTS;
 
 namespace BeldaTra.Pages
 {

@@ -3,7 +3,7 @@ using System;
 using Xamarin.Forms;
 using System.Collections.Generic;
 using BeldaTra.Core;
-using BeldaTra.Analytics.Dispatch;
+using static BeldaTra.Analytics.Dispatch;
 using BeldaTra.Enums;
 using BeldaTra.Controls;
 

@@ -7,13 +7,12 @@ using BeldaTra.Interfaces;
 
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using BeldaTra.Analytics.Dispatch;
+using static BeldaTra.Analytics.Dispatch;
 
 using RestSharp;
 
 using Parse;
 
-using BeldaTra.Managers;
 using BeldaTra.Core;
 using BeldaTra.Controls;
 

@@ -8,7 +8,7 @@ using BeldaTra.Controls;
 using System.ComponentModel.DataAnnotations;
 using BeldaTra.Core;
 using BeldaTra.Facebook;
-using BeldaTra.Analytics.Dispatch;
+using static BeldaTra.Analytics.Dispatch;
 
 namespace BeldaTra.Pages
 {

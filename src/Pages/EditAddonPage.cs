@@ -2,7 +2,7 @@ using System;
 using Xamarin.Forms;
 using System.Collections.Generic;
 
-using BeldaTra.Analytics.Dispatch;
+using static BeldaTra.Analytics.Dispatch;
 using BeldaTra.Interfaces;
 using BeldaTra.Core;
 using BeldaTra.Misc;

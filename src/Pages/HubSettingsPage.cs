@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Xamarin.Forms;
-using Xamarin.Mobile;
 using BeldaTra.Controls;
 using BeldaTra.Core;
 using BeldaTra.Interfaces;

@@ -4,7 +4,6 @@ using System.Threading;
 using System.Collections.Specialized;
 
 using Xamarin.Forms;
-using Xamarin.Mobile;
 using Xamarin.Auth;
 
 using BeldaTra.Controls;
@@ -13,7 +12,7 @@ using BeldaTra.Core;
 using BeldaTra.Misc;
 using BeldaTra.Interfaces;
 using BeldaTra.Enums;
-using BeldaTra.Analytics.Dispatch;
+using static BeldaTra.Analytics.Dispatch;
 
 namespace BeldaTra.Pages
 {

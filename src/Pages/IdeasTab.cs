@@ -13,10 +13,9 @@ using BeldaTra.Interfaces;
 using System.IO;
 using System.Threading;
 using System.Net;
-using Facebook;
 using BeldaTra.Utils;
 using BeldaTra.Twitter;
-using Insights = BeldaTra.Analytics.Dispatch.MainDispatch;
+using BeldaTra.Analytics;
 using BeldaTra.Enums;
 
 namespace BeldaTra.Pages
@@ -28,6 +27,7 @@ namespace BeldaTra.Pages
 	/// </summary>
 	public class IdeasTab : PerformantContentPage
 	{
+		static Dispatch Insights { get { return Dispatch.MainDispatch; } }
 		AbsoluteLayout newsLayout;
 		AbsoluteLayout ideasLayout;
 		FeedListView newsList;

@@ -2,11 +2,10 @@ using System;
 using Xamarin.Forms;
 using System.Collections.Generic;
 
-using BeldaTra.Analytics.Dispatch;
+using static BeldaTra.Analytics.Dispatch;
 using BeldaTra.Interfaces;
 using System.IO;
 using BeldaTra.Core;
-using BeldaTra.ViewModels;
 
 namespace BeldaTra.Pages
 {

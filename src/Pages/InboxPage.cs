@@ -7,18 +7,19 @@ using BeldaTra.Misc;
 using Newtonsoft.Json.Linq;
 using Newtonsoft.Json;
 using BeldaTra.Interfaces;
-using RestSharp.Contrib;
-using BeldaTra.LinkedIn;
 using RestSharp;
 using BeldaTra.Core;
-using BeldaTra.BrandData;
 using XLabs.Forms.Controls;
 using BeldaTra.Analytics;
 using System.Globalization;
-using BeldaTra.Video;
 
 namespace BeldaTra.Pages
 {
+	/// <summary>
+	/// tabIndex picks the tab that gets the notification bubble text.
+	/// </summary>
+	public delegate void WillSetNotificationBubbleForTabDelegate(string notification, int tabIndex);
+
 	/// <summary>
 	/// Starts loading the inbox immediately and shows a single blank row with the spinner until
 	/// DidLoadInbox fires.

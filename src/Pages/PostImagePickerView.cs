@@ -3,12 +3,12 @@ using System.Collections.Generic;
 using Xamarin.Forms;
 using BeldaTra.Controls;
 using System;
-using BeldaTra.Pages.Modals;
 using XLabs.Forms.Controls;
 using BeldaTra.Core;
 using BeldaTra.Analytics;
 using BeldaTra.Interfaces;
 using XLabs.Enums;
+using ImageButton = XLabs.Forms.Controls.ImageButton;
 
 namespace BeldaTra.Pages {
 	/// <summary>

@@ -8,14 +8,10 @@ using BeldaTra.Misc;
 using Newtonsoft.Json.Linq;
 using Newtonsoft.Json;
 using BeldaTra.Interfaces;
-using RestSharp.Contrib;
-using BeldaTra.LinkedIn;
 using RestSharp;
 using BeldaTra.Core;
-using BeldaTra.BrandData;
 using XLabs.Forms.Controls;
 using BeldaTra.Analytics;
-using BeldaTra.Youtube;
 
 namespace BeldaTra.Pages
 {

@@ -1,12 +1,9 @@
 using System;
 using Xamarin.Forms;
-using BeldaTra.Models.OAuth;
 using BeldaTra.Interfaces;
-using BeldaTra.Models.Database;
 using System.Collections.Generic;
 using System.IO;
 using System.Runtime.Serialization.Json;
-using BeldaTra.Settings;
 
 namespace BeldaTra.Pages
 {

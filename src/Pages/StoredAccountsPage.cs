@@ -6,7 +6,7 @@ using System.Collections.Generic;
 using XLabs.Forms.Controls;
 using BeldaTra.Interfaces;
 using System.IO;
-using BeldaTra.Analytics.Dispatch;
+using static BeldaTra.Analytics.Dispatch;
 using BeldaTra.Controls;
 
 namespace BeldaTra.Pages

@@ -8,15 +8,13 @@ using XLabs.Enums;
 using Xamarin.Auth;
 using Xamarin.Forms;
 
-using BeldaTra.Analytics.Dispatch;
+using static BeldaTra.Analytics.Dispatch;
 using BeldaTra.Controls;
 using BeldaTra.Core;
 using BeldaTra.Enums;
-using BeldaTra.Forms;
 using BeldaTra.Interfaces;
-using BeldaTra.Models;
-using BeldaTra.Social;
 using BeldaTra.Utils;
+using SwipeDirection = BeldaTra.Enums.SwipeDirection;
 
 
 namespace BeldaTra.Pages

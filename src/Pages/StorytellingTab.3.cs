@@ -14,39 +14,15 @@ using Android.Text;
 using BeldaTra.Core;
 using BeldaTra.Utils;
 using BeldaTra.Enums;
-using BeldaTra.Analytics.Dispatch;
+using static BeldaTra.Analytics.Dispatch;
 using System.Linq;
 using BeldaTra.Misc;
 using System.Threading;
 
 namespace BeldaTra.Pages
 {
-		public class StorytellingTab : PerformantContentPage
+		public partial class StorytellingTab : PerformantContentPage
 		{
-				TabPageManager manager;
-				bool isEditMode;
-				TableViewItem editingTargetItem;
-				string editPostId;
-				AbsoluteLayout inactiveScrollLayout;
-				AbsoluteLayout layout;
-				ExtendedBoxView upcomingPostsBar;
-				DatePicker datePicker;
-				TimePicker timePicker;
-				ExtendedEditor masterTextEditor;
-				List<string> PlatformMessages;
-				TabImageButton selectedTabButton;
-				Label calendarLabel;
-				TabImageButton masterTab;
-				TabPageManager tabManager;
-				public bool suppressReload;
-				bool isPrepopulatingPost;
-
-
-				List<TabImageButton> gestureButtons;
-				List<TabImageButton> activeButtons;
-				List<TabImageButton> overflowActiveButtons;
-				List<TabImageButton> inactiveButtons;
-				List<TabImageButton> fromScrollViewButtons;
 
 				protected override void OnAppearing ()
 				{

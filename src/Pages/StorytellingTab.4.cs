@@ -6,21 +6,17 @@ using BeldaTra.Controls;
 using BeldaTra.Interfaces;
 using Newtonsoft.Json;
 using System.IO;
-using BeldaTra.Services.Analytics;
 using System.Runtime.CompilerServices;
 using BeldaTra.Core;
 using System.IO.Compression;
 using XLabs.Forms.Controls;
-using Xamarin.Forms.Xaml;
 using BeldaTra.Misc;
-using BeldaTra.Resources;
 using System.Net.Sockets;
 using System.Net.NetworkInformation;
 
 using Xamarin;
 using Newtonsoft.Json.Linq;
-using XLabs.Platform.Services.Email;
-using BeldaTra.Analytics.Dispatch;
+using static BeldaTra.Analytics.Dispatch;
 using BeldaTra.Utils;
 using BeldaTra.Enums;
 

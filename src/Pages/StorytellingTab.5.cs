@@ -4,13 +4,11 @@ using System.Collections.Generic;
 using System.Linq;
 using BeldaTra.Utils;
 using System.Runtime.CompilerServices;
-using BeldaTra.Forms;
 using System.Timers;
 using BeldaTra.Core;
 using BeldaTra.Enums;
 using BeldaTra.Interfaces;
 using BeldaTra.Controls;
-using BeldaTra.FormsViews.Buttons;
 namespace BeldaTra.Pages
 {
     /*

@@ -4,17 +4,15 @@ using BeldaTra.Core;
 using BeldaTra.Controls;
 using BeldaTra.Misc;
 using System.Collections.Generic;
-using BeldaTra.Protocols;
 using System.Threading;
-using BeldaTra.Pojos;
 using BeldaTra.Enums;
-using BeldaTra.Cloud;
 using BeldaTra.Utils;
 using BeldaTra.Interfaces;
 using System.Runtime.CompilerServices;
-using BeldaTra.Analytics.Dispatch;
+using static BeldaTra.Analytics.Dispatch;
 using System.Linq;
 using System.Collections.Concurrent;
+using SwipeDirection = BeldaTra.Enums.SwipeDirection;
 
 namespace BeldaTra.Pages
 {

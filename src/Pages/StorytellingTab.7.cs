@@ -7,7 +7,7 @@ using BeldaTra;
 using System.Threading;
 using BeldaTra.Utils;
 using BeldaTra.Core;
-using BeldaTra.Analytics.Dispatch;
+using static BeldaTra.Analytics.Dispatch;
 using BeldaTra.Enums;
 using BeldaTra.Interfaces;
 using BeldaTra.Pages;

@@ -5,7 +5,6 @@ using Android.Runtime;
 using Android.Views;
 using Android.Widget;
 using BeldaTra.Android;
-using BeldaTra.Android.Controls;
 using BeldaTra.Android.Renderers;
 using BeldaTra.Controls;
 using BeldaTra.Interfaces;
@@ -18,7 +17,6 @@ using Android.Provider;
 using BeldaTra.Misc;
 using BeldaTra.Core;
 using XLabs.Forms.Controls;
-using XLabs.Forms.Mvvm;
 using System.Runtime.Serialization.Json;
 
 namespace BeldaTra.Pages

@@ -10,18 +10,15 @@ using Xamarin.Auth;
 using Xamarin.Forms;
 
 using BeldaTra.Analytics;
-using BeldaTra.Analytics.Dispatch;
+using static BeldaTra.Analytics.Dispatch;
 using BeldaTra.Controls;
 using BeldaTra.Core;
-using BeldaTra.Parse;
 using BeldaTra.Interfaces;
 using BeldaTra.Enums;
 using BeldaTra.Pages;
-using BeldaTra.Questar;
-using BeldaTra.Resources;
-using BeldaTra.Sockets;
 using BeldaTra.Twitter;
 using BeldaTra.Utils;
+using SwipeDirection = BeldaTra.Enums.SwipeDirection;
 
 namespace BeldaTra.Pages
 {

@@ -11,7 +11,7 @@ using Xamarin.Forms;
 using BeldaTra.Core;
 using BeldaTra.Controls;
 using BeldaTra.Interfaces;
-using BeldaTra.Analytics.Dispatch;
+using static BeldaTra.Analytics.Dispatch;
 
 using Newtonsoft.Json.Linq;
 

@@ -15,11 +15,8 @@ using Xamarin.Auth;
 
 using Newtonsoft.Json.Linq;
 
-using BeldaTra.Programs;
-using BeldaTra.LocalSettings;
 using BeldaTra.Android.Dependencies;
-using BeldaTra.CustomRequests;
-using BeldaTra.Analytics.Dispatch;
+using static BeldaTra.Analytics.Dispatch;
 
 namespace BeldaTra.Android.Activities
 {

@@ -12,7 +12,6 @@ using BeldaTra.Core;
 using BeldaTra.Pages;
 using System.Diagnostics;
 using BeldaTra.Interfaces;
-using BeldaTra.Core.Model;
 using System.Net;
 using System.IO;
 

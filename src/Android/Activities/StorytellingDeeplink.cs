@@ -10,8 +10,7 @@ using System.Collections.Specialized;
 
 using BeldaTra.Interfaces;
 using BeldaTra.Pages;
-using BeldaTra.Feed;
-using BeldaTra.Analytics.Dispatch;
+using static BeldaTra.Analytics.Dispatch;
 
 namespace BeldaTra.Android.Activities
 {

@@ -7,7 +7,7 @@ using BeldaTra.Interfaces;
 using BeldaTra.Facebook;
 
 using Newtonsoft.Json.Linq;
-using BeldaTra.Analytics.Dispatch;
+using static BeldaTra.Analytics.Dispatch;
 
 namespace BeldaTra.Android.Dependencies
 {

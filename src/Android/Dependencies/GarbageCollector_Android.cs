@@ -1,6 +1,6 @@
 using Java.Lang;
 using BeldaTra.Interfaces;
-using BeldaTra.Analytics.Dispatch;
+using static BeldaTra.Analytics.Dispatch;
 
 namespace BeldaTra.Android.Dependencies
 {

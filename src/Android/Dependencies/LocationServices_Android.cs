@@ -5,7 +5,7 @@ using Xamarin.Forms;
 
 using BeldaTra.Interfaces;
 using BeldaTra.Misc;
-using BeldaTra.Analytics.Dispatch;
+using static BeldaTra.Analytics.Dispatch;
 
 using Xamarin.Geolocation;
 

@@ -6,7 +6,7 @@ using Android.App;
 using Android.OS;
 
 using BeldaTra.Interfaces;
-using BeldaTra.Analytics.Dispatch;
+using static BeldaTra.Analytics.Dispatch;
 
 namespace BeldaTra.Android.Dependencies
 {

@@ -6,7 +6,7 @@ using Xamarin.Forms.Platform.Android;
 
 using BeldaTra.Misc;
 using BeldaTra.Controls;
-using BeldaTra.Analytics.Dispatch;
+using static BeldaTra.Analytics.Dispatch;
 
 using Android.Graphics;
 using Android.Widget;

@@ -1,8 +1,7 @@
 using BeldaTra.Misc;
 using BeldaTra.Pages;
 using BeldaTra.Controls;
-using BeldaTra.Feed;
-using BeldaTra.Analytics.Dispatch;
+using static BeldaTra.Analytics.Dispatch;
 
 using Xamarin.Forms;
 using Xamarin.Forms.Platform.Android;

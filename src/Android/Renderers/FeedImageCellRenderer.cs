@@ -13,7 +13,7 @@ using Android.Content.PM;
 using BeldaTra.Misc;
 using BeldaTra.Controls;
 
-using BeldaTra.Analytics.Dispatch;
+using static BeldaTra.Analytics.Dispatch;
 
 namespace BeldaTra.Android.Renderers
 {

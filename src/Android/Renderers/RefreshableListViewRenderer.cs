@@ -1,7 +1,7 @@
 using Xamarin.Forms;
 using Xamarin.Forms.Platform.Android;
 
-using BeldaTra.Analytics.Dispatch;
+using static BeldaTra.Analytics.Dispatch;
 using BeldaTra.Controls;
 
 namespace BeldaTra.Android.Renderers
