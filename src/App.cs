@@ -18,6 +18,23 @@ namespace BeldaTra
 
         public static Page TopPage;
 
+        /// <summary>
+        /// The app's orange, as hex.
+        /// </summary>
+        public const string LikeableOrange = "EF7521";
+
+        public const string GenericError = "Something went wrong on our end. Please try again later.";
+
+        /// <summary>
+        /// The server that posts are submitted to.
+        /// </summary>
+        public static string MainEndpointUrl
+        {
+            get { return new API().ApiHost; }
+        }
+
+        public static new ClientPlatform Platform = new ClientPlatform();
+
         public static App SharedApp = null;
 
         public event OnEnterBackgroundDelegate OnEnterBackground;

@@ -20,6 +20,25 @@ namespace BeldaTra
     public delegate void OnFinishedLaunchingDelegate();
 		
     /// <summary>
+    /// The installed client's version, from the package.
+    /// </summary>
+    public class ClientPlatform
+    {
+        public string GetClientVersion()
+        {
+            return App.AndroidMainActivity.PackageManager.GetPackageInfo(App.AndroidMainActivity.PackageName, 0).VersionName;
+        }
+
+        /// <summary>
+        /// The running client is the current one; there is no store to ask for a newer one.
+        /// </summary>
+        public string GetCurrentClientVersion()
+        {
+            return GetClientVersion();
+        }
+    }
+
+    /// <summary>
     /// Keyboard return-key styles a text entry can request.
     /// </summary>
     public enum ReturnKeyType

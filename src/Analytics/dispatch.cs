@@ -145,6 +145,35 @@ namespace BeldaTra.Analytics
 			}
 		}
 
+		public void LogWarning(object obj)
+		{
+			Log("WARNING", obj);
+		}
+
+		/// <summary>
+		/// Records what the post submission sent, for the CMS side of a failed post.
+		/// </summary>
+		public void LogCMS(object obj)
+		{
+			Log("CMS", obj);
+		}
+
+		void Log(string level, object obj)
+		{
+			// Frame 2 is the caller of LogWarning or LogCMS.
+			var type = new StackFrame (2).GetMethod ().DeclaringType;
+			var message = string.Format("[DISPATCH {1}] {3}: [Called by {0}] {2}", type, DateTime.Now.ToString("O"), obj.ToString(), level);
+
+			WriteToConsole(message);
+
+			try
+			{
+				File.AppendAllText(LogPath, "\n" + message);
+			} catch {
+
+			}
+		}
+
 		/// <summary>
 		/// Since LogPath recreates a missing file, this returns an empty string for a fresh log
 		/// rather than throwing.

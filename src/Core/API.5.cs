@@ -3,6 +3,7 @@ using System.IO;
 using System.Net;
 using System.Threading;
 using System.Collections.Generic;
+using System.Threading.Tasks;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using BeldaTra.Enums;
@@ -311,6 +312,26 @@ namespace BeldaTra.Core
 
       return socialAccountList;
     } // getSelectedSocialAccounts
+
+    /// <summary>
+    /// Checks every selected account again: a valid one goes to succeeded, an invalid one with a
+    /// token to failed, and one never signed in (no token) to lacking.
+    /// </summary>
+    public Task RevalidateAllAccounts(Action<SocialAccount> succeeded, Action<SocialAccount> failed, Action<SocialAccount> lacking)
+    {
+      return Task.Run(() =>
+      {
+        foreach (var account in GetSelectedSocialAccounts_Sync() ?? new List<SocialAccount>())
+        {
+          if (string.IsNullOrEmpty(account.Token))
+            lacking(account);
+          else if (account.Valid)
+            succeeded(account);
+          else
+            failed(account);
+        }
+      });
+    }
 
     private List<SocialAccount> ParseSocialAccountJson(JArray jarray)
     {

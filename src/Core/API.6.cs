@@ -12,6 +12,7 @@ using BeldaTra.Interfaces;
 using Newtonsoft.Json;
 using BeldaTra.Misc;
 using System.Threading;
+using System.Threading.Tasks;
 
 using Parse;
 using Android.Runtime;
@@ -392,6 +393,17 @@ namespace BeldaTra.Core
 			});
 		}
 
+
+		/// <summary>
+		/// Logs in with a stored bcrypt hash; true when the server accepted it.
+		/// </summary>
+		public Task<bool> AuthenticateUser(string username, string passwordHash)
+		{
+			var result = new TaskCompletionSource<bool> ();
+			LoginCompleted += (int code) => result.TrySetResult (code == 1);
+			LogInUser (username, passwordHash, true);
+			return result.Task;
+		}
 
 		public void LogInUser(string username, string password, bool passwordIsHashed = false)
 		{

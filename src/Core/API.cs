@@ -71,7 +71,7 @@ namespace BeldaTra.Core {
 
         #region SOCIAL ACCOUNTS
 
-        public event GetTorriRexUrlFinished GotTorriRexUrl;
+        public event GetTorriRexUrlFinished GotLikeableHubUrl;
 
         public event UploadFacebookAccessTokenCompleted FacebookTokenUploadComleted;
 

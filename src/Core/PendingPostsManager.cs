@@ -2,6 +2,11 @@ using System;
 using System.Threading;
 using System.IO;
 using System.Collections.Generic;
+using System.Linq;
+using System.Threading.Tasks;
+using BeldaTra.Controls;
+using BeldaTra.Utils;
+using Newtonsoft.Json;
 using BeldaTra.Misc;
 using Newtonsoft.Json.Linq;
 using Xamarin.Forms;
@@ -266,6 +271,80 @@ namespace BeldaTra.Core
 		}
 
 		/// <summary>
+		/// The posts waiting in the pending folder.
+		/// </summary>
+		public List<PendingPost> Posts
+		{
+			get
+			{
+				if (!Directory.Exists (PendingPostDirectory))
+					return new List<PendingPost> ();
+				return Directory.GetDirectories (PendingPostDirectory).Select (d => new PendingPost { PostId = Path.GetFileName (d) }).ToList ();
+			}
+		}
+
+		/// <summary>
+		/// The submission JSON of a post: the /post fields (one details entry per active tab, its
+		/// own text or else the master text), the pending id, the master text and the image.
+		/// </summary>
+		public static string CreatePendingPostJson(string pendingId, string message, DateTime postDate, List<string> platformMessages, byte[] image, List<TabImageButton> activeButtons, string imageFileName)
+		{
+			var details = new PostDetails ();
+			foreach (var button in activeButtons)
+			{
+				string text = string.IsNullOrEmpty (platformMessages [button.PlatformMessageIndex]) ? platformMessages [0] : platformMessages [button.PlatformMessageIndex];
+				details.PostData.Add (new PostData (button.Account.PlatformID, button.Account.Username, button.Account.Platform, text.Replace (Environment.NewLine, "\\n"), imageFileName ?? string.Empty));
+			}
+			var post = JObject.Parse (new PostObject (details.JsonEncode (), postDate.ToString ("F"), Utilities.GetTime (postDate).ToString (), pendingId).JsonEncode ());
+			post ["message"] = message;
+			post ["image_file"] = imageFileName;
+			post ["image_data"] = image == null ? null : Convert.ToBase64String (image);
+			return post.ToString (Formatting.None);
+		}
+
+		/// <summary>
+		/// Queues a post that could not be sent now; it is marked failed, so TrySubmitErrorPosts
+		/// sends it to /post on the next resume.
+		/// </summary>
+		public Task AddPendingPost(string id, DateTime postDate, string message, string imageUrl, byte[] image, List<TabImageButton> activeButtons, string imageFileName)
+		{
+			return Task.Run (() => {
+				var messages = Enumerable.Repeat (message, activeButtons.Max (b => b.PlatformMessageIndex) + 1).ToList ();
+				PrepareDirectory (id);
+				File.WriteAllText (Path.Combine (PendingPostDirectory, id, "data.json"), CreatePendingPostJson (id, message, postDate, messages, null, activeButtons, imageFileName));
+				File.WriteAllText (Path.Combine (PendingPostDirectory, id, "image.txt"), imageUrl);
+				if (image != null)
+					File.WriteAllBytes (Path.Combine (PendingPostDirectory, id, "post_image.jpg"), image);
+				FinishedPendingPost (id, false);
+			});
+		}
+
+		/// <summary>
+		/// Sends a post again and drops its local copy once the server has it.
+		/// </summary>
+		public async Task SavePendingPost(string json)
+		{
+			var response = await PendingPostSubmitter.SubmitPostAsync (new Uri (App.MainEndpointUrl + "/api/post/submit"), json);
+			response.Close ();
+			var id = JObject.Parse (json) ["post_id"].ToString ();
+			if (response.GetResponseHeader ("Response-Message") == "pending post received" && Directory.Exists (Path.Combine (PendingPostDirectory, id)))
+				FinishedPendingPost (id, true);
+		}
+
+		/// <summary>
+		/// Drops the local copy; remote also deletes the post on the server.
+		/// </summary>
+		public Task DeletePendingPost(string id, bool remote)
+		{
+			return Task.Run (() => {
+				if (Directory.Exists (Path.Combine (PendingPostDirectory, id)))
+					FinishedPendingPost (id, true);
+				if (remote)
+					new API ().DeletePost (id);
+			});
+		}
+
+		/// <summary>
 		/// Adds the post to the pending cache queue.
 		/// </summary>
 		/// <param name="json">Json.</param>
@@ -309,5 +388,13 @@ namespace BeldaTra.Core
 			}));
 			thread.Start ();
 		}
+	}
+
+	/// <summary>
+	/// A post in the pending folder, named by its pending id.
+	/// </summary>
+	public class PendingPost
+	{
+		public string PostId { get; set; }
 	}
 }

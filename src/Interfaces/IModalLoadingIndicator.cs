@@ -1,3 +1,4 @@
+using System;
 using System.Runtime.CompilerServices;
 
 namespace BeldaTra.Interfaces
@@ -15,5 +16,10 @@ namespace BeldaTra.Interfaces
 		/// Shows a success state in place of a plain end.
 		/// </summary>
 		void Success();
+
+		/// <summary>
+		/// Ends the indicator, shows message when there is one, then runs then.
+		/// </summary>
+		void Stop(string message, Action then);
 	}
 }

@@ -1,7 +1,6 @@
 using BeldaTra.Core;
 using BeldaTra.Controls;
 using System.Runtime.CompilerServices;
-using WebViewControl = BeldaTra.Controls.WebView;
 
 namespace BeldaTra.Pages
 {

@@ -21,6 +21,7 @@ namespace BeldaTra.Pages
 		Dictionary<string, Image> imageNamesAndViews;
 
 		HubSettingsPage parentPage;
+		string changingImageKind;
 
 		public ImageManagmentPage (Dictionary<string, string> imageNamesAndUrls, HubSettingsPage parent)
 			: base ()
@@ -176,6 +177,7 @@ namespace BeldaTra.Pages
 		}
 
 		void ChangeImage(string kind){
+			changingImageKind = kind;
 			Device.BeginInvokeOnMainThread(async () => {
 				var result = await DisplayActionSheet ("Change Image", "Cancel", null, "From Library", "From Camera");
 				if (result == "From Camera") {
@@ -188,6 +190,14 @@ namespace BeldaTra.Pages
 					picker.ShowImageLibrary(true);
 				}
 			});
+		}
+
+		/// <summary>
+		/// The picker's result (a PickerFinished handler) for the image that ChangeImage asked for.
+		/// </summary>
+		public void PickerDidFinish (bool success, Xamarin.Forms.ImageSource image)
+		{
+			PickerDidFinishWithMedia (success, image, changingImageKind);
 		}
 
 		void PickerDidFinishWithMedia (bool success, Xamarin.Forms.ImageSource image, string imageKind)

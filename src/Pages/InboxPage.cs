@@ -37,7 +37,7 @@ namespace BeldaTra.Pages
 			api = new API();
 			api.LoadInbox ();
 
-			listView = new RefreshableListView (cellId: "inbox_cell_id", hasAccessory: true);
+			listView = new RefreshableListView ((string[])null, (Color[])null, "inbox_cell_id", true);
 			listView.TableItems = new List<TableViewItem>{ new TableViewItem () };
 			listView.IsRefreshing = true;
 			Content = listView;

@@ -841,7 +841,7 @@ namespace BeldaTra.Pages
                 }
                 else if(res == "View Post")
                 {
-                    NewsItemWebView webView = new NewsItemWebView (item.LinkUrl);
+                    NewsItemWebView webView = new NewsItemWebView (item.LinkUrl, string.Empty, string.Empty);
                     await Navigation.PushAsync (webView);
                 }
             });

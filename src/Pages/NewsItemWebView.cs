@@ -288,7 +288,7 @@ namespace BeldaTra.Pages
 					        imgsrc = null;
 					    }
 
-						st.PrePopulateData(messageText, imgsrc, loader);
+						st.PrePopulateData(messageText, imgsrc, loader, false);
 					}
 				}
 			});
@@ -383,7 +383,7 @@ namespace BeldaTra.Pages
 				}
 
 				// Submit post
-				api.SendPost(posty, postDate, null, Core.PendingPostsManager.MainManager.GenerateId());
+				api.SendPost(posty, postDate, null, Core.PendingPostsManager.MainManager.GenerateId(), 0);
 
 				// The handler is attached only after SendPost returns, so a completion raised
 				// during SendPost is not seen here.

@@ -33,7 +33,7 @@ namespace BeldaTra.Pages
 			api = new API();
 			api.LoadResourcesPage ();
 
-			listView = new RefreshableListView (cellId: "inbox_cell_id", hasAccessory: true);
+			listView = new RefreshableListView ((string[])null, (Color[])null, "inbox_cell_id", true);
 			listView.TableItems = new List<TableViewItem>{ new TableViewItem () };
 			listView.IsRefreshing = true;
 			Content = listView;
@@ -101,7 +101,7 @@ namespace BeldaTra.Pages
 							await Navigation.PopAsync();
 
 							var page = (StorytellingTab)tabManager.Children[0];
-							page.PrePopulateData(uploadedStr);
+							page.PrePopulateData(uploadedStr, null, null, false);
 							tabManager.SelectTab(0);
 							});
 						}

@@ -78,7 +78,7 @@ namespace BeldaTra.Pages
                     if (selectedTabButton.PlatformMessageIndex != 0 && PlatformMessages[selectedTabButton.PlatformMessageIndex] != PlatformMessages[0])
                     {
                         // Unlink button from master message
-                        Device.BeginInvokeOnMainThread(async () => selectedTabButton.UnlinkButtonAndMastertextFromMaster(await LabelWithPopup(), await ExtendedEditor()));
+                        selectedTabButton.UnlinkedFromMaster = true;
                     }
                 }
             }
@@ -86,7 +86,7 @@ namespace BeldaTra.Pages
             // Runs on every change, including text set programmatically when a tab is tapped, so
             // the count and autosave follow whichever message is shown.
             UpdateCharacterCount();
-            UpdateAutosave(masterTextEditor.Text);
+            UpdateAutosave(masterTextEditor.Text, false);
         }
         #endregion
         /*

@@ -155,82 +155,7 @@ namespace BeldaTra.Pages
                 ApplyProperTabRectangles();
                 masterTextEditor.Unfocus();
 
-                Device.BeginInvokeOnMainThread(async () =>
-                {
-                    bool useCamera = await DisplayAlert("Add an Image", "How would you like to add an image?", "Camera", "Gallery");
-                    // The picker work runs as a pending task. completion() is called only after
-                    // the image is saved, shown and autosaved, so ProcessTasks does not finish
-                    // before then.
-                    PendingWorkGroup taskGroup = new PendingWorkGroup();
-
-                    taskGroup.AddPendingTask((completion) =>
-                    {
-                        MainDispatch.LogInfo("Launching Gallery..");
-                        if (useCamera)
-                        {
-
-                            Device.BeginInvokeOnMainThread(async () =>
-                                {
-                                    var mediaPicker = DependencyService.Get<IMediaPicker>();
-                                    var mediaFile = await mediaPicker.SelectPhotoAsync(new CameraMediaStorageOptions
-                                    {
-                                        DefaultCamera = CameraDevice.Rear,
-                                        MaxPixelDimension = 1000
-                                    });
-                                    Device.BeginInvokeOnMainThread(() =>
-                                    {
-                                        MainDispatch.LogInfo("Setting Image Properties..");
-
-                                        var backingFile = new CustomBackingFile();
-                                        backingFile.Save(mediaFile.GetStream(), "tempAddedImage.jpg");
-                                        // OnPlatform gives the storage directory only on Android
-                                        // and an empty prefix elsewhere. TrimStart removes a
-                                        // leading slash so the path matches how FromFile resolves
-                                        // local files.
-                                        ImageSource source = ImageSource.FromFile((Xamarin.Forms.Device.OnPlatform("", LocalStorage.DefaultDirectory, "") + "tempAddedImage.jpg").TrimStart('/'));
-                                        addedImage.Source = source;
-                                        // The draft is saved right away so the attached image
-                                        // survives the app going to the background.
-                                        UpdateAutosave(masterTextEditor.Text, true, null, false);
-
-                                        MainDispatch.LogInfo("Updating Autosave..");
-                                        completion();
-
-                                    });
-                                });
-                        }
-                        else
-                        {
-                            Device.BeginInvokeOnMainThread(async () =>
-                                {
-                                    var mediaPicker = DependencyService.Get<IMediaPicker>();
-                                    var mediaFile = await mediaPicker.SelectPhotoAsync(new CameraMediaStorageOptions
-                                    {
-                                        DefaultCamera = CameraDevice.Rear,
-                                        MaxPixelDimension = 1000
-                                    });
-                                    Device.BeginInvokeOnMainThread(() =>
-                                    {
-                                        MainDispatch.LogInfo("Setting Image Properties..");
-
-                                        var backingFile = new CustomBackingFile();
-                                        backingFile.Save(mediaFile.GetStream(), "tempAddedImage.jpg");
-                                        ImageSource source = ImageSource.FromFile((Xamarin.Forms.Device.OnPlatform("", LocalStorage.DefaultDirectory, "") + "tempAddedImage.jpg").TrimStart('/'));
-                                        addedImage.Source = source;
-                                        UpdateAutosave(masterTextEditor.Text, true, null, false);
-
-                                        MainDispatch.LogInfo("Updating Autosave..");
-                                        completion();
-
-
-                                    });
-                                });
-                        }
-
-                    });
-
-                    await taskGroup.ProcessTasks();
-                });
+                PromptForImage();
             };
 
             calendarButton = new Image();
@@ -523,38 +448,30 @@ namespace BeldaTra.Pages
 
         void UpcomingPostsLongPress(FeedImageCell cell)
         {
-            Device.BeginInvokeOnMainThread(() =>
+            Device.BeginInvokeOnMainThread(async () =>
                 {
-                    ActionSheet sheet = new ActionSheet();
-
-                    sheet.AddButton("Copy to Clipboard");
-                    if (cell.image.IsVisible)
+                    var item = (TableViewItem)cell.BindingContext;
+                    var buttons = cell.ImageSource != null ? new[] { "Copy to Clipboard", "Copy Image to Clipboard" } : new[] { "Copy to Clipboard" };
+                    switch (await DisplayActionSheet(null, "Cancel", null, buttons))
                     {
-                        sheet.AddButton("Copy Image to Clipboard");
-                    }
-                    sheet.ButtonTouchUpInside += (sender, e) =>
-                        {
-                            // While refreshing, the button index is shifted by one before it is
-                            // used to index TableItems.
-                            var indexInCells = (upcomingPostsList.IsRefreshing) ? 1 + e.ButtonIndex : e.ButtonIndex;
-                            var item = upcomingPostsList.TableItems[indexInCells];
-                            switch (e.ButtonTitle)
-                            {
-                                case "Copy to Clipboard":
-                                    // The null image is cast so the text-only overload of
-                                    // CopyToClipboard is chosen.
-                                    DependencyService.Get<IShareHelpers>().CopyToClipboard(item.Title, (ImageSource)null);
-                                    ShowToast("Copied to clipboard.");
+                        case "Copy to Clipboard":
+                            // The null image is cast so the text-only overload of
+                            // CopyToClipboard is chosen.
+                            DependencyService.Get<IShareHelpers>().CopyToClipboard(item.Title, (ImageSource)null);
+                            ShowToast("Copied to clipboard.");
 
-                                    break;
-                                case "Copy Image to Clipboard":
-                                    DependencyService.Get<IShareHelpers>().CopyToClipboard("", item.ImageSource);
-                                    ShowToast("Copied image to clipboard.");
-                                    break;
-                            }
-                        };
-                    sheet.RenderInControlView((View)cell.Parent);
+                            break;
+                        case "Copy Image to Clipboard":
+                            DependencyService.Get<IShareHelpers>().CopyToClipboard("", cell.ImageSource);
+                            ShowToast("Copied image to clipboard.");
+                            break;
+                    }
                 });
+        }
+
+        void ShowToast(string message)
+        {
+            global::Android.Widget.Toast.MakeText(App.AndroidMainActivity, message, global::Android.Widget.ToastLength.Short).Show();
         }
 
         void UpcomingPostsWillRefresh()
@@ -587,31 +504,6 @@ namespace BeldaTra.Pages
 
             Device.BeginInvokeOnMainThread(() =>
                 {
-                    var page = new NavigationPage(editor);
-                    var acc = new TabImageButton(true);
-                    string str = string.Empty;
-                    // The account picture URL is built from the facebook_id stored in the post's
-                    // NameTitle JSON.
-                    string rnr = string.Format("http://graph.facebook.com/{0}/picture", JsonValueExtractor.GetValue(upcomingPosts[atIndex].NameTitle, "facebook_id"));
-                    str = upcomingPosts[atIndex].Platform;
-                    acc.PlatformID = AccountInfo.URLForPlatform(str);
-                    // Google accounts also need the authuser index taken from the same JSON.
-                    if (acc.PlatformID == ConstantData.GoogleUrl)
-                    {
-                        acc.GoogleAuthUser = JsonValueExtractor.GetValue<int>(upcomingPosts[atIndex].NameTitle, "authuser");
-                    }
-                    acc.PostEmphasis = upcomingPosts[atIndex].IsEmphasized;
-                    acc.PostTime = "feed";
-                    acc.Source = rnr;
-                    acc.UnlinkedFromMaster = false;
-                    acc.Account.Platform = str;
-                    page.BackgroundColor = Color.White;
-                    editor.Tabber = this.tabManager;
-                    editor.ActiveButtons.Add(acc);
-                    // The payload is keyed by the SHA-256 hash of the platform string. A platform
-                    // that already has a key would make Add throw.
-                    editor.SavedPayloads.Add(ConstantData.Sha256Hash(str), upcomingPosts[atIndex].Payload);
-
                     App.RootNavigationPage.PushAsync(editor);
                 });
         }

@@ -7,6 +7,7 @@ using BeldaTra;
 using System.Threading;
 using BeldaTra.Utils;
 using BeldaTra.Core;
+using BeldaTra.Analytics;
 using static BeldaTra.Analytics.Dispatch;
 using BeldaTra.Enums;
 using BeldaTra.Interfaces;
@@ -18,19 +19,23 @@ namespace BeldaTra.Pages
 {
     public partial class StorytellingTab : PerformantContentPage
     {
+        bool canClose;
+        StackLayout overflowStackLayout = new StackLayout();
+        IModalLoadingIndicator loading = DependencyService.Get<IModalLoadingIndicator>();
+
         async void OpenOverflowWindow()
         {
             canClose = false;
 
-            box.overflowOverlay.IsVisible = true;
+            overflowOverlay.IsVisible = true;
 
-            box.overflowOverlay.IsEnabled = true;
+            overflowOverlay.IsEnabled = true;
 
-            box.overflowStackLayout.IsVisible = true;
+            overflowStackLayout.IsVisible = true;
 
             // Each button is raised above the overlay so it stays visible and tappable on top of
             // it.
-            foreach(var item in box.overflowActiveButtons)
+            foreach(var item in overflowActiveButtons)
             {
                 layout.RaiseChild(item);
 
@@ -41,16 +46,16 @@ namespace BeldaTra.Pages
             // LayoutTo only animates the bounds. SetLayoutBounds after it makes the AbsoluteLayout
             // keep them on the next layout pass. For a 400x800 screen the overlay ends at (20, 60,
             // 360, 520). The Y offset is taken from the width, not the height.
-            await box.overflowOverlay.LayoutTo(new Rectangle(Display.Size.Width * 0.05, Display.Size.Width * 0.15, Display.Size.Width * 0.9, Display.Size.Height * 0.65), 250);
+            await overflowOverlay.LayoutTo(new Rectangle(Display.Size.Width * 0.05, Display.Size.Width * 0.15, Display.Size.Width * 0.9, Display.Size.Height * 0.65), 250);
 
-            AbsoluteLayout.SetLayoutBounds(box.overflowOverlay, new Rectangle(Display.Size.Width * 0.05, Display.Size.Width * 0.15, Display.Size.Width * 0.9, Display.Size.Height * 0.65));
+            AbsoluteLayout.SetLayoutBounds(overflowOverlay, new Rectangle(Display.Size.Width * 0.05, Display.Size.Width * 0.15, Display.Size.Width * 0.9, Display.Size.Height * 0.65));
 
-            box.overflowOverlay.SetShadowProperties(5, new Point(0,0));
+            overflowOverlay.SetShadowProperties(5, new Point(0,0));
         }
 
         async void CloseOverflowWindow()
         {
-            await box.closeOverflowWindowButton.FadeTo(1, 250);
+            await closeOverflowWindowButton.FadeTo(1, 250);
             canClose = true;
         }
 
@@ -308,7 +313,7 @@ namespace BeldaTra.Pages
 
 		async void TweenToNormalLocations()
         {
-            businessSlotTabs.ApplyProperTabRectangles();
+            ApplyProperTabRectangles();
         }
 
 		async void TweenToNormalLocations(TabImageButton btn, float SIZE_OF_TAB, int PADDING_BETWEEN_TABS, Rectangle transitionaryRectangle)
@@ -331,9 +336,9 @@ namespace BeldaTra.Pages
                 {
                     btn.CancelAnimation("tab_image_button_animation");
                 }
-                btn.AnimateToLocation(startRectangle, transitionaryRectangle, 650, Easing.BounceOut, "tab_image_button_animation", null, onFinished:()=>
+                btn.AnimateToLocation(startRectangle, transitionaryRectangle, 650, Easing.BounceOut, "tab_image_button_animation", null, onFinish:()=>
                 {
-                    businessSlotTabs.ApplyProperTabRectangles();
+                    ApplyProperTabRectangles();
                 });
             }
 		}

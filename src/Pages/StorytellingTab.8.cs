@@ -5,6 +5,9 @@ namespace BeldaTra.Pages
 {
     public partial class StorytellingTab : PerformantContentPage
     {
+        Rectangle transitionaryRectangle;
+        bool slideActive;
+
         /// <summary>
         /// Each active button slides off screen to the right, is hidden, and moves from layout into
         /// inactiveScrollLayout. The panel closes instantly only when overflowActiveButtons is

@@ -122,12 +122,42 @@ namespace BeldaTra.Pages
 			});
 		}
 
+		const string successfulPost = "Post Submitted!";
+		const string postFailed = "We couldn't submit your post. Please try again.";
+		const string castingRunningAway = "Our server ran into a problem with your post. Please try again later.";
+		const string serverShy = "Our server couldn't read your post. Please try again.";
+
+		/// <summary>
+		/// After a submit: a sent post clears the form and reloads the upcoming posts (an edited
+		/// one closes the editor); otherwise the controls are enabled again and the draft stays.
+		/// </summary>
+		void ResetForm(bool submitted)
+		{
+			if (submitted && isEditMode) {
+				Navigation.PopAsync();
+			} else if (submitted) {
+				FadeOutActivityIndicator();
+			} else {
+				masterTextEditor.IsEnabled = true;
+				foreach (var gestureButton in gestureButtons) {
+					gestureButton.IsEnabled = true;
+				}
+				datePicker.IsEnabled = true;
+			}
+		}
+
+		void DisplayRecommendedUpdate()
+		{
+			DisplayAlert("Update Required", "This version can no longer submit posts. Please update the app and try again.", "OK");
+			ResetForm(false);
+		}
+
 		public void SubmitPost()
 		{
 			MainDispatch.LogInfo("Submitting Post...");
 			// The id is taken before any validation, so an id is used up even when an early return
 			// aborts the submit.
-			int pendingId = PendingPostsManager.MainManager.GenerateId();
+			string pendingId = PendingPostsManager.MainManager.GenerateId();
 
 			if (isEditMode && string.IsNullOrEmpty(editPostId)) {
 				MainDispatch.LogError("Failed to Submit Revised Post. Cannot get Post ID.");
@@ -207,11 +237,11 @@ namespace BeldaTra.Pages
 					// When editing with an unchanged image (state 0), the existing photo name from
 					// the selected list item is reused instead of a new "<id>-img.jpg".
 					if (isEditMode && editingImageState == 0) {//existing image. omit adding to file system here. handle that in post submission realm.
-						imageFileName = postsList.SelectedItem.ViewModel.Photo;
+						imageFileName = editingTargetItem.ImageUrl;
 					}
 				}
 				//Iterate through all the messages and use the first one that isn't empty
-				SubmissionInfo socialNetwork = new SubmissionInfo();
+				DeepLinkPostData socialNetwork = new DeepLinkPostData();
 				// The first non-empty platform message becomes the summary text stored with the
 				// local pending post. SubmitPost already checked that at least one exists.
 				foreach (var v in PlatformMessages) {
@@ -223,8 +253,8 @@ namespace BeldaTra.Pages
 				string enteredMessage = masterTextEditor.Text;
 				// The image is turned back into a stream and then into bytes. The same bytes go
 				// into the JSON, into local storage and into the S3 upload.
-				var imageData = by.syvavel.cms.Utility.ImageToByteArray(
-					(new Xamarin.Forms.ImageSourceConverter()).ConvertBack(submitImage, typeof(Stream), null, new System.Globalization.CultureInfo("en-US")) as Stream
+				var imageData = submitImage == null ? null : Utilities.ReadToEnd(
+					await ((StreamImageSource)submitImage).Stream(CancellationToken.None)
 				);
 				string pendingPostJson = PendingPostsManager.CreatePendingPostJson(
 					pendingId,
@@ -414,18 +444,18 @@ namespace BeldaTra.Pages
 												Device.BeginInvokeOnMainThread(() => {
 													loading.Stop("Post Unsubmitted!", () => {
 														Action<SocialAccount> onAuthenticateFail = (account) => {
-															PostsDispatch.LogError("Failed to Reauthenticate " + account.Network);
+															MainDispatch.LogError("Failed to Reauthenticate " + account.Network);
 														};
 
 														Action<SocialAccount> onAuthenticateSucceed = (account) => {
-															PostsDispatch.LogInfo("Successful Reauthentication with " + account.Network);
+															MainDispatch.LogInfo("Successful Reauthentication with " + account.Network);
 															Task.Run(async () => await PendingPostsManager.MainManager.DeletePendingPost(pendingId, false));
 															Device.BeginInvokeOnMainThread(() => {
 																App.RootNavigationPage.BarTextColor = new Color(255);
-																App.RootNavigationPage.BarBackgroundColor = StormColors.MainOrange;
+																App.RootNavigationPage.BarBackgroundColor = Color.FromHex(App.LikeableOrange);
 																App.RootNavigationPage.Navigation.PopToRootAsync(false);
 																Task.Run(async () => {
-																	await PushNotificationResponseManager.MainManager.RegisterForNotifications();
+																	DependencyService.Get<IPushNotifications>().Subscribe();
 																});
 															});
 
@@ -434,13 +464,13 @@ namespace BeldaTra.Pages
 																case SocialNetwork.Twitter:
 																	SocialLinking.TwitterLogin(true);
 																	break;
-																case SocialNetwork.Facebook:
+																case SocialNetwork.Facebook_page:
 																	SocialLinking.FacebookLogin(true);
 																	break;
-																case SocialNetwork.LinkedIn:
+																case SocialNetwork.LinkedIn_profile:
 																	SocialLinking.LinkedInLogin(true);
 																	break;
-																case SocialNetwork.LinkedIn_group:
+																case SocialNetwork.LinkedIn_page:
 																	SocialLinking.LinkedInLogin(true);
 																	break;
 																default:
@@ -453,14 +483,14 @@ namespace BeldaTra.Pages
 														};
 
 														Action<SocialAccount> onAuthenticateLack = (account) => {
-															PostsDispatch.LogWarning(account.Network + " has not been authenticated previously. Abort sweeping.");
+															MainDispatch.LogWarning(account.Network + " has not been authenticated previously. Abort sweeping.");
 
 															Device.BeginInvokeOnMainThread(() => {
 																App.RootNavigationPage.BarTextColor = new Color(255);
-																App.RootNavigationPage.BarBackgroundColor = StormColors.MainOrange;
+																App.RootNavigationPage.BarBackgroundColor = Color.FromHex(App.LikeableOrange);
 																App.RootNavigationPage.Navigation.PopToRootAsync(false);
 																Task.Run(async () => {
-																	await PushNotificationResponseManager.MainManager.RegisterForNotifications();
+																	DependencyService.Get<IPushNotifications>().Subscribe();
 																});
 															});
 
@@ -469,13 +499,13 @@ namespace BeldaTra.Pages
 																case SocialNetwork.Twitter:
 																	SocialLinking.TwitterLogin(false);
 																	break;
-																case SocialNetwork.Facebook:
+																case SocialNetwork.Facebook_page:
 																	SocialLinking.FacebookLogin(false);
 																	break;
-																case SocialNetwork.LinkedIn:
+																case SocialNetwork.LinkedIn_profile:
 																	SocialLinking.LinkedInLogin(false);
 																	break;
-																case SocialNetwork.LinkedIn_group:
+																case SocialNetwork.LinkedIn_page:
 																	SocialLinking.LinkedInLogin(false);
 																	break;
 																default:
@@ -489,7 +519,7 @@ namespace BeldaTra.Pages
 														// the matching network's login. The argument true is
 														// passed for a re-login and false for an account
 														// never signed in.
-														Task.Run(async () => await PostsDispatch.MainDispatch.RevalidateAllAccounts(onAuthenticateSucceed, onAuthenticateFail, onAuthenticateLack));
+														Task.Run(async () => await new API().RevalidateAllAccounts(onAuthenticateSucceed, onAuthenticateFail, onAuthenticateLack));
 													});
 												});
 												break;
@@ -559,18 +589,18 @@ namespace BeldaTra.Pages
 						Device.BeginInvokeOnMainThread(() => {
 							loading.Stop(postFailed, () => {
 								Action<SocialAccount> onAuthenticateFail = (account) => {
-									PostsDispatch.LogError("Failed to Reauthenticate " + account.Network);
+									MainDispatch.LogError("Failed to Reauthenticate " + account.Network);
 								};
 
 								Action<SocialAccount> onAuthenticateSucceed = (account) => {
-									PostsDispatch.LogInfo("Successful Reauthentication with " + account.Network);
+									MainDispatch.LogInfo("Successful Reauthentication with " + account.Network);
 									Task.Run(async () => await PendingPostsManager.MainManager.DeletePendingPost(pendingId, false));
 									Device.BeginInvokeOnMainThread(() => {
 										App.RootNavigationPage.BarTextColor = new Color(255);
-										App.RootNavigationPage.BarBackgroundColor = StormColors.MainOrange;
+										App.RootNavigationPage.BarBackgroundColor = Color.FromHex(App.LikeableOrange);
 										App.RootNavigationPage.Navigation.PopToRootAsync(false);
 										Task.Run(async () => {
-											await PushNotificationResponseManager.MainManager.RegisterForNotifications();
+											DependencyService.Get<IPushNotifications>().Subscribe();
 										});
 									});
 
@@ -579,13 +609,13 @@ namespace BeldaTra.Pages
 										case SocialNetwork.Twitter:
 											SocialLinking.TwitterLogin(true);
 											break;
-										case SocialNetwork.Facebook:
+										case SocialNetwork.Facebook_page:
 											SocialLinking.FacebookLogin(true);
 											break;
-										case SocialNetwork.LinkedIn:
+										case SocialNetwork.LinkedIn_profile:
 											SocialLinking.LinkedInLogin(true);
 											break;
-										case SocialNetwork.LinkedIn_group:
+										case SocialNetwork.LinkedIn_page:
 											SocialLinking.LinkedInLogin(true);
 											break;
 										default:
@@ -595,14 +625,14 @@ namespace BeldaTra.Pages
 								};
 
 								Action<SocialAccount> onAuthenticateLack = (account) => {
-									PostsDispatch.LogWarning(account.Network + " has not been authenticated previously. Abort sweeping.");
+									MainDispatch.LogWarning(account.Network + " has not been authenticated previously. Abort sweeping.");
 
 									Device.BeginInvokeOnMainThread(() => {
 										App.RootNavigationPage.BarTextColor = new Color(255);
-										App.RootNavigationPage.BarBackgroundColor = StormColors.MainOrange;
+										App.RootNavigationPage.BarBackgroundColor = Color.FromHex(App.LikeableOrange);
 										App.RootNavigationPage.Navigation.PopToRootAsync(false);
 										Task.Run(async () => {
-											await PushNotificationResponseManager.MainManager.RegisterForNotifications();
+											DependencyService.Get<IPushNotifications>().Subscribe();
 										});
 									});
 
@@ -611,13 +641,13 @@ namespace BeldaTra.Pages
 										case SocialNetwork.Twitter:
 											SocialLinking.TwitterLogin(false);
 											break;
-										case SocialNetwork.Facebook:
+										case SocialNetwork.Facebook_page:
 											SocialLinking.FacebookLogin(false);
 											break;
-										case SocialNetwork.LinkedIn:
+										case SocialNetwork.LinkedIn_profile:
 											SocialLinking.LinkedInLogin(false);
 											break;
-										case SocialNetwork.LinkedIn_group:
+										case SocialNetwork.LinkedIn_page:
 											SocialLinking.LinkedInLogin(false);
 											break;
 										default:
@@ -626,7 +656,7 @@ namespace BeldaTra.Pages
 									#endregion
 								};
 
-								Task.Run(async () => await PostsDispatch.MainDispatch.RevalidateAllAccounts(onAuthenticateSucceed, onAuthenticateFail, onAuthenticateLack));
+								Task.Run(async () => await new API().RevalidateAllAccounts(onAuthenticateSucceed, onAuthenticateFail, onAuthenticateLack));
 							});
 						});
 						break;
@@ -784,7 +814,7 @@ namespace BeldaTra.Pages
 				// Only the last matching active tab of each kind is checked. If there are
 				// duplicates of a network, earlier ones get no Error update.
 				if (activeButtons[i].Account.Network == SocialNetwork.LinkedIn_page || 
-				   	activeButtons[i].Account.Network == SocialNetwork.LinkedIn ||
+				   	activeButtons[i].Account.Network == SocialNetwork.LinkedIn_profile ||
 				   	activeButtons[i].Account.Network == SocialNetwork.LinkedIn_company) {
 					linkedin = activeButtons[i];
 				}
@@ -921,7 +951,7 @@ namespace BeldaTra.Pages
 						// Some posts may need to be updated if the server was not responding,
 						// so the scheduled posts are requested from the server again.
 						MainDispatch.LogInfo("Fetching Scheduled posts on CMS server");
-						await DownloadPendingPostsFromCMS();
+						GetUpcomingPosts();
 					});
 				}
 			}
@@ -1026,7 +1056,7 @@ namespace BeldaTra.Pages
 						btn.ProperRectangle = transitionaryRectangle;
 						if (inactiveButtons.Count > 0) {
 							Device.BeginInvokeOnMainThread(() => {
-								btn.AnimateToSocialNetworkLinkingLocation(btn.Bounds, transitionaryRectangle, 650, Easing.BounceOut, "main_animation", null);
+								btn.AnimateToLocation(btn.Bounds, transitionaryRectangle, 650, Easing.BounceOut, "main_animation", null);
 							});
 						} else {
 							// When the more-panel has no inactive tabs left, the tab is moved off
@@ -1064,7 +1094,7 @@ namespace BeldaTra.Pages
 							//Yeah, these aren't wrong parameters...
 							Rectangle transitionaryRectangle = new Rectangle((Display.Size.Width) * 0.3, (Display.Size.Width) * 0.15 * (b.Index), Display.Size.Width * 0.7, Display.Size.Width * 0.15);
 							b.ProperRectangle = transitionaryRectangle;
-							Device.BeginInvokeOnMainThread(() => { b.AnimateToSocialNetworkLinkingLocation(b.Bounds, transitionaryRectangle, 650, Easing.BounceOut, "tab_image_button_animation", null); });
+							Device.BeginInvokeOnMainThread(() => { b.AnimateToLocation(b.Bounds, transitionaryRectangle, 650, Easing.BounceOut, "tab_image_button_animation", null); });
 						}
 						else {
 							//Upping the magic number positioning by one (since the textview tab inactive is going to be placed there)
@@ -1121,7 +1151,7 @@ namespace BeldaTra.Pages
 
 						if (overflowActiveButtons.Contains(btn)) {
 							Device.BeginInvokeOnMainThread(() => {
-								btn.AnimateToSocialNetworkLinkingLocation(btn.Bounds, transitionaryRectangle, 650, Easing.BounceOut, "main_animation", null);
+								btn.AnimateToLocation(btn.Bounds, transitionaryRectangle, 650, Easing.BounceOut, "main_animation", null);
 							});
 						} else {
 							Device.BeginInvokeOnMainThread(() => {

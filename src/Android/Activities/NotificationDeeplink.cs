@@ -10,7 +10,6 @@ using Newtonsoft.Json.Linq;
 
 using BeldaTra.Core;
 using BeldaTra.Pages;
-using System.Diagnostics;
 using BeldaTra.Interfaces;
 using System.Net;
 using System.IO;

@@ -11,6 +11,8 @@ using Android.Views;
 using BeldaTra.Interfaces;
 using BeldaTra.Android.Activities;
 
+[assembly: Xamarin.Forms.Dependency(typeof(BeldaTra.Android.Dependencies.CustomAlertView_Android))]
+
 namespace BeldaTra.Android.Dependencies
 {
     /// <summary>

@@ -9,6 +9,8 @@ using BeldaTra.Facebook;
 using Newtonsoft.Json.Linq;
 using static BeldaTra.Analytics.Dispatch;
 
+[assembly: Xamarin.Forms.Dependency(typeof(BeldaTra.Android.Dependencies.FacebookAuthenticator_Android))]
+
 namespace BeldaTra.Android.Dependencies
 {
     /// <summary>

@@ -2,6 +2,8 @@ using Java.Lang;
 using BeldaTra.Interfaces;
 using static BeldaTra.Analytics.Dispatch;
 
+[assembly: Xamarin.Forms.Dependency(typeof(BeldaTra.Android.Dependencies.GarbageCollector_Android))]
+
 namespace BeldaTra.Android.Dependencies
 {
     public class GarbageCollector_Android : IGarbageCollector

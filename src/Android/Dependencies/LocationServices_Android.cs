@@ -9,6 +9,8 @@ using static BeldaTra.Analytics.Dispatch;
 
 using Xamarin.Geolocation;
 
+[assembly: Xamarin.Forms.Dependency(typeof(BeldaTra.Android.Dependencies.LocationServices_Android))]
+
 namespace BeldaTra.Android.Dependencies
 {
     /// <summary>

@@ -8,6 +8,9 @@ using Android.OS;
 using BeldaTra.Interfaces;
 using static BeldaTra.Analytics.Dispatch;
 
+[assembly: Xamarin.Forms.Dependency(typeof(BeldaTra.Android.Dependencies.OpenUrl_Android))]
+[assembly: Xamarin.Forms.Dependency(typeof(BeldaTra.Android.Dependencies.Clipboard_Android))]
+
 namespace BeldaTra.Android.Dependencies
 {
     public class OpenUrl_Android : IOpenUrl
@@ -24,7 +27,7 @@ namespace BeldaTra.Android.Dependencies
         }
     }
 
-    public class Clipboard_Android : IClipboard
+    public class Clipboard_Android : IClipboard, IShareHelpers
     {        
         public Clipboard_Android()
         {
@@ -38,6 +41,19 @@ namespace BeldaTra.Android.Dependencies
             
             // Replaces whatever the clipboard held before.
             clipboardManager.PrimaryClip = clip;
+        }
+
+        public void CopyToClipboard(string text, ImageSource image)
+        {
+            if (image == null)
+            {
+                Copy(text);
+                return;
+            }
+            // An image goes onto the clipboard as its location.
+            var location = image is UriImageSource ? ((UriImageSource)image).Uri.ToString() : "file://" + ((FileImageSource)image).File;
+            var clipboardManager = (ClipboardManager) App.AndroidMainActivity.GetSystemService(Context.ClipboardService);
+            clipboardManager.PrimaryClip = ClipData.NewRawUri("Image", global::Android.Net.Uri.Parse(location));
         }
     }
 }

@@ -13,6 +13,8 @@ using Android.Widget;
 using Android.Views;
 using Android.Views.InputMethods;
 
+[assembly: ExportRenderer(typeof(BeldaTra.Controls.ExtendedEditor), typeof(BeldaTra.Android.Renderers.ExtendedEditorRenderer))]
+
 namespace BeldaTra.Android.Renderers
 {
     /// <summary>

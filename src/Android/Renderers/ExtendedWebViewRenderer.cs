@@ -11,6 +11,8 @@ using Android.Graphics;
 using Android.Views;
 using Android.Webkit;
 
+[assembly: ExportRenderer(typeof(BeldaTra.Controls.ExtendedWebView), typeof(BeldaTra.Android.Renderers.ExtendedWebViewRenderer))]
+
 namespace BeldaTra.Android.Renderers
 {
     /// <summary>

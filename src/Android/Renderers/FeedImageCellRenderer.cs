@@ -15,6 +15,8 @@ using BeldaTra.Controls;
 
 using static BeldaTra.Analytics.Dispatch;
 
+[assembly: ExportRenderer(typeof(BeldaTra.Controls.FeedImageCell), typeof(BeldaTra.Android.Renderers.FeedImageCellRenderer))]
+
 namespace BeldaTra.Android.Renderers
 {
     /// <summary>

@@ -11,6 +11,8 @@ using Android.Content;
 using Android.Views;
 using Android.Content.PM;
 
+[assembly: ExportRenderer(typeof(BeldaTra.Controls.GestureImageCell), typeof(BeldaTra.Android.Renderers.GestureImageCellRenderer))]
+
 namespace BeldaTra.Android.Renderers
 {
     /// <summary>

@@ -11,6 +11,8 @@ using Android.Content.PM;
 
 using BeldaTra.Misc;
 
+[assembly: ExportRenderer(typeof(BeldaTra.Controls.GestureImageSwitchCell), typeof(BeldaTra.Android.Renderers.GestureImageSwitchCellRenderer))]
+
 namespace BeldaTra.Android.Renderers
 {
     /// <summary>

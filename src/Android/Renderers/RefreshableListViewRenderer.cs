@@ -4,6 +4,8 @@ using Xamarin.Forms.Platform.Android;
 using static BeldaTra.Analytics.Dispatch;
 using BeldaTra.Controls;
 
+[assembly: ExportRenderer(typeof(BeldaTra.Controls.RefreshableListView), typeof(BeldaTra.Android.Renderers.RefreshableListViewRenderer))]
+
 namespace BeldaTra.Android.Renderers
 {
     /// <summary>

@@ -27,6 +27,44 @@ namespace BeldaTra.Facebook.Analytics
     }
 
     /// <summary>
+    /// Base for the metrics whose values are single integers; GetValue reports the first one.
+    /// </summary>
+    public class DefaultFacebookDataObject : FacebookAnalyticsDataObject
+    {
+        [DataMember(Name = "values")]
+        public DefaultValue Values { get; set; }
+
+        public override int GetValue()
+        {
+            return Values[0].Value;
+        }
+    }
+
+    /// <summary>
+    /// Base for the metrics whose values are lists.
+    /// </summary>
+    public class ArrayValueFacebookDataObject : FacebookAnalyticsDataObject
+    {
+        [DataMember(Name = "values")]
+        public DefaultArrayValue Values { get; set; }
+    }
+
+    /// <summary>
+    /// Same layout as PostImpressionsByPaidNonPaidUnique, for the non-unique count.
+    /// </summary>
+    public class PostImpressionsByPaidNonPaid : FacebookAnalyticsDataObject
+    {
+        [DataMember(Name = "description")]
+        public string Description { get; set; }
+
+        [DataMember(Name = "period")]
+        public string Period { get; set; }
+
+        [DataMember(Name = "values")]
+        public PostValueUnpaidTotalPaid Values { get; set; }
+    }
+
+    /// <summary>
     /// This metric uses the single-integer value layout provided by DefaultFacebookDataObject.
     /// </summary>
     public class PostImpressionsPaidUnique : DefaultFacebookDataObject
