@@ -7,6 +7,7 @@ using Xamarin.Forms.Platform.Android;
 using BeldaTra.Core;
 using BeldaTra.Interfaces;
 using BeldaTra.Pages;
+using BeldaTra.Android.Dependencies;
 
 namespace BeldaTra.Android
 {

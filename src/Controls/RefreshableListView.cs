@@ -126,7 +126,7 @@ namespace BeldaTra.Controls
 								this.ItemsSource = content;
 								// Row height is a tenth of the screen height, rounded down, so a
 								// 1920-unit screen gives rows of 192.
-								this.RowHeight = (int)Math.Floor(Screen.Size.Height * 0.1f);
+								this.RowHeight = (int)Math.Floor(Display.Size.Height * 0.1f);
 								ItemTemplate = new DataTemplate(() =>
 								{
 										var cell = new FeedImageCell(this);

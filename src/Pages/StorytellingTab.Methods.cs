@@ -6,6 +6,7 @@ using System.Net;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Diagnostics;
+using Plugin.Connectivity;
 using Xamarin.Auth;
 using Xamarin.Forms;
 

@@ -1,0 +1,231 @@
+// Stand-in for Android's Android.Views, Android.Views.InputMethods, Android.Widget and
+// Android.Webkit (the phone's OS, which this machine lacks): only the members the app calls, plus
+// PerformClick/PerformLongClick-style entry points through which the device delivers touches.
+using System;
+using System.Collections.Generic;
+using Android.Content;
+
+namespace Android.Views
+{
+    public enum LayerType { None = 0, Software = 1, Hardware = 2 }
+
+    public class View : Java.Lang.Object
+    {
+        public interface IOnClickListener { void OnClick(View v); }
+        public interface IOnLongClickListener { bool OnLongClick(View v); }
+
+        IOnClickListener clickListener;
+        IOnLongClickListener longClickListener;
+
+        public View(Context context) { Context = context; }
+
+        public Context Context { get; }
+        public bool Clickable { get; set; }
+        public bool LongClickable { get; set; }
+        public bool Enabled { get; set; } = true;
+        public bool IsFocused { get; private set; }
+        public LayerType LayerType { get; private set; }
+        public Android.Graphics.Drawables.Drawable Background { get; private set; }
+        public bool HasOnClickListeners => clickListener != null;
+
+        public void SetOnClickListener(IOnClickListener listener) { clickListener = listener; if (listener != null) Clickable = true; }
+        public void SetOnLongClickListener(IOnLongClickListener listener) { longClickListener = listener; if (listener != null) LongClickable = true; }
+
+        /// <summary>A tap: calls the click listener. Returns whether one was called.</summary>
+        public virtual bool PerformClick()
+        {
+            if (clickListener == null) return false;
+            clickListener.OnClick(this);
+            return true;
+        }
+
+        /// <summary>A long press: calls the long-click listener. Returns whether it consumed the press.</summary>
+        public virtual bool PerformLongClick() => longClickListener != null && longClickListener.OnLongClick(this);
+
+        public void SetBackgroundColor(Android.Graphics.Color color) { Background = new Android.Graphics.Drawables.ColorDrawable(color); }
+        public bool RequestFocus() { IsFocused = true; return true; }
+        public void ClearFocus() { IsFocused = false; }
+        public void SetLayerType(LayerType layerType, Android.Graphics.Paint paint) { LayerType = layerType; }
+    }
+
+    public class ViewGroup : View
+    {
+        readonly List<View> children = new List<View>();
+
+        public ViewGroup(Context context) : base(context) { }
+        public int ChildCount => children.Count;
+        public View GetChildAt(int index) => children[index];
+        public void AddView(View child) { if (!children.Contains(child)) children.Add(child); }
+        public void RemoveView(View child) { children.Remove(child); }
+        public void RemoveAllViews() { children.Clear(); }
+    }
+
+    public class Window : Java.Lang.Object
+    {
+        public Android.Graphics.Drawables.Drawable Background { get; private set; }
+        public void SetBackgroundDrawable(Android.Graphics.Drawables.Drawable drawable) { Background = drawable; }
+    }
+}
+
+namespace Android.Views.InputMethods
+{
+    [Flags]
+    public enum ShowFlags { Implicit = 1, Forced = 2 }
+
+    /// <summary>The soft keyboard: remembers which view asked for it.</summary>
+    public class InputMethodManager : Java.Lang.Object
+    {
+        public static View ShownFor { get; private set; }
+        public bool ShowSoftInput(View view, ShowFlags flags) { ShownFor = view; return true; }
+    }
+}
+
+namespace Android.Widget
+{
+    using Android.Views;
+
+    public class TextView : View
+    {
+        string text = "";
+
+        public TextView(Context context) : base(context) { }
+
+        public string Text
+        {
+            get { return text; }
+            set
+            {
+                var old = text;
+                text = value ?? "";
+                if (SelectionStart > text.Length || SelectionEnd > text.Length) CollapseSelection(text.Length);
+                if (old != text) TextSet?.Invoke(text);
+            }
+        }
+
+        /// <summary>Raised when Text changes (the renderers use it to hand the text on to the Forms element).</summary>
+        internal Action<string> TextSet;
+
+        public string Hint { get; set; }
+        public Android.Graphics.Color TextColor { get; private set; } = Android.Graphics.Color.Black;
+        public Android.Text.InputTypes InputType { get; set; } = Android.Text.InputTypes.ClassText;
+        public int SelectionStart { get; private set; }
+        public int SelectionEnd { get; private set; }
+
+        public void SetTextColor(Android.Graphics.Color color) { TextColor = color; }
+        public void SetRawInputType(Android.Text.InputTypes type) { InputType = type; }
+
+        protected void Select(int start, int stop)
+        {
+            if (start < 0 || stop < 0 || start > text.Length || stop > text.Length) throw new IndexOutOfRangeException("setSelection " + start + " .. " + stop + " out of bounds; length=" + text.Length);
+            SelectionStart = start; SelectionEnd = stop;
+        }
+
+        void CollapseSelection(int index) { SelectionStart = SelectionEnd = index; }
+    }
+
+    public class EditText : TextView
+    {
+        public EditText(Context context) : base(context) { }
+        public void SetSelection(int start, int stop) => Select(start, stop);
+        public void SetSelection(int index) => Select(index, index);
+    }
+
+    public class Button : TextView
+    {
+        public Button(Context context) : base(context) { }
+    }
+
+    public class CompoundButton : Button
+    {
+        public class CheckedChangeEventArgs : EventArgs
+        {
+            public CheckedChangeEventArgs(bool isChecked) { IsChecked = isChecked; }
+            public bool IsChecked { get; }
+        }
+
+        bool isChecked;
+
+        public CompoundButton(Context context) : base(context) { }
+        public event EventHandler<CheckedChangeEventArgs> CheckedChange;
+
+        public bool Checked
+        {
+            get { return isChecked; }
+            set { if (isChecked == value) return; isChecked = value; CheckedChange?.Invoke(this, new CheckedChangeEventArgs(value)); }
+        }
+
+        public override bool PerformClick() { Checked = !Checked; base.PerformClick(); return true; }
+    }
+
+    public class LinearLayout : ViewGroup
+    {
+        public LinearLayout(Context context) : base(context) { }
+    }
+
+    public class AbsListView : ViewGroup
+    {
+        public class ScrollEventArgs : EventArgs
+        {
+            public ScrollEventArgs(AbsListView view, int firstVisibleItem, int visibleItemCount, int totalItemCount)
+            { View = view; FirstVisibleItem = firstVisibleItem; VisibleItemCount = visibleItemCount; TotalItemCount = totalItemCount; }
+            public AbsListView View { get; }
+            public int FirstVisibleItem { get; }
+            public int VisibleItemCount { get; }
+            public int TotalItemCount { get; }
+        }
+
+        public AbsListView(Context context) : base(context) { }
+        public event EventHandler<ScrollEventArgs> Scroll;
+
+        /// <summary>Device entry point: the list was scrolled so that firstVisibleItem is the top row.</summary>
+        public void RaiseScroll(int firstVisibleItem, int visibleItemCount, int totalItemCount) =>
+            Scroll?.Invoke(this, new ScrollEventArgs(this, firstVisibleItem, visibleItemCount, totalItemCount));
+    }
+
+    public class ListView : AbsListView
+    {
+        public ListView(Context context) : base(context) { }
+    }
+
+    public enum ToastLength { Short = 0, Long = 1 }
+
+    /// <summary>Showing a toast adds its text to DeviceHost.Toasts.</summary>
+    public class Toast : Java.Lang.Object
+    {
+        readonly string text;
+        Toast(string text) { this.text = text; }
+        public static Toast MakeText(Context context, string text, ToastLength duration) => new Toast(text);
+        public void Show() => Android.App.DeviceHost.AddToast(text);
+    }
+}
+
+namespace Android.Webkit
+{
+    /// <summary>Keeps the URL and the back/forward history; pages are loaded by the WebViewRenderer.</summary>
+    public class WebView : Android.Views.ViewGroup
+    {
+        readonly List<string> history = new List<string>();
+        int index = -1;
+
+        public WebView(Context context) : base(context) { }
+
+        public string Url => index >= 0 ? history[index] : null;
+        public bool CanGoBack() => index > 0;
+        public bool CanGoForward() => index < history.Count - 1;
+
+        public void LoadUrl(string url)
+        {
+            if (index >= 0 && history[index] == url) return;
+            history.RemoveRange(index + 1, history.Count - index - 1);
+            history.Add(url);
+            index = history.Count - 1;
+        }
+
+        public void LoadDataWithBaseURL(string baseUrl, string data, string mimeType, string encoding, string historyUrl) =>
+            LoadUrl(baseUrl ?? historyUrl ?? "about:blank");
+
+        public void GoBack() { if (CanGoBack()) index--; }
+        public void GoForward() { if (CanGoForward()) index++; }
+        public void Reload() { }
+    }
+}
