@@ -1,4 +1,3 @@
-using Android.App;
 using Android.Content;
 using Android.OS;
 using Android.Runtime;
@@ -8,7 +7,6 @@ using BeldaTra.Android.Renderers;
 using BeldaTra.Interfaces;
 using Xamarin.Forms.Platform.Android;
 using Xamarin.Forms;
-using Java.IO;
 using Android.Webkit;
 using Android.Graphics;
 using Android.Graphics.Drawables;

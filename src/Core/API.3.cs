@@ -6,9 +6,7 @@ using System.Threading;
 using System.Web;
 using System.Collections.Generic;
 
-using Xamarin;
 using Xamarin.Forms;
-using Xamarin.Auth;
 
 using Parse;
 

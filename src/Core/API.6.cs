@@ -14,7 +14,6 @@ using BeldaTra.Misc;
 using System.Threading;
 using System.Threading.Tasks;
 
-using Parse;
 using Android.Runtime;
 using BeldaTra.Enums;
 using System.Web;

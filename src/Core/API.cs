@@ -8,14 +8,12 @@ using Newtonsoft.Json;
 using BeldaTra.Facebook;
 using Xamarin.Forms;
 using System.Collections.Generic;
-using BCrypt.Net;
 using Xamarin.Forms;
 using System.Runtime.CompilerServices;
 using BeldaTra.Interfaces;
 using BeldaTra.Misc;
 using static BeldaTra.Analytics.Dispatch;
 using System.Linq;
-using Android.Content.PM;
 using Android.Content;
 
 

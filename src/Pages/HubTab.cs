@@ -4,7 +4,6 @@ using System.Threading;
 using System.Collections.Specialized;
 
 using Xamarin.Forms;
-using Xamarin.Auth;
 
 using BeldaTra.Controls;
 using BeldaTra.Pages;

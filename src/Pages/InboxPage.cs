@@ -9,7 +9,6 @@ using Newtonsoft.Json;
 using BeldaTra.Interfaces;
 using RestSharp;
 using BeldaTra.Core;
-using XLabs.Forms.Controls;
 using BeldaTra.Analytics;
 using System.Globalization;
 

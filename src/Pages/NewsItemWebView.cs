@@ -5,7 +5,6 @@ using BeldaTra.Core;
 using BeldaTra.Interfaces;
 using BeldaTra.Controls;
 using System.IO;
-using Android.Webkit;
 using BeldaTra.Twitter;
 using System.Threading;
 

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using Xamarin.Forms;
 using BeldaTra.Controls;
 using System;
-using XLabs.Forms.Controls;
 using BeldaTra.Core;
 using BeldaTra.Analytics;
 using BeldaTra.Interfaces;

@@ -8,9 +8,7 @@ using BeldaTra.Misc;
 using Newtonsoft.Json.Linq;
 using Newtonsoft.Json;
 using BeldaTra.Interfaces;
-using RestSharp;
 using BeldaTra.Core;
-using XLabs.Forms.Controls;
 using BeldaTra.Analytics;
 
 namespace BeldaTra.Pages

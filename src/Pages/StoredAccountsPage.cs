@@ -3,7 +3,6 @@ using Xamarin.Forms;
 using BeldaTra.Core;
 using System.IO.IsolatedStorage;
 using System.Collections.Generic;
-using XLabs.Forms.Controls;
 using BeldaTra.Interfaces;
 using System.IO;
 using static BeldaTra.Analytics.Dispatch;

@@ -5,7 +5,6 @@ using System.Threading;
 using Newtonsoft.Json.Linq;
 using RestSharp;
 using XLabs.Enums;
-using Xamarin.Auth;
 using Xamarin.Forms;
 
 using static BeldaTra.Analytics.Dispatch;

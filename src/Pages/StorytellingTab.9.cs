@@ -1,4 +1,3 @@
-using Android.App;
 using Android.Content;
 using Android.OS;
 using Android.Runtime;
@@ -10,7 +9,6 @@ using BeldaTra.Controls;
 using BeldaTra.Interfaces;
 using System;
 using Xamarin.Forms;
-using Xamarin.Forms.Platform.Android;
 using Android.Graphics;
 using Android.Util;
 using Android.Provider;

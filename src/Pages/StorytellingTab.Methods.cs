@@ -7,7 +7,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Diagnostics;
 using Plugin.Connectivity;
-using Xamarin.Auth;
 using Xamarin.Forms;
 
 using BeldaTra.Analytics;

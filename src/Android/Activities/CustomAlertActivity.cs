@@ -5,13 +5,11 @@ using Android.OS;
 using Android.Widget;
 using Android.Graphics.Drawables;
 using Android.Graphics;
-using Android.Text;
 using Android.Text.Method;
 using Android.Views.InputMethods;
 using Android.Views;
 using Android.Content.PM;
 
-using Xamarin.Auth;
 
 using Newtonsoft.Json.Linq;
 

@@ -1,10 +1,8 @@
 using Android.App;
-using Android.Content;
 using Android.OS;
 using Android.Graphics.Drawables;
 using Android.Graphics;
 using Android.Content.PM;
-using Android.Widget;
 
 using BeldaTra.Misc;
 

@@ -4,7 +4,6 @@ using System.Net;
 using System.IO;
 using Android.App;
 using Android.Content;
-using Android.Net;
 using Xamarin.Forms;
 using System.Collections.Specialized;
 

@@ -1,7 +1,6 @@
 using Xamarin.Forms;
 using Android.App;
 using Android.Content;
-using Android.OS;
 using Android.Widget;
 using Android.Text;
 using Android.Text.Method;

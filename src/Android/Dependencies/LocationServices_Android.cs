@@ -1,4 +1,3 @@
-using Android.Locations;
 using Android.Content;
 using Android.OS;
 using Xamarin.Forms;

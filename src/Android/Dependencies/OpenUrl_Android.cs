@@ -1,7 +1,6 @@
 using System;
 using Xamarin.Forms;
 using Android.Content;
-using Android.Webkit;
 using Android.App;
 using Android.OS;
 

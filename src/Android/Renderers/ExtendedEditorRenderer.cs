@@ -10,7 +10,6 @@ using static BeldaTra.Analytics.Dispatch;
 
 using Android.Graphics;
 using Android.Widget;
-using Android.Views;
 using Android.Views.InputMethods;
 
 [assembly: ExportRenderer(typeof(BeldaTra.Controls.ExtendedEditor), typeof(BeldaTra.Android.Renderers.ExtendedEditorRenderer))]

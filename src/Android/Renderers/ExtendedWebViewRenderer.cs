@@ -6,10 +6,8 @@ using static BeldaTra.Analytics.Dispatch;
 using Xamarin.Forms;
 using Xamarin.Forms.Platform.Android;
 
-using Android.Text;
 using Android.Graphics;
 using Android.Views;
-using Android.Webkit;
 
 [assembly: ExportRenderer(typeof(BeldaTra.Controls.ExtendedWebView), typeof(BeldaTra.Android.Renderers.ExtendedWebViewRenderer))]
 

@@ -4,11 +4,9 @@ using System.ComponentModel;
 using Xamarin.Forms;
 using Xamarin.Forms.Platform.Android;
 
-using Android.Graphics;
 using Android.Widget;
 using Android.Content;
 using Android.Views;
-using Android.Content.PM;
 
 using BeldaTra.Misc;
 using BeldaTra.Controls;

@@ -5,11 +5,9 @@ using Xamarin.Forms.Platform.Android;
 
 using BeldaTra.Controls;
 
-using Android.Graphics;
 using Android.Widget;
 using Android.Content;
 using Android.Views;
-using Android.Content.PM;
 
 [assembly: ExportRenderer(typeof(BeldaTra.Controls.GestureImageCell), typeof(BeldaTra.Android.Renderers.GestureImageCellRenderer))]
 

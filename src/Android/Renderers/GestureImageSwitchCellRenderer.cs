@@ -1,13 +1,10 @@
 using Xamarin.Forms;
-using Xamarin.Forms.Platform.Android;
 
 using BeldaTra.Controls;
 
-using Android.Graphics;
 using Android.Widget;
 using Android.Content;
 using Android.Views;
-using Android.Content.PM;
 
 using BeldaTra.Misc;
 
