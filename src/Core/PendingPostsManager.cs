@@ -297,7 +297,7 @@ namespace BeldaTra.Core
 			}
 			var post = JObject.Parse (new PostObject (details.JsonEncode (), postDate.ToString ("F"), Utilities.GetTime (postDate).ToString (), pendingId).JsonEncode ());
 			post ["message"] = message;
-			post ["image_file"] = imageFileName;
+			post ["image_file_name"] = imageFileName;
 			post ["image_data"] = image == null ? null : Convert.ToBase64String (image);
 			return post.ToString (Formatting.None);
 		}

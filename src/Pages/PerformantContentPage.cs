@@ -14,6 +14,7 @@ namespace BeldaTra.Pages
     public class PerformantContentPage : ContentPage
     {
 		private bool hasCreatedInterface = false;
+		private bool contentFromInterface = false;
 
         public PerformantContentPage()
         {
@@ -34,8 +35,10 @@ namespace BeldaTra.Pages
 			if (!hasCreatedInterface)
 			{
 				// Subclasses build their content in CreateInterface; because OnDisappearing clears
-				// the flag, it runs again on every reappearance.
+				// the flag for such pages, it runs again on every reappearance.
+				var existingContent = Content;
 				CreateInterface ();
+				contentFromInterface = Content != existingContent;
 				hasCreatedInterface = true;
 			}
 
@@ -47,10 +50,13 @@ namespace BeldaTra.Pages
 			base.OnDisappearing ();
 
 			this.Cleanup ();
-			// Content is released on disappearing so memory is freed; pages that set Content in
-			// the constructor lose it after the first visit.
-			Content = null;
-			hasCreatedInterface = false;
+			// Content that CreateInterface built is released on disappearing so memory is freed,
+			// and built again on the next appearance; Content set in the constructor is kept.
+			if (contentFromInterface)
+			{
+				Content = null;
+				hasCreatedInterface = false;
+			}
 		}
 
 		public void CloseAllThreads()

@@ -462,6 +462,7 @@ namespace BeldaTra.Pages
 				// Results arrive through FinishedGettingUpcomingPosts, which also ends the
 				// spinner.
 				api.GetUpcomingPostsCompleted += FinishedGettingUpcomingPosts;
+				api.GetUpcomingPosts (api.ApiHost + "/uploads/");
 
 			} catch (Exception e) {
 				upcomingPostsList.EndRefreshing ();
