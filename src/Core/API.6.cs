@@ -499,8 +499,8 @@ namespace BeldaTra.Core
 					}
 
 					var localStorage = DependencyService.Get<ILocalStorage>();
-					localStorage.SaveStringSecure(loginResult.ToString(), "LegacyUser");
-					localStorage.SaveStringSecure(socialAccountsJson.ToString(), "SocialAccounts");
+					var legacyUser = new UserData { Username = username, Password = loginResult["password"].ToString(), Email = loginResult["email"].ToString(), FirstName = loginResult["first_name"].ToString(), LastName = loginResult["last_name"].ToString(), Id = loginResult["id"].ToString(), MobileNumber = loginResult["mobile"].ToString() };
+					LegacyUser.SetLegacyUser(legacyUser, loginResult.ToString(), socialAccountsJson.ToString());
 					localStorage.SaveString(socialAccountsJson.ToString(), "USER_SOCIAL_ACCOUNTS");
 					if(String.IsNullOrEmpty(loginTokenPass))
 						SaveAccountLocally(username, passwordHash);
