@@ -44,16 +44,10 @@ namespace Android.App
         public void SetResult(Result resultCode, Intent data) { ResultCode = resultCode; ResultData = data; }
 
         public void StartActivityForResult(Intent intent, int requestCode) => DeviceHost.StartActivity(this, intent, requestCode);
-        public void StartActivityForResult(Type activityType, int requestCode) => StartActivityForResult(new Intent(this, activityType), requestCode);
         public override void StartActivity(Intent intent) => DeviceHost.StartActivity(this, intent, -1);
 
         /// <summary>The title-bar spinner (the app shows network activity with it).</summary>
         public void SetProgressBarIndeterminateVisibility(bool visible) { DeviceHost.NetworkBusy = visible; }
-
-        public void RunOnUiThread(Action action)
-        {
-            if (DeviceHost.IsUiThread) action(); else DeviceHost.Post(action);
-        }
 
         internal void DoCreate(Bundle b) { OnCreate(b); }
         internal void DoStart() { IsStopped = false; OnStart(); }
@@ -72,10 +66,7 @@ namespace Android.App
         public bool MainLauncher { get; set; }
         public string Name { get; set; }
         public string Theme { get; set; }
-        public string Icon { get; set; }
         public Android.Content.PM.ScreenOrientation ScreenOrientation { get; set; }
-        public Android.Content.PM.ConfigChanges ConfigurationChanges { get; set; }
-        public Android.Content.PM.LaunchMode LaunchMode { get; set; }
     }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
@@ -86,7 +77,6 @@ namespace Android.App
         public string[] Categories { get; set; }
         public string DataScheme { get; set; }
         public string DataHost { get; set; }
-        public string DataPathPrefix { get; set; }
     }
 
     public class DialogClickEventArgs : EventArgs
@@ -106,20 +96,17 @@ namespace Android.App
         public bool Cancelable { get; private set; } = true;
         public bool IsShowing { get; private set; }
         public event EventHandler CancelEvent;
-        public event EventHandler DismissEvent;
 
         public void SetTitle(string title) { Title = title; }
         public void SetCancelable(bool cancelable) { Cancelable = cancelable; }
-        public virtual void Show() { IsShowing = true; DeviceHost.ShowDialog(this); }
+        public virtual void Show() { IsShowing = true; DeviceHost.Open(this); }
         public virtual void Dismiss()
         {
             if (!IsShowing) return;
             IsShowing = false;
-            DeviceHost.HideDialog(this);
-            DismissEvent?.Invoke(this, EventArgs.Empty);
+            DeviceHost.Close(this);
         }
         public void Cancel() { CancelEvent?.Invoke(this, EventArgs.Empty); Dismiss(); }
-        public void Hide() => Dismiss();
     }
 
     public class AlertDialog : Dialog
@@ -180,8 +167,6 @@ namespace Android.App
                 return d;
             }
 
-            public AlertDialog Show() { var d = Create(); d.Show(); return d; }
-
             static int Order(int which) => which == ButtonPositive ? 0 : which == ButtonNeutral ? 1 : 2;
         }
     }
@@ -190,6 +175,5 @@ namespace Android.App
     {
         public ProgressDialog(Context context) : base(context) { }
         public bool Indeterminate { get; set; }
-        public new void SetMessage(string message) => base.SetMessage(message);
     }
 }

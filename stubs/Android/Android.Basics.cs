@@ -12,15 +12,8 @@ namespace Android.OS
         readonly Dictionary<string, object> values = new Dictionary<string, object>();
 
         internal void Put(string key, object value) { values[key] = value; }
-        public bool ContainsKey(string key) => values.ContainsKey(key);
-        public void PutString(string key, string value) => Put(key, value);
-        public void PutStringArray(string key, string[] value) => Put(key, value);
-        public void PutInt(string key, int value) => Put(key, value);
-        public void PutBoolean(string key, bool value) => Put(key, value);
         public string GetString(string key) => values.TryGetValue(key, out var v) ? v as string : null;
         public string[] GetStringArray(string key) => values.TryGetValue(key, out var v) ? v as string[] : null;
-        public int GetInt(string key) => values.TryGetValue(key, out var v) && v is int i ? i : 0;
-        public bool GetBoolean(string key) => values.TryGetValue(key, out var v) && v is bool b && b;
     }
 }
 
@@ -82,9 +75,7 @@ namespace Android.Graphics
         public byte G { get; }
         public byte B { get; }
         public int ToArgb() => (A << 24) | (R << 16) | (G << 8) | B;
-        public static Color Argb(int a, int r, int g, int b) => new Color(r, g, b, a);
         public static Color Black => new Color(0, 0, 0);
-        public static Color White => new Color(255, 255, 255);
         public static Color Transparent => new Color(0, 0, 0, 0);
         public override string ToString() => "#" + ToArgb().ToString("X8");
     }
@@ -110,7 +101,6 @@ namespace Android.Text
     {
         ClassText = 1,
         TextFlagNoSuggestions = 524288,
-        TextVariationPassword = 128,
     }
 }
 
@@ -126,18 +116,8 @@ namespace Android.Util
     public class DisplayMetrics : Java.Lang.Object
     {
         public float Density { get; } = 3f;
-        public float ScaledDensity { get; } = 3f;
-        public int DensityDpi { get; } = 480;
         public int WidthPixels { get; } = 1080;
         public int HeightPixels { get; } = 1920;
-    }
-
-    /// <summary>The phone's log (logcat) goes to standard error.</summary>
-    public static class Log
-    {
-        public static int Info(string tag, string msg) { Console.Error.WriteLine("I/" + tag + ": " + msg); return 0; }
-        public static int Debug(string tag, string msg) { Console.Error.WriteLine("D/" + tag + ": " + msg); return 0; }
-        public static int Error(string tag, string msg) { Console.Error.WriteLine("E/" + tag + ": " + msg); return 0; }
     }
 }
 
@@ -145,10 +125,7 @@ namespace Android.Runtime
 {
     /// <summary>Only here so the app's `using Android.Runtime;` resolves.</summary>
     [AttributeUsage(AttributeTargets.All)]
-    public sealed class PreserveAttribute : Attribute
-    {
-        public bool AllMembers { get; set; }
-    }
+    public sealed class PreserveAttribute : Attribute { }
 }
 
 namespace Android.Provider
@@ -157,7 +134,6 @@ namespace Android.Provider
     public static class MediaStore
     {
         public const string ActionImageCapture = "android.media.action.IMAGE_CAPTURE";
-        public const string ExtraOutput = "output";
     }
 }
 
@@ -167,6 +143,5 @@ namespace Android.Locations
     public class LocationManager : Java.Lang.Object
     {
         public const string GpsProvider = "gps";
-        public const string NetworkProvider = "network";
     }
 }

@@ -14,14 +14,12 @@ namespace Android.Content
     {
         public const string ClipboardService = "clipboard";
         public const string InputMethodService = "input_method";
-        public const string LocationService = "location";
 
         public virtual Context ApplicationContext => AppContext.Instance;
         public Android.Content.PM.PackageManager PackageManager => Android.Content.PM.PackageManager.Instance;
         public string PackageName => DeviceHost.ReadManifest().PackageName;
         public Android.Content.Res.Resources Resources => Android.Content.Res.Resources.System;
         public Java.IO.File FilesDir => Dir("files");
-        public Java.IO.File CacheDir => Dir("cache");
 
         public virtual void StartActivity(Intent intent) => DeviceHost.StartActivity(null, intent, -1);
         public virtual bool StopService(Intent service) => true;
@@ -55,7 +53,7 @@ namespace Android.Content
         public override Context ApplicationContext => this;
     }
 
-    public enum FileCreationMode { Private = 0, Append = 32768 }
+    public enum FileCreationMode { Private = 0 }
 
     public class ActivityNotFoundException : Exception
     {
@@ -86,14 +84,11 @@ namespace Android.Content
         internal Type ComponentType { get; set; }
 
         public Intent AddCategory(string category) { categories.Add(category); return this; }
-        public Intent SetAction(string action) { Action = action; return this; }
         public Intent SetData(Android.Net.Uri data) { Data = data; return this; }
         public Intent SetType(string type) { Type = type; return this; }
 
         public Intent PutExtra(string name, string value) { Bundle().Put(name, value); return this; }
         public Intent PutExtra(string name, string[] value) { Bundle().Put(name, value); return this; }
-        public Intent PutExtra(string name, int value) { Bundle().Put(name, value); return this; }
-        public Intent PutExtra(string name, bool value) { Bundle().Put(name, value); return this; }
         public string GetStringExtra(string name) => Extras?.GetString(name);
 
         Bundle Bundle() => Extras ?? (Extras = new Bundle());
@@ -136,16 +131,12 @@ namespace Android.Content
             }
             set { clip = value; DeviceHost.Clipboard = value?.GetItemAt(0).Shown; }
         }
-
-        public bool HasPrimaryClip => DeviceHost.Clipboard != null;
     }
 
     public interface ISharedPreferences
     {
-        bool Contains(string key);
         string GetString(string key, string defValue);
         int GetInt(string key, int defValue);
-        long GetLong(string key, long defValue);
         float GetFloat(string key, float defValue);
         bool GetBoolean(string key, bool defValue);
         ISharedPreferencesEditor Edit();
@@ -155,13 +146,11 @@ namespace Android.Content
     {
         ISharedPreferencesEditor PutString(string key, string value);
         ISharedPreferencesEditor PutInt(string key, int value);
-        ISharedPreferencesEditor PutLong(string key, long value);
         ISharedPreferencesEditor PutFloat(string key, float value);
         ISharedPreferencesEditor PutBoolean(string key, bool value);
         ISharedPreferencesEditor Remove(string key);
         ISharedPreferencesEditor Clear();
         bool Commit();
-        void Apply();
     }
 
     /// <summary>Shared preferences kept as DataDir/shared_prefs/NAME.json.</summary>
@@ -193,10 +182,8 @@ namespace Android.Content
 
         bool TryGet(string key, out JsonElement value) => Load().TryGetValue(key, out value) && value.ValueKind != JsonValueKind.Null;
 
-        public bool Contains(string key) => Load().ContainsKey(key);
         public string GetString(string key, string defValue) => TryGet(key, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() : defValue;
         public int GetInt(string key, int defValue) => TryGet(key, out var v) && v.ValueKind == JsonValueKind.Number && v.TryGetInt32(out var i) ? i : defValue;
-        public long GetLong(string key, long defValue) => TryGet(key, out var v) && v.ValueKind == JsonValueKind.Number && v.TryGetInt64(out var i) ? i : defValue;
         public float GetFloat(string key, float defValue) => TryGet(key, out var v) && v.ValueKind == JsonValueKind.Number ? v.GetSingle() : defValue;
         public bool GetBoolean(string key, bool defValue) => TryGet(key, out var v) && (v.ValueKind == JsonValueKind.True || v.ValueKind == JsonValueKind.False) ? v.GetBoolean() : defValue;
         public ISharedPreferencesEditor Edit() => new Editor(this);
@@ -213,12 +200,10 @@ namespace Android.Content
             ISharedPreferencesEditor Put<T>(string key, T value) { puts[key] = JsonSerializer.SerializeToElement(value); return this; }
             public ISharedPreferencesEditor PutString(string key, string value) => Put(key, value);
             public ISharedPreferencesEditor PutInt(string key, int value) => Put(key, value);
-            public ISharedPreferencesEditor PutLong(string key, long value) => Put(key, value);
             public ISharedPreferencesEditor PutFloat(string key, float value) => Put(key, value);
             public ISharedPreferencesEditor PutBoolean(string key, bool value) => Put(key, value);
             public ISharedPreferencesEditor Remove(string key) { removes.Add(key); return this; }
             public ISharedPreferencesEditor Clear() { clear = true; return this; }
-            public void Apply() => Commit();
 
             public bool Commit()
             {
@@ -237,12 +222,7 @@ namespace Android.Content
 
 namespace Android.Content.PM
 {
-    public enum ScreenOrientation { Unspecified = -1, Landscape = 0, Portrait = 1, Sensor = 4 }
-
-    [Flags]
-    public enum ConfigChanges { Orientation = 128, KeyboardHidden = 32, ScreenSize = 1024 }
-
-    public enum LaunchMode { Multiple = 0, SingleTop = 1, SingleTask = 2, SingleInstance = 3 }
+    public enum ScreenOrientation { Unspecified = -1, Landscape = 0, Portrait = 1 }
 
     [Flags]
     public enum PackageInfoFlags { Activities = 1 }

@@ -13,9 +13,11 @@ namespace Android.Views
     {
         public interface IOnClickListener { void OnClick(View v); }
         public interface IOnLongClickListener { bool OnLongClick(View v); }
+        public interface IOnTouchListener { bool OnTouch(View v, MotionEvent e); }
 
         IOnClickListener clickListener;
         IOnLongClickListener longClickListener;
+        IOnTouchListener touchListener;
 
         public View(Context context) { Context = context; }
 
@@ -42,10 +44,107 @@ namespace Android.Views
         /// <summary>A long press: calls the long-click listener. Returns whether it consumed the press.</summary>
         public virtual bool PerformLongClick() => longClickListener != null && longClickListener.OnLongClick(this);
 
+        public void SetOnTouchListener(IOnTouchListener listener) { touchListener = listener; }
+
+        /// <summary>A touch event reaches the view: its touch listener first, then OnTouchEvent.</summary>
+        public virtual bool DispatchTouchEvent(MotionEvent e) =>
+            (touchListener != null && Enabled && touchListener.OnTouch(this, e)) || OnTouchEvent(e);
+
+        /// <summary>Default handling: a clickable view clicks when the finger lifts.</summary>
+        public virtual bool OnTouchEvent(MotionEvent e)
+        {
+            if (!Clickable && !LongClickable) return false;
+            if (e.Action == MotionEventActions.Up) PerformClick();
+            return true;
+        }
+
         public void SetBackgroundColor(Android.Graphics.Color color) { Background = new Android.Graphics.Drawables.ColorDrawable(color); }
         public bool RequestFocus() { IsFocused = true; return true; }
-        public void ClearFocus() { IsFocused = false; }
         public void SetLayerType(LayerType layerType, Android.Graphics.Paint paint) { LayerType = layerType; }
+    }
+
+    public enum MotionEventActions { Down = 0, Up = 1, Move = 2, Cancel = 3 }
+
+    [Flags]
+    public enum MetaKeyStates { None = 0 }
+
+    public class MotionEvent : Java.Lang.Object
+    {
+        float x, y;
+        MotionEvent() { }
+
+        public MotionEventActions Action { get; private set; }
+        public long DownTime { get; private set; }
+        public long EventTime { get; private set; }
+        public float RawX => x;
+        public float RawY => y;
+        public float GetX() => x;
+        public float GetY() => y;
+
+        public static MotionEvent Obtain(long downTime, long eventTime, MotionEventActions action, float x, float y, MetaKeyStates metaState) =>
+            new MotionEvent { DownTime = downTime, EventTime = eventTime, Action = action, x = x, y = y };
+    }
+
+    /// <summary>Turns a down ... up sequence into a tap, a long press (held 500 ms or more) or a fling
+    /// (moved more than 24 px).</summary>
+    public class GestureDetector : Java.Lang.Object
+    {
+        public interface IOnGestureListener
+        {
+            bool OnDown(MotionEvent e);
+            bool OnFling(MotionEvent e1, MotionEvent e2, float velocityX, float velocityY);
+            void OnLongPress(MotionEvent e);
+            bool OnScroll(MotionEvent e1, MotionEvent e2, float distanceX, float distanceY);
+            void OnShowPress(MotionEvent e);
+            bool OnSingleTapUp(MotionEvent e);
+        }
+
+        public class SimpleOnGestureListener : Java.Lang.Object, IOnGestureListener
+        {
+            public virtual bool OnDown(MotionEvent e) => false;
+            public virtual bool OnFling(MotionEvent e1, MotionEvent e2, float velocityX, float velocityY) => false;
+            public virtual void OnLongPress(MotionEvent e) { }
+            public virtual bool OnScroll(MotionEvent e1, MotionEvent e2, float distanceX, float distanceY) => false;
+            public virtual void OnShowPress(MotionEvent e) { }
+            public virtual bool OnSingleTapUp(MotionEvent e) => false;
+        }
+
+        const float TouchSlop = 24;
+        readonly IOnGestureListener listener;
+        MotionEvent down, last;
+
+        public GestureDetector(IOnGestureListener listener) { this.listener = listener; }
+        public GestureDetector(Context context, IOnGestureListener listener) : this(listener) { }
+
+        public bool OnTouchEvent(MotionEvent e)
+        {
+            switch (e.Action)
+            {
+                case MotionEventActions.Down:
+                    down = last = e;
+                    return listener.OnDown(e);
+                case MotionEventActions.Move:
+                    if (down == null) return false;
+                    var handled = listener.OnScroll(down, e, last.GetX() - e.GetX(), last.GetY() - e.GetY());
+                    last = e;
+                    return handled;
+                case MotionEventActions.Up:
+                    if (down == null) return false;
+                    var start = down;
+                    down = null;
+                    float dx = e.GetX() - start.GetX(), dy = e.GetY() - start.GetY();
+                    if (Math.Abs(dx) > TouchSlop || Math.Abs(dy) > TouchSlop)
+                    {
+                        float seconds = Math.Max(1, e.EventTime - start.EventTime) / 1000f;
+                        return listener.OnFling(start, e, dx / seconds, dy / seconds);
+                    }
+                    if (e.EventTime - start.EventTime >= 500) { listener.OnLongPress(start); return true; }
+                    return listener.OnSingleTapUp(e);
+                default:
+                    down = null;
+                    return false;
+            }
+        }
     }
 
     public class ViewGroup : View
@@ -53,11 +152,8 @@ namespace Android.Views
         readonly List<View> children = new List<View>();
 
         public ViewGroup(Context context) : base(context) { }
-        public int ChildCount => children.Count;
-        public View GetChildAt(int index) => children[index];
         public void AddView(View child) { if (!children.Contains(child)) children.Add(child); }
         public void RemoveView(View child) { children.Remove(child); }
-        public void RemoveAllViews() { children.Clear(); }
     }
 
     public class Window : Java.Lang.Object
@@ -105,7 +201,6 @@ namespace Android.Widget
         /// <summary>Raised when Text changes (the renderers use it to hand the text on to the Forms element).</summary>
         internal Action<string> TextSet;
 
-        public string Hint { get; set; }
         public Android.Graphics.Color TextColor { get; private set; } = Android.Graphics.Color.Black;
         public Android.Text.InputTypes InputType { get; set; } = Android.Text.InputTypes.ClassText;
         public int SelectionStart { get; private set; }
@@ -127,7 +222,6 @@ namespace Android.Widget
     {
         public EditText(Context context) : base(context) { }
         public void SetSelection(int start, int stop) => Select(start, stop);
-        public void SetSelection(int index) => Select(index, index);
     }
 
     public class Button : TextView

@@ -23,7 +23,6 @@ namespace Android.App
         static readonly object gate = new object();
         static readonly ConcurrentQueue<Action> queue = new ConcurrentQueue<Action>();
         static readonly List<Activity> activities = new List<Activity>();
-        static readonly List<Dialog> dialogs = new List<Dialog>();
         static readonly List<PendingRequest> requests = new List<PendingRequest>();
         static int uiThreadId = -1;
         static string dataDir;
@@ -54,6 +53,13 @@ namespace Android.App
 
         /// <summary>Time of the last Post (the device waits until nothing was posted for a while).</summary>
         public static DateTime LastPost { get; private set; } = DateTime.UtcNow;
+
+        /// <summary>Marks UI work as coming (a timer armed, an animation started) so the device keeps waiting.</summary>
+        internal static void Touch() { LastPost = DateTime.UtcNow; }
+
+        /// <summary>Device.StartTimer timers that will fire again, and whether an animation is running.</summary>
+        public static int ActiveTimers { get; internal set; }
+        public static bool Animating { get; internal set; }
 
         /// <summary>Number of queued UI work items.</summary>
         public static int PendingCount => queue.Count;
@@ -138,6 +144,8 @@ namespace Android.App
         /// Device.OpenUri).</summary>
         public static readonly List<string> OpenedUrls = new List<string>();
 
+        internal static void AddOpenedUrl(string url) { lock (gate) OpenedUrls.Add(url); Touch(); }
+
         /// <summary>Requests made with StartActivityForResult that no activity of the app handles (camera,
         /// photo library...): the device answers them with SetActivityResult.</summary>
         public static IReadOnlyList<PendingRequest> PendingRequests { get { lock (gate) return requests.Where(r => r.Handler == null).ToList(); } }
@@ -177,8 +185,7 @@ namespace Android.App
             if (PendingRequests.Count > 0) { SetActivityResult(Result.Canceled, null); return; }
             Post(() =>
             {
-                var dialog = TopDialog;
-                if (dialog != null) { if (dialog.Cancelable) dialog.Cancel(); return; }
+                if (CancelTopOverlay()) return;
                 TopActivity?.OnBackPressed();
             });
         }
@@ -203,8 +210,7 @@ namespace Android.App
                 }
                 if (intent.Action == Intent.ActionView && intent.Data != null)
                 {
-                    lock (gate) OpenedUrls.Add(intent.Data.ToString());
-                    LastPost = DateTime.UtcNow;
+                    AddOpenedUrl(intent.Data.ToString());
                     return;
                 }
                 throw new ActivityNotFoundException("No Activity found to handle " + intent);
@@ -293,112 +299,169 @@ namespace Android.App
 
         // ---------------------------------------------------------------- dialogs, alerts, toasts
 
-        /// <summary>Android dialogs (AlertDialog, ProgressDialog) that are showing, oldest first.</summary>
-        public static IReadOnlyList<Dialog> Dialogs { get { lock (gate) return dialogs.ToList(); } }
-        public static Dialog TopDialog { get { lock (gate) return dialogs.LastOrDefault(); } }
+        static readonly List<object> overlays = new List<object>();
 
-        internal static void ShowDialog(Dialog d) { lock (gate) { if (!dialogs.Contains(d)) dialogs.Add(d); } LastPost = DateTime.UtcNow; }
-        internal static void HideDialog(Dialog d) { lock (gate) dialogs.Remove(d); LastPost = DateTime.UtcNow; }
+        /// <summary>Everything open over the app, oldest first: Android dialogs (Dialog, AlertDialog,
+        /// ProgressDialog) and Forms alerts (AlertArguments), action sheets (ActionSheetArguments) and
+        /// prompts (PromptArguments). The last one is on top; Describe prints one, Answer answers the top.</summary>
+        public static IReadOnlyList<object> Overlays { get { lock (gate) return overlays.ToList(); } }
+        public static object TopOverlay { get { lock (gate) return overlays.LastOrDefault(); } }
 
+        /// <summary>Android dialogs that are showing, oldest first.</summary>
+        public static IReadOnlyList<Dialog> Dialogs { get { lock (gate) return overlays.OfType<Dialog>().ToList(); } }
+        public static Dialog TopDialog { get { lock (gate) return overlays.OfType<Dialog>().LastOrDefault(); } }
         /// <summary>Forms alerts (Page.DisplayAlert) waiting for an answer, oldest first.</summary>
-        public static readonly List<AlertArguments> Alerts = new List<AlertArguments>();
+        public static IReadOnlyList<AlertArguments> Alerts { get { lock (gate) return overlays.OfType<AlertArguments>().ToList(); } }
         /// <summary>Forms action sheets (Page.DisplayActionSheet) waiting for an answer, oldest first.</summary>
-        public static readonly List<ActionSheetArguments> ActionSheets = new List<ActionSheetArguments>();
+        public static IReadOnlyList<ActionSheetArguments> ActionSheets { get { lock (gate) return overlays.OfType<ActionSheetArguments>().ToList(); } }
         /// <summary>Forms prompts (Page.DisplayPromptAsync) waiting for an answer, oldest first.</summary>
-        public static readonly List<PromptArguments> Prompts = new List<PromptArguments>();
+        public static IReadOnlyList<PromptArguments> Prompts { get { lock (gate) return overlays.OfType<PromptArguments>().ToList(); } }
 
         /// <summary>Toast texts shown so far (the device prints and clears them).</summary>
         public static readonly List<string> Toasts = new List<string>();
 
-        /// <summary>One line describing a dialog: "dialog: Title | Message [Positive] [Neutral] [Negative]"
-        /// followed by " text: ..." when it holds a text field.</summary>
-        public static string Describe(Dialog d)
+        internal static void Open(object overlay) { lock (gate) { if (!overlays.Contains(overlay)) overlays.Add(overlay); } Touch(); }
+        internal static void Close(object overlay) { lock (gate) overlays.Remove(overlay); Touch(); }
+        internal static void AddToast(string text) { lock (gate) Toasts.Add(text); Touch(); }
+
+        /// <summary>One line for an overlay (line breaks in texts become spaces):
+        /// "dialog: Title | Message [Positive] [Neutral] [Negative] text: ..." (text when it holds a text field),
+        /// "alert: Title | Message [Accept] [Cancel]", "sheet: Title [Destruction] [Button]... [Cancel]",
+        /// "prompt: Title | Message [Accept] [Cancel] text: ...".</summary>
+        public static string Describe(object overlay)
         {
-            var s = "dialog: " + (d.Title ?? "") + (string.IsNullOrEmpty(d.Message) ? "" : " | " + d.Message);
-            if (d is AlertDialog a)
+            string OneLine(string text) => string.Join(" ", (text ?? "").Split(new[] { "\r\n", "\n", "\r" }, StringSplitOptions.None));
+            string Head(string kind, string title, string message) =>
+                kind + ": " + OneLine(title) + (string.IsNullOrEmpty(message) ? "" : " | " + OneLine(message));
+            string Buttons(IEnumerable<string> labels) => string.Concat(labels.Where(l => l != null).Select(l => " [" + l + "]"));
+            switch (overlay)
             {
-                foreach (var b in a.Buttons) s += " [" + b.Label + "]";
-                if (a.ContentView is Android.Widget.TextView tv) s += " text: " + tv.Text;
+                case AlertDialog a:
+                    return Head("dialog", a.Title, a.Message) + Buttons(a.Buttons.Select(b => b.Label)) +
+                        (a.ContentView is Android.Widget.TextView tv ? " text: " + tv.Text : "");
+                case Dialog d: return Head("dialog", d.Title, d.Message);
+                case AlertArguments a: return Head("alert", a.Title, a.Message) + Buttons(new[] { a.Accept, a.Cancel });
+                case ActionSheetArguments s: return Head("sheet", s.Title, null) + Buttons(SheetButtons(s));
+                case PromptArguments p: return Head("prompt", p.Title, p.Message) + Buttons(new[] { p.Accept, p.Cancel }) + " text: " + (p.InitialValue ?? "");
+                default: return overlay?.ToString();
             }
-            return s;
         }
 
-        /// <summary>Answers the newest open thing (Android dialog, then Forms prompt, action sheet, alert) with
-        /// the button whose label matches (exact, case-insensitive, else contains). text fills its text field.
-        /// Returns false when nothing matches.</summary>
+        static IEnumerable<string> SheetButtons(ActionSheetArguments s)
+        {
+            if (s.Destruction != null) yield return s.Destruction;
+            if (s.Buttons != null) foreach (var b in s.Buttons) if (b != null) yield return b;
+            if (s.Cancel != null) yield return s.Cancel;
+        }
+
+        /// <summary>Answers the top overlay with the button whose label matches (exact, case-insensitive,
+        /// else contains); text fills its text field. The answer runs on the UI queue. Returns false when
+        /// nothing is open or no button matches.</summary>
         public static bool Answer(string button, string text = null)
         {
-            return AnswerDialog(button, text) || AnswerPrompt(button, text) || AnswerActionSheet(button) || AnswerAlert(button);
-        }
-
-        /// <summary>Answers the top Android dialog: sets its EditText to text (if given), runs the button's
-        /// handler and dismisses it (on the UI queue).</summary>
-        public static bool AnswerDialog(string button, string text = null)
-        {
-            if (!(TopDialog is AlertDialog dialog)) return false;
-            var b = Match(dialog.Buttons, x => x.Label, button);
-            if (b == null) return false;
-            Post(() =>
+            var top = TopOverlay;
+            switch (top)
             {
-                if (text != null && dialog.ContentView is Android.Widget.TextView tv) tv.Text = text;
-                dialog.Click(b);
-            });
-            return true;
+                case AlertDialog dialog:
+                    var b = Match(dialog.Buttons, x => x.Label, button);
+                    if (b == null) return false;
+                    Post(() =>
+                    {
+                        if (text != null && dialog.ContentView is Android.Widget.TextView tv) tv.Text = text;
+                        dialog.Click(b);
+                    });
+                    return true;
+                case AlertArguments alert:
+                    bool? ok = Same(button, alert.Accept) ? true : Same(button, alert.Cancel) ? false
+                        : Contains(alert.Accept, button) ? true : Contains(alert.Cancel, button) ? (bool?)false : null;
+                    if (ok == null) return false;
+                    Close(alert);
+                    Post(() => alert.SetResult(ok.Value));
+                    return true;
+                case ActionSheetArguments sheet:
+                    var pick = Match(SheetButtons(sheet).ToList(), x => x, button);
+                    if (pick == null) return false;
+                    Close(sheet);
+                    Post(() => sheet.SetResult(pick));
+                    return true;
+                case PromptArguments prompt:
+                    bool accept;
+                    if (Same(button, prompt.Accept) || Contains(prompt.Accept, button)) accept = true;
+                    else if (Same(button, prompt.Cancel) || Contains(prompt.Cancel, button)) accept = false;
+                    else return false;
+                    Close(prompt);
+                    Post(() => prompt.SetResult(accept ? (text ?? prompt.InitialValue ?? "") : null));
+                    return true;
+                default:
+                    return false;
+            }
         }
 
-        public static bool AnswerAlert(string button)
+        /// <summary>Back on the top overlay: a cancelable dialog is cancelled, an alert answers false, an
+        /// action sheet or prompt answers null. Returns false when nothing took it.</summary>
+        static bool CancelTopOverlay()
         {
-            AlertArguments alert;
-            lock (gate) alert = Alerts.LastOrDefault();
-            if (alert == null) return false;
-            bool? result = Same(button, alert.Accept) ? true : Same(button, alert.Cancel) ? false
-                : Contains(alert.Accept, button) ? true : Contains(alert.Cancel, button) ? (bool?)false : null;
-            if (result == null) return false;
-            lock (gate) Alerts.Remove(alert);
-            Post(() => alert.SetResult(result.Value));
-            return true;
+            switch (TopOverlay)
+            {
+                case Dialog d: if (d.Cancelable) d.Cancel(); return true;
+                case AlertArguments a: Close(a); a.SetResult(false); return true;
+                case ActionSheetArguments s: Close(s); s.SetResult(null); return true;
+                case PromptArguments p: Close(p); p.SetResult(null); return true;
+                default: return false;
+            }
         }
-
-        public static bool AnswerActionSheet(string button)
-        {
-            ActionSheetArguments sheet;
-            lock (gate) sheet = ActionSheets.LastOrDefault();
-            if (sheet == null) return false;
-            var all = new List<string>();
-            if (sheet.Destruction != null) all.Add(sheet.Destruction);
-            if (sheet.Buttons != null) all.AddRange(sheet.Buttons.Where(x => x != null));
-            if (sheet.Cancel != null) all.Add(sheet.Cancel);
-            var pick = Match(all, x => x, button);
-            if (pick == null) return false;
-            lock (gate) ActionSheets.Remove(sheet);
-            Post(() => sheet.SetResult(pick));
-            return true;
-        }
-
-        public static bool AnswerPrompt(string button, string text)
-        {
-            PromptArguments prompt;
-            lock (gate) prompt = Prompts.LastOrDefault();
-            if (prompt == null) return false;
-            bool accept;
-            if (Same(button, prompt.Accept) || Contains(prompt.Accept, button)) accept = true;
-            else if (Same(button, prompt.Cancel) || Contains(prompt.Cancel, button)) accept = false;
-            else return false;
-            lock (gate) Prompts.Remove(prompt);
-            Post(() => prompt.SetResult(accept ? (text ?? prompt.InitialValue ?? "") : null));
-            return true;
-        }
-
-        internal static void AddAlert(AlertArguments a) { lock (gate) Alerts.Add(a); LastPost = DateTime.UtcNow; }
-        internal static void AddActionSheet(ActionSheetArguments a) { lock (gate) ActionSheets.Add(a); LastPost = DateTime.UtcNow; }
-        internal static void AddPrompt(PromptArguments a) { lock (gate) Prompts.Add(a); LastPost = DateTime.UtcNow; }
-        internal static void AddToast(string text) { lock (gate) Toasts.Add(text); LastPost = DateTime.UtcNow; }
-        internal static void AddOpenedUrl(string url) { lock (gate) OpenedUrls.Add(url); LastPost = DateTime.UtcNow; }
 
         static bool Same(string a, string b) => a != null && b != null && string.Equals(a.Trim(), b.Trim(), StringComparison.OrdinalIgnoreCase);
         static bool Contains(string label, string part) => label != null && part != null && label.IndexOf(part, StringComparison.OrdinalIgnoreCase) >= 0;
         static T Match<T>(IEnumerable<T> items, Func<T, string> label, string wanted) where T : class =>
             items.FirstOrDefault(i => Same(label(i), wanted)) ?? items.FirstOrDefault(i => Contains(label(i), wanted));
+
+        // ---------------------------------------------------------------- touches
+
+        /// <summary>A tap on a native view: a down/up touch (touch listeners, gesture detectors); when that is
+        /// not consumed, the click listener. Returns whether something took it.</summary>
+        public static bool Tap(Android.Views.View view)
+        {
+            long t = Environment.TickCount64;
+            bool taken = view.DispatchTouchEvent(Touch(t, t, Android.Views.MotionEventActions.Down, 540, 960));
+            taken |= view.DispatchTouchEvent(Touch(t, t + 60, Android.Views.MotionEventActions.Up, 540, 960));
+            return taken || view.PerformClick();
+        }
+
+        /// <summary>A long press: the long-click listener; when there is none, a touch held for 600 ms.</summary>
+        public static bool LongPress(Android.Views.View view)
+        {
+            if (view.PerformLongClick()) return true;
+            long t = Environment.TickCount64;
+            bool taken = view.DispatchTouchEvent(Touch(t, t, Android.Views.MotionEventActions.Down, 540, 960));
+            return view.DispatchTouchEvent(Touch(t, t + 600, Android.Views.MotionEventActions.Up, 540, 960)) || taken;
+        }
+
+        /// <summary>A swipe (left, right, up or down) across a native view: down, two moves and up over
+        /// 120 ms and 600 px, as a finger fling. Returns whether the view took it.</summary>
+        public static bool Swipe(Android.Views.View view, string direction)
+        {
+            float dx = 0, dy = 0;
+            switch ((direction ?? "").ToLowerInvariant())
+            {
+                case "left": dx = -600; break;
+                case "right": dx = 600; break;
+                case "up": dy = -600; break;
+                case "down": dy = 600; break;
+                default: throw new ArgumentException("direction is left, right, up or down", nameof(direction));
+            }
+            long t = Environment.TickCount64;
+            bool taken = false;
+            for (int i = 0; i <= 3; i++)
+            {
+                var action = i == 0 ? Android.Views.MotionEventActions.Down : i == 3 ? Android.Views.MotionEventActions.Up : Android.Views.MotionEventActions.Move;
+                taken |= view.DispatchTouchEvent(Touch(t, t + 40 * i, action, 540 + dx * i / 3, 960 + dy * i / 3));
+            }
+            return taken;
+        }
+
+        static Android.Views.MotionEvent Touch(long down, long time, Android.Views.MotionEventActions action, float x, float y) =>
+            Android.Views.MotionEvent.Obtain(down, time, action, x, y, Android.Views.MetaKeyStates.None);
 
         // ---------------------------------------------------------------- clipboard, package
 
@@ -423,17 +486,26 @@ namespace Android.App
 
         internal const string DefaultPackageName = "com.beldatra.mobileplatform.android";
 
-        /// <summary>Forgets every activity, dialog, alert and queued item (between test runs).</summary>
+        /// <summary>Raised by Reset, so stand-ins that cache the phone's state (Parse's current user) forget it.</summary>
+        public static event Action Resetting;
+
+        /// <summary>Counts Resets: Device.StartTimer timers armed before a Reset stop instead of firing.</summary>
+        internal static int Generation { get; private set; }
+
+        /// <summary>Forgets every activity, dialog, alert, queued item and timer (between test runs).</summary>
         public static void Reset()
         {
+            Generation++;
             while (queue.TryDequeue(out _)) { }
             lock (gate)
             {
-                activities.Clear(); dialogs.Clear(); requests.Clear();
-                Alerts.Clear(); ActionSheets.Clear(); Prompts.Clear(); Toasts.Clear(); OpenedUrls.Clear(); Errors.Clear();
+                activities.Clear(); overlays.Clear(); requests.Clear();
+                Toasts.Clear(); OpenedUrls.Clear(); Errors.Clear();
             }
             application = null;
             Clipboard = null;
+            NetworkBusy = false;
+            Resetting?.Invoke();
         }
     }
 

@@ -61,9 +61,9 @@ namespace Xamarin.Forms.Platform.Android
             DependencyService.Register<ISystemResourcesProvider, SystemResourcesProvider>();
             Registrar.RegisterAll(new[] { typeof(ExportRendererAttribute), typeof(ExportCellAttribute), typeof(ExportImageSourceHandlerAttribute) });
 
-            MessagingCenter.Subscribe<Page, AlertArguments>(subscriber, Page.AlertSignalName, (page, args) => DeviceHost.AddAlert(args));
-            MessagingCenter.Subscribe<Page, ActionSheetArguments>(subscriber, Page.ActionSheetSignalName, (page, args) => DeviceHost.AddActionSheet(args));
-            MessagingCenter.Subscribe<Page, PromptArguments>(subscriber, Page.PromptSignalName, (page, args) => DeviceHost.AddPrompt(args));
+            MessagingCenter.Subscribe<Page, AlertArguments>(subscriber, Page.AlertSignalName, (page, args) => DeviceHost.Open(args));
+            MessagingCenter.Subscribe<Page, ActionSheetArguments>(subscriber, Page.ActionSheetSignalName, (page, args) => DeviceHost.Open(args));
+            MessagingCenter.Subscribe<Page, PromptArguments>(subscriber, Page.PromptSignalName, (page, args) => DeviceHost.Open(args));
             IsInitialized = true;
         }
     }
@@ -145,7 +145,7 @@ namespace Xamarin.Forms.Platform.Android
             app.ModalPushing += ModalPushing; app.ModalPushed += ModalPushed;
             app.ModalPopping += ModalPopping; app.ModalPopped += ModalPopped;
             app.DescendantAdded += DescendantAdded;
-            if (app.MainPage != null) Show(app.MainPage);
+            DeviceHost.Post(() => { if (DeviceHost.Application == app && app.MainPage != null) Show(Top(app)); });
         }
 
         static Page Top(Application app)
@@ -156,11 +156,21 @@ namespace Xamarin.Forms.Platform.Android
             return modals.Count > 0 ? modals[modals.Count - 1] : main;
         }
 
+        /// <summary>The page gets a "renderer": its elements are platform-enabled (alerts can show,
+        /// layout runs), it is laid out on the screen, and it appears.</summary>
         static void Show(Page page)
         {
-            Hook(page);
-            foreach (var e in page.Descendants()) Hook(e);
+            Enable(page);
+            foreach (var e in page.Descendants()) Enable(e);
+            var screen = Device.Info.ScaledScreenSize;
+            page.Layout(new Rectangle(0, 0, screen.Width, screen.Height));
             page.SendAppearing();
+        }
+
+        static void Enable(Element element)
+        {
+            Hook(element);
+            if (element is VisualElement v && !v.IsPlatformEnabled) v.IsPlatformEnabled = true;
         }
 
         static void AppPropertyChanging(object sender, PropertyChangingEventArgs e)
@@ -180,11 +190,7 @@ namespace Xamarin.Forms.Platform.Android
         static void ModalPopping(object sender, ModalPoppingEventArgs e) => e.Modal.SendDisappearing();
         static void ModalPopped(object sender, ModalPoppedEventArgs e) => Top((Application)sender)?.SendAppearing();
 
-        static void DescendantAdded(object sender, ElementEventArgs e)
-        {
-            Hook(e.Element);
-            foreach (var d in e.Element.Descendants()) Hook(d);
-        }
+        static void DescendantAdded(object sender, ElementEventArgs e) => Enable(e.Element);
 
         static void Hook(Element element)
         {
@@ -304,17 +310,19 @@ namespace Xamarin.Forms.Platform.Android
         public void StartTimer(TimeSpan interval, Func<bool> callback)
         {
             Timer timer = null;
+            int generation = DeviceHost.Generation;
             timer = new Timer(_ => DeviceHost.Post(() =>
             {
                 bool again = false;
-                try { again = callback(); }
+                try { if (generation == DeviceHost.Generation) again = callback(); }
                 finally
                 {
-                    if (again) timer.Change(interval, Timeout.InfiniteTimeSpan);
-                    else { lock (timers) timers.Remove(timer); timer.Dispose(); }
+                    if (again) { DeviceHost.Touch(); timer.Change(interval, Timeout.InfiniteTimeSpan); }
+                    else { lock (timers) { timers.Remove(timer); DeviceHost.ActiveTimers = timers.Count; } timer.Dispose(); }
                 }
             }), null, Timeout.Infinite, Timeout.Infinite);
-            lock (timers) timers.Add(timer);
+            lock (timers) { timers.Add(timer); DeviceHost.ActiveTimers = timers.Count; }
+            DeviceHost.Touch();
             timer.Change(interval, Timeout.InfiniteTimeSpan);
         }
     }
@@ -328,6 +336,8 @@ namespace Xamarin.Forms.Platform.Android
         protected override void EnableTimer()
         {
             timer?.Dispose();
+            DeviceHost.Animating = true;
+            DeviceHost.Touch();
             timer = new Timer(_ =>
             {
                 if (Interlocked.Exchange(ref queued, 1) == 1) return;
@@ -337,6 +347,7 @@ namespace Xamarin.Forms.Platform.Android
 
         protected override void DisableTimer()
         {
+            DeviceHost.Animating = false;
             timer?.Dispose();
             timer = null;
         }
@@ -375,6 +386,5 @@ namespace Xamarin.Forms.Platform.Android
             return new global::Android.Graphics.Color((int)(255 * self.R), (int)(255 * self.G), (int)(255 * self.B), (int)(255 * self.A));
         }
 
-        public static Color ToColor(this global::Android.Graphics.Color self) => Color.FromRgba(self.R, self.G, self.B, self.A);
     }
 }

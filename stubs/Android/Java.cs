@@ -23,22 +23,10 @@ namespace Java.IO
     public class File : Java.Lang.Object
     {
         public File(string path) { Path = path; }
-        public File(File dir, string name) : this(System.IO.Path.Combine(dir.Path, name)) { }
-        public File(string dirPath, string name) : this(System.IO.Path.Combine(dirPath, name)) { }
 
         public string Path { get; }
         public string AbsolutePath => System.IO.Path.GetFullPath(Path);
-        public string Name => System.IO.Path.GetFileName(Path);
-        public bool IsDirectory => Directory.Exists(Path);
-        public bool Exists() => System.IO.File.Exists(Path) || Directory.Exists(Path);
         public bool Mkdirs() { if (Directory.Exists(Path)) return false; Directory.CreateDirectory(Path); return true; }
-
-        public bool Delete()
-        {
-            if (System.IO.File.Exists(Path)) { System.IO.File.Delete(Path); return true; }
-            if (Directory.Exists(Path) && Directory.GetFileSystemEntries(Path).Length == 0) { Directory.Delete(Path); return true; }
-            return false;
-        }
 
         public override string ToString() => Path;
     }

@@ -22,17 +22,11 @@ namespace Xamarin.Forms.Platform.Android
         public TElement NewElement { get; }
     }
 
-    public class VisualElementChangedEventArgs : ElementChangedEventArgs<VisualElement>
-    {
-        public VisualElementChangedEventArgs(VisualElement oldElement, VisualElement newElement) : base(oldElement, newElement) { }
-    }
-
     public interface IVisualElementRenderer : IRegisterable
     {
         VisualElement Element { get; }
         /// <summary>The native view; PerformClick/PerformLongClick on it deliver touches.</summary>
         AView View { get; }
-        event EventHandler<VisualElementChangedEventArgs> ElementChanged;
         void SetElement(VisualElement element);
     }
 
@@ -72,10 +66,6 @@ namespace Xamarin.Forms.Platform.Android
         VisualElement IVisualElementRenderer.Element => Element;
         public virtual AView View => this;
 
-        public event EventHandler<ElementChangedEventArgs<TElement>> ElementChanged;
-        event EventHandler<VisualElementChangedEventArgs> visualElementChanged;
-        event EventHandler<VisualElementChangedEventArgs> IVisualElementRenderer.ElementChanged { add { visualElementChanged += value; } remove { visualElementChanged -= value; } }
-
         void IVisualElementRenderer.SetElement(VisualElement element) => SetElement((TElement)element);
 
         public void SetElement(TElement element)
@@ -90,11 +80,7 @@ namespace Xamarin.Forms.Platform.Android
 
         void ElementPropertyChanged(object sender, PropertyChangedEventArgs e) => OnElementPropertyChanged(sender, e);
 
-        protected virtual void OnElementChanged(ElementChangedEventArgs<TElement> e)
-        {
-            ElementChanged?.Invoke(this, e);
-            visualElementChanged?.Invoke(this, new VisualElementChangedEventArgs(e.OldElement, e.NewElement));
-        }
+        protected virtual void OnElementChanged(ElementChangedEventArgs<TElement> e) { }
 
         protected virtual void OnElementPropertyChanged(object sender, PropertyChangedEventArgs e) { }
 
@@ -117,22 +103,9 @@ namespace Xamarin.Forms.Platform.Android
             if (control != null) AddView(control);
         }
 
+        public override bool DispatchTouchEvent(MotionEvent e) => (Control != null && Control.DispatchTouchEvent(e)) || base.DispatchTouchEvent(e);
         public override bool PerformClick() => (Control != null && Control.PerformClick()) || base.PerformClick();
         public override bool PerformLongClick() => (Control != null && Control.PerformLongClick()) || base.PerformLongClick();
-    }
-
-    public class ViewRenderer : ViewRenderer<View, AView>
-    {
-        public ViewRenderer(Context context) : base(context) { }
-        [Obsolete("Use the constructor that takes a Context")]
-        public ViewRenderer() { }
-    }
-
-    public class PageRenderer : VisualElementRenderer<Page>
-    {
-        public PageRenderer(Context context) : base(context) { }
-        [Obsolete("Use the constructor that takes a Context")]
-        public PageRenderer() { }
     }
 
     /// <summary>Editor on an EditText: the two texts follow each other.</summary>

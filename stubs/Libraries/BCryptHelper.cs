@@ -4,9 +4,7 @@ namespace DevOne.Security.Cryptography.BCrypt
 {
     public static class BCryptHelper
     {
-        public static string GenerateSalt() => global::BCrypt.Net.BCrypt.GenerateSalt();
         public static string GenerateSalt(int logRounds) => global::BCrypt.Net.BCrypt.GenerateSalt(logRounds);
         public static string HashPassword(string password, string salt) => global::BCrypt.Net.BCrypt.HashPassword(password, salt);
-        public static bool CheckPassword(string plaintext, string hashed) => global::BCrypt.Net.BCrypt.Verify(plaintext, hashed);
     }
 }

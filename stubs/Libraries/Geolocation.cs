@@ -8,15 +8,8 @@ namespace Xamarin.Geolocation
 {
     public class Position
     {
-        public Position() { }
-        public Position(Position position)
-        {
-            Latitude = position.Latitude; Longitude = position.Longitude; Accuracy = position.Accuracy; Timestamp = position.Timestamp;
-        }
         public double Latitude { get; set; }
         public double Longitude { get; set; }
-        public double Accuracy { get; set; }
-        public DateTimeOffset Timestamp { get; set; }
     }
 
     public class PositionEventArgs : EventArgs
@@ -37,16 +30,14 @@ namespace Xamarin.Geolocation
         public event EventHandler<PositionEventArgs> PositionChanged;
 
         /// <summary>Starts listening; the current fix arrives once on the UI thread.</summary>
-        public void StartListening(int minTime, double minDistance) => StartListening(minTime, minDistance, false);
-
-        public void StartListening(int minTime, double minDistance, bool includeHeading)
+        public void StartListening(int minTime, double minDistance)
         {
             if (IsListening) throw new InvalidOperationException("This Geolocator is already listening");
             IsListening = true;
             DeviceHost.Post(() =>
             {
                 if (!IsListening) return;
-                var position = new Position { Latitude = DeviceHost.Latitude, Longitude = DeviceHost.Longitude, Accuracy = DesiredAccuracy, Timestamp = DateTimeOffset.Now };
+                var position = new Position { Latitude = DeviceHost.Latitude, Longitude = DeviceHost.Longitude };
                 PositionChanged?.Invoke(this, new PositionEventArgs(position));
             });
         }

@@ -17,11 +17,10 @@ namespace Parse
 {
     public static class ParseClient
     {
-        public static string ApplicationId { get; private set; } = "YOUR_PARSE_APPLICATION_ID";
-        public static string Key { get; private set; } = "YOUR_PARSE_REST_API_KEY";
-        public static string Server { get; set; } = "https://api.parse.com/1/";
-
-        public static void Initialize(string applicationId, string dotnetKey) { ApplicationId = applicationId; Key = dotnetKey; }
+        // The app's keys, as its own REST calls send them (LoginPage.cs, UnknownFacebookLogin.cs).
+        const string ApplicationId = "YOUR_PARSE_APPLICATION_ID";
+        const string Key = "YOUR_PARSE_REST_API_KEY";
+        internal static string Server = "https://api.parse.com/1/";
 
         /// <summary>One REST call; returns the JSON answer, or throws ParseException with Parse's error code.</summary>
         internal static async Task<JObject> RequestAsync(string method, string path, JToken body = null, byte[] raw = null, string contentType = null)
@@ -105,14 +104,10 @@ namespace Parse
 
         public string ClassName { get; }
         public string ObjectId { get; set; }
-        public DateTime? CreatedAt { get; private set; }
-        public DateTime? UpdatedAt { get; private set; }
-        public bool IsDirty => dirty.Count > 0;
-        public ICollection<string> Keys => values.Keys;
+        internal DateTime? CreatedAt { get; private set; }
+        internal DateTime? UpdatedAt { get; private set; }
 
         public static T Create<T>() where T : ParseObject => (T)Activator.CreateInstance(typeof(T), true);
-
-        public static ParseQuery<ParseObject> GetQuery(string className) => new ParseQuery<ParseObject>(className);
 
         public virtual object this[string key]
         {
@@ -131,15 +126,8 @@ namespace Parse
             this[key] = value;
         }
 
-        public bool ContainsKey(string key) => values.ContainsKey(key);
-        public T Get<T>(string key) => (T)Convert.ChangeType(this[key], typeof(T));
-        public bool TryGetValue<T>(string key, out T result)
-        {
-            if (values.TryGetValue(key, out var v) && v is T t) { result = t; return true; }
-            result = default(T);
-            return false;
-        }
-        public void Remove(string key) { values.Remove(key); dirty.Add(key); }
+        internal bool ContainsKey(string key) => values.ContainsKey(key);
+        internal void Remove(string key) { values.Remove(key); dirty.Add(key); }
 
         /// <summary>The REST path of the class ("classes/Name", "users", "installations").</summary>
         internal virtual string ClassPath => "classes/" + ClassName;
@@ -148,7 +136,7 @@ namespace Parse
         public virtual async Task SaveAsync()
         {
             bool isNew = ObjectId == null;
-            if (!isNew && !IsDirty) return;
+            if (!isNew && dirty.Count == 0) return;
             var body = new JObject();
             foreach (var key in dirty) body[key] = values.TryGetValue(key, out var v) ? Encode(v) : new JObject { ["__op"] = "Delete" };
             var answer = await ParseClient.RequestAsync(isNew ? "POST" : "PUT", isNew ? ClassPath : ClassPath + "/" + ObjectId, body).ConfigureAwait(false);
@@ -237,6 +225,8 @@ namespace Parse
         static ParseUser current;
         static bool loaded;
 
+        static ParseUser() { DeviceHost.Resetting += () => { current = null; loaded = false; }; }
+
         public ParseUser() { }
 
         public string Username
@@ -248,14 +238,7 @@ namespace Parse
         /// <summary>Sent when signing up or saving; never read back.</summary>
         public string Password { set { this["password"] = value; } }
 
-        public string Email
-        {
-            get { return ContainsKey("email") ? this["email"] as string : null; }
-            set { this["email"] = value; }
-        }
-
-        public string SessionToken => ContainsKey("sessionToken") ? this["sessionToken"] as string : null;
-        public bool IsAuthenticated => SessionToken != null && CurrentUser != null && CurrentUser.ObjectId == ObjectId;
+        internal string SessionToken => ContainsKey("sessionToken") ? this["sessionToken"] as string : null;
 
         internal override string ClassPath => "users";
 
@@ -303,14 +286,8 @@ namespace Parse
             return user;
         }
 
-        public static void LogOut()
-        {
-            CurrentUser = null;
-        }
-
         internal override void OnSaved()
         {
-            if (current != null && current.ObjectId == ObjectId && current != this) return;
             if (current == this) CurrentUser = this;
         }
     }
@@ -319,9 +296,9 @@ namespace Parse
     {
         static ParseInstallation current;
 
-        public ParseInstallation() { }
+        static ParseInstallation() { DeviceHost.Resetting += () => current = null; }
 
-        public string InstallationId => ContainsKey("installationId") ? this["installationId"] as string : null;
+        public ParseInstallation() { }
 
         internal override string ClassPath => "installations";
 
@@ -356,8 +333,7 @@ namespace Parse
         readonly string className;
         readonly JObject where;
 
-        public ParseQuery() : this(typeof(T) == typeof(ParseUser) ? "_User" : typeof(T) == typeof(ParseInstallation) ? "_Installation" : typeof(T).Name) { }
-        public ParseQuery(string className) : this(className, new JObject()) { }
+        internal ParseQuery(string className) : this(className, new JObject()) { }
         ParseQuery(string className, JObject where) { this.className = className; this.where = where; }
 
         ParseQuery<T> With(string key, JToken condition)
@@ -369,18 +345,14 @@ namespace Parse
         }
 
         public ParseQuery<T> WhereEqualTo(string key, object value) => With(key, ParseObject.Encode(value));
-        public ParseQuery<T> WhereNotEqualTo(string key, object value) => With(key, new JObject { ["$ne"] = ParseObject.Encode(value) });
-        public ParseQuery<T> WhereExists(string key) => With(key, new JObject { ["$exists"] = true });
         public ParseQuery<T> WhereDoesNotExist(string key) => With(key, new JObject { ["$exists"] = false });
 
         string Path =>
             className == "_User" ? "users" : className == "_Installation" ? "installations" : "classes/" + className;
 
-        public async Task<IEnumerable<T>> FindAsync() => await Find(null).ConfigureAwait(false);
-
-        async Task<List<T>> Find(int? limit)
+        async Task<List<T>> Find(int limit)
         {
-            var url = Path + "?where=" + Uri.EscapeDataString(where.ToString(Formatting.None)) + (limit != null ? "&limit=" + limit : "");
+            var url = Path + "?where=" + Uri.EscapeDataString(where.ToString(Formatting.None)) + "&limit=" + limit;
             var answer = await ParseClient.RequestAsync("GET", url).ConfigureAwait(false);
             var list = new List<T>();
             foreach (JObject row in (answer["results"] as JArray ?? new JArray()).OfType<JObject>())
@@ -392,12 +364,10 @@ namespace Parse
             return list;
         }
 
-        public async Task<T> FirstOrDefaultAsync() => (await Find(1).ConfigureAwait(false)).FirstOrDefault();
-
         /// <summary>The first match; throws ParseException(ObjectNotFound) when there is none.</summary>
         public async Task<T> FirstAsync()
         {
-            var first = await FirstOrDefaultAsync().ConfigureAwait(false);
+            var first = (await Find(1).ConfigureAwait(false)).FirstOrDefault();
             if (first == null) throw new ParseException(ParseException.ErrorCode.ObjectNotFound, "No results matched the query.");
             return first;
         }
@@ -407,16 +377,13 @@ namespace Parse
     {
         readonly byte[] data;
 
-        public ParseFile(string name, byte[] data, string mimeType = null) { Name = name; this.data = data; MimeType = mimeType; }
-
-        public ParseFile(string name, Stream data, string mimeType = null) : this(name, ReadAll(data), mimeType) { }
+        public ParseFile(string name, Stream data, string mimeType = null) { Name = name; this.data = ReadAll(data); MimeType = mimeType; }
 
         internal ParseFile(string name, Uri url) { Name = name; Url = url; }
 
         public string Name { get; private set; }
         public string MimeType { get; }
         public Uri Url { get; private set; }
-        public bool IsDirty => Url == null;
 
         static byte[] ReadAll(Stream s)
         {

@@ -19,7 +19,6 @@ namespace Xamarin.Auth
 {
     public class Account
     {
-        public Account() : this("", null) { }
         public Account(string username, IDictionary<string, string> properties)
         {
             Username = username;
@@ -42,10 +41,8 @@ namespace Xamarin.Auth
         static readonly Dictionary<string, Authenticator> waiting = new Dictionary<string, Authenticator>();
         internal const string StateKey = "Xamarin.Auth.State";
 
-        public string Title { get; set; }
-        public bool AllowCancel { get; set; } = true;
         public bool ClearCookiesBeforeLogin { get; set; } = true;
-        public bool HasCompleted { get; private set; }
+        bool completed;
 
         public event EventHandler<AuthenticatorCompletedEventArgs> Completed;
 
@@ -70,24 +67,22 @@ namespace Xamarin.Auth
         }
 
         /// <summary>The text of the sign-in dialog's title.</summary>
-        internal virtual string DialogTitle => Title ?? "Log in";
+        internal virtual string DialogTitle => "Log in";
 
         /// <summary>The user signed in as identity.</summary>
         internal abstract void SignIn(string identity);
 
-        public void OnSucceeded(Account account)
+        internal void OnSucceeded(Account account)
         {
-            if (HasCompleted) return;
-            HasCompleted = true;
+            if (completed) return;
+            completed = true;
             Completed?.Invoke(this, new AuthenticatorCompletedEventArgs(account));
         }
 
-        public void OnSucceeded(string username, IDictionary<string, string> accountProperties) => OnSucceeded(new Account(username, accountProperties));
-
-        public void OnCancelled()
+        internal void OnCancelled()
         {
-            if (HasCompleted) return;
-            HasCompleted = true;
+            if (completed) return;
+            completed = true;
             Completed?.Invoke(this, new AuthenticatorCompletedEventArgs(null));
         }
     }
@@ -105,18 +100,18 @@ namespace Xamarin.Auth
         public Uri RedirectUrl { get; }
 
         internal override string DialogTitle =>
-            Title ?? (AuthorizeUrl != null && AuthorizeUrl.Host.Contains("facebook") ? "Log in with Facebook" : "Log in to " + AuthorizeUrl?.Host);
+            AuthorizeUrl != null && AuthorizeUrl.Host.Contains("facebook") ? "Log in with Facebook" : "Log in to " + AuthorizeUrl?.Host;
 
         /// <summary>The provider grants a token for that identity ("fbtoken-" + identity for Facebook).</summary>
         internal override void SignIn(string identity)
         {
             var prefix = AuthorizeUrl != null && AuthorizeUrl.Host.Contains("facebook") ? "fbtoken-" : "token-";
-            OnSucceeded(identity, new Dictionary<string, string>
+            OnSucceeded(new Account(identity, new Dictionary<string, string>
             {
                 ["access_token"] = prefix + identity,
                 ["token_type"] = "bearer",
                 ["expires_in"] = "5183999",
-            });
+            }));
         }
     }
 
@@ -138,7 +133,7 @@ namespace Xamarin.Auth
                 .SetTitle(authenticator.DialogTitle)
                 .SetMessage("Who are you? Type your name.")
                 .SetView(identity)
-                .SetCancelable(authenticator.AllowCancel)
+                .SetCancelable(true)
                 .SetPositiveButton("Sign In", (s, e) => Done(identity.Text?.Trim()))
                 .SetNegativeButton("Cancel", (s, e) => Done(null));
             var dialog = builder.Create();
@@ -162,15 +157,9 @@ namespace Xamarin.Auth
     {
         readonly byte[] body;
 
-        internal Response(HttpStatusCode statusCode, Uri responseUri, IDictionary<string, string> headers, byte[] body)
-        {
-            StatusCode = statusCode; ResponseUri = responseUri; Headers = headers; this.body = body;
-        }
+        internal Response(HttpStatusCode statusCode, byte[] body) { StatusCode = statusCode; this.body = body; }
 
         public HttpStatusCode StatusCode { get; }
-        public Uri ResponseUri { get; }
-        public IDictionary<string, string> Headers { get; }
-        public Stream GetResponseStream() => new MemoryStream(body, false);
         public string GetResponseText() => Encoding.UTF8.GetString(body);
     }
 
@@ -202,10 +191,8 @@ namespace Xamarin.Auth
             return b.Uri;
         }
 
-        public Task<Response> GetResponseAsync() => GetResponseAsync(CancellationToken.None);
-
         /// <summary>Sends the request; an HTTP error status still gives a Response.</summary>
-        public virtual Task<Response> GetResponseAsync(CancellationToken cancellationToken) => Task.Run(async () =>
+        public virtual Task<Response> GetResponseAsync() => Task.Run(async () =>
         {
             var request = (HttpWebRequest)WebRequest.Create(GetPreparedUrl());
             request.Method = Method;
@@ -213,7 +200,7 @@ namespace Xamarin.Auth
             {
                 var form = Encoding.UTF8.GetBytes(string.Join("&", Parameters.Select(p => Uri.EscapeDataString(p.Key) + "=" + Uri.EscapeDataString(p.Value ?? ""))));
                 request.ContentType = "application/x-www-form-urlencoded";
-                using (var s = await request.GetRequestStreamAsync()) await s.WriteAsync(form, 0, form.Length, cancellationToken);
+                using (var s = await request.GetRequestStreamAsync()) await s.WriteAsync(form, 0, form.Length);
             }
             HttpWebResponse response;
             try { response = (HttpWebResponse)await request.GetResponseAsync(); }
@@ -222,11 +209,10 @@ namespace Xamarin.Auth
             using (var s = response.GetResponseStream())
             {
                 var copy = new MemoryStream();
-                await s.CopyToAsync(copy, 81920, cancellationToken);
-                var headers = response.Headers.AllKeys.ToDictionary(k => k, k => response.Headers[k]);
-                return new Response(response.StatusCode, response.ResponseUri, headers, copy.ToArray());
+                await s.CopyToAsync(copy);
+                return new Response(response.StatusCode, copy.ToArray());
             }
-        }, cancellationToken);
+        });
     }
 
     /// <summary>A request signed with the account's access_token (sent as a query parameter).</summary>
@@ -235,13 +221,11 @@ namespace Xamarin.Auth
         public OAuth2Request(string method, Uri url, IDictionary<string, string> parameters, Account account)
             : base(method, url, parameters, account) { }
 
-        public string AccessTokenParameterName { get; set; } = "access_token";
-
         protected override Uri GetPreparedUrl()
         {
             var url = base.GetPreparedUrl();
             if (Account != null && Account.Properties.TryGetValue("access_token", out var token))
-                url = AppendQuery(url, new[] { new KeyValuePair<string, string>(AccessTokenParameterName, token) });
+                url = AppendQuery(url, new[] { new KeyValuePair<string, string>("access_token", token) });
             return url;
         }
     }
