@@ -246,6 +246,12 @@ namespace Xamarin.Forms.Platform.Android
     {
         static readonly HashSet<Timer> timers = new HashSet<Timer>();
 
+        // A reset phone keeps no timers: they stop instead of firing into the next run.
+        static AndroidPlatformServices() => DeviceHost.Resetting += () =>
+        {
+            lock (timers) { foreach (var t in timers) t.Dispose(); timers.Clear(); DeviceHost.ActiveTimers = 0; }
+        };
+
         public bool IsInvokeRequired => !DeviceHost.IsUiThread;
         public OSAppTheme RequestedTheme => OSAppTheme.Light;
         public string RuntimePlatform => Device.Android;
@@ -299,7 +305,9 @@ namespace Xamarin.Forms.Platform.Android
             }
         }, cancellationToken);
 
-        public IIsolatedStorageFile GetUserStoreForApplication() => throw new NotImplementedException("GetUserStoreForApplication");
+        /// <summary>The app's isolated storage (UriImageSource keeps its image cache there): a folder in
+        /// the phone's storage.</summary>
+        public IIsolatedStorageFile GetUserStoreForApplication() => new FolderStorage(Path.Combine(DeviceHost.DataDir, "isolated"));
 
         /// <summary>As on Android: an ACTION_VIEW intent (a deep link or the browser).</summary>
         public void OpenUriAction(Uri uri) => DeviceHost.OpenUrl(uri.OriginalString);
@@ -313,8 +321,9 @@ namespace Xamarin.Forms.Platform.Android
             int generation = DeviceHost.Generation;
             timer = new Timer(_ => DeviceHost.Post(() =>
             {
+                if (generation != DeviceHost.Generation) return;
                 bool again = false;
-                try { if (generation == DeviceHost.Generation) again = callback(); }
+                try { again = callback(); }
                 finally
                 {
                     if (again) { DeviceHost.Touch(); timer.Change(interval, Timeout.InfiniteTimeSpan); }
@@ -325,6 +334,19 @@ namespace Xamarin.Forms.Platform.Android
             DeviceHost.Touch();
             timer.Change(interval, Timeout.InfiniteTimeSpan);
         }
+    }
+
+    sealed class FolderStorage : IIsolatedStorageFile
+    {
+        readonly string root;
+        public FolderStorage(string root) { this.root = root; Directory.CreateDirectory(root); }
+        string Full(string path) => Path.Combine(root, path);
+        public Task CreateDirectoryAsync(string path) { Directory.CreateDirectory(Full(path)); return Task.CompletedTask; }
+        public Task<bool> GetDirectoryExistsAsync(string path) => Task.FromResult(Directory.Exists(Full(path)));
+        public Task<bool> GetFileExistsAsync(string path) => Task.FromResult(File.Exists(Full(path)));
+        public Task<DateTimeOffset> GetLastWriteTimeAsync(string path) => Task.FromResult(new DateTimeOffset(File.GetLastWriteTimeUtc(Full(path))));
+        public Task<Stream> OpenFileAsync(string path, FileMode mode, FileAccess access) => Task.FromResult<Stream>(new FileStream(Full(path), mode, access));
+        public Task<Stream> OpenFileAsync(string path, FileMode mode, FileAccess access, FileShare share) => Task.FromResult<Stream>(new FileStream(Full(path), mode, access, share));
     }
 
     /// <summary>Animation ticker: a tick every 16 ms on the UI queue while animations run.</summary>

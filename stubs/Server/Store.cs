@@ -102,7 +102,10 @@ public sealed class Store
 
     public string IssueLoginToken(JObject user)
     {
-        if (string.IsNullOrEmpty(Str(user["login_token"]))) user["login_token"] = NewToken();
+        // Derived from the username, so a token the phone kept stays good after this server restarts
+        // (a real server keeps its tokens).
+        if (string.IsNullOrEmpty(Str(user["login_token"])))
+            user["login_token"] = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes("login-token:" + Str(user["username"])))).Substring(0, 32).ToLowerInvariant();
         return Str(user["login_token"]);
     }
 
