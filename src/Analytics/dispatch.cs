@@ -89,10 +89,9 @@ namespace BeldaTra.Analytics
 
 			try
 			{
-				string log = LogPath;
-				string contents = File.ReadAllText(log);
-				contents = string.Format("{0}\n{1}", contents, message);
-				File.WriteAllText(log, contents);
+				// Appended, not read and written back, so messages logged at the same time from other
+				// threads are not lost.
+				File.AppendAllText(LogPath, "\n" + message);
 
 				DependencyService.Get<ILocalStorage> ().SaveBool (true, "CRASHED_LAST_RUN");
 			} catch {
@@ -114,10 +113,9 @@ namespace BeldaTra.Analytics
 
 			try
 			{
-				string log = LogPath;
-				string contents = File.ReadAllText(log);
-				contents = string.Format("{0}\n{1}", contents, message);
-				File.WriteAllText(log, contents);
+				// Appended, not read and written back, so messages logged at the same time from other
+				// threads are not lost.
+				File.AppendAllText(LogPath, "\n" + message);
 			} catch {
 
 			}
@@ -136,10 +134,9 @@ namespace BeldaTra.Analytics
 
 			try
 			{
-				string log = LogPath;
-				string contents = File.ReadAllText(log);
-				contents = string.Format("{0}\n{1}", contents, message);
-				File.WriteAllText(log, contents);
+				// Appended, not read and written back, so messages logged at the same time from other
+				// threads are not lost.
+				File.AppendAllText(LogPath, "\n" + message);
 			} catch {
 
 			}

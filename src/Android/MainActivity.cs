@@ -2,12 +2,14 @@ using Android.App;
 using Android.Content;
 using Android.Content.PM;
 using Android.OS;
+using Android.Runtime;
 using Xamarin.Forms;
 using Xamarin.Forms.Platform.Android;
 using BeldaTra.Core;
 using BeldaTra.Interfaces;
 using BeldaTra.Pages;
 using BeldaTra.Android.Dependencies;
+using static BeldaTra.Analytics.Dispatch;
 
 namespace BeldaTra.Android
 {
@@ -27,6 +29,9 @@ namespace BeldaTra.Android
 			base.OnCreate (bundle);
 
 			Forms.Init (this, bundle);
+
+			// A crash is written to the dispatch log, and the next start reports it.
+			AndroidEnvironment.UnhandledExceptionRaiser += (sender, e) => MainDispatch.LogCrash (e.Exception);
 
 			var metrics = Resources.DisplayMetrics;
 			ScreenDensity = metrics.Density;

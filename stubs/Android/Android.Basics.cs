@@ -123,9 +123,25 @@ namespace Android.Util
 
 namespace Android.Runtime
 {
-    /// <summary>Only here so the app's `using Android.Runtime;` resolves.</summary>
     [AttributeUsage(AttributeTargets.All)]
     public sealed class PreserveAttribute : Attribute { }
+
+    public class RaiseThrowableEventArgs : EventArgs
+    {
+        public RaiseThrowableEventArgs(Exception e) { Exception = e; }
+        public Exception Exception { get; }
+        public bool Handled { get; set; }
+    }
+
+    /// <summary>UnhandledExceptionRaiser hears every exception that escapes the app's UI work.</summary>
+    public static class AndroidEnvironment
+    {
+        public static event EventHandler<RaiseThrowableEventArgs> UnhandledExceptionRaiser;
+
+        internal static void Raise(Exception e) => UnhandledExceptionRaiser?.Invoke(null, new RaiseThrowableEventArgs(e));
+
+        static AndroidEnvironment() { Android.App.DeviceHost.Resetting += () => UnhandledExceptionRaiser = null; }
+    }
 }
 
 namespace Android.Provider

@@ -14,6 +14,7 @@ namespace Android.Content
     {
         public const string ClipboardService = "clipboard";
         public const string InputMethodService = "input_method";
+        public const string NotificationService = "notification";
 
         public virtual Context ApplicationContext => AppContext.Instance;
         public Android.Content.PM.PackageManager PackageManager => Android.Content.PM.PackageManager.Instance;
@@ -30,6 +31,7 @@ namespace Android.Content
             {
                 case ClipboardService: return new ClipboardManager();
                 case InputMethodService: return new Android.Views.InputMethods.InputMethodManager();
+                case NotificationService: return new NotificationManager();
                 default: return null;
             }
         }

@@ -111,6 +111,7 @@ namespace Android.App
         {
             lock (gate) Errors.Add(ex);
             UnhandledException?.Invoke(ex);
+            Android.Runtime.AndroidEnvironment.Raise(ex);
         }
 
         // ---------------------------------------------------------------- activities
@@ -295,6 +296,36 @@ namespace Android.App
         {
             try { return a.GetTypes(); }
             catch (ReflectionTypeLoadException e) { return e.Types.Where(t => t != null); }
+        }
+
+        // ---------------------------------------------------------------- broadcasts, notifications
+
+        static readonly List<KeyValuePair<int, Notification>> notifications = new List<KeyValuePair<int, Notification>>();
+
+        /// <summary>Notifications shown in the status bar, until the user taps them.</summary>
+        public static IReadOnlyList<Notification> Notifications { get { lock (gate) return notifications.Select(n => n.Value).ToList(); } }
+
+        internal static void PostNotification(int id, Notification notification)
+        {
+            lock (gate) { notifications.RemoveAll(n => n.Key == id); notifications.Add(new KeyValuePair<int, Notification>(id, notification)); }
+            Touch();
+        }
+
+        /// <summary>Delivers a broadcast to the app's receivers whose [IntentFilter] names its action.</summary>
+        public static void SendBroadcast(Intent intent)
+        {
+            var receivers = AppDomain.CurrentDomain.GetAssemblies().Where(a => !a.IsDynamic).SelectMany(SafeTypes)
+                .Where(t => typeof(BroadcastReceiver).IsAssignableFrom(t) && !t.IsAbstract &&
+                    t.GetCustomAttributes<IntentFilterAttribute>(false).Any(f => f.Actions != null && f.Actions.Contains(intent.Action)))
+                .ToList();
+            Post(() => { foreach (var type in receivers) ((BroadcastReceiver)Activator.CreateInstance(type)).OnReceive(Android.Content.AppContext.Instance, intent); });
+        }
+
+        /// <summary>The user taps a notification: it goes away and its content intent starts.</summary>
+        public static void TapNotification(Notification notification)
+        {
+            lock (gate) notifications.RemoveAll(n => n.Value == notification);
+            if (notification.ContentIntent != null) StartActivity(null, notification.ContentIntent.Intent, -1);
         }
 
         // ---------------------------------------------------------------- dialogs, alerts, toasts
@@ -499,7 +530,7 @@ namespace Android.App
             while (queue.TryDequeue(out _)) { }
             lock (gate)
             {
-                activities.Clear(); overlays.Clear(); requests.Clear();
+                activities.Clear(); overlays.Clear(); requests.Clear(); notifications.Clear();
                 Toasts.Clear(); OpenedUrls.Clear(); Errors.Clear();
             }
             application = null;

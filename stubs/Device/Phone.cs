@@ -8,11 +8,13 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Reflection;
 using System.Text.RegularExpressions;
 using System.Threading;
 using Android.App;
 using Microsoft.AspNetCore.Builder;
+using Newtonsoft.Json.Linq;
 using Xamarin.Forms;
 using Xamarin.Forms.Platform.Android;
 
@@ -35,6 +37,9 @@ namespace BeldaTra.Device
 
         /// <summary>The server the phone's network reaches.</summary>
         public string ServerUrl { get; private set; }
+
+        /// <summary>The data of the server the phone started (null when it uses another one).</summary>
+        public BeldaTra.Server.Store Store => server?.Services.GetService(typeof(BeldaTra.Server.Store)) as BeldaTra.Server.Store;
 
         /// <summary>The phone's storage folder.</summary>
         public string DataDir { get; private set; }
@@ -181,8 +186,34 @@ namespace BeldaTra.Device
             return null;
         });
 
-        /// <summary>A push notification with that payload (KEY=VALUE pairs).</summary>
-        public string Notify(params string[] payload) => Act(() => "nothing in the app receives notifications yet");
+        /// <summary>A push notification with that payload (KEY=VALUE pairs) reaches the phone.
+        /// The Parse push service sends it to this phone's installation unless pushes are off there;
+        /// the app's receiver shows a notification, and the user taps it.</summary>
+        public string Notify(params string[] payload) => Act(() =>
+        {
+            var data = new JObject();
+            foreach (var pair in payload)
+            {
+                var kv = pair.Split(new[] { '=' }, 2);
+                data[kv[0]] = kv.Length > 1 ? kv[1] : string.Empty;
+            }
+            var push = new JObject { ["where"] = new JObject { ["installationId"] = (string)Parse.ParseInstallation.CurrentInstallation["installationId"] }, ["data"] = data };
+            string answer;
+            using (var web = new WebClient())
+            {
+                web.Headers[HttpRequestHeader.ContentType] = "application/json";
+                answer = web.UploadString("https://api.parse.com/1/push", push.ToString());
+            }
+            if ((int)JObject.Parse(answer)["delivered"] == 0) return "no notification arrived (pushes are off)";
+            var intent = new global::Android.Content.Intent("com.parse.push.intent.RECEIVE");
+            intent.PutExtra("com.parse.Data", data.ToString());
+            DeviceHost.SendBroadcast(intent);
+            DeviceHost.RunPending();
+            var notification = DeviceHost.Notifications.LastOrDefault();
+            if (notification == null) return "the app showed no notification";
+            DeviceHost.TapNotification(notification);
+            return null;
+        });
 
         /// <summary>Hardware back.</summary>
         public string Back() => Act(() => { DeviceHost.Back(); return null; });
@@ -366,7 +397,7 @@ namespace BeldaTra.Device
             if (map == null) return;
             lock (map)
                 foreach (var data in map.Values)
-                    data.GetType().GetProperty("GlobalInstance")?.SetValue(data, null);
+                    data?.GetType().GetProperty("GlobalInstance")?.SetValue(data, null);
         }
     }
 }

@@ -67,6 +67,14 @@ sealed partial class Routes
         On(g, "GET", "/1/installations/{id}", false, r => ParseGet("_Installation", r));
         On(g, "PUT", "/1/installations/{id}", false, r => ParseUpdate("_Installation", r));
 
+        // A push goes to the installations named by "where" (installationId) that have not turned
+        // pushes off ("enabled": false); "delivered" counts them.
+        On(g, "POST", "/1/push", false, r => {
+            var id = Str(r.Obj["where"]?["installationId"]);
+            var delivered = ParseObjs("_Installation").Count(i => (id == null || Str(i["installationId"]) == id) && i.Value<bool?>("enabled") != false);
+            return new JObject { ["result"] = true, ["delivered"] = delivered };
+        });
+
         On(g, "POST", "/1/files/{name}", false, r => {
             if (r.Raw.Length == 0) return ParseError(400, 130, "Could not store file.");
             var name = "tfss-" + Guid.NewGuid().ToString("N") + "-" + r.Http.Request.RouteValues["name"];
