@@ -546,9 +546,10 @@ namespace BeldaTra.Core
 						string jsonData = client.DownloadString(url);
 						 data = JArray.Parse (jsonData);
 					}
-					// An empty list returns early, so the locally saved TWITTER_KEYWORD_TERMS
-					// keeps the previous non-empty data instead of being cleared.
+					// An empty list returns early, after saving it as TWITTER_KEYWORD_TERMS, so the
+					// keyword feed reports "no keywords" instead of searching the previous terms.
 					if (data.Count == 0) {
+						DependencyService.Get<ILocalStorage>().SaveString(data.ToString(), "TWITTER_KEYWORD_TERMS");
 						MainDispatch.LogInfo ("Got Listening Keywords. No Keywords have been added yet.");
 						if (GotListeingKeywords != null) {
 							GotListeingKeywords (new TwitterKeyword[] { });

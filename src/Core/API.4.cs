@@ -501,9 +501,9 @@ namespace BeldaTra.Core
                                 listeningData.NumberOfLikes = Convert.ToInt32(likesData.Count);
                             
                                 foreach(var like in likesData) {
-                                    // HasLiked is set when a like comes from the post's own author
-                                    // (PostUserId), not from the current user.
-                                    if(like["id"].ToString() == listeningData.PostUserId) {
+                                    // HasLiked is set when a like comes from the page or profile
+                                    // the post was read from (SourcePlatformId), which is who likes.
+                                    if(like["id"].ToString() == listeningData.SourcePlatformId) {
                                         listeningData.HasLiked = true;
                                         break;
                                     }

@@ -806,7 +806,7 @@ namespace BeldaTra.Pages
                             {
                                 for(int q = 0; q < item.MentionedUsers.Length; q++)
                                 {
-                                    textResult += item.MentionedUsers[q] + " ";
+                                    textResult += item.MentionedUsers[q].ScreenName + " ";
                                 }
                                 textResult += result;
                             }else{

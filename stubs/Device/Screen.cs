@@ -348,7 +348,18 @@ namespace BeldaTra.Device
                 var taps = v.GestureRecognizers.OfType<TapGestureRecognizer>().ToList();
                 if (taps.Count > 0) return () => { foreach (var tap in taps) tap.SendTapped(v); };
             }
-            return null;
+            return CoveringButton(view);
+        }
+
+        /// <summary>A button added after the view to the same layout and covering the view's centre
+        /// lies on top of it, so the finger reaches that button; null when there is none.</summary>
+        static Action CoveringButton(View view)
+        {
+            if (!(view.Parent is Layout<View> layout)) return null;
+            var centre = view.Bounds.Center;
+            var button = layout.Children.Skip(layout.Children.IndexOf(view) + 1).OfType<Button>().LastOrDefault(b => b.IsVisible && b.Bounds.Contains(centre));
+            if (button == null) return null;
+            return () => { if (button.IsEnabled) ((IButtonController)button).SendClicked(); };
         }
 
         static string CellText(Cell cell)

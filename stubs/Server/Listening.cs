@@ -191,6 +191,20 @@ sealed partial class Routes
         });
     }
 
+    // The page of a tweet ("View Post" in the listening tab; ExtraModels.cs LinkUrl gives the
+    // screen name with its "@").
+    void MapTweetPages(IEndpointRouteBuilder g)
+    {
+        On(g, "GET", "/{screen}/status/{id}", false, r => {
+            var values = r.Http.Request.RouteValues;
+            var t = Tweet(values["id"]?.ToString());
+            if (t == null || !string.Equals(Str(t["user"]?["screen_name"]), values["screen"]?.ToString().TrimStart('@'), StringComparison.OrdinalIgnoreCase))
+                return Html("Twitter", "<p>Sorry, that page doesn't exist!</p>", 404);
+            return Html(Str(t["user"]?["name"]) + " on Twitter", "<p>@" + Enc(Str(t["user"]?["screen_name"])) + " · " + Enc(Str(t["created_at"])) + "</p><p>" + Enc(Str(t["text"])) + "</p>" +
+                "<p>" + t.Value<long>("retweet_count") + " Retweets · " + t.Value<long>("favorite_count") + " Likes</p>");
+        });
+    }
+
     JObject LikeFacebook(Req r, bool like)
     {
         var (post, comment, parent) = FindFacebook(r.User, r.Q("id"));

@@ -116,6 +116,7 @@ sealed partial class Routes
         MapListening(api);
         MapParse(app.MapGroup("").RequireHost("api.parse.com"));
         MapGraph(app.MapGroup("").RequireHost("graph.facebook.com"));
+        MapTweetPages(app.MapGroup("").RequireHost("twitter.com"));
         MapHosts(app);
         app.MapFallback((HttpContext ctx) => Results.Text("No such page on " + ctx.Request.Host.Host + ctx.Request.Path, "text/plain; charset=utf-8", null, 404));
     }

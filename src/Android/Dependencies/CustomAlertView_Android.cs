@@ -41,6 +41,8 @@ namespace BeldaTra.Android.Dependencies
 
         public void PresentTextEntry(string title, string message, string cancelButton, string placeholder, params string[] otherButtons)
         {
+            // A finished alert clears staticThis, so each new alert sets it again.
+            staticThis = this;
             Intent alert = new Intent(App.AndroidMainActivity, typeof(CustomAlertActivity));
             alert.PutExtra("ALERT_MESSAGE", message);
             alert.PutExtra("ALERT_TITLE", title);
