@@ -126,6 +126,37 @@ namespace BeldaTra.Tests
             }
         }
 
+        /// <summary>A reply to a retweet is addressed to the users the retweet mentions; an empty
+        /// reply is refused.</summary>
+        [Fact]
+        public void TweetReplyRules()
+        {
+            using (var phone = Phone.Start())
+            {
+                SignInTo(phone, "Listening");
+                phone.Tap("listening_keywords");
+                phone.Tap("key_icon");
+                phone.Type(1, "cake");
+                phone.Enter(1);
+                foreach (var keyword in new[] { "sourdough", "#oxfordfood" })
+                {
+                    phone.LongPress(keyword);
+                    phone.Answer("Yes");
+                }
+                var screen = phone.Tap("Close");
+                Assert.Contains("label: RT @cheshirecat: We're all mad here, especially about cake.", screen);
+                Assert.Contains("sheet: RT @cheshirecat: We're all mad here, especially about cake. [Reply] [Unfavorite] [View Post] [Cancel]", phone.Tap("etc_icon"));
+                Assert.Contains("dialog: Reply to Tweet | Reply to @cheshirecat", phone.Answer("Reply"));
+                screen = phone.Answer("Submit", "cake for everyone");
+                Assert.Contains("label: @cheshirecat cake for everyone", screen);
+
+                phone.Tap("etc_icon");
+                phone.Answer("Reply");
+                screen = phone.Answer("Submit");
+                Assert.Contains("alert: Failed to Reply To Twitter Post | Please check your network settings and try again. (Error Code: bird)", screen);
+            }
+        }
+
         [Fact]
         public void LinkedInFeedIsShown()
         {
