@@ -1,5 +1,6 @@
 using BeldaTra.Core;
 using BeldaTra.Twitter;
+using BeldaTra.Utils;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -27,6 +28,14 @@ namespace BeldaTra.Tests
         public void TweetLengthCountsEachLinkAsTwentyThree(string text, int length)
         {
             Assert.Equal(length, new Validator().GetTweetLength(text));
+        }
+
+        [Fact]
+        public void SavedAccountsFileDecryptsWhole()
+        {
+            var json = "[{\"username\":\"bob\",\"password\":\"$2a$08$N9qo8uLOickgx2ZMRZoMyeIjZAgcfl7p92ldGxad68LJZdL17lhWy\"},{\"username\":\"alice\",\"password\":\"93de22dba3e5b4d7f7ee103f54d48974\"}]";
+            var stored = StringCipher.Encrypt(json, StringCipher.DefaultPassword);
+            Assert.Equal(json, StringCipher.Decrypt(stored, StringCipher.DefaultPassword));
         }
     }
 }
