@@ -325,9 +325,10 @@ namespace BeldaTra.Core
 		public async Task SavePendingPost(string json)
 		{
 			var response = await PendingPostSubmitter.SubmitPostAsync (new Uri (App.MainEndpointUrl + "/api/post/submit"), json);
+			var message = response.GetResponseHeader ("Response-Message");
 			response.Close ();
 			var id = JObject.Parse (json) ["post_id"].ToString ();
-			if (response.GetResponseHeader ("Response-Message") == "pending post received" && Directory.Exists (Path.Combine (PendingPostDirectory, id)))
+			if (message == "pending post received" && Directory.Exists (Path.Combine (PendingPostDirectory, id)))
 				FinishedPendingPost (id, true);
 		}
 

@@ -299,10 +299,9 @@ namespace BeldaTra.Pages
 				});
 				MainDispatch.LogInfo("Created Pending Post Json: " + pendingPostJson);
 				HttpWebResponse response = await PendingPostSubmitter.SubmitPostAsync(new Uri(App.MainEndpointUrl + "/api/post/submit"), pendingPostJson);
-				// The response is closed before the header is read. Only the "Response-Message"
-				// header is used, never the body.
-				response.Close();
+				// Only the "Response-Message" header is used, never the body.
 				string responseStr = response.GetResponseHeader("Response-Message");
+				response.Close();
 				MainDispatch.LogInfo("Received Response: " + responseStr);
 				// The action taken depends on the exact text of the server's Response-Message
 				// header. Any text not listed here falls to the default failure path.
@@ -379,15 +378,17 @@ namespace BeldaTra.Pages
 								var finishThread = new Thread(async () => {
 									HttpWebResponse reresponse = await PendingPostSubmitter.SubmitPostAsync(new Uri(App.MainEndpointUrl + "/api/post/finish"), pendingPostJson);
 									MainDispatch.LogInfo("Request Status Code for /api/post/" + reresponse.StatusDescription);
+									HttpStatusCode finishStatus = reresponse.StatusCode;
+									string finishMessage = reresponse.GetResponseHeader("Response-Message");
 									reresponse.Close();
 									// Only a 200 reply is checked against its Response-Message
 									// text. 403 shows the update prompt, and every other status
 									// resets the form as failed.
-									if (reresponse.StatusCode == HttpStatusCode.OK) {
+									if (finishStatus == HttpStatusCode.OK) {
 										//here, we can safely assume the pending post was submitted to the server.
 										//if its synthesized, show successfully posted, if postnow, remove the pending post
-										MainDispatch.LogInfo("  /finish Response-Message: " + reresponse.GetResponseHeader("Response-Message"));
-										switch (reresponse.GetResponseHeader("Response-Message")) {
+										MainDispatch.LogInfo("  /finish Response-Message: " + finishMessage);
+										switch (finishMessage) {
 											case "success":
 												if (PendingPostSubmitter.IsUploadingToS3.Contains(pendingId)) {
 													PendingPostSubmitter.IsUploadingToS3.Remove(pendingId);
@@ -528,7 +529,7 @@ namespace BeldaTra.Pages
 												// this finish thread. Nothing here catches it.
 												throw new NotImplementedException("Unknown Response-Message with Server Code 200 on post finish");
 										}
-									} else if (reresponse.StatusCode == HttpStatusCode.Forbidden) {
+									} else if (finishStatus == HttpStatusCode.Forbidden) {
 										if (PendingPostSubmitter.IsUploadingToS3.Contains(pendingId)) {
 											PendingPostSubmitter.IsUploadingToS3.Remove(pendingId);
 										}

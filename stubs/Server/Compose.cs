@@ -95,86 +95,90 @@ sealed partial class Routes
     }
 
     /// <summary>
-    /// The pending-post protocol of StorytellingTab.Methods.cs, answered in the Response-Message
-    /// header. The user comes from ?auth= (or an "auth" field); the body is the pending-post JSON.
-    /// submit: "credentials invalid" | "image empty" (it names an image that is neither in the body
-    /// nor uploaded yet) | "pending post received" (the post is now among the upcoming posts).
-    /// finish: "credentials invalid" | "pending previously received" (already posted) | "success".
+    /// The pending-post protocol of StorytellingTab.Methods.cs SubmitPost, answered in the
+    /// Response-Message header. The user comes from ?auth=; the body is the pending-post JSON of
+    /// PendingPostsManager.CreatePendingPostJson: post_id (the pending id), details (a JSON string of
+    /// [{platform_id, platform_name, platform, message, image_url (the image's file name)}]),
+    /// publish_timestamp (unix seconds), message, image_file_name, image_data (base64), and
+    /// edit_post_id when an upcoming post is edited.
+    /// submit: "credentials invalid" | "400 Client Error: Bad Request" | "400 Client Error: Bad
+    /// Request. Timestamp properly" | "image empty" (it names an image that is neither in the body
+    /// nor in the bucket yet) | "pending post received" (the post is now among the upcoming posts).
+    /// finish: the same checks, then "pending previously received" (already posted) | "success".
     /// </summary>
     object SubmitPending(Req r, bool finish)
     {
         var body = r.Obj;
-        var user = S.Authenticate(r.Q("auth")) ?? S.Authenticate(r.B("auth"));
-        string message;
-        JObject answer;
-        var id = Field(body, "pending_id", "pendingId", "PendingId", "post_id", "PostId", "id");
-        if (user == null) { message = "credentials invalid"; answer = Fail(message); }
-        else if (string.IsNullOrEmpty(id)) { message = "missing pending id"; answer = Fail(message); }
-        else {
-            var pending = Store.Arr(user, "_pending_posts").OfType<JObject>().FirstOrDefault(p => Str(p["id"]) == id);
-            if (pending == null) Store.Arr(user, "_pending_posts").Add(pending = new JObject { ["id"] = id, ["received"] = Now });
-            var image = Field(body, "image_file_name", "imageFileName", "image_name", "image", "photo", "Photo");
-            var data = Field(body, "image_data", "imageData", "ImageData");
-            if (!string.IsNullOrEmpty(image) && !string.IsNullOrEmpty(data)) {
-                try { S.Files["uploads/" + image] = ("image/jpeg", Convert.FromBase64String(data)); } catch { }
-            }
-            bool imageReady = string.IsNullOrEmpty(image) || S.Files.ContainsKey("uploads/" + image);
+        var user = S.Authenticate(r.Q("auth"));
+        var message = user == null ? "credentials invalid" : CheckPending(user, body);
+        if (message == null) {
+            var id = Str(body["post_id"]);
+            var pendings = Store.Arr(user, "_pending_posts");
+            var pending = pendings.OfType<JObject>().FirstOrDefault(p => Str(p["id"]) == id);
+            if (pending == null) pendings.Add(pending = new JObject { ["id"] = id, ["received"] = Now });
+            var image = Str(body["image_file_name"]);
+            var data = Str(body["image_data"]);
+            if (!string.IsNullOrEmpty(image) && !string.IsNullOrEmpty(data))
+                S.Files["uploads/" + image] = ("image/jpeg", Convert.FromBase64String(data));
             if (Str(pending["status"]) == "posted") {
                 message = finish ? "pending previously received" : "pending post received";
-            } else if (!finish && !imageReady) {
+            } else if (!string.IsNullOrEmpty(image) && !S.Files.ContainsKey("uploads/" + image)) {
                 pending["status"] = "awaiting image";
                 message = "image empty";
             } else {
-                var post = PendingToPost(user, body, imageReady && !string.IsNullOrEmpty(image) ? "https://" + r.Host + "/uploads/" + image : "");
-                if (post == null) { message = "no social accounts"; answer = Fail(message); r.Http.Response.Headers["Response-Message"] = message; return answer; }
+                var post = PendingToPost(user, body, r.Host);
                 pending["status"] = "posted";
                 pending["post_id"] = post["id"];
                 message = finish ? "success" : "pending post received";
             }
-            answer = new JObject { ["ok"] = true, ["message"] = message };
         }
         r.Http.Response.Headers["Response-Message"] = message;
-        return answer;
+        return new JObject { ["ok"] = message == "success" || message.StartsWith("pending"), ["message"] = message };
     }
 
-    /// <summary>Makes an upcoming "Self" post from a pending-post JSON: per-network entries if it has them, else its message to every selected account.</summary>
-    JObject PendingToPost(JObject user, JObject body, string imageUrl)
+    /// <summary>Null when the pending post can be posted, else the Response-Message that refuses it.</summary>
+    string CheckPending(JObject user, JObject body)
     {
-        var details = new JArray();
-        var entries = body.Properties().Select(p => p.Value).OfType<JArray>()
-            .FirstOrDefault(a => a.Count > 0 && a.All(e => e is JObject o && o["platform"] != null));
-        var master = Field(body, "message", "master_message", "MasterMessage", "text", "Message") ?? "";
-        if (entries != null) {
-            foreach (JObject e in entries)
-                details.Add(new JObject {
-                    ["platform_id"] = e["platform_id"], ["platform_name"] = e["platform_name"] ?? e["username"], ["platform"] = e["platform"],
-                    ["message"] = Str(e["message"]) is string m && m.Length > 0 ? m : master, ["image_url"] = imageUrl,
-                });
-        } else {
-            foreach (var a in ((JArray)user["social_accounts"]).OfType<JObject>().Where(a => Str(a["selected"]) == "1" && IsPostingPlatform(Str(a["platform"]))))
-                details.Add(new JObject {
-                    ["platform_id"] = a["platform_id"], ["platform_name"] = a["username"], ["platform"] = a["platform"],
-                    ["message"] = master, ["image_url"] = imageUrl,
-                });
+        const string bad = "400 Client Error: Bad Request";
+        JArray details;
+        try { details = Store.ParseJson(Str(body["details"]) ?? "") as JArray; } catch { details = null; }
+        if (string.IsNullOrEmpty(Str(body["post_id"])) || details == null || details.Count == 0) return bad;
+        if (!string.IsNullOrEmpty(Str(body["image_data"]))) {
+            try { Convert.FromBase64String(Str(body["image_data"])); } catch (FormatException) { return bad; }
         }
-        if (details.Count == 0) return null;
-        var when = Field(body, "publish_timestamp", "publish_date", "post_date", "PostDate", "date", "publish");
-        DateTime publish = long.TryParse(when, out var secs) ? DateTimeOffset.FromUnixTimeSeconds(secs).UtcDateTime
-            : Store.ParseDate(when) is var d && d != DateTime.MinValue ? d : DateTime.UtcNow.AddMinutes(2);
-        var post = new JObject {
-            ["id"] = S.NextId(), ["ptype"] = "Self", ["source_type"] = 0, ["created"] = Now,
-            ["publish"] = Store.Iso(publish), ["details"] = details.ToString(Formatting.None),
-        };
-        ((JArray)user["posts"]).Add(post);
-        return post;
+        var accounts = (JArray)user["social_accounts"];
+        foreach (var d in details.OfType<JObject>()) {
+            var account = accounts.OfType<JObject>().FirstOrDefault(a => Str(a["platform_id"]) == Str(d["platform_id"]) && Str(a["platform"]) == Str(d["platform"]));
+            if (account == null) return bad;
+            if (account.Value<bool?>("valid") == false) return "credentials invalid";
+            if (string.IsNullOrWhiteSpace(Str(d["message"])) && string.IsNullOrEmpty(Str(d["image_url"]))) return bad;
+        }
+        // The app moves a time before now + 2 minutes to now + 2 minutes; one well before now is refused.
+        if (!long.TryParse(Str(body["publish_timestamp"]), out var secs) || DateTimeOffset.FromUnixTimeSeconds(secs).UtcDateTime < DateTime.UtcNow.AddMinutes(-5))
+            return bad + ". Timestamp properly";
+        return null;
     }
 
-    static bool IsPostingPlatform(string p) => p != null && (p.StartsWith("Facebook") || p.StartsWith("LinkedIn") || p == "Twitter");
-
-    static string Field(JObject o, params string[] names)
+    /// <summary>Makes (or, for edit_post_id, rewrites) the upcoming "Self" post of a pending post; each
+    /// detail's image file name becomes its "image" (the app lists it under /uploads/) and image_url.</summary>
+    JObject PendingToPost(JObject user, JObject body, string host)
     {
-        foreach (var n in names)
-            if (Str(o[n]) is string v && v.Length > 0) return v;
-        return null;
+        var details = (JArray)Store.ParseJson(Str(body["details"]));
+        foreach (var d in details.OfType<JObject>()) {
+            var image = Str(d["image_url"]);
+            if (string.IsNullOrEmpty(image) || image.Contains("://")) continue;
+            d["image"] = image;
+            d["image_url"] = "https://" + host + "/uploads/" + image;
+        }
+        var posts = (JArray)user["posts"];
+        var editId = Str(body["edit_post_id"]);
+        var post = string.IsNullOrEmpty(editId) ? null : posts.OfType<JObject>().FirstOrDefault(p => Str(p["id"]) == editId && Str(p["ptype"]) == "Self");
+        if (post == null) {
+            post = new JObject { ["id"] = S.NextId(), ["ptype"] = "Self", ["source_type"] = 0, ["created"] = Now };
+            posts.Add(post);
+        } else post["updated"] = Now;
+        post["publish"] = Store.Iso(DateTimeOffset.FromUnixTimeSeconds(long.Parse(Str(body["publish_timestamp"]))).UtcDateTime);
+        post["details"] = details.ToString(Formatting.None);
+        return post;
     }
 }
