@@ -287,7 +287,7 @@ namespace BeldaTra.Core
 		/// The submission JSON of a post: the /post fields (one details entry per active tab, its
 		/// own text or else the master text), the pending id, the master text and the image.
 		/// </summary>
-		public static string CreatePendingPostJson(string pendingId, string message, DateTime postDate, List<string> platformMessages, byte[] image, List<TabImageButton> activeButtons, string imageFileName)
+		public static string CreatePendingPostJson(string pendingId, string message, DateTime postDate, List<string> platformMessages, byte[] image, List<TabImageButton> activeButtons, string imageFileName, string editPostId = null)
 		{
 			var details = new PostDetails ();
 			foreach (var button in activeButtons)
@@ -299,6 +299,9 @@ namespace BeldaTra.Core
 			post ["message"] = message;
 			post ["image_file_name"] = imageFileName;
 			post ["image_data"] = image == null ? null : Convert.ToBase64String (image);
+			// An edited upcoming post names the post it replaces.
+			if (editPostId != null)
+				post ["edit_post_id"] = editPostId;
 			return post.ToString (Formatting.None);
 		}
 

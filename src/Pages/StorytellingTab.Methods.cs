@@ -33,7 +33,7 @@ namespace BeldaTra.Pages
 		public void AddImageToPost(ImageSource image, bool fromCam, byte[] imgBytes)
 		{
 			// Setting editingImageState to -1 marks that the edited post's image was replaced.
-			// SubmitPost reuses the old file name only when the state is 0.
+			// SubmitPost reuses the old file name only when the state is 1 (the post's own image).
 			if (isEditMode) {
 				editingImageState = -1;
 			}
@@ -234,9 +234,9 @@ namespace BeldaTra.Pages
 				string imageFileName = null;
 				if (submitImage != null) {
 					imageFileName = pendingId + "-img.jpg";
-					// When editing with an unchanged image (state 0), the existing photo name from
+					// When editing with an unchanged image (state 1), the existing photo name from
 					// the selected list item is reused instead of a new "<id>-img.jpg".
-					if (isEditMode && editingImageState == 0) {//existing image. omit adding to file system here. handle that in post submission realm.
+					if (isEditMode && editingImageState == 1) {//existing image. omit adding to file system here. handle that in post submission realm.
 						imageFileName = editingTargetItem.ImageUrl;
 					}
 				}
@@ -253,7 +253,8 @@ namespace BeldaTra.Pages
 				string enteredMessage = masterTextEditor.Text;
 				// The image is turned back into a stream and then into bytes. The same bytes go
 				// into the JSON, into local storage and into the S3 upload.
-				var imageData = submitImage == null ? null : Utilities.ReadToEnd(
+				// An edited post's unchanged image is a URI and keeps its URL (no bytes).
+				var imageData = !(submitImage is StreamImageSource) ? null : Utilities.ReadToEnd(
 					await ((StreamImageSource)submitImage).Stream(CancellationToken.None)
 				);
 				string pendingPostJson = PendingPostsManager.CreatePendingPostJson(
@@ -263,7 +264,8 @@ namespace BeldaTra.Pages
 					PlatformMessages,
 					imageData,
 					activeButtons,
-					imageFileName
+					imageFileName,
+					isEditMode ? editPostId : null
 				);
 				// When the endpoint is unreachable, the post is kept in local storage and the
 				// pending list. It is reported to the user as submitted, and the method returns

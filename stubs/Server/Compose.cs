@@ -122,7 +122,7 @@ sealed partial class Routes
                 S.Files["uploads/" + image] = ("image/jpeg", Convert.FromBase64String(data));
             if (Str(pending["status"]) == "posted") {
                 message = finish ? "pending previously received" : "pending post received";
-            } else if (!string.IsNullOrEmpty(image) && !S.Files.ContainsKey("uploads/" + image)) {
+            } else if (!string.IsNullOrEmpty(image) && !image.Contains("://") && !S.Files.ContainsKey("uploads/" + image)) {
                 pending["status"] = "awaiting image";
                 message = "image empty";
             } else {

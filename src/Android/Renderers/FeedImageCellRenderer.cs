@@ -66,6 +66,21 @@ namespace BeldaTra.Android.Renderers
                 cell.SetOnClickListener(new FeedItemClickListener(refreshListView, item));
             }
 
+            // A left swipe on a row of a list with action buttons taps its first one (the
+            // upcoming posts' "Delete").
+            if (refreshListView.ActionItems != null && refreshListView.ActionItems.Length > 0)
+            {
+                var list = refreshListView;
+                var feedCell = (FeedImageCell)item;
+                var rowView = cell;
+                var detector = new GestureDetector(context, new SwipeGestureListener(dir =>
+                {
+                    if (dir == BeldaTra.Enums.SwipeDirection.Left)
+                        list.SelectActionButton(0, list.TableItems.FindIndex(i => i.Title == feedCell.Text));
+                }, () => rowView.PerformClick()));
+                cell.SetOnTouchListener(new GestureTouchListener(detector));
+            }
+
             // Both flags are set even when no listener was attached, so the row still takes the
             // touches.
             cell.Clickable = true;
