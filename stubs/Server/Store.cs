@@ -76,7 +76,7 @@ public sealed class Store
         var user = FindUser(Str(j["username"]));
         if (user == null || user.Value<bool?>("disabled") == true) return null;
         var token = Str(j["login_token"]);
-        if (!string.IsNullOrEmpty(token)) return token == Str(user["login_token"]) ? user : null;
+        if (!string.IsNullOrEmpty(token)) return token == IssueLoginToken(user) ? user : null;
         return CheckHash(user, Str(j["bcrypt_pw"])) ? user : null;
     }
 

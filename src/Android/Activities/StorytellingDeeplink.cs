@@ -34,7 +34,7 @@ namespace BeldaTra.Android.Activities
                 // Throws if the link has no data; the catch below logs it.
                 if (data.Host.ToLower() == "storytelling")
                 {
-                    NameValueCollection q = HttpUtility.ParseQueryString(data.Query);
+                    NameValueCollection q = HttpUtility.ParseQueryString(data.EncodedQuery);
                     // The title is required; if it is missing, this throws and the error is only
                     // logged.
                     string title = q["title"].ToString();
