@@ -1,32 +1,34 @@
 using System;
-using System.IO;
-using Xamarin.Forms;
-using BeldaTra.Interfaces;
+using System.Net;
 
 namespace BeldaTra.Core
 {
 	/// <summary>
-	/// Puts a post's image into the image bucket through the API's image upload.
+	/// Puts a post's image into the image bucket under its file name, where the post's details
+	/// name it.
 	/// </summary>
 	public static class S3BucketWriter
 	{
 		/// <summary>
-		/// committed gets whether the bucket took the image; failed runs when the image could not
-		/// be handed to the bucket at all.
+		/// committed gets whether the bucket took the image; failed runs when there is no image to
+		/// hand to the bucket.
 		/// </summary>
 		public static void WriteImageToBucket (string fileName, byte[] image, Action<bool> committed, Action failed)
 		{
-			string path;
-			try {
-				path = Path.Combine (DependencyService.Get<ILocalStorage> ().PathToDocumentFolder (), fileName);
-				File.WriteAllBytes (path, image);
-			} catch (Exception) {
+			if (image == null || image.Length == 0) {
 				failed ();
 				return;
 			}
-			string url = new API ().UploadImageSync (path);
-			File.Delete (path);
-			committed (!string.IsNullOrEmpty (url));
+			try {
+				using (var client = new WebClient ()) {
+					client.Headers [HttpRequestHeader.ContentType] = "image/jpeg";
+					client.UploadData (new API ().ApiHost + "/uploads/" + Uri.EscapeDataString (fileName), "PUT", image);
+				}
+			} catch (WebException) {
+				committed (false);
+				return;
+			}
+			committed (true);
 		}
 	}
 }

@@ -891,8 +891,8 @@ namespace BeldaTra.Pages
 
 				// examinedSelected keeps an over-limit count written above from being overwritten
 				// by the general count here.
-				if (!examinedSelected && !string.IsNullOrEmpty(masterTextEditor.Text)) {
-					characterCountLabel.Text = val.GetTweetLength(masterTextEditor.Text).ToString();
+				if (!examinedSelected) {
+					characterCountLabel.Text = val.GetTweetLength(masterTextEditor.Text ?? string.Empty).ToString();
 				}
 			}
 			else {

@@ -77,6 +77,12 @@ sealed partial class Routes
             if (r.Raw.Length == 0) return Fail("Empty upload");
             var name = r.Http.Request.RouteValues["name"]?.ToString();
             S.Files["uploads/" + name] = (r.Http.Request.ContentType ?? "image/jpeg", r.Raw);
+            // A pending post that waited for this image is posted now.
+            foreach (var user in S.Users.OfType<JObject>())
+                foreach (var p in Store.Arr(user, "_pending_posts").OfType<JObject>().Where(p => Str(p["status"]) == "awaiting image" && Str(p["body"]?["image_file_name"]) == name)) {
+                    p["post_id"] = PendingToPost(user, (JObject)p["body"], r.Host)["id"];
+                    p["status"] = "posted";
+                }
             return new JObject { ["ok"] = true, ["url"] = "https://" + r.Host + "/uploads/" + name };
         });
 
@@ -124,6 +130,7 @@ sealed partial class Routes
                 message = finish ? "pending previously received" : "pending post received";
             } else if (!string.IsNullOrEmpty(image) && !image.Contains("://") && !S.Files.ContainsKey("uploads/" + image)) {
                 pending["status"] = "awaiting image";
+                pending["body"] = body.DeepClone();
                 message = "image empty";
             } else {
                 var post = PendingToPost(user, body, r.Host);

@@ -1,0 +1,286 @@
+using System.Globalization;
+using System.Text.RegularExpressions;
+using Android.App;
+using BeldaTra.Device;
+using BeldaTra.Server;
+using Xamarin.Forms;
+using Xunit;
+
+namespace BeldaTra.Tests
+{
+    /// <summary>The composer (Storytelling tab): accounts, text, photo, schedule, submit, upcoming
+    /// posts, clearing, pending offline posts, the deep link and the draft autosave.</summary>
+    public class ComposerTests
+    {
+        static readonly string Photo = Path.Combine(Path.GetTempPath(), "beldatra-composer-photo.jpg");
+
+        static Phone SignedIn(string user = "alice", string password = "wonderland1", string dataDir = null, string serverUrl = null)
+        {
+            var phone = Phone.Start(dataDir, serverUrl);
+            phone.Type(1, user);
+            phone.Type(2, password);
+            Assert.Contains("(StorytellingTab) ===", phone.Tap("Sign In"));
+            return phone;
+        }
+
+        /// <summary>The label of the page on the screen whose text is text.</summary>
+        static Label ShownLabel(string text)
+        {
+            var page = (Page)((NavigationPage)Application.Current.MainPage).CurrentPage;
+            if (page is TabbedPage tabs) page = tabs.CurrentPage;
+            return ((ContentPage)page).Content.Descendants().OfType<Label>().First(l => l.Text == text);
+        }
+
+        static string Row(string screen, string title) =>
+            screen.Split('\n').FirstOrDefault(l => l.StartsWith("list row") && l.Contains(": " + title + " | "));
+
+        static DateTime RowDate(string screen, string title) =>
+            DateTime.Parse(Row(screen, title).Split(" | ")[1].Trim(), CultureInfo.CurrentCulture);
+
+        [Fact]
+        public void SwipesChooseAccountsAndATabKeepsItsOwnText()
+        {
+            using (var phone = SignedIn())
+            {
+                phone.Type(1, "Fresh bread");
+                Assert.Contains("alert: No Social Accounts Selected", phone.Tap("TurboPost"));
+                phone.Answer("OK");
+
+                phone.Swipe("alicebakes", "left");
+                phone.Tap("alicebakes");
+                var tweet = string.Concat(Enumerable.Repeat("Warm scones and clotted cream ", 5));
+                var screen = phone.Type(1, tweet);
+                Assert.Contains("label: " + tweet.Length, screen);
+                Assert.Equal(Color.Red, ShownLabel(tweet.Length.ToString()).TextColor);
+
+                screen = phone.Tap("white_likeable_logo.png");
+                Assert.Contains("editor 1: Fresh bread", screen);
+
+                phone.Swipe("alicebakes", "right");
+                Assert.Contains("alert: No Social Accounts Selected", phone.Tap("TurboPost"));
+            }
+        }
+
+        [Fact]
+        public void PhotoIsPickedRemovedAndPostedWithThePost()
+        {
+            File.WriteAllBytes(Photo, new byte[] { 0xFF, 0xD8, 0xFF, 0xE0, 1, 2, 3, 4, 0xFF, 0xD9 });
+            using (var phone = SignedIn())
+            {
+                Assert.Contains("sheet: Add a Photo [From Library] [From Camera]", phone.Tap("photo_library_icon.png"));
+                Assert.Contains("request: photo library", phone.Answer("From Library"));
+                Assert.Contains("button: x_icon.png", phone.Pick(Photo));
+                Assert.DoesNotContain("x_icon.png", phone.Tap("x_icon.png"));
+
+                phone.Tap("photo_library_icon.png");
+                Assert.Contains("request: camera", phone.Answer("From Camera"));
+                phone.Pick(Photo);
+                phone.Swipe("Alice's Bakery", "left");
+                phone.Type(1, "Scones with a picture");
+                phone.Tap("TurboPost");
+                var screen = phone.LongPress("Scones with a picture");
+                Assert.Contains("[Copy Image to Clipboard]", screen);
+            }
+        }
+
+        [Fact]
+        public void PickedDateAndTimeScheduleThePostAndAPastTimeBecomesTwoMinutesAhead()
+        {
+            using (var phone = SignedIn())
+            {
+                var day = DateTime.Now.Date.AddDays(7);
+                phone.Swipe("alicebakes", "left");
+                phone.Type(1, "Scones next week");
+                phone.Type(3, day.ToString("yyyy-MM-dd"));
+                phone.Type(2, "14:30");
+                var screen = phone.Tap("TurboPost");
+                Assert.Equal(day.AddHours(14.5), RowDate(screen, "Scones next week"));
+
+                phone.Type(1, "Scones right away");
+                phone.Type(3, DateTime.Now.ToString("yyyy-MM-dd"));
+                phone.Type(2, "00:01");
+                var before = DateTime.Now;
+                screen = phone.Tap("TurboPost");
+                var when = RowDate(screen, "Scones right away");
+                Assert.InRange(when, before.AddMinutes(1), DateTime.Now.AddMinutes(2));
+            }
+        }
+
+        [Fact]
+        public void SubmittedPostIsAmongTheUpcomingPostsAndTheFormIsCleared()
+        {
+            using (var phone = SignedIn())
+            {
+                phone.Swipe("Alice's Bakery", "left");
+                Assert.Contains("alert: Empty Message | Add a story to share with the world.", phone.Tap("TurboPost"));
+                phone.Answer("OK");
+
+                phone.Type(1, "Fresh scones today");
+                var screen = phone.Tap("TurboPost");
+                Assert.Contains("toast: Post Submitted!", screen);
+                Assert.Contains("editor 1:\n", screen.Replace("\r", ""));
+                Assert.NotNull(Row(screen, "Fresh scones today"));
+            }
+        }
+
+        [Fact]
+        public void FreePlanPostsWithPost()
+        {
+            using (var phone = SignedIn("bob", "builder22"))
+            {
+                var screen = phone.Screen();
+                Assert.Contains("toolbar: Post\n", screen.Replace("\r", ""));
+                phone.Swipe("bobbuilds", "left");
+                phone.Type(1, "Shed finished");
+                Assert.Contains("toast: Post Submitted!", phone.Tap("Post"));
+            }
+        }
+
+        [Fact]
+        public void UpcomingPostsOpenAndARowIsCopied()
+        {
+            using (var phone = SignedIn())
+            {
+                var screen = phone.Tap("Upcoming Posts");
+                Assert.Contains("button: Updating Upcoming Posts", screen);
+                Assert.Contains("list row 1: Mince pies are back this weekend!", screen);
+
+                Assert.Contains("button: Upcoming Posts (3)", phone.Swipe("Updating Upcoming Posts", "down"));
+
+                Assert.Contains("[Copy to Clipboard]", phone.LongPress("Mince pies"));
+                Assert.Contains("toast: Copied to clipboard.", phone.Answer("Copy to Clipboard"));
+                Assert.Equal("Mince pies are back this weekend!", DeviceHost.Clipboard);
+            }
+        }
+
+        [Fact]
+        public void UpcomingPostIsEditedAndDeleted()
+        {
+            using (var phone = SignedIn())
+            {
+                var screen = phone.Tap("Mince pies");
+                Assert.Contains("=== Cancel (StorytellingTab) ===", screen);
+                Assert.Contains("editor 1: Mince pies are back this weekend!", screen);
+                var date = RowDateOf(phone);
+
+                phone.Type(1, "Mince pies all week!");
+                screen = phone.Tap("TurboPost");
+                Assert.Contains("=== Storytelling (StorytellingTab) ===", screen);
+                Assert.Null(Row(screen, "Mince pies are back this weekend!"));
+                Assert.Equal(date, RowDate(screen, "Mince pies all week!"));
+
+                screen = phone.Swipe("Mince pies all week!", "left");
+                Assert.Null(Row(screen, "Mince pies all week!"));
+                Assert.NotNull(Row(screen, "Tell us: what's your favourite winter bake?"));
+            }
+        }
+
+        /// <summary>The date the edited post's row showed, read from its date picker and label.</summary>
+        static DateTime RowDateOf(Phone phone)
+        {
+            var screen = phone.Screen();
+            var day = Regex.Match(screen, @"date \d+: (\S+)").Groups[1].Value;
+            var time = Regex.Match(screen, @"time \d+: (\S+)").Groups[1].Value;
+            return DateTime.ParseExact(day + " " + time, "yyyy-MM-dd HH:mm", CultureInfo.InvariantCulture);
+        }
+
+        [Fact]
+        public void DraftIsClearedAllOrForOneNetwork()
+        {
+            using (var phone = SignedIn())
+            {
+                phone.Swipe("alicebakes", "left");
+                phone.Type(1, "Crumpets");
+                phone.Tap("alicebakes");
+                phone.Type(1, "Crumpets for Twitter");
+                phone.Tap("white_likeable_logo.png");
+
+                Assert.Contains("sheet: Clear Progress [Clear All] [Clear Twitter] [Cancel]", phone.LongPress("editor 1"));
+                phone.Answer("Clear Twitter");
+                Assert.Contains("editor 1: Crumpets", phone.Screen());
+                Assert.Contains("editor 1:\n", phone.Tap("alicebakes").Replace("\r", ""));
+
+                phone.Tap("white_likeable_logo.png");
+                phone.LongPress("editor 1");
+                var screen = phone.Answer("Clear All");
+                Assert.Contains("editor 1:\n", screen.Replace("\r", ""));
+                Assert.Contains("label: 0", screen);
+            }
+        }
+
+        [Fact]
+        public void PostMadeWhileTheServerIsDownIsKeptAndSentOnResume()
+        {
+            var server = ServerHost.Start("http://127.0.0.1:0");
+            var url = server.Urls.First();
+            try
+            {
+                using (var phone = SignedIn(serverUrl: url))
+                {
+                    phone.Swipe("alicebakes", "left");
+                    phone.Type(1, "Offline crumpets");
+                    Stop(server);
+                    server = null;
+                    Assert.Contains("toast: Post Submitted!", phone.Tap("TurboPost"));
+
+                    phone.Tap("More");
+                    var screen = phone.Tap("Pending Offline Posts");
+                    Assert.Contains("Offline crumpets", screen);
+
+                    server = ServerHost.Start(url);
+                    DeviceHost.Background();
+                    DeviceHost.Foreground();
+                    screen = phone.Wait(1);
+                    Assert.DoesNotContain("Offline crumpets", screen);
+
+                    phone.Back();
+                    phone.Tap("Storytelling");
+                    screen = phone.Tap("Upcoming Posts");
+                    Assert.NotNull(Row(screen, "Offline crumpets"));
+                }
+            }
+            finally
+            {
+                if (server != null) Stop(server);
+            }
+        }
+
+        static void Stop(Microsoft.AspNetCore.Builder.WebApplication server)
+        {
+            server.StopAsync(new CancellationToken(true)).Wait(TimeSpan.FromSeconds(5));
+            server.DisposeAsync().AsTask().Wait(TimeSpan.FromSeconds(5));
+        }
+
+        [Fact]
+        public void DeepLinkFillsTheComposerWithTitleAndImage()
+        {
+            using (var phone = SignedIn())
+            {
+                phone.Tap("More");
+                var screen = phone.Open("torrirex://storytelling?title=Ginger%20%26amp%3B%20spice&imageUrl=https://api.service.example/static/mince-pies.png");
+                Assert.Contains("tabs: *Storytelling", screen);
+                Assert.Contains("editor 1: Ginger & spice", screen);
+                Assert.Contains("button: x_icon.png", screen);
+            }
+        }
+
+        [Fact]
+        public void DraftSurvivesReopeningTheApp()
+        {
+            var server = ServerHost.Start("http://127.0.0.1:0");
+            var dir = Path.Combine(Path.GetTempPath(), "beldatra-draft-" + Guid.NewGuid().ToString("N"));
+            try
+            {
+                using (var phone = SignedIn(dataDir: dir, serverUrl: server.Urls.First()))
+                    phone.Type(1, "Draft about crumpets");
+                using (var phone = Phone.Start(dir, server.Urls.First()))
+                    Assert.Contains("editor 1: Draft about crumpets", phone.Screen());
+            }
+            finally
+            {
+                Stop(server);
+                Directory.Delete(dir, true);
+            }
+        }
+    }
+}
