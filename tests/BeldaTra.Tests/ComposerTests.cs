@@ -31,8 +31,19 @@ namespace BeldaTra.Tests
             return ((ContentPage)page).Content.Descendants().OfType<Label>().First(l => l.Text == text);
         }
 
+        /// <summary>Taps the submit button and lets the app's submit thread finish: every screen until
+        /// its toast or alert shows, then the settled screen.</summary>
+        static string Submit(Phone phone, string button = "TurboPost")
+        {
+            var seen = phone.Tap(button);
+            for (int i = 0; i < 40 && !Regex.IsMatch(seen, "^(toast|alert): ", RegexOptions.Multiline); i++) seen += phone.Wait(0.5);
+            return seen + phone.Wait(0.5);
+        }
+
+        /// <summary>The row of the last screen in the text whose title is title.</summary>
         static string Row(string screen, string title) =>
-            screen.Split('\n').FirstOrDefault(l => l.StartsWith("list row") && l.Contains(": " + title + " | "));
+            screen.Substring(screen.LastIndexOf("\n=== ", StringComparison.Ordinal) + 1).Split('\n')
+                .FirstOrDefault(l => l.StartsWith("list row") && l.Contains(": " + title + " | "));
 
         static DateTime RowDate(string screen, string title) =>
             DateTime.Parse(Row(screen, title).Split(" | ")[1].Trim(), CultureInfo.CurrentCulture);
@@ -77,7 +88,7 @@ namespace BeldaTra.Tests
                 phone.Pick(Photo);
                 phone.Swipe("Alice's Bakery", "left");
                 phone.Type(1, "Scones with a picture");
-                phone.Tap("TurboPost");
+                Submit(phone);
                 var screen = phone.LongPress("Scones with a picture");
                 Assert.Contains("[Copy Image to Clipboard]", screen);
             }
@@ -93,14 +104,14 @@ namespace BeldaTra.Tests
                 phone.Type(1, "Scones next week");
                 phone.Type(3, day.ToString("yyyy-MM-dd"));
                 phone.Type(2, "14:30");
-                var screen = phone.Tap("TurboPost");
+                var screen = Submit(phone);
                 Assert.Equal(day.AddHours(14.5), RowDate(screen, "Scones next week"));
 
                 phone.Type(1, "Scones right away");
                 phone.Type(3, DateTime.Now.ToString("yyyy-MM-dd"));
                 phone.Type(2, "00:01");
                 var before = DateTime.Now;
-                screen = phone.Tap("TurboPost");
+                screen = Submit(phone);
                 var when = RowDate(screen, "Scones right away");
                 Assert.InRange(when, before.AddMinutes(1), DateTime.Now.AddMinutes(2));
             }
@@ -116,7 +127,7 @@ namespace BeldaTra.Tests
                 phone.Answer("OK");
 
                 phone.Type(1, "Fresh scones today");
-                var screen = phone.Tap("TurboPost");
+                var screen = Submit(phone);
                 Assert.Contains("toast: Post Submitted!", screen);
                 Assert.Contains("editor 1:\n", screen.Replace("\r", ""));
                 Assert.NotNull(Row(screen, "Fresh scones today"));
@@ -132,7 +143,7 @@ namespace BeldaTra.Tests
                 Assert.Contains("toolbar: Post\n", screen.Replace("\r", ""));
                 phone.Swipe("bobbuilds", "left");
                 phone.Type(1, "Shed finished");
-                Assert.Contains("toast: Post Submitted!", phone.Tap("Post"));
+                Assert.Contains("toast: Post Submitted!", Submit(phone, "Post"));
             }
         }
 
@@ -146,6 +157,10 @@ namespace BeldaTra.Tests
                 Assert.Contains("list row 1: Mince pies are back this weekend!", screen);
 
                 Assert.Contains("button: Upcoming Posts (3)", phone.Swipe("Updating Upcoming Posts", "down"));
+                Assert.Contains("button: Updating Upcoming Posts", phone.Swipe("Upcoming Posts (3)", "up"));
+                screen = phone.Swipe("Mince pies", "down");
+                Assert.Contains("list row 1: Mince pies are back this weekend!", screen);
+                Assert.DoesNotContain("spinner", screen);
 
                 Assert.Contains("[Copy to Clipboard]", phone.LongPress("Mince pies"));
                 Assert.Contains("toast: Copied to clipboard.", phone.Answer("Copy to Clipboard"));
@@ -164,7 +179,7 @@ namespace BeldaTra.Tests
                 var date = RowDateOf(phone);
 
                 phone.Type(1, "Mince pies all week!");
-                screen = phone.Tap("TurboPost");
+                screen = Submit(phone);
                 Assert.Contains("=== Storytelling (StorytellingTab) ===", screen);
                 Assert.Null(Row(screen, "Mince pies are back this weekend!"));
                 Assert.Equal(date, RowDate(screen, "Mince pies all week!"));
@@ -221,7 +236,7 @@ namespace BeldaTra.Tests
                     phone.Type(1, "Offline crumpets");
                     Stop(server);
                     server = null;
-                    Assert.Contains("toast: Post Submitted!", phone.Tap("TurboPost"));
+                    Assert.Contains("toast: Post Submitted!", Submit(phone));
 
                     phone.Tap("More");
                     var screen = phone.Tap("Pending Offline Posts");
@@ -231,6 +246,7 @@ namespace BeldaTra.Tests
                     DeviceHost.Background();
                     DeviceHost.Foreground();
                     screen = phone.Wait(1);
+                    for (int i = 0; i < 20 && screen.Contains("Offline crumpets"); i++) screen = phone.Wait(0.5);
                     Assert.DoesNotContain("Offline crumpets", screen);
 
                     phone.Back();

@@ -67,7 +67,7 @@ namespace BeldaTra.Android.Renderers
             }
 
             // A left swipe on a row of a list with action buttons taps its first one (the
-            // upcoming posts' "Delete").
+            // upcoming posts' "Delete"); a pull down on a row refreshes the list.
             if (refreshListView.ActionItems != null && refreshListView.ActionItems.Length > 0)
             {
                 var list = refreshListView;
@@ -77,6 +77,8 @@ namespace BeldaTra.Android.Renderers
                 {
                     if (dir == BeldaTra.Enums.SwipeDirection.Left)
                         list.SelectActionButton(0, list.TableItems.FindIndex(i => i.Title == feedCell.Text));
+                    else if (dir == BeldaTra.Enums.SwipeDirection.Down && list.IsPullToRefreshEnabled && !list.IsRefreshing)
+                        list.BeginRefresh();
                 }, () => rowView.PerformClick()));
                 cell.SetOnTouchListener(new GestureTouchListener(detector));
             }
