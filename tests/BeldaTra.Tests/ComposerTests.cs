@@ -19,7 +19,9 @@ namespace BeldaTra.Tests
             var phone = Phone.Start(dataDir, serverUrl);
             phone.Type(1, user);
             phone.Type(2, password);
-            Assert.Contains("(StorytellingTab) ===", phone.Tap("Sign In"));
+            var screen = phone.Tap("Sign In");
+            for (int i = 0; i < 20 && !screen.Contains("(StorytellingTab) ==="); i++) screen = phone.Wait(0.5);
+            Assert.Contains("(StorytellingTab) ===", screen);
             return phone;
         }
 
@@ -53,6 +55,9 @@ namespace BeldaTra.Tests
         {
             using (var phone = SignedIn())
             {
+                var tabs = phone.Screen();
+                Assert.Contains("button: Alice's Bakery\nbutton: alicebakes\nbutton: Alice Liddell\n", tabs.Replace("\r", ""));
+                Assert.DoesNotContain("alices-bakery-oxford", tabs);
                 phone.Type(1, "Fresh bread");
                 Assert.Contains("alert: No Social Accounts Selected", phone.Tap("TurboPost"));
                 phone.Answer("OK");
@@ -183,6 +188,8 @@ namespace BeldaTra.Tests
                 Assert.Contains("=== Storytelling (StorytellingTab) ===", screen);
                 Assert.Null(Row(screen, "Mince pies are back this weekend!"));
                 Assert.Equal(date, RowDate(screen, "Mince pies all week!"));
+                Assert.Contains("[Copy Image to Clipboard]", phone.LongPress("Mince pies all week!"));
+                phone.Answer("Cancel");
 
                 screen = phone.Swipe("Mince pies all week!", "left");
                 Assert.Null(Row(screen, "Mince pies all week!"));
