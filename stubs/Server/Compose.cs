@@ -110,7 +110,8 @@ sealed partial class Routes
     /// submit: "credentials invalid" | "400 Client Error: Bad Request" | "400 Client Error: Bad
     /// Request. Timestamp properly" | "image empty" (it names an image that is neither in the body
     /// nor in the bucket yet) | "pending post received" (the post is now among the upcoming posts).
-    /// finish: the same checks, then "pending previously received" (already posted) | "success".
+    /// finish (the app found the bucket unusable, or the image there already): the same checks, then
+    /// "pending previously received" (already posted) | "success" (posted now).
     /// </summary>
     object SubmitPending(Req r, bool finish)
     {
@@ -128,7 +129,7 @@ sealed partial class Routes
                 S.Files["uploads/" + image] = ("image/jpeg", Convert.FromBase64String(data));
             if (Str(pending["status"]) == "posted") {
                 message = finish ? "pending previously received" : "pending post received";
-            } else if (!string.IsNullOrEmpty(image) && !image.Contains("://") && !S.Files.ContainsKey("uploads/" + image)) {
+            } else if (!finish && !string.IsNullOrEmpty(image) && !image.Contains("://") && !S.Files.ContainsKey("uploads/" + image)) {
                 pending["status"] = "awaiting image";
                 pending["body"] = body.DeepClone();
                 message = "image empty";
