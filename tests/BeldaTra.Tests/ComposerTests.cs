@@ -88,11 +88,15 @@ namespace BeldaTra.Tests
                 Assert.Contains("button: x_icon.png", phone.Pick(Photo));
                 Assert.DoesNotContain("x_icon.png", phone.Tap("x_icon.png"));
 
+                // A tweet of 120 characters is within 140, and over it with the image's 23.
+                phone.Swipe("alicebakes", "left");
+                phone.Tap("alicebakes");
+                phone.Type(1, "Scones with a picture " + new string('x', 98));
+                Assert.NotEqual(Color.Red, ShownLabel("120").TextColor);
                 phone.Tap("photo_library_icon.png");
                 Assert.Contains("request: camera", phone.Answer("From Camera"));
                 phone.Pick(Photo);
-                phone.Swipe("Alice's Bakery", "left");
-                phone.Type(1, "Scones with a picture");
+                Assert.Equal(Color.Red, ShownLabel("120").TextColor);
                 Submit(phone);
                 var screen = phone.LongPress("Scones with a picture");
                 Assert.Contains("[Copy Image to Clipboard]", screen);
