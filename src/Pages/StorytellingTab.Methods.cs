@@ -33,7 +33,7 @@ namespace BeldaTra.Pages
 		public void AddImageToPost(ImageSource image, bool fromCam, byte[] imgBytes)
 		{
 			// Setting editingImageState to -1 marks that the edited post's image was replaced.
-			// SubmitPost reuses the old file name only when the state is 0.
+			// SubmitPost reuses the old file name only when the state is 1 (the post's own image).
 			if (isEditMode) {
 				editingImageState = -1;
 			}
@@ -234,9 +234,9 @@ namespace BeldaTra.Pages
 				string imageFileName = null;
 				if (submitImage != null) {
 					imageFileName = pendingId + "-img.jpg";
-					// When editing with an unchanged image (state 0), the existing photo name from
+					// When editing with an unchanged image (state 1), the existing photo name from
 					// the selected list item is reused instead of a new "<id>-img.jpg".
-					if (isEditMode && editingImageState == 0) {//existing image. omit adding to file system here. handle that in post submission realm.
+					if (isEditMode && editingImageState == 1) {//existing image. omit adding to file system here. handle that in post submission realm.
 						imageFileName = editingTargetItem.ImageUrl;
 					}
 				}
@@ -253,7 +253,8 @@ namespace BeldaTra.Pages
 				string enteredMessage = masterTextEditor.Text;
 				// The image is turned back into a stream and then into bytes. The same bytes go
 				// into the JSON, into local storage and into the S3 upload.
-				var imageData = submitImage == null ? null : Utilities.ReadToEnd(
+				// An edited post's unchanged image is a URI and keeps its URL (no bytes).
+				var imageData = !(submitImage is StreamImageSource) ? null : Utilities.ReadToEnd(
 					await ((StreamImageSource)submitImage).Stream(CancellationToken.None)
 				);
 				string pendingPostJson = PendingPostsManager.CreatePendingPostJson(
@@ -263,7 +264,8 @@ namespace BeldaTra.Pages
 					PlatformMessages,
 					imageData,
 					activeButtons,
-					imageFileName
+					imageFileName,
+					isEditMode ? editPostId : null
 				);
 				// When the endpoint is unreachable, the post is kept in local storage and the
 				// pending list. It is reported to the user as submitted, and the method returns
@@ -299,10 +301,9 @@ namespace BeldaTra.Pages
 				});
 				MainDispatch.LogInfo("Created Pending Post Json: " + pendingPostJson);
 				HttpWebResponse response = await PendingPostSubmitter.SubmitPostAsync(new Uri(App.MainEndpointUrl + "/api/post/submit"), pendingPostJson);
-				// The response is closed before the header is read. Only the "Response-Message"
-				// header is used, never the body.
-				response.Close();
+				// Only the "Response-Message" header is used, never the body.
 				string responseStr = response.GetResponseHeader("Response-Message");
+				response.Close();
 				MainDispatch.LogInfo("Received Response: " + responseStr);
 				// The action taken depends on the exact text of the server's Response-Message
 				// header. Any text not listed here falls to the default failure path.
@@ -379,15 +380,17 @@ namespace BeldaTra.Pages
 								var finishThread = new Thread(async () => {
 									HttpWebResponse reresponse = await PendingPostSubmitter.SubmitPostAsync(new Uri(App.MainEndpointUrl + "/api/post/finish"), pendingPostJson);
 									MainDispatch.LogInfo("Request Status Code for /api/post/" + reresponse.StatusDescription);
+									HttpStatusCode finishStatus = reresponse.StatusCode;
+									string finishMessage = reresponse.GetResponseHeader("Response-Message");
 									reresponse.Close();
 									// Only a 200 reply is checked against its Response-Message
 									// text. 403 shows the update prompt, and every other status
 									// resets the form as failed.
-									if (reresponse.StatusCode == HttpStatusCode.OK) {
+									if (finishStatus == HttpStatusCode.OK) {
 										//here, we can safely assume the pending post was submitted to the server.
 										//if its synthesized, show successfully posted, if postnow, remove the pending post
-										MainDispatch.LogInfo("  /finish Response-Message: " + reresponse.GetResponseHeader("Response-Message"));
-										switch (reresponse.GetResponseHeader("Response-Message")) {
+										MainDispatch.LogInfo("  /finish Response-Message: " + finishMessage);
+										switch (finishMessage) {
 											case "success":
 												if (PendingPostSubmitter.IsUploadingToS3.Contains(pendingId)) {
 													PendingPostSubmitter.IsUploadingToS3.Remove(pendingId);
@@ -528,7 +531,7 @@ namespace BeldaTra.Pages
 												// this finish thread. Nothing here catches it.
 												throw new NotImplementedException("Unknown Response-Message with Server Code 200 on post finish");
 										}
-									} else if (reresponse.StatusCode == HttpStatusCode.Forbidden) {
+									} else if (finishStatus == HttpStatusCode.Forbidden) {
 										if (PendingPostSubmitter.IsUploadingToS3.Contains(pendingId)) {
 											PendingPostSubmitter.IsUploadingToS3.Remove(pendingId);
 										}
@@ -888,8 +891,8 @@ namespace BeldaTra.Pages
 
 				// examinedSelected keeps an over-limit count written above from being overwritten
 				// by the general count here.
-				if (!examinedSelected && !string.IsNullOrEmpty(masterTextEditor.Text)) {
-					characterCountLabel.Text = val.GetTweetLength(masterTextEditor.Text).ToString();
+				if (!examinedSelected) {
+					characterCountLabel.Text = val.GetTweetLength(masterTextEditor.Text ?? string.Empty).ToString();
 				}
 			}
 			else {
