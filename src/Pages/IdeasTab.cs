@@ -100,6 +100,22 @@ namespace BeldaTra.Pages
 				TabManager.Title = "Ideas";
 			} 
 
+			// OnDisappearing unsubscribed these; the views kept from before need them again.
+			if (segmentControl != null) {
+				segmentControl.SelectedSegmentChanged -= SegmentSelected;
+				segmentControl.SelectedSegmentChanged += SegmentSelected;
+			}
+			if (locationServices != null) {
+				locationServices.LocationDidUpdate -= LocationServices_LocationDidUpdate;
+				locationServices.LocationDidUpdate += LocationServices_LocationDidUpdate;
+			}
+			if (api != null) {
+				api.LoadedNewsFeed -= LoadedNewsItems;
+				api.LoadedNewsFeed += LoadedNewsItems;
+				api.LoadedIdeasFeed -= IdeasFeedLoaded;
+				api.LoadedIdeasFeed += IdeasFeedLoaded;
+			}
+
 			ILocalStorage storage = DependencyService.Get <ILocalStorage> ();
 
 			// The stored value is 0 for News and 1 for Ideas. A missing key reads as 0 here, so a
@@ -264,9 +280,7 @@ namespace BeldaTra.Pages
 				api = new API ();
 			} 
 
-			// This subscribes again on every build, and OnDisappearing removes only one
-			// subscription. Several builds can therefore leave LoadedNewsItems wired more than
-			// once.
+			api.LoadedNewsFeed -= LoadedNewsItems;
 			api.LoadedNewsFeed += LoadedNewsItems;
 
 			// A single blank row acts as the loading placeholder. NewsListViewIsReloading treats a
@@ -593,7 +607,8 @@ namespace BeldaTra.Pages
 				}
 
 				///NOTE: Use the ID to look up the suggested item. We can send the image url and also the SocialNetwork enum.
-				api.SendPost (post, postDate, null, PendingPostsManager.MainManager.GenerateId (), 0, null, false);
+				// 1: the image is already uploaded (image_url); 0 would send the pending post's image, which it has none of.
+				api.SendPost (post, postDate, null, PendingPostsManager.MainManager.GenerateId (), 1, image_url, false);
 
 				Insights.LogInfo ("Sending Immediate Post...");
 
@@ -840,6 +855,7 @@ namespace BeldaTra.Pages
 
 			base.Content = ideasLayout;
 
+			api.LoadedIdeasFeed -= IdeasFeedLoaded;
 			api.LoadedIdeasFeed += IdeasFeedLoaded;
 
 			// The second argument to LoadIdeasFeed is false only in the wizard. Both paths load 20
@@ -1088,7 +1104,8 @@ namespace BeldaTra.Pages
 				}
 
 				///NOTE: Use the ID to look up the suggested item. We can send the image url and also the SocialNetwork enum.
-				api.SendPost (post, postDate, null, PendingPostsManager.MainManager.GenerateId (), 0, null, false);
+				// 1: the image is already uploaded (image_url); 0 would send the pending post's image, which it has none of.
+				api.SendPost (post, postDate, null, PendingPostsManager.MainManager.GenerateId (), 1, image_url, false);
 
 				api.PostUploadCompleted += (bool success) => {
 					if (success) {

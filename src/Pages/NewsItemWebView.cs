@@ -382,7 +382,8 @@ namespace BeldaTra.Pages
 				}
 
 				// Submit post
-				api.SendPost(posty, postDate, null, Core.PendingPostsManager.MainManager.GenerateId(), 0);
+				// 1: the image is already uploaded (imgString); 0 would send the pending post's image, which it has none of.
+				api.SendPost(posty, postDate, null, Core.PendingPostsManager.MainManager.GenerateId(), 1, imgString);
 
 				// The handler is attached only after SendPost returns, so a completion raised
 				// during SendPost is not seen here.

@@ -147,7 +147,17 @@ namespace BeldaTra.Device
         {
             var dir = (direction ?? "").ToLowerInvariant();
             if (dir != "left" && dir != "right" && dir != "up" && dir != "down") return Act(() => "swipe left, right, up or down");
-            return Touch(text, "swipe", view => DeviceHost.Swipe(view, dir));
+            return Act(() =>
+            {
+                var target = Find(text, t => t.View != null);
+                if (target == null) return Missing("nothing matching \"" + text + "\"");
+                // A list takes a vertical drag over its rows from them (as Android's AbsListView intercepts it) and scrolls.
+                bool scroll = target.Scroll != null && (dir == "up" || dir == "down");
+                var view = scroll ? null : target.View();
+                if (!scroll && view == null) return "\"" + target.Label + "\" has no renderer to take a swipe";
+                DeviceHost.Post(() => { if (scroll) target.Scroll(dir); else DeviceHost.Swipe(view, dir); });
+                return null;
+            });
         }
 
         string Touch(string text, string what, Action<global::Android.Views.View> touch) => Act(() =>

@@ -27,6 +27,8 @@ namespace BeldaTra.Device
         public string Label;
         public Action Tap;
         public Func<AView> View;
+        /// <summary>A list row: a swipe up or down on it moves the list.</summary>
+        public Action<string> Scroll;
     }
 
     /// <summary>One reading of the screen.</summary>
@@ -94,10 +96,12 @@ namespace BeldaTra.Device
                     foreach (var child in tabs.Children)
                     {
                         var tab = child;
-                        Touch(tab.Title, () => tabs.CurrentPage = tab, null);
+                        // The current tab is reached last, so a button on its page with the same name comes first.
+                        if (tab != tabs.CurrentPage) Touch(tab.Title, () => tabs.CurrentPage = tab, null);
                     }
                 }
                 if (page is ContentPage content && content.Content != null) Walk(content.Content);
+                if (tabs?.CurrentPage != null) Touch(tabs.CurrentPage.Title, () => { }, null);
             }
 
             foreach (var overlay in overlays) Line(DeviceHost.Describe(overlay));
@@ -213,6 +217,24 @@ namespace BeldaTra.Device
                 else if (group >= 0) list.NotifyRowTapped(group, index, cell);
                 else list.NotifyRowTapped(index, cell);
             }, () => view, "list row " + k + ": " + text);
+            screen.Targets[screen.Targets.Count - 1].Scroll = dir => ScrollList(list, k - 1, dir);
+        }
+
+        /// <summary>A swipe up on a row scrolls the list until that row is the top one (the native list
+        /// reports it, as Android's does); a swipe down on the first row pulls the list to refresh, on
+        /// another row scrolls it back to the top.</summary>
+        static void ScrollList(ListView list, int row, string direction)
+        {
+            if (direction == "down" && row == 0)
+            {
+                if (list.IsPullToRefreshEnabled && !list.IsRefreshing) ((IListViewController)list).SendRefreshing();
+                return;
+            }
+            var native = (Platform.GetRenderer(list) as ListViewRenderer)?.Control;
+            var items = ((ITemplatedItemsView<Cell>)list).TemplatedItems;
+            int total = list.IsGroupingEnabled ? Enumerable.Range(0, items.Count).Sum(g => items.GetGroup(g).Count) : items.Count;
+            int first = direction == "up" ? row : direction == "down" ? 0 : -1;
+            if (native != null && first >= 0) native.RaiseScroll(first, total - first, total);
         }
 
         void Table(TableView table)

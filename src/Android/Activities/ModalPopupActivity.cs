@@ -44,6 +44,14 @@ namespace BeldaTra.Android.Activities
             staticThis = this;
 
             App.AndroidMainActivity.currentModalPopup = dialog;
+
+            Dependencies.ModalLoadingIndicator_Android.starting = false;
+            if (Dependencies.ModalLoadingIndicator_Android.endWhenCreated)
+            {
+                Dependencies.ModalLoadingIndicator_Android.endWhenCreated = false;
+                DismissDialog();
+                staticThis = null;
+            }
         }
 
         /// <summary>

@@ -16,8 +16,15 @@ namespace BeldaTra.Android.Dependencies
         {
         }
 
+        /// <summary>Start asked for the popup and its activity is not created yet.</summary>
+        internal static bool starting;
+        /// <summary>End came while starting: the popup closes as soon as it is created.</summary>
+        internal static bool endWhenCreated;
+
         public void Start(string message = null)
         {
+            starting = true;
+            endWhenCreated = false;
             App.AndroidMainActivity.StartActivity(new Intent(App.AndroidMainActivity, typeof(ModalPopupActivity)));
         }
 
@@ -27,6 +34,10 @@ namespace BeldaTra.Android.Dependencies
             {
                 ModalPopupActivity.staticThis.DismissDialog();
                 ModalPopupActivity.staticThis = null;
+            }
+            else if (starting)
+            {
+                endWhenCreated = true;
             }
         }
 
