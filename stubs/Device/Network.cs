@@ -36,6 +36,10 @@ namespace BeldaTra.Device
                 WebRequest.RegisterPrefix("http://", instance);
                 WebRequest.RegisterPrefix("https://", instance);
                 DiagnosticListener.AllListeners.Subscribe(new Watch());
+                // The app blocks pool threads on synchronous downloads (each idea's image has its own);
+                // enough threads from the start, so they do not wait on the pool's slow growth.
+                ThreadPool.GetMinThreads(out var workers, out var io);
+                if (workers < 64) ThreadPool.SetMinThreads(64, io);
                 registered = true;
             }
         }
