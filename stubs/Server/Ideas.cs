@@ -13,8 +13,9 @@ sealed partial class Routes
     void MapIdeas(IEndpointRouteBuilder g)
     {
         // limit (20 by default), before_item / after_item (sequence, exclusive), tags (comma
-        // separated; an article matches on its tags or generated_tags), lat & long (articles with
-        // a location appear only within its radius_km of them). Highest sequence first.
+        // separated; an article matches on its tags or generated_tags), lat & long (when given,
+        // articles with a location appear only within its radius_km of them; the app asks for one
+        // article by sequence without them). Highest sequence first.
         On(g, "GET", "/articles.json", true, r => {
             int limit = int.TryParse(r.Q("limit"), out var l) && l > 0 ? Math.Min(l, 100) : 20;
             int? before = int.TryParse(r.Q("before_item"), out var b) ? b : null;
@@ -29,8 +30,7 @@ sealed partial class Routes
                 if (before != null && seq >= before) return false;
                 if (after != null && seq <= after) return false;
                 if (tags.Count > 0 && !x["tags"].Concat(x["generated_tags"]).Any(t => tags.Contains(Str(t).ToLowerInvariant()))) return false;
-                if (x["location"] is JObject loc) {
-                    if (lat == null || lng == null) return false;
+                if (x["location"] is JObject loc && lat != null && lng != null) {
                     if (Km(lat.Value, lng.Value, loc.Value<double>("lat"), loc.Value<double>("long")) > (loc.Value<double?>("radius_km") ?? 50)) return false;
                 }
                 return true;

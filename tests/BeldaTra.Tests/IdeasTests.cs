@@ -73,6 +73,11 @@ namespace BeldaTra.Tests
                     screen = phone.Swipe("Five ways small businesses", "up");
                     Assert.Contains("list row 20:", screen);
                     Assert.DoesNotContain("list row 21:", screen);
+
+                    // The article is fetched again by its sequence, which carries no location.
+                    phone.LongPress("Oxford markets");
+                    screen = phone.Answer("Schedule...");
+                    Assert.Contains("editor 1: Oxford markets see record footfall https://news.example/articles/art-203", screen);
                 }
             }
             finally { (DeviceHost.Latitude, DeviceHost.Longitude) = (lat, lng); }
