@@ -874,12 +874,11 @@ namespace BeldaTra.Pages
 		}
 
 		/// <summary>
-		/// This sets isAddingNews, the flag that guards the news feed, rather than isLoadingIdeas.
-		/// It also resets nextIdeasLoad to 20 but leaves ideasOffset unchanged.
+		/// This resets nextIdeasLoad to 20 but leaves ideasOffset unchanged.
 		/// </summary>
 		void PulledToRefreshIdeas (object obj)
 		{
-			isAddingNews = true;
+			isLoadingIdeas = true;
 
 			if (newUserWiz != null) {	
 				nextIdeasLoad = 20;

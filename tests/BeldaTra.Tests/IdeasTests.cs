@@ -93,10 +93,24 @@ namespace BeldaTra.Tests
                 Assert.Contains("toolbar: TurboPost", screen);
                 Assert.Contains("web: https://news.example/articles/art-209", screen);
                 Assert.Contains("This year's favourites: spiced buns", screen);
+            }
+        }
 
-                // Back on the list, the segments still answer.
+        [Fact]
+        public void SegmentsStillSwitchAfterAnArticleAndAfterPullingTheIdeas()
+        {
+            using (var phone = Phone.Start())
+            {
+                SignInToIdeas(phone);
+                phone.Tap("Holiday baking trends");
                 phone.Back();
-                Assert.Contains("group: This Week", phone.Tap("Ideas"));
+                var screen = phone.Tap("Ideas");
+                Assert.Contains("group: This Week", screen);
+
+                var first = System.Text.RegularExpressions.Regex.Match(screen, @"list row 1: ([^|]+) \|").Groups[1].Value;
+                phone.Swipe(first, "down");
+                screen = phone.Tap("News");
+                Assert.Contains("list row 1: Holiday baking trends for 2026", screen);
             }
         }
 
