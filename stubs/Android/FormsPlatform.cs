@@ -145,7 +145,41 @@ namespace Xamarin.Forms.Platform.Android
             app.ModalPushing += ModalPushing; app.ModalPushed += ModalPushed;
             app.ModalPopping += ModalPopping; app.ModalPopped += ModalPopped;
             app.DescendantAdded += DescendantAdded;
+            NewNavigationModel(app);
             DeviceHost.Post(() => { if (DeviceHost.Application == app && app.MainPage != null) Show(Top(app)); });
+        }
+
+        static void NewNavigationModel(Application app)
+        {
+            if (typeof(Application).GetProperty("NavigationProxy", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)
+                    ?.GetValue(app) is NavigationProxy proxy)
+                proxy.Inner = new ModalModel();
+        }
+
+        /// <summary>The platform's navigation model: the modal pages over the main page.</summary>
+        sealed class ModalModel : INavigation
+        {
+            readonly List<Page> modals = new List<Page>();
+            public IReadOnlyList<Page> ModalStack => modals.AsReadOnly();
+            public IReadOnlyList<Page> NavigationStack => new List<Page>();
+            public Task PushModalAsync(Page page) => PushModalAsync(page, true);
+            public Task PushModalAsync(Page page, bool animated) { modals.Add(page); return Task.CompletedTask; }
+            public Task<Page> PopModalAsync() => PopModalAsync(true);
+            public Task<Page> PopModalAsync(bool animated)
+            {
+                var page = modals[modals.Count - 1];
+                modals.RemoveAt(modals.Count - 1);
+                return Task.FromResult(page);
+            }
+            static InvalidOperationException Global() => new InvalidOperationException("PushAsync is not supported globally on Android, please use a NavigationPage.");
+            public void InsertPageBefore(Page page, Page before) => throw Global();
+            public Task<Page> PopAsync() => throw Global();
+            public Task<Page> PopAsync(bool animated) => throw Global();
+            public Task PopToRootAsync() => throw Global();
+            public Task PopToRootAsync(bool animated) => throw Global();
+            public Task PushAsync(Page page) => throw Global();
+            public Task PushAsync(Page page, bool animated) => throw Global();
+            public void RemovePage(Page page) => throw Global();
         }
 
         static Page Top(Application app)
@@ -181,6 +215,9 @@ namespace Xamarin.Forms.Platform.Android
         static void AppPropertyChanged(object sender, System.ComponentModel.PropertyChangedEventArgs e)
         {
             var app = (Application)sender;
+            // As the Android platform does in SetPage, a new main page gets a new navigation model:
+            // the modal pages shown over the old one are gone.
+            if (e.PropertyName == nameof(Application.MainPage)) NewNavigationModel(app);
             if (e.PropertyName == nameof(Application.MainPage) && app.MainPage != null)
                 DeviceHost.Post(() => { if (app.MainPage != null && Top(app) == app.MainPage) Show(app.MainPage); });
         }

@@ -34,13 +34,14 @@ namespace BeldaTra.Android.Dependencies
 
         public CustomAlertView_Android()
         {
-            // The activity reaches this object through staticThis, so the most recently
-            // constructed instance receives the results.
+            // The activity reaches this object through staticThis; PresentTextEntry sets it again,
+            // since it is cleared after each answer and the service is one shared instance.
             staticThis = this;
         }
 
         public void PresentTextEntry(string title, string message, string cancelButton, string placeholder, params string[] otherButtons)
         {
+            staticThis = this;
             Intent alert = new Intent(App.AndroidMainActivity, typeof(CustomAlertActivity));
             alert.PutExtra("ALERT_MESSAGE", message);
             alert.PutExtra("ALERT_TITLE", title);
