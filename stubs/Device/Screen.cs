@@ -155,6 +155,10 @@ namespace BeldaTra.Device
                 case TimePicker time:
                     Input(time, "time", ": " + time.Time.ToString(@"hh\:mm", CultureInfo.InvariantCulture));
                     return;
+                case Picker picker:
+                    Input(picker, "picker", Quoted(picker.Title) + ": " + (picker.SelectedIndex >= 0 ? OneLine(picker.Items[picker.SelectedIndex]) : "")
+                        + string.Concat(picker.Items.Select(item => " [" + OneLine(item) + "]")));
+                    return;
                 case Switch toggle:
                     var caption = LabelBefore(toggle);
                     Touch(caption, () => toggle.IsToggled = !toggle.IsToggled, Native(toggle),
