@@ -130,7 +130,7 @@ namespace BeldaTra.Device
             {
                 case Label label:
                     var text = label.FormattedText != null ? label.FormattedText.ToString() : label.Text;
-                    if (!string.IsNullOrEmpty(text)) Touch(text, GestureTap(label), Native(label), "label: " + OneLine(text));
+                    if (!string.IsNullOrEmpty(text)) Touch(text, GestureTap(label) ?? CoveringTap(label), Native(label), "label: " + OneLine(text));
                     return;
                 case Button button:
                     var name = !string.IsNullOrEmpty(button.Text) ? button.Text : ImageName((button as ImageButton)?.Source ?? button.ImageSource) ?? "";
@@ -353,6 +353,18 @@ namespace BeldaTra.Device
                 if (taps.Count > 0) return () => { foreach (var tap in taps) tap.SendTapped(v); };
             }
             return null;
+        }
+
+        /// <summary>A tap on a label that a button drawn over it covers (a later child of the same
+        /// layout, over the label's centre) reaches that button; null when none does.</summary>
+        static Action CoveringTap(View view)
+        {
+            if (!(view.Parent is Layout<View> layout)) return null;
+            var centre = view.Bounds.Center;
+            var button = layout.Children.Skip(layout.Children.IndexOf(view) + 1).OfType<Button>()
+                .LastOrDefault(b => b.IsVisible && !b.InputTransparent && b.Bounds.Contains(centre));
+            if (button == null) return null;
+            return () => { if (button.IsEnabled) ((IButtonController)button).SendClicked(); };
         }
 
         static string CellText(Cell cell)

@@ -16,17 +16,27 @@ namespace BeldaTra.Android.Dependencies
         {
         }
 
+        /// <summary>A Start whose activity is not created yet (StartActivity only queues it).</summary>
+        static bool starting;
+
         public void Start(string message = null)
         {
+            starting = true;
             App.AndroidMainActivity.StartActivity(new Intent(App.AndroidMainActivity, typeof(ModalPopupActivity)));
         }
 
+        /// <summary>An End that comes before the started dialog is up ends it once it is up.</summary>
         public void End()
         {
             if (ModalPopupActivity.staticThis != null)
             {
+                starting = false;
                 ModalPopupActivity.staticThis.DismissDialog();
                 ModalPopupActivity.staticThis = null;
+            }
+            else if (starting)
+            {
+                Xamarin.Forms.Device.BeginInvokeOnMainThread(End);
             }
         }
 
