@@ -137,7 +137,7 @@ namespace BeldaTra
                 bool new_account = DependencyService.Get<ILocalStorage>().GetBoolForKey("NEW_ACCOUNT");
                 // Both branches do the same thing for a new account. NEW_ACCOUNT is cleared before
                 // the reload because GetMainPage shows the new-user wizard while it is true.
-                if (RootNavigationPage.CurrentPage != null)
+                if (RootNavigationPage?.CurrentPage != null)
                 {
                     if (new_account)
                     {

@@ -43,7 +43,10 @@ namespace BeldaTra.Utils
 						using (var memoryStream = new MemoryStream (cipherTextBytes)) {
 							using (CryptoStream cryptoStream = new CryptoStream (memoryStream, decryptor, CryptoStreamMode.Read)) {
 								byte[] plainTextBytes = new byte[cipherTextBytes.Length];
-								int decryptedByteCount = cryptoStream.Read (plainTextBytes, 0, plainTextBytes.Length);
+								// One Read may return only part of the text on this runtime: read to the end.
+								int decryptedByteCount = 0, read;
+								while ((read = cryptoStream.Read (plainTextBytes, decryptedByteCount, plainTextBytes.Length - decryptedByteCount)) > 0)
+									decryptedByteCount += read;
 								return Encoding.UTF8.GetString (plainTextBytes, 0, decryptedByteCount);
 							}
 						}

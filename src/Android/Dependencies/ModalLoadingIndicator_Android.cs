@@ -19,8 +19,11 @@ namespace BeldaTra.Android.Dependencies
         /// <summary>A Start whose activity is not created yet (StartActivity only queues it).</summary>
         static bool starting;
 
+        /// <summary>There is one loading dialog: a Start while it is up (or coming up) keeps it.</summary>
         public void Start(string message = null)
         {
+            if (starting || ModalPopupActivity.staticThis != null)
+                return;
             starting = true;
             App.AndroidMainActivity.StartActivity(new Intent(App.AndroidMainActivity, typeof(ModalPopupActivity)));
         }
