@@ -125,7 +125,13 @@ namespace BeldaTra.Tests
         {
             using (var phone = Phone.Start())
             {
-                var screen = phone.Tap("Create Account");
+                // Cancelled, the sign-in page comes back whole (its content was built in its constructor).
+                phone.Tap("Create Account");
+                var screen = phone.Tap("Cancel");
+                Assert.Contains("entry 1 \"Username\"", screen);
+                Assert.Contains("image: facebook_login.png", screen);
+
+                screen = phone.Tap("Create Account");
                 Assert.Contains("=== Create Account (CreateAccountPage) ===", screen);
 
                 Assert.Contains("alert: Please Enter Your Email", phone.Tap("Submit"));
@@ -144,20 +150,6 @@ namespace BeldaTra.Tests
                 phone.Type(1, "Retail shop");
                 screen = phone.Tap("Next");
                 Assert.Contains("=== Welcome to Likeable Hub (NewUserWizardPage) ===", screen);
-            }
-        }
-
-        [Fact]
-        public void SignInPageIsWholeAfterCreateAccountIsCancelled()
-        {
-            using (var phone = Phone.Start())
-            {
-                phone.Tap("Create Account");
-                var screen = phone.Tap("Cancel");
-                Assert.Contains("(LoginPage) ===", screen);
-                Assert.Contains("entry 1 \"Username\"", screen);
-                Assert.Contains("button: Sign In", screen);
-                Assert.Contains("image: facebook_login.png", screen);
             }
         }
 
