@@ -16,13 +16,13 @@ namespace BeldaTra.Android.Dependencies
         {
         }
 
-        /// <summary>A Start whose activity is not created yet (StartActivity only queues it).</summary>
-        static bool starting;
+        /// <summary>Started and not yet ended (StartActivity only queues the dialog's activity).</summary>
+        bool starting;
 
         /// <summary>There is one loading dialog: a Start while it is up (or coming up) keeps it.</summary>
         public void Start(string message = null)
         {
-            if (starting || ModalPopupActivity.staticThis != null)
+            if (starting)
                 return;
             starting = true;
             App.AndroidMainActivity.StartActivity(new Intent(App.AndroidMainActivity, typeof(ModalPopupActivity)));
