@@ -100,6 +100,25 @@ namespace BeldaTra.Tests
         }
 
         [Fact]
+        public void AccountSetupRefusesEmptyFieldsAndAnEmailAlreadyInUse()
+        {
+            using (var phone = Phone.Start())
+            {
+                Facebook(phone, "bob");
+                phone.Tap("Yes, I do!");
+                Assert.Contains("alert: Email or Password Invalid | Please double check what you entered, and try again. (Error Code: watermelon)", phone.Tap("Continue"));
+                phone.Answer("OK");
+                phone.Tap("Back");
+
+                // bob's Facebook email belongs to his account already.
+                Assert.Contains("(Error Code: sand)", phone.Tap("No, not yet."));
+                var screen = phone.Answer("OK");
+                Assert.Contains("button: Yes, I do!", screen);
+                Assert.Contains("toolbar: Cancel", screen);
+            }
+        }
+
+        [Fact]
         public void CreatesAnAccountFromAFacebookIdentity()
         {
             using (var phone = Phone.Start())
