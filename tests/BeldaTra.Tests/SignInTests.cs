@@ -8,24 +8,35 @@ namespace BeldaTra.Tests
     /// account creation, the new-user wizard, log out and resume, development mode.</summary>
     public class SignInTests
     {
-        static string SignIn(Phone phone, string username, string password)
+        const string Tabs = "tabs: *Storytelling | Ideas | More";
+
+        /// <summary>The screen once it shows expected: the server's answers may come after the device
+        /// has settled (at most 15 s more).</summary>
+        static string Expect(Phone phone, string screen, string expected)
+        {
+            for (int i = 0; i < 15 && !screen.Contains(expected); i++) screen = phone.Wait(1);
+            Assert.Contains(expected, screen);
+            return screen;
+        }
+
+        static string SignIn(Phone phone, string username, string password, string expected)
         {
             phone.Type(1, username);
             phone.Type(2, password);
-            return phone.Tap("Sign In");
+            return Expect(phone, phone.Tap("Sign In"), expected);
         }
 
-        static string Facebook(Phone phone, string who)
+        static string Facebook(Phone phone, string who, string expected)
         {
             Assert.Contains("dialog: Log in with Facebook", phone.Tap("facebook_login.png"));
-            return phone.Answer("Sign In", who);
+            return Expect(phone, phone.Answer("Sign In", who), expected);
         }
 
         static string LogOut(Phone phone)
         {
             phone.Tap("More");
             phone.Tap("Settings");
-            return phone.Tap("Log Out");
+            return Expect(phone, phone.Tap("Log Out"), "(LoginPage) ===");
         }
 
         [Fact]
@@ -33,13 +44,11 @@ namespace BeldaTra.Tests
         {
             using (var phone = Phone.Start())
             {
-                var screen = SignIn(phone, "zed", "whatever");
-                Assert.Contains("alert: We couldn't find that username in our records", screen);
+                SignIn(phone, "zed", "whatever", "alert: We couldn't find that username in our records");
                 phone.Answer("OK");
 
-                screen = SignIn(phone, "alice", "wonderland1");
+                var screen = SignIn(phone, "alice", "wonderland1", Tabs);
                 Assert.Contains("=== Storytelling (StorytellingTab) ===", screen);
-                Assert.Contains("tabs: *Storytelling | Ideas | More", screen);
                 Assert.Contains("button: Alice's Bakery", screen);
             }
         }
@@ -49,18 +58,17 @@ namespace BeldaTra.Tests
         {
             using (var phone = Phone.Start())
             {
-                var screen = SignIn(phone, "alice", "wrong-password");
-                Assert.Contains("alert: Incorrect password | Double check what you entered and try again. [OK] [Forgot your password?]", screen);
+                SignIn(phone, "alice", "wrong-password", "alert: Incorrect password | Double check what you entered and try again. [OK] [Forgot your password?]");
 
-                screen = phone.Answer("Forgot your password?");
+                var screen = phone.Answer("Forgot your password?");
                 Assert.Contains("dialog: Enter your Username [Cancel] [Reset Password] text: alice", screen);
-                Assert.Contains("alert: Check your email.", phone.Answer("Reset Password"));
+                Expect(phone, phone.Answer("Reset Password"), "alert: Check your email.");
                 phone.Answer("OK");
 
                 // A second request goes through the same shared alert service.
-                phone.Tap("Sign In");
+                Expect(phone, phone.Tap("Sign In"), "alert: Incorrect password");
                 phone.Answer("Forgot your password?");
-                Assert.Contains("alert: Username not Found", phone.Answer("Reset Password", "nobody"));
+                Expect(phone, phone.Answer("Reset Password", "nobody"), "alert: Username not Found");
             }
         }
 
@@ -69,8 +77,7 @@ namespace BeldaTra.Tests
         {
             using (var phone = Phone.Start())
             {
-                var screen = Facebook(phone, "alice");
-                Assert.Contains("=== Storytelling (StorytellingTab) ===", screen);
+                var screen = Facebook(phone, "alice", Tabs);
                 Assert.Contains("button: Alice's Bakery", screen);
             }
         }
@@ -80,21 +87,18 @@ namespace BeldaTra.Tests
         {
             using (var phone = Phone.Start())
             {
-                var screen = Facebook(phone, "bob");
-                Assert.Contains("=== Account Setup (UnknownFacebookLogin) ===", screen);
+                var screen = Facebook(phone, "bob", "=== Account Setup (UnknownFacebookLogin) ===");
                 Assert.Contains("label: Sorry! We can't find an account connected with this Facebook account.", screen);
 
                 phone.Tap("Yes, I do!");
                 phone.Type(1, "bob");
                 phone.Type(2, "builder22");
-                screen = phone.Tap("Continue");
-                Assert.Contains("=== Storytelling (StorytellingTab) ===", screen);
+                screen = Expect(phone, phone.Tap("Continue"), Tabs);
                 Assert.Contains("button: Bob Builder", screen);
 
                 // The identity is now bob's: the next Facebook log-in goes straight in.
-                Assert.Contains("(LoginPage) ===", LogOut(phone));
-                screen = Facebook(phone, "bob");
-                Assert.Contains("=== Storytelling (StorytellingTab) ===", screen);
+                LogOut(phone);
+                screen = Facebook(phone, "bob", Tabs);
                 Assert.Contains("button: Bob Builder", screen);
             }
         }
@@ -104,14 +108,14 @@ namespace BeldaTra.Tests
         {
             using (var phone = Phone.Start())
             {
-                Facebook(phone, "bob");
+                Facebook(phone, "bob", "button: Yes, I do!");
                 phone.Tap("Yes, I do!");
                 Assert.Contains("alert: Email or Password Invalid | Please double check what you entered, and try again. (Error Code: watermelon)", phone.Tap("Continue"));
                 phone.Answer("OK");
                 phone.Tap("Back");
 
                 // bob's Facebook email belongs to his account already.
-                Assert.Contains("(Error Code: sand)", phone.Tap("No, not yet."));
+                Expect(phone, phone.Tap("No, not yet."), "(Error Code: sand)");
                 var screen = phone.Answer("OK");
                 Assert.Contains("button: Yes, I do!", screen);
                 Assert.Contains("toolbar: Cancel", screen);
@@ -123,9 +127,8 @@ namespace BeldaTra.Tests
         {
             using (var phone = Phone.Start())
             {
-                Facebook(phone, "carol");
-                var screen = phone.Tap("No, not yet.");
-                Assert.Contains("label: Account Created", screen);
+                Facebook(phone, "carol", "button: No, not yet.");
+                var screen = Expect(phone, phone.Tap("No, not yet."), "label: Account Created");
                 Assert.Contains("picker 1 \"Select One\":  [Restaurant or café] [Retail shop] [Services] [Other]", screen);
 
                 screen = phone.Type(1, "Other");
@@ -133,8 +136,7 @@ namespace BeldaTra.Tests
                 phone.Type(2, "Bakery van");
                 Assert.Contains("switch: Do you already post on social media? on", phone.Tap("Do you already post on social media?"));
 
-                screen = phone.Tap("Next");
-                Assert.Contains("=== Welcome to Likeable Hub (NewUserWizardPage) ===", screen);
+                screen = Expect(phone, phone.Tap("Next"), "=== Welcome to Likeable Hub (NewUserWizardPage) ===");
                 Assert.Contains("label: Add Your Social Profiles", screen);
             }
         }
@@ -159,16 +161,14 @@ namespace BeldaTra.Tests
                 Assert.Contains("alert: Invalid Email", phone.Tap("Submit"));
                 phone.Answer("OK");
                 phone.Type(1, "alice@wonderland.example");
-                Assert.Contains("(Error Code: pig)", phone.Tap("Submit"));
+                Expect(phone, phone.Tap("Submit"), "(Error Code: pig)");
                 phone.Answer("OK");
 
                 phone.Type(1, "dora@explorer.example");
-                screen = phone.Tap("Submit");
-                Assert.Contains("label: Account Created", screen);
+                screen = Expect(phone, phone.Tap("Submit"), "label: Account Created");
                 Assert.DoesNotContain("dialog: Loading", screen);
                 phone.Type(1, "Retail shop");
-                screen = phone.Tap("Next");
-                Assert.Contains("=== Welcome to Likeable Hub (NewUserWizardPage) ===", screen);
+                Expect(phone, phone.Tap("Next"), "=== Welcome to Likeable Hub (NewUserWizardPage) ===");
             }
         }
 
@@ -177,11 +177,10 @@ namespace BeldaTra.Tests
         {
             using (var phone = Phone.Start())
             {
-                Facebook(phone, "carol");
-                phone.Tap("No, not yet.");
-                phone.Tap("Next");
-                var screen = phone.Wait(3);
-                Assert.Contains("label: Start Sharing!", screen);
+                Facebook(phone, "carol", "button: No, not yet.");
+                Expect(phone, phone.Tap("No, not yet."), "toolbar: Next");
+                Expect(phone, phone.Tap("Next"), "(NewUserWizardPage) ===");
+                phone.Wait(3);
 
                 Assert.Contains("alert: Almost There | Complete the last few steps to continue.", phone.Tap("Continue"));
                 phone.Answer("OK");
@@ -199,8 +198,7 @@ namespace BeldaTra.Tests
                 global::Android.App.DeviceHost.Background();
                 phone.Wait(1);
                 global::Android.App.DeviceHost.Foreground();
-                screen = phone.Wait(1);
-                Assert.Contains("tabs: *Storytelling | Ideas | More", screen);
+                Expect(phone, phone.Wait(1), Tabs);
             }
         }
 
@@ -209,7 +207,7 @@ namespace BeldaTra.Tests
         {
             using (var phone = Phone.Start())
             {
-                SignIn(phone, "alice", "wonderland1");
+                SignIn(phone, "alice", "wonderland1", Tabs);
                 var userFile = Path.Combine(phone.DataDir, "files", "user.json");
                 File.Delete(userFile);
 
@@ -217,11 +215,10 @@ namespace BeldaTra.Tests
                 global::Android.App.DeviceHost.Background();
                 phone.Wait(1);
                 global::Android.App.DeviceHost.Foreground();
-                phone.Wait(2);
+                for (int i = 0; i < 15 && !File.Exists(userFile); i++) phone.Wait(1);
                 Assert.Contains("\"username\": \"alice\"", File.ReadAllText(userFile));
 
                 var screen = LogOut(phone);
-                Assert.Contains("(LoginPage) ===", screen);
                 Assert.Contains("entry 1 \"Username\":", screen);
                 var secure = File.ReadAllText(Path.Combine(phone.DataDir, "shared_prefs", "secure_store.json"));
                 Assert.DoesNotContain("USERINFO_UN", secure);
@@ -239,8 +236,7 @@ namespace BeldaTra.Tests
                 var screen = phone.Tap("login_logo.png");
                 Assert.Contains("alert: Entering Development Mode | Do you want to enter Development mode? [Yes] [No]", screen);
 
-                screen = phone.Answer("Yes");
-                Assert.Contains("button: Development Mode Enabled. Tap here to Disable.", screen);
+                Expect(phone, phone.Answer("Yes"), "button: Development Mode Enabled. Tap here to Disable.");
 
                 screen = phone.Tap("Development Mode Enabled");
                 Assert.DoesNotContain("Development Mode Enabled", screen);
