@@ -45,10 +45,11 @@ namespace BeldaTra.Android.Activities
 
             App.AndroidMainActivity.currentModalPopup = dialog;
 
-            Dependencies.ModalLoadingIndicator_Android.starting = false;
-            if (Dependencies.ModalLoadingIndicator_Android.endWhenCreated)
+            var indicator = (Dependencies.ModalLoadingIndicator_Android)Xamarin.Forms.DependencyService.Get<BeldaTra.Interfaces.IModalLoadingIndicator>();
+            indicator.starting = false;
+            if (indicator.endWhenCreated)
             {
-                Dependencies.ModalLoadingIndicator_Android.endWhenCreated = false;
+                indicator.endWhenCreated = false;
                 DismissDialog();
                 staticThis = null;
             }

@@ -34,8 +34,8 @@ namespace BeldaTra.Android.Dependencies
 
         public CustomAlertView_Android()
         {
-            // The activity reaches this object through staticThis, so the most recently
-            // constructed instance receives the results.
+            // The activity reaches this object through staticThis; PresentTextEntry sets it again,
+            // since it is cleared after each answer and the service is one shared instance.
             staticThis = this;
         }
 

@@ -17,21 +17,26 @@ namespace BeldaTra.Android.Dependencies
         }
 
         /// <summary>Start asked for the popup and its activity is not created yet.</summary>
-        internal static bool starting;
+        internal bool starting;
         /// <summary>End came while starting: the popup closes as soon as it is created.</summary>
-        internal static bool endWhenCreated;
+        internal bool endWhenCreated;
 
+        /// <summary>There is one loading dialog: a Start while it is up (or coming up) keeps it.</summary>
         public void Start(string message = null)
         {
-            starting = true;
             endWhenCreated = false;
+            if (starting || ModalPopupActivity.staticThis != null)
+                return;
+            starting = true;
             App.AndroidMainActivity.StartActivity(new Intent(App.AndroidMainActivity, typeof(ModalPopupActivity)));
         }
 
+        /// <summary>An End that comes before the started dialog is up ends it once it is up.</summary>
         public void End()
         {
             if (ModalPopupActivity.staticThis != null)
             {
+                starting = false;
                 ModalPopupActivity.staticThis.DismissDialog();
                 ModalPopupActivity.staticThis = null;
             }
