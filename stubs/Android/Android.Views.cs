@@ -307,7 +307,35 @@ namespace Android.Webkit
         public bool CanGoBack() => index > 0;
         public bool CanGoForward() => index < history.Count - 1;
 
-        public void LoadUrl(string url)
+        /// <summary>Loads the page; the server's redirects are followed, as a browser does, and
+        /// the page's address is where they end.</summary>
+        public void LoadUrl(string url) => Add(FollowRedirects(url));
+
+        static string FollowRedirects(string url)
+        {
+            for (int hops = 0; hops < 10 && url != null && (url.StartsWith("http://", StringComparison.OrdinalIgnoreCase) || url.StartsWith("https://", StringComparison.OrdinalIgnoreCase)); hops++)
+            {
+                System.Net.HttpWebResponse response = null;
+                try
+                {
+                    var request = (System.Net.HttpWebRequest)System.Net.WebRequest.Create(url);
+                    request.AllowAutoRedirect = false;
+                    request.Timeout = 10000;
+                    response = (System.Net.HttpWebResponse)request.GetResponse();
+                }
+                catch (System.Net.WebException e) { response = e.Response as System.Net.HttpWebResponse; }
+                catch (Exception) { }
+                using (response)
+                {
+                    var location = response?.Headers["Location"];
+                    if (response == null || (int)response.StatusCode / 100 != 3 || string.IsNullOrEmpty(location)) return url;
+                    url = new Uri(new Uri(url), location).ToString();
+                }
+            }
+            return url;
+        }
+
+        void Add(string url)
         {
             if (index >= 0 && history[index] == url) return;
             history.RemoveRange(index + 1, history.Count - index - 1);
@@ -316,7 +344,7 @@ namespace Android.Webkit
         }
 
         public void LoadDataWithBaseURL(string baseUrl, string data, string mimeType, string encoding, string historyUrl) =>
-            LoadUrl(baseUrl ?? historyUrl ?? "about:blank");
+            Add(baseUrl ?? historyUrl ?? "about:blank");
 
         public void GoBack() { if (CanGoBack()) index--; }
         public void GoForward() { if (CanGoForward()) index++; }

@@ -205,7 +205,7 @@ namespace Xamarin.Forms.Platform.Android
             Controller.SendNavigating(args);
             if (args.Cancel) return false;
             Control.LoadUrl(url);
-            Finished(WebNavigationEvent.NewPage, url);
+            Finished(WebNavigationEvent.NewPage, Control.Url);
             return true;
         }
 
