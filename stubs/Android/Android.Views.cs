@@ -29,6 +29,7 @@ namespace Android.Views
         public LayerType LayerType { get; private set; }
         public Android.Graphics.Drawables.Drawable Background { get; private set; }
         public bool HasOnClickListeners => clickListener != null;
+        public float Alpha { get; set; } = 1f;
 
         public void SetOnClickListener(IOnClickListener listener) { clickListener = listener; if (listener != null) Clickable = true; }
         public void SetOnLongClickListener(IOnLongClickListener listener) { longClickListener = listener; if (listener != null) LongClickable = true; }
@@ -153,6 +154,8 @@ namespace Android.Views
 
         public ViewGroup(Context context) : base(context) { }
         public void AddView(View child) { if (!children.Contains(child)) children.Add(child); }
+        public int ChildCount => children.Count;
+        public View GetChildAt(int index) => children[index];
         public void RemoveView(View child) { children.Remove(child); }
     }
 
@@ -249,6 +252,11 @@ namespace Android.Widget
         }
 
         public override bool PerformClick() { Checked = !Checked; base.PerformClick(); return true; }
+    }
+
+    public class Switch : CompoundButton
+    {
+        public Switch(Context context) : base(context) { }
     }
 
     public class LinearLayout : ViewGroup

@@ -213,6 +213,7 @@ namespace BeldaTra.Device
                 else if (group >= 0) list.NotifyRowTapped(group, index, cell);
                 else list.NotifyRowTapped(index, cell);
             }, () => view, "list row " + k + ": " + text);
+            AccessorySwitch(text, view);
         }
 
         void Table(TableView table)
@@ -236,9 +237,23 @@ namespace BeldaTra.Device
                         if (view != null && view.HasOnClickListeners) view.PerformClick();
                         else model.RowSelected(sectionIndex, row);
                     }, () => view, "cell: " + text);
+                    AccessorySwitch(text, view);
                 }
                 s++;
             }
+        }
+
+        /// <summary>A switch that a cell's renderer puts in its row prints after the row, as
+        /// "switch: ROW on|off"; "tap ROW on|off" flips it.</summary>
+        void AccessorySwitch(string text, AView view)
+        {
+            if (!(view is AViewGroup group)) return;
+            for (int i = 0; i < group.ChildCount; i++)
+                if (group.GetChildAt(i) is global::Android.Widget.CompoundButton toggle)
+                {
+                    var state = OneLine(text) + (toggle.Checked ? " on" : " off");
+                    Touch(state, () => { if (toggle.Enabled) toggle.PerformClick(); }, () => toggle, "switch: " + state);
+                }
         }
 
         /// <summary>A SwitchCell prints as a switch, an EntryCell as a numbered entry.</summary>

@@ -30,8 +30,10 @@ sealed partial class Routes
             var network = r.Http.Request.RouteValues["network"]?.ToString();
             var kinds = ConnectKinds[network];
             var sessions = S.Root["connect_sessions"] as JObject ?? (JObject)(S.Root["connect_sessions"] = new JObject());
-            var code = Convert.ToHexString(System.Security.Cryptography.RandomNumberGenerator.GetBytes(4)).ToLowerInvariant();
-            sessions[code] = new JObject { ["user"] = user["username"], ["kinds"] = new JArray(kinds.Select(k => k.Platform)) };
+            // A page shown again keeps the session it opened.
+            var code = sessions.Properties().FirstOrDefault(p => Str(p.Value["user"]) == Str(user["username"]) && Str(p.Value["network"]) == network)?.Name;
+            if (code == null) sessions[code = Convert.ToHexString(System.Security.Cryptography.RandomNumberGenerator.GetBytes(4)).ToLowerInvariant()] =
+                new JObject { ["user"] = user["username"], ["network"] = network, ["kinds"] = new JArray(kinds.Select(k => k.Platform)) };
             var host = r.Host;
             return Html("Connect " + kinds[0].Platform.Split(' ')[0], "<p>Name the account, then open its link:</p>" + string.Concat(kinds.Select(k =>
                 "<p>" + Enc(k.Label) + ": https://" + host + "/connect?s=" + code + "&amp;as=" + k.As + "&amp;name=NAME</p>")));

@@ -62,17 +62,12 @@ sealed partial class Routes
             return Ok();
         });
 
-        // The body class (ToggleSocialAccountActiveData) is missing from the app, so its names
-        // are read loosely: a platform, a platform id and a 1/0 (or bool) active flag.
+        // Body {platform, platform_id, active: 1|0} (Core/ToggleSocialAccountActiveData.cs).
         On(g, "POST", "/toggle_social_account_active", true, r => {
-            string Key(Func<string, bool> match) => Str(r.Obj.Properties().FirstOrDefault(p => match(p.Name.ToLowerInvariant().Replace("_", "")))?.Value);
-            var platformId = Key(n => n == "platformid" || n == "id");
-            var platform = Key(n => n == "platform");
-            var active = Key(n => n.Contains("active") || n.Contains("selected") || n == "state");
-            var account = FindAccount(r.User, platform, platformId);
+            var account = FindAccount(r.User, r.B("platform"), r.B("platform_id"));
             if (account == null) return Fail("No such social account");
-            if (active == null) return Fail("Missing active flag");
-            account["selected"] = active is "1" or "True" or "true" ? 1 : 0;
+            if (r.B("active") is not ("1" or "0")) return Fail("Missing active flag");
+            account["selected"] = r.B("active") == "1" ? 1 : 0;
             return Ok();
         });
 

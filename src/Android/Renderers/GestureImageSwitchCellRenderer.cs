@@ -13,11 +13,13 @@ using BeldaTra.Misc;
 namespace BeldaTra.Android.Renderers
 {
     /// <summary>
-    /// Builds the same view as GestureImageCellRenderer, including its long-press listener.
+    /// Builds the same view as GestureImageCellRenderer, including its long-press listener, with a
+    /// switch in the row that follows the cell's On, and the row's opacity from SetAlpha.
     /// </summary>
     public class GestureImageSwitchCellRenderer : GestureImageCellRenderer
     {
         private GestureImageSwitchCell imageCell;
+        private global::Android.Widget.Switch toggle;
 
         public GestureImageSwitchCellRenderer()
         {
@@ -27,17 +29,28 @@ namespace BeldaTra.Android.Renderers
         {
             var cell = base.GetCellCore(item, convertView, parent, context);
 
+            imageCell = (GestureImageSwitchCell)item;
+            toggle = new global::Android.Widget.Switch(context);
+            toggle.Checked = imageCell.On;
+            toggle.CheckedChange += CheckValueChanged;
+            imageCell.ValueChanged += ImageCell_ValueChanged;
+            imageCell.WillSetAlpha += (float alpha) => { cell.Alpha = alpha; };
+            ((ViewGroup)cell).AddView(toggle);
+
             return cell;
         }
 
 
         void ImageCell_ValueChanged(bool val)
         {
+            toggle.Checked = val;
         }
 
         void CheckValueChanged(object sender, CompoundButton.CheckedChangeEventArgs e)
         {
-            imageCell.On = e.IsChecked;
+            // The cell raises ValueChanged on every set, so its own change is not sent back.
+            if (imageCell.On != e.IsChecked)
+                imageCell.On = e.IsChecked;
         }
     }
 }
