@@ -43,7 +43,11 @@ namespace BeldaTra.Utils
 						using (var memoryStream = new MemoryStream (cipherTextBytes)) {
 							using (CryptoStream cryptoStream = new CryptoStream (memoryStream, decryptor, CryptoStreamMode.Read)) {
 								byte[] plainTextBytes = new byte[cipherTextBytes.Length];
-								int decryptedByteCount = cryptoStream.Read (plainTextBytes, 0, plainTextBytes.Length);
+								// One Read may return only part of the text (CryptoStream on .NET 6 and
+								// later), so it reads until the end.
+								int decryptedByteCount = 0, count;
+								while ((count = cryptoStream.Read (plainTextBytes, decryptedByteCount, plainTextBytes.Length - decryptedByteCount)) > 0)
+									decryptedByteCount += count;
 								return Encoding.UTF8.GetString (plainTextBytes, 0, decryptedByteCount);
 							}
 						}

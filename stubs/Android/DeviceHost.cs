@@ -42,6 +42,9 @@ namespace Android.App
         public static double Latitude { get; set; } = 40.7128;
         public static double Longitude { get; set; } = -74.0060;
 
+        /// <summary>The phone's location setting (on by default; Reset turns it back on).</summary>
+        public static bool LocationEnabled { get; set; } = true;
+
         /// <summary>The Forms application loaded by FormsApplicationActivity.LoadApplication.</summary>
         public static Xamarin.Forms.Application Application
         {
@@ -504,6 +507,7 @@ namespace Android.App
             }
             application = null;
             Clipboard = null;
+            LocationEnabled = true;
             NetworkBusy = false;
             Resetting?.Invoke();
         }

@@ -1,5 +1,6 @@
 // Stand-in for Xamarin.Geolocation (the Xamarin.Mobile component, which no registry serves): only
-// the members the app calls. The position is the phone's GPS fix, DeviceHost.Latitude/Longitude.
+// the members the app calls. The position is the phone's GPS fix, DeviceHost.Latitude/Longitude,
+// while the phone's location setting (DeviceHost.LocationEnabled) is on.
 using System;
 using Android.App;
 using Android.Content;
@@ -24,8 +25,8 @@ namespace Xamarin.Geolocation
 
         public double DesiredAccuracy { get; set; } = 100;
         public bool IsListening { get; private set; }
-        public bool IsGeolocationAvailable => true;
-        public bool IsGeolocationEnabled => true;
+        public bool IsGeolocationAvailable => DeviceHost.LocationEnabled;
+        public bool IsGeolocationEnabled => DeviceHost.LocationEnabled;
 
         public event EventHandler<PositionEventArgs> PositionChanged;
 
@@ -36,7 +37,7 @@ namespace Xamarin.Geolocation
             IsListening = true;
             DeviceHost.Post(() =>
             {
-                if (!IsListening) return;
+                if (!IsListening || !DeviceHost.LocationEnabled) return;
                 var position = new Position { Latitude = DeviceHost.Latitude, Longitude = DeviceHost.Longitude };
                 PositionChanged?.Invoke(this, new PositionEventArgs(position));
             });
