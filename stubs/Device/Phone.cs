@@ -366,7 +366,7 @@ namespace BeldaTra.Device
             if (map == null) return;
             lock (map)
                 foreach (var data in map.Values)
-                    data.GetType().GetProperty("GlobalInstance")?.SetValue(data, null);
+                    data?.GetType().GetProperty("GlobalInstance")?.SetValue(data, null);
         }
     }
 }

@@ -1,0 +1,261 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Text.RegularExpressions;
+using Android.App;
+using BeldaTra.Device;
+using BeldaTra.Pages;
+using Xunit;
+
+namespace BeldaTra.Tests
+{
+    /// <summary>The More tab: the hub site, social accounts, settings, saved accounts, feedback and
+    /// the developer panel, each run on the phone against the server stand-in.</summary>
+    public class MoreTests
+    {
+        const string HubPage = "https://hub.example/alices-bakery?isapp=true&isandroid=true";
+
+        static Phone SignIn(string user = "alice", string password = "wonderland1", string serverUrl = null)
+        {
+            var phone = Phone.Start(serverUrl: serverUrl);
+            phone.Type(1, user);
+            phone.Type(2, password);
+            Assert.Contains("(StorytellingTab) ===", phone.Tap("Sign In"));
+            phone.Tap("More");
+            return phone;
+        }
+
+        static string Image()
+        {
+            var file = Path.Combine(Path.GetTempPath(), "beldatra-more-test.png");
+            File.WriteAllBytes(file, Convert.FromBase64String(
+                "iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAIAAACQd1PeAAAADElEQVR4nGP4z8AAAAMBAQDJ/pLvAAAAAElFTkSuQmCC"));
+            return file;
+        }
+
+        [Fact]
+        public void HubSiteShowsTheSiteWithTheIntroOnce()
+        {
+            using (var phone = SignIn())
+            {
+                var screen = phone.Tap("Hub Site");
+                Assert.Contains("web: " + HubPage, screen);
+                Assert.Contains("Curiouser and curiouser cakes", screen);
+                Assert.Contains("alert: Likeable Hub Site |", screen);
+                phone.Answer("OK");
+                phone.Back();
+                Assert.DoesNotContain("alert:", phone.Tap("Hub Site"));
+            }
+        }
+
+        [Fact]
+        public void HubSiteNotSetUpForBob()
+        {
+            using (var phone = SignIn("bob", "builder22"))
+                Assert.Contains("alert: Likeable Hub Site Not Setup |", phone.Tap("Hub Site"));
+        }
+
+        [Fact]
+        public void HubLinkIsCopiedOpenedAndPosted()
+        {
+            using (var phone = SignIn())
+            {
+                phone.Tap("Hub Site");
+                phone.Answer("OK");
+                Assert.Contains("sheet: https://hub.example/alices-bakery [Create a Post]", phone.Tap("export"));
+                phone.Answer("Copy Link to Page");
+                Assert.Equal("https://hub.example/alices-bakery", DeviceHost.Clipboard);
+                phone.Tap("export");
+                Assert.Contains("browser: https://hub.example/alices-bakery", phone.Answer("Open in Browser"));
+                phone.Tap("export");
+                var screen = phone.Answer("Create a Post");
+                Assert.Contains("(StorytellingTab) ===", screen);
+                Assert.Contains("editor 1: Check out our awesome Likeable Hub mobile site https://hub.example/alices-bakery. Let us know what you think!", screen);
+            }
+        }
+
+        [Fact]
+        public void HubImageUploadFromTheHubPage()
+        {
+            using (var phone = SignIn())
+            {
+                phone.Tap("Hub Site");
+                phone.Answer("OK");
+                Assert.Contains("sheet: Upload Image [From Camera] [From Library]", phone.Go(HubPage + "&img_upload=small_image"));
+                Assert.Contains("request: photo library", phone.Answer("From Library"));
+                var screen = phone.Pick(Image());
+                Assert.Contains("web: " + HubPage, screen);
+                Assert.Matches(@"Logo: https://api\.service\.example/uploads/\S+ \(change", screen);
+                Assert.Contains("Cover: https://api.service.example/static/alice-big.png", screen);
+            }
+        }
+    
+        [Fact]
+        public void HubSettingsSavedFromTheNotificationPage()
+        {
+            using (var phone = SignIn())
+            {
+                // As NotificationDeeplink does for type 5: the hub tab, then its settings page as a modal.
+                ((MoreTab)App.MasterTab.SelectTab(2)).ForceOpenHubsite().OpenSettingsPage();
+                var screen = phone.Wait(1);
+                Assert.Contains("(HubSettingsPage) ===", screen);
+                Assert.Contains("Curiouser and curiouser cakes", screen);
+                phone.Type(3, "Cakes for every tea party");
+                Assert.Contains("alert: Save Changes?", phone.Tap("Close"));
+                phone.Answer("Yes");
+                phone.Answer("OK");
+                Assert.Contains("Cakes for every tea party", phone.Go(HubPage));
+            }
+        }
+
+        [Fact]
+        public void ConnectingAnAccountAddsItHereAndInTheComposer()
+        {
+            using (var phone = SignIn())
+            {
+                phone.Tap("Connect Social Accounts");
+                var screen = phone.Tap("Add a LinkedIn Account");
+                var code = Regex.Match(screen, @"connect\?s=(\w+)&as=company").Groups[1].Value;
+                Assert.Contains("Name the account", phone.Go("https://connecthost.example/connect?s=" + code + "&as=company&name=NAME"));
+                screen = phone.Go("https://connecthost.example/connect?s=" + code + "&as=company&name=Alice Cakes Ltd");
+                Assert.Contains("(ConnectSocialAccounts) ===", screen);
+                Assert.Contains("cell: Alice Cakes Ltd", screen);
+                phone.Back();
+                Assert.Contains("button: Alice Cakes Ltd", phone.Tap("Storytelling"));
+            }
+        }
+
+        [Fact]
+        public void TappingAnAccountOpensItsProfile()
+        {
+            using (var phone = SignIn())
+            {
+                phone.Tap("Connect Social Accounts");
+                var screen = phone.Tap("alicebakes");
+                Assert.Contains("(ViewAccountPage) ===", screen);
+                Assert.Contains("web: https://twitter.com/alicebakes", screen);
+            }
+        }
+
+        [Fact]
+        public void AccountSwitchTurnsPostingOffAndAFailureRevertsIt()
+        {
+            var server = BeldaTra.Server.ServerHost.Start("http://127.0.0.1:0");
+            try
+            {
+                using (var phone = SignIn(serverUrl: server.Urls.First()))
+                {
+                    phone.Tap("Connect Social Accounts");
+                    Assert.Contains("switch: alicebakes off", phone.Tap("alicebakes on"));
+                    phone.Back();
+                    Assert.DoesNotContain("button: alicebakes", phone.Tap("Storytelling"));
+                    phone.Tap("More");
+                    phone.Tap("Connect Social Accounts");
+                    // The account is removed elsewhere meanwhile: turning it back on fails.
+                    var store = (BeldaTra.Server.Store)server.Services.GetService(typeof(BeldaTra.Server.Store));
+                    lock (store.Sync)
+                        store.FindUser("alice")["social_accounts"].First(a => (string)a["username"] == "alicebakes").Remove();
+                    var screen = phone.Tap("alicebakes off");
+                    Assert.Contains("alert: Failed to Activate that Social Account.", screen);
+                    Assert.Contains("switch: alicebakes off", screen);
+                }
+            }
+            finally { server.StopAsync().Wait(); }
+        }
+
+        [Fact]
+        public void LongPressRemovesAnAccount()
+        {
+            using (var phone = SignIn())
+            {
+                phone.Tap("Connect Social Accounts");
+                Assert.Contains("alert: Remove Account | Do you want to remove this Twitter account?", phone.LongPress("alicebakes"));
+                var screen = phone.Answer("Yes");
+                Assert.DoesNotContain("cell: alicebakes", screen);
+                Assert.Contains("cell: Add a Twitter Account", screen);
+            }
+        }
+
+        [Fact]
+        public void ReverbSwitchesForLinkedInAndNotOnTheFreePlan()
+        {
+            using (var phone = SignIn())
+            {
+                phone.Tap("Connect Social Accounts");
+                Assert.Contains("switch: Reverb Enabled on", phone.Tap("Reverb Disabled"));
+                phone.Back();
+                var screen = phone.Tap("Connect Social Accounts");
+                Assert.DoesNotContain("Reverb Disabled", screen);
+            }
+            using (var phone = SignIn("bob", "builder22"))
+                Assert.DoesNotContain("Reverb", phone.Tap("Connect Social Accounts"));
+        }
+
+        [Fact]
+        public void SettingsLocationPushAndFeedback()
+        {
+            using (var phone = SignIn())
+            {
+                DeviceHost.LocationEnabled = false;
+                var screen = phone.Tap("Settings");
+                Assert.Contains("switch: Use my GPS Location off", screen);
+                Assert.Contains("switch: Use my GPS Location off", phone.Tap("Use my GPS Location"));
+                // The first switch-on of push notifications is refused; the second is taken.
+                Assert.Contains("switch: Disabled off", phone.Tap("Disabled"));
+                Assert.Contains("switch: Enabled on", phone.Tap("Disabled"));
+                phone.Tap("Questions or Comments?");
+                Assert.Contains("alert: Empty Message", phone.Tap("Submit"));
+                phone.Answer("OK");
+                phone.Type(1, "Could the hub show our opening hours in bold?");
+                Assert.Contains("(SettingsTab) ===", phone.Tap("Submit"));
+            }
+        }
+
+        [Fact]
+        public void SavedAccountsAddRefuseDuplicateDeleteAndSwitch()
+        {
+            using (var phone = SignIn())
+            {
+                phone.Tap("Settings");
+                phone.Tap("Switch Account");
+                for (int i = 0; i < 2; i++)
+                {
+                    phone.Tap("Add Likeable Hub Account");
+                    phone.Type(1, "bob");
+                    phone.Type(2, "builder22");
+                    var screen = phone.Tap("Save");
+                    Assert.Contains(i == 0 ? "cell: bob" : "alert: Account Already Added", screen);
+                }
+                phone.Answer("OK");
+                phone.Tap("Cancel");
+                Assert.Contains("sheet: Switch Account? [Switch to bob]", phone.Tap("bob"));
+                var after = phone.Answer("Switch to bob");
+                Assert.Contains("(StorytellingTab) ===", after);
+                Assert.Contains("button: bobbuilds", after);
+                phone.Tap("More");
+                phone.Tap("Settings");
+                phone.Tap("Switch Account");
+                phone.LongPress("alice");
+                Assert.DoesNotContain("cell: alice", phone.Answer("Continue"));
+            }
+        }
+
+        [Fact]
+        public void DeveloperPanelShowsTheDispatchLog()
+        {
+            using (var phone = Phone.Start())
+            {
+                for (int i = 0; i < 7; i++) phone.Tap("login_logo.png");
+                phone.Answer("Yes");
+                phone.Type(1, "bob");
+                phone.Type(2, "builder22");
+                phone.Tap("Sign In");
+                phone.Tap("More");
+                phone.Tap("Developer");
+                var screen = phone.Tap("View Dispatch Log");
+                Assert.Contains("(DispatchViewer) ===", screen);
+                Assert.Contains("INFO: [Called by BeldaTra.Core.API] New API Instance Created.", screen);
+            }
+        }
+    }
+}
