@@ -74,6 +74,8 @@ namespace BeldaTra.Pages
 		/// </summary>
 		protected override void CreateInterface ()
 		{
+			// Built again on every appearance, so it starts from an empty layout.
+			layout = new RelativeLayout ();
 			View lastView = null;
 
 			if (ActiveAddons.Count > 0) {

@@ -44,6 +44,8 @@ namespace BeldaTra.Pages
 
 		protected override void CreateInterface ()
 		{
+			// Built from the constructor and again on appearing, so it starts from an empty layout.
+			layout = new RelativeLayout ();
 			View prevView = null;
 
 			// One block per image name: a thumbnail on the right, the name on the left, a Change

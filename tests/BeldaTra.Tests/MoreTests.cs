@@ -91,21 +91,45 @@ namespace BeldaTra.Tests
         }
     
         [Fact]
-        public void HubSettingsSavedFromTheNotificationPage()
+        public void HubSettingsAddOnsAndImagesSavedFromTheNotificationPage()
         {
-            using (var phone = SignIn())
+            var server = BeldaTra.Server.ServerHost.Start("http://127.0.0.1:0");
+            try
             {
-                // As NotificationDeeplink does for type 5: the hub tab, then its settings page as a modal.
-                ((MoreTab)App.MasterTab.SelectTab(2)).ForceOpenHubsite().OpenSettingsPage();
-                var screen = phone.Wait(1);
-                Assert.Contains("(HubSettingsPage) ===", screen);
-                Assert.Contains("Curiouser and curiouser cakes", screen);
-                phone.Type(3, "Cakes for every tea party");
-                Assert.Contains("alert: Save Changes?", phone.Tap("Close"));
-                phone.Answer("Yes");
-                phone.Answer("OK");
-                Assert.Contains("Cakes for every tea party", phone.Go(HubPage));
+                using (var phone = SignIn(serverUrl: server.Urls.First()))
+                {
+                    // As NotificationDeeplink does for type 5: the hub tab, then its settings page as a modal.
+                    ((MoreTab)App.MasterTab.SelectTab(2)).ForceOpenHubsite().OpenSettingsPage();
+                    Assert.Contains("editor 3: Curiouser and curiouser cakes", phone.Wait(1));
+                    phone.Tap("Manage Add-Ons");
+                    Assert.Contains("sheet: Which type of Add-On do you want to create? [Menu] [Coupon]", phone.Tap("Create an Add-On"));
+                    Assert.Contains("label: Menu", phone.Answer("Menu"));
+                    Assert.Contains("alert: Remove Add-On? | Would you like to remove the Reviews add-on?", phone.Tap("Remove"));
+                    Assert.Contains("You are currently using 1 of your total 2 Add-Ons.", phone.Answer("Yes"));
+                    phone.Tap("Edit");
+                    phone.Type(1, "https://alicesbakery.example/menu");
+                    phone.Tap("Close");
+                    phone.Answer("Yes");
+                    phone.Back();
+                    phone.Tap("Manage Images");
+                    phone.Tap("Change");
+                    phone.Answer("From Library");
+                    phone.Pick(Image());
+                    phone.Back();
+                    phone.Type(3, "Cakes for every tea party");
+                    Assert.Contains("alert: Save Changes?", phone.Tap("Close"));
+                    Assert.DoesNotContain("(HubSettingsPage)", phone.Answer("Save Changes"));
+                    var store = (BeldaTra.Server.Store)server.Services.GetService(typeof(BeldaTra.Server.Store));
+                    var site = store.FindUser("alice")["site"];
+                    Assert.Equal("Cakes for every tea party", (string)site["byline"]);
+                    Assert.StartsWith("https://api.service.example/uploads/", (string)site["big_image"]);
+                    var addons = site["addons"].ToDictionary(x => (string)x["addon-name"]);
+                    Assert.False((bool)addons["Reviews"]["addon-state"]);
+                    Assert.True((bool)addons["Menu"]["addon-state"]);
+                    Assert.Equal("https://alicesbakery.example/menu", (string)addons["Menu"]["editable"][0]["default_value"]);
+                }
             }
+            finally { server.StopAsync().Wait(); }
         }
 
         [Fact]
