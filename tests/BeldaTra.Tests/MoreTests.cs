@@ -20,9 +20,17 @@ namespace BeldaTra.Tests
             var phone = Phone.Start(serverUrl: serverUrl);
             phone.Type(1, user);
             phone.Type(2, password);
-            Assert.Contains("(StorytellingTab) ===", phone.Tap("Sign In"));
+            Assert.Contains("(StorytellingTab) ===", Until(phone, phone.Tap("Sign In"), "(StorytellingTab) ==="));
             phone.Tap("More");
             return phone;
+        }
+
+        /// <summary>The screen once it shows text: bcrypt hashing before a sign-in check keeps the
+        /// phone busy off the UI thread for a while on a slow machine.</summary>
+        static string Until(Phone phone, string screen, string text)
+        {
+            for (int i = 0; i < 30 && !screen.Contains(text); i++) screen = phone.Wait(0.5);
+            return screen;
         }
 
         static string Image()
@@ -247,13 +255,13 @@ namespace BeldaTra.Tests
                     phone.Tap("Add Likeable Hub Account");
                     phone.Type(1, "bob");
                     phone.Type(2, "builder22");
-                    var screen = phone.Tap("Save");
-                    Assert.Contains(i == 0 ? "cell: bob" : "alert: Account Already Added", screen);
+                    var expected = i == 0 ? "cell: bob" : "alert: Account Already Added";
+                    Assert.Contains(expected, Until(phone, phone.Tap("Save"), expected));
                 }
                 phone.Answer("OK");
                 phone.Tap("Cancel");
                 Assert.Contains("sheet: Switch Account? [Switch to bob]", phone.Tap("bob"));
-                var after = phone.Answer("Switch to bob");
+                var after = Until(phone, phone.Answer("Switch to bob"), "button: bobbuilds");
                 Assert.Contains("(StorytellingTab) ===", after);
                 Assert.Contains("button: bobbuilds", after);
                 phone.Tap("More");
@@ -273,7 +281,7 @@ namespace BeldaTra.Tests
                 phone.Answer("Yes");
                 phone.Type(1, "bob");
                 phone.Type(2, "builder22");
-                phone.Tap("Sign In");
+                Until(phone, phone.Tap("Sign In"), "(StorytellingTab) ===");
                 phone.Tap("More");
                 phone.Tap("Developer");
                 var screen = phone.Tap("View Dispatch Log");
