@@ -29,6 +29,7 @@ namespace Android.Views
         public LayerType LayerType { get; private set; }
         public Android.Graphics.Drawables.Drawable Background { get; private set; }
         public bool HasOnClickListeners => clickListener != null;
+        public float Alpha { get; set; } = 1f;
 
         public void SetOnClickListener(IOnClickListener listener) { clickListener = listener; if (listener != null) Clickable = true; }
         public void SetOnLongClickListener(IOnLongClickListener listener) { longClickListener = listener; if (listener != null) LongClickable = true; }
@@ -153,6 +154,8 @@ namespace Android.Views
 
         public ViewGroup(Context context) : base(context) { }
         public void AddView(View child) { if (!children.Contains(child)) children.Add(child); }
+        public int ChildCount => children.Count;
+        public View GetChildAt(int index) => children[index];
         public void RemoveView(View child) { children.Remove(child); }
     }
 
@@ -251,6 +254,11 @@ namespace Android.Widget
         public override bool PerformClick() { Checked = !Checked; base.PerformClick(); return true; }
     }
 
+    public class Switch : CompoundButton
+    {
+        public Switch(Context context) : base(context) { }
+    }
+
     public class LinearLayout : ViewGroup
     {
         public LinearLayout(Context context) : base(context) { }
@@ -307,7 +315,35 @@ namespace Android.Webkit
         public bool CanGoBack() => index > 0;
         public bool CanGoForward() => index < history.Count - 1;
 
-        public void LoadUrl(string url)
+        /// <summary>Loads the page; the server's redirects are followed, as a browser does, and
+        /// the page's address is where they end.</summary>
+        public void LoadUrl(string url) => Add(FollowRedirects(url));
+
+        static string FollowRedirects(string url)
+        {
+            for (int hops = 0; hops < 10 && url != null && (url.StartsWith("http://", StringComparison.OrdinalIgnoreCase) || url.StartsWith("https://", StringComparison.OrdinalIgnoreCase)); hops++)
+            {
+                System.Net.HttpWebResponse response = null;
+                try
+                {
+                    var request = (System.Net.HttpWebRequest)System.Net.WebRequest.Create(url);
+                    request.AllowAutoRedirect = false;
+                    request.Timeout = 10000;
+                    response = (System.Net.HttpWebResponse)request.GetResponse();
+                }
+                catch (System.Net.WebException e) { response = e.Response as System.Net.HttpWebResponse; }
+                catch (Exception) { }
+                using (response)
+                {
+                    var location = response?.Headers["Location"];
+                    if (response == null || (int)response.StatusCode / 100 != 3 || string.IsNullOrEmpty(location)) return url;
+                    url = new Uri(new Uri(url), location).ToString();
+                }
+            }
+            return url;
+        }
+
+        void Add(string url)
         {
             if (index >= 0 && history[index] == url) return;
             history.RemoveRange(index + 1, history.Count - index - 1);
@@ -316,7 +352,7 @@ namespace Android.Webkit
         }
 
         public void LoadDataWithBaseURL(string baseUrl, string data, string mimeType, string encoding, string historyUrl) =>
-            LoadUrl(baseUrl ?? historyUrl ?? "about:blank");
+            Add(baseUrl ?? historyUrl ?? "about:blank");
 
         public void GoBack() { if (CanGoBack()) index--; }
         public void GoForward() { if (CanGoForward()) index++; }
