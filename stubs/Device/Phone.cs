@@ -96,7 +96,7 @@ namespace BeldaTra.Device
         });
 
         /// <summary>Sets input N: an entry's, editor's or search bar's text, a date picker's date
-        /// (yyyy-MM-dd), a time picker's time (HH:mm), a picker's item (its text).</summary>
+        /// (yyyy-MM-dd), a time picker's time (HH:mm).</summary>
         public string Type(int n, string text) => Act(() =>
         {
             var input = shown.Inputs.ElementAtOrDefault(n - 1);
@@ -115,11 +115,6 @@ namespace BeldaTra.Device
                 case TimePicker picker:
                     if (!TimeSpan.TryParseExact(text, new[] { @"hh\:mm", @"h\:mm" }, CultureInfo.InvariantCulture, out var time)) return "a time is HH:mm";
                     DeviceHost.Post(() => { Focus(picker); picker.Time = time; Unfocus(picker); });
-                    return null;
-                case Picker picker:
-                    var item = picker.Items.IndexOf(text);
-                    if (item < 0) return "no item \"" + text + "\" in picker " + n;
-                    DeviceHost.Post(() => { Focus(picker); picker.SelectedIndex = item; Unfocus(picker); });
                     return null;
                 default:
                     return "no input " + n;

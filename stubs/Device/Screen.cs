@@ -160,8 +160,15 @@ namespace BeldaTra.Device
                     Input(time, "time", ": " + time.Time.ToString(@"hh\:mm", CultureInfo.InvariantCulture));
                     return;
                 case Picker picker:
-                    Input(picker, "picker", Quoted(picker.Title) + ": " + (picker.SelectedIndex >= 0 ? OneLine(picker.Items[picker.SelectedIndex]) : "")
+                    // Not a numbered input (DESIGN.md numbers entries, editors, search bars, date and
+                    // time pickers): its items are tapped, as in the list the phone shows for it.
+                    Line("picker " + Quoted(picker.Title) + ": " + (picker.SelectedIndex >= 0 ? OneLine(picker.Items[picker.SelectedIndex]) : "")
                         + string.Concat(picker.Items.Select(item => " [" + OneLine(item) + "]")));
+                    for (int i = 0; i < picker.Items.Count; i++)
+                    {
+                        int index = i;
+                        Touch(picker.Items[i], () => picker.SelectedIndex = index, Native(picker));
+                    }
                     return;
                 case Switch toggle:
                     var caption = LabelBefore(toggle);

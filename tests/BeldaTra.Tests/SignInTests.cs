@@ -129,11 +129,11 @@ namespace BeldaTra.Tests
             {
                 Facebook(phone, "carol", "button: No, not yet.");
                 var screen = Expect(phone, phone.Tap("No, not yet."), "label: Account Created");
-                Assert.Contains("picker 1 \"Select One\":  [Restaurant or café] [Retail shop] [Services] [Other]", screen);
+                Assert.Contains("picker \"Select One\":  [Restaurant or café] [Retail shop] [Services] [Other]", screen);
 
-                screen = phone.Type(1, "Other");
-                Assert.Contains("entry 2 \"Please tell us more\":", screen);
-                phone.Type(2, "Bakery van");
+                screen = phone.Tap("Other");
+                Assert.Contains("entry 1 \"Please tell us more\":", screen);
+                phone.Type(1, "Bakery van");
                 Assert.Contains("switch: Do you already post on social media? on", phone.Tap("Do you already post on social media?"));
 
                 screen = Expect(phone, phone.Tap("Next"), "=== Welcome to Likeable Hub (NewUserWizardPage) ===");
@@ -167,7 +167,7 @@ namespace BeldaTra.Tests
                 phone.Type(1, "dora@explorer.example");
                 screen = Expect(phone, phone.Tap("Submit"), "label: Account Created");
                 Assert.DoesNotContain("dialog: Loading", screen);
-                phone.Type(1, "Retail shop");
+                phone.Tap("Retail shop");
                 Expect(phone, phone.Tap("Next"), "=== Welcome to Likeable Hub (NewUserWizardPage) ===");
             }
         }
