@@ -162,7 +162,7 @@ namespace BeldaTra.Device
                 case Picker picker:
                     // Not a numbered input (DESIGN.md numbers entries, editors, search bars, date and
                     // time pickers): its items are tapped, as in the list the phone shows for it.
-                    Line("picker " + Quoted(picker.Title) + ": " + (picker.SelectedIndex >= 0 ? OneLine(picker.Items[picker.SelectedIndex]) : "")
+                    Line("picker" + Quoted(picker.Title) + ": " + (picker.SelectedIndex >= 0 ? OneLine(picker.Items[picker.SelectedIndex]) : "")
                         + string.Concat(picker.Items.Select(item => " [" + OneLine(item) + "]")));
                     for (int i = 0; i < picker.Items.Count; i++)
                     {
