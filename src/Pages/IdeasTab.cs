@@ -100,22 +100,6 @@ namespace BeldaTra.Pages
 				TabManager.Title = "Ideas";
 			} 
 
-			// OnDisappearing unsubscribed these; the views kept from before need them again.
-			if (segmentControl != null) {
-				segmentControl.SelectedSegmentChanged -= SegmentSelected;
-				segmentControl.SelectedSegmentChanged += SegmentSelected;
-			}
-			if (locationServices != null) {
-				locationServices.LocationDidUpdate -= LocationServices_LocationDidUpdate;
-				locationServices.LocationDidUpdate += LocationServices_LocationDidUpdate;
-			}
-			if (api != null) {
-				api.LoadedNewsFeed -= LoadedNewsItems;
-				api.LoadedNewsFeed += LoadedNewsItems;
-				api.LoadedIdeasFeed -= IdeasFeedLoaded;
-				api.LoadedIdeasFeed += IdeasFeedLoaded;
-			}
-
 			ILocalStorage storage = DependencyService.Get <ILocalStorage> ();
 
 			// The stored value is 0 for News and 1 for Ideas. A missing key reads as 0 here, so a

@@ -72,13 +72,15 @@ namespace BeldaTra.Pages
 		}
 
 		/// <summary>
-		/// Returns the pushed page so the caller can set its URL and refresh it, as the Hub Site
+		/// Returns the pushed page, with its URL set and refreshed as the Hub Site
 		/// cell does.
 		/// </summary>
 		public HubTab ForceOpenHubsite()
 		{
 			HubTab page = new HubTab (tabManager);
 			Navigation.PushAsync (page);
+			page.SetWebPageUrl(DependencyService.Get<ILocalStorage>().GetStringSecure("USERINFO_HUB_URL"));
+			page.RefreshSite();
 			return page;
 		}
 

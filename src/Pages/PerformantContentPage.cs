@@ -14,7 +14,7 @@ namespace BeldaTra.Pages
     public class PerformantContentPage : ContentPage
     {
 		private bool hasCreatedInterface = false;
-		private bool contentFromInterface = false;
+		private bool contentFromConstructor = false;
 
         public PerformantContentPage()
         {
@@ -36,9 +36,8 @@ namespace BeldaTra.Pages
 			{
 				// Subclasses build their content in CreateInterface; because OnDisappearing clears
 				// the flag for such pages, it runs again on every reappearance.
-				var existingContent = Content;
+				contentFromConstructor = Content != null;
 				CreateInterface ();
-				contentFromInterface = Content != existingContent;
 				hasCreatedInterface = true;
 			}
 
@@ -50,9 +49,9 @@ namespace BeldaTra.Pages
 			base.OnDisappearing ();
 
 			this.Cleanup ();
-			// Content that CreateInterface built is released on disappearing so memory is freed,
-			// and built again on the next appearance; Content set in the constructor is kept.
-			if (contentFromInterface)
+			// Content is released on disappearing so memory is freed, and built again on the next
+			// appearance; Content set in the constructor is kept.
+			if (!contentFromConstructor)
 			{
 				Content = null;
 				hasCreatedInterface = false;

@@ -73,7 +73,7 @@ sealed partial class Routes
             var user = new JObject {
                 ["id"] = S.NextId(), ["username"] = name, ["password"] = password, ["email"] = email,
                 ["first_name"] = r.B("first_name") ?? "", ["last_name"] = r.B("last_name") ?? "", ["mobile"] = "",
-                ["subscription_type"] = string.IsNullOrEmpty(r.B("plan")) ? "free" : r.B("plan"),
+                ["subscription_type"] = "free",
                 ["platform"] = r.B("platform"), ["hubsite_url"] = "_MISSING", ["created"] = Now,
                 ["social_accounts"] = new JArray(), ["posts"] = new JArray(), ["subscriptions"] = new JArray(),
                 ["facebook_posts"] = new JArray(), ["linkedin_feed"] = new JArray(), ["listening_queries"] = new JArray(),

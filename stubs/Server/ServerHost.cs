@@ -51,18 +51,16 @@ public static class ServerHost
 public static class Program
 {
     /// <summary>
-    /// dotnet run --project stubs/Server [-- --urls http://127.0.0.1:PORT] [--seed FILE];
+    /// dotnet run --project stubs/Server [-- --urls http://127.0.0.1:PORT];
     /// the port also comes from env PORT (8080 by default).
     /// </summary>
     public static void Main(string[] args)
     {
-        string url = null, seed = null;
-        for (int i = 0; i + 1 < args.Length; i++) {
+        string url = null;
+        for (int i = 0; i + 1 < args.Length; i++)
             if (args[i] == "--urls") url = args[++i];
-            else if (args[i] == "--seed") seed = args[++i];
-        }
         url ??= "http://127.0.0.1:" + (Environment.GetEnvironmentVariable("PORT") ?? "8080");
-        var app = ServerHost.Start(url, seed);
+        var app = ServerHost.Start(url);
         Console.WriteLine("Server listening on " + url);
         app.WaitForShutdown();
     }

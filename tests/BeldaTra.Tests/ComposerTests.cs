@@ -14,9 +14,10 @@ namespace BeldaTra.Tests
     {
         static readonly string Photo = Path.Combine(Path.GetTempPath(), "beldatra-composer-photo.jpg");
 
-        static Phone SignedIn(string user = "alice", string password = "wonderland1", string dataDir = null, string serverUrl = null)
+        static Phone SignedIn(string user = "alice", string password = "wonderland1", string dataDir = null, string serverUrl = null, string plan = null)
         {
             var phone = Phone.Start(dataDir, serverUrl);
+            if (plan != null) phone.Store.FindUser(user)["subscription_type"] = plan;
             phone.Type(1, user);
             phone.Type(2, password);
             var screen = phone.Tap("Sign In");
@@ -35,7 +36,7 @@ namespace BeldaTra.Tests
 
         /// <summary>Taps the submit button and lets the app's submit thread finish: every screen until
         /// its toast or alert shows, then the settled screen.</summary>
-        static string Submit(Phone phone, string button = "TurboPost")
+        static string Submit(Phone phone, string button = "Post")
         {
             var seen = phone.Tap(button);
             for (int i = 0; i < 40 && !Regex.IsMatch(seen, "^(toast|alert): ", RegexOptions.Multiline); i++) seen += phone.Wait(0.5);
@@ -59,7 +60,7 @@ namespace BeldaTra.Tests
                 Assert.Contains("button: Alice's Bakery\nbutton: alicebakes\nbutton: Alice Liddell\n", tabs.Replace("\r", ""));
                 Assert.DoesNotContain("alices-bakery-oxford", tabs);
                 phone.Type(1, "Fresh bread");
-                Assert.Contains("alert: No Social Accounts Selected", phone.Tap("TurboPost"));
+                Assert.Contains("alert: No Social Accounts Selected", phone.Tap("Post"));
                 phone.Answer("OK");
 
                 phone.Swipe("alicebakes", "left");
@@ -73,7 +74,7 @@ namespace BeldaTra.Tests
                 Assert.Contains("editor 1: Fresh bread", screen);
 
                 phone.Swipe("alicebakes", "right");
-                Assert.Contains("alert: No Social Accounts Selected", phone.Tap("TurboPost"));
+                Assert.Contains("alert: No Social Accounts Selected", phone.Tap("Post"));
             }
         }
 
@@ -129,14 +130,14 @@ namespace BeldaTra.Tests
         [Fact]
         public void SubmittedPostIsAmongTheUpcomingPostsAndTheFormIsCleared()
         {
-            using (var phone = SignedIn())
+            using (var phone = SignedIn(plan: "pro"))
             {
                 phone.Swipe("Alice's Bakery", "left");
                 Assert.Contains("alert: Empty Message | Add a story to share with the world.", phone.Tap("TurboPost"));
                 phone.Answer("OK");
 
                 phone.Type(1, "Fresh scones today");
-                var screen = Submit(phone);
+                var screen = Submit(phone, "TurboPost");
                 Assert.Contains("toast: Post Submitted!", screen);
                 Assert.Contains("editor 1:\n", screen.Replace("\r", ""));
                 Assert.NotNull(Row(screen, "Fresh scones today"));

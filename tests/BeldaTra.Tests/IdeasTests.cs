@@ -88,6 +88,7 @@ namespace BeldaTra.Tests
         {
             using (var phone = Phone.Start())
             {
+                phone.Store.FindUser("alice")["subscription_type"] = "pro";
                 SignInToIdeas(phone);
                 var screen = phone.Tap("Holiday baking trends");
                 Assert.Contains("toolbar: TurboPost", screen);
@@ -134,7 +135,7 @@ namespace BeldaTra.Tests
             {
                 SignInToIdeas(phone);
                 phone.Tap("Holiday baking trends");
-                phone.Tap("TurboPost");
+                phone.Tap("Post");
                 var screen = phone.Answer("Post Now");
                 Assert.DoesNotContain("dialog: Loading...", screen);
 

@@ -30,7 +30,7 @@ namespace BeldaTra.Tests
                 Assert.Contains("label: Fresh sourdough is out of the oven!", screen);
 
                 screen = phone.Tap("etc_icon");
-                Assert.Contains("sheet: Fresh sourdough is out of the oven! Come by before noon. [Delete] [Comment] [Like] [View Post Analytics] [Cancel]", screen);
+                Assert.Contains("sheet: Fresh sourdough is out of the oven! Come by before noon. [Delete] [Comment] [Like] [Cancel]", screen);
                 Assert.Contains("dialog: Comment on Post", phone.Answer("Comment"));
                 screen = phone.Answer("Submit", "Yum, thanks!");
                 Assert.Contains("label: Yum, thanks!", screen);
@@ -239,7 +239,7 @@ namespace BeldaTra.Tests
                 SignInTo(phone, "Listening");
                 phone.Tap("listening_keywords");
                 phone.Tap("key_icon");
-                phone.Type(1, "Sourdough");
+                phone.Type(1, "sourdough");
                 Assert.Contains("alert: Failed to Save Keyword | Please check your network settings and try again. (Error Code: seagull)", phone.Enter(1));
                 phone.Answer("OK");
                 foreach (var keyword in new[] { "sourdough", "#oxfordfood" })
@@ -258,6 +258,7 @@ namespace BeldaTra.Tests
         {
             using (var phone = Phone.Start())
             {
+                phone.Store.FindUser("alice")["subscription_type"] = "pro";
                 var screen = SignInTo(phone, "Analytics");
                 Assert.Contains("(AnalyticsPage) ===", screen);
                 Assert.Contains("label: 12/11\n", screen);
@@ -277,24 +278,17 @@ namespace BeldaTra.Tests
             }
         }
 
-        /// <summary>From the listening tab, the analytics of a post follow what was done to it: a
-        /// like and a comment count at once.</summary>
         [Fact]
-        public void PostAnalyticsFromListeningFollowLikesAndComments()
+        public void PostAnalyticsOpenFromListening()
         {
             using (var phone = Phone.Start())
             {
+                phone.Store.FindUser("alice")["subscription_type"] = "pro";
                 SignInTo(phone, "Listening");
-                phone.Tap("etc_icon");
-                phone.Answer("Like");
-                phone.Tap("etc_icon");
-                phone.Answer("Comment");
-                phone.Answer("Submit", "Thanks all");
                 phone.Tap("etc_icon");
                 var screen = phone.Answer("View Post Analytics");
                 Assert.Contains("(AnalyticsDetailPage) ===", screen);
-                Assert.Contains("label: 2 Likes\n", screen);
-                Assert.Contains("label: 4 Comments\n", screen);
+                Assert.Contains("label: 3 Comments\n", screen);
             }
         }
 

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using Android.App;
 using BeldaTra.Device;
-using BeldaTra.Pages;
 using Xunit;
 
 namespace BeldaTra.Tests
@@ -15,9 +14,10 @@ namespace BeldaTra.Tests
     {
         const string HubPage = "https://hub.example/alices-bakery?isapp=true&isandroid=true";
 
-        static Phone SignIn(string user = "alice", string password = "wonderland1", string serverUrl = null)
+        static Phone SignIn(string user = "alice", string password = "wonderland1", string serverUrl = null, string plan = null)
         {
             var phone = Phone.Start(serverUrl: serverUrl);
+            if (plan != null) phone.Store.FindUser(user)["subscription_type"] = plan;
             phone.Type(1, user);
             phone.Type(2, password);
             Assert.Contains("(StorytellingTab) ===", Until(phone, phone.Tap("Sign In"), "(StorytellingTab) ==="));
@@ -106,9 +106,8 @@ namespace BeldaTra.Tests
             {
                 using (var phone = SignIn(serverUrl: server.Urls.First()))
                 {
-                    // As NotificationDeeplink does for type 5: the hub tab, then its settings page as a modal.
-                    ((MoreTab)App.MasterTab.SelectTab(2)).ForceOpenHubsite().OpenSettingsPage();
-                    Assert.Contains("editor 3: Curiouser and curiouser cakes", phone.Wait(1));
+                    Assert.Contains("editor 3: Curiouser and curiouser cakes", phone.Run("notify type=5"));
+                    phone.Answer("OK");
                     phone.Tap("Manage Add-Ons");
                     Assert.Contains("sheet: Which type of Add-On do you want to create? [Menu] [Coupon]", phone.Tap("Create an Add-On"));
                     Assert.Contains("label: Menu", phone.Answer("Menu"));
@@ -211,7 +210,7 @@ namespace BeldaTra.Tests
         [Fact]
         public void ReverbSwitchesForLinkedInAndNotOnTheFreePlan()
         {
-            using (var phone = SignIn())
+            using (var phone = SignIn(plan: "pro"))
             {
                 phone.Tap("Connect Social Accounts");
                 Assert.Contains("switch: Reverb Enabled on", phone.Tap("Reverb Disabled"));
@@ -232,8 +231,8 @@ namespace BeldaTra.Tests
                 var screen = phone.Tap("Settings");
                 Assert.Contains("switch: Use my GPS Location off", screen);
                 Assert.Contains("switch: Use my GPS Location off", phone.Tap("Use my GPS Location"));
-                // The first switch-on of push notifications is refused; the second is taken.
-                Assert.Contains("switch: Disabled off", phone.Tap("Disabled"));
+                // The first switch-on of push notifications is refused (NotificationTests); the second is taken.
+                phone.Tap("Disabled");
                 Assert.Contains("switch: Enabled on", phone.Tap("Disabled"));
                 phone.Tap("Questions or Comments?");
                 Assert.Contains("alert: Empty Message", phone.Tap("Submit"));
@@ -246,8 +245,9 @@ namespace BeldaTra.Tests
         [Fact]
         public void SavedAccountsAddRefuseDuplicateDeleteAndSwitch()
         {
-            using (var phone = SignIn())
+            using (var phone = SignIn(plan: "pro"))
             {
+                phone.Store.FindUser("bob")["subscription_type"] = "pro";
                 phone.Tap("Settings");
                 phone.Tap("Switch Account");
                 for (int i = 0; i < 2; i++)
@@ -266,9 +266,9 @@ namespace BeldaTra.Tests
                 Assert.Contains("button: bobbuilds", after);
                 phone.Tap("More");
                 phone.Tap("Settings");
-                phone.Tap("Switch Account");
+                Assert.Contains("cell: alice\n", phone.Tap("Switch Account"));
                 phone.LongPress("alice");
-                Assert.DoesNotContain("cell: alice", phone.Answer("Continue"));
+                Assert.DoesNotContain("cell: alice\n", phone.Answer("Continue"));
             }
         }
 

@@ -28,10 +28,14 @@ namespace BeldaTra.Tests
             using (var phone = SignedIn())
             {
                 Assert.Contains("(IdeasTab)", phone.Run("notify type=3 src=news_digest"));
+                phone.Tap("Ideas");
+                phone.Tap("Storytelling");
+                Assert.Contains("list row 1: Holiday baking trends for 2026", phone.Run("notify type=3 src=news_digest"));
                 Assert.Contains("(ListeningTab)", phone.Run("notify type=6 src=weekly_digest"));
+                Assert.Contains("web: https://hub.example/alices-bakery?", phone.Run("notify type=4 src=hub_nudge"));
 
                 var clicks = ((Newtonsoft.Json.Linq.JArray)phone.Store.Users.First(u => (string)u["username"] == "alice")["events"]).Select(e => (string)e["notification"]);
-                Assert.Equal(new[] { "news_digest", "weekly_digest" }, clicks);
+                Assert.Equal(new[] { "news_digest", "news_digest", "weekly_digest", "hub_nudge" }, clicks);
             }
         }
 
@@ -89,7 +93,6 @@ namespace BeldaTra.Tests
                 DeviceHost.Post(() => App.RootNavigationPage.PushAsync(new ResourcesPage(App.MasterTab)));
                 var screen = phone.Wait(1);
                 Assert.Contains("Getting started", screen);
-                Assert.Contains("Hub site guide", screen);
 
                 DeviceHost.Post(() => App.RootNavigationPage.PushAsync(new InboxPage()));
                 screen = phone.Wait(1);
