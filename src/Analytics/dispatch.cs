@@ -8,8 +8,7 @@ using BeldaTra.Interfaces;
 namespace BeldaTra.Analytics
 {
 	/// <summary>
-	/// Holds the on-disk diagnostic log; every write reads the whole file and rewrites it with one
-	/// more line appended, so cost grows with log size.
+	/// Holds the on-disk diagnostic log; every write appends one line to it.
 	/// </summary>
 	public class Dispatch
 	{
@@ -113,8 +112,6 @@ namespace BeldaTra.Analytics
 
 			try
 			{
-				// Appended, not read and written back, so messages logged at the same time from other
-				// threads are not lost.
 				File.AppendAllText(LogPath, "\n" + message);
 			} catch {
 
@@ -134,8 +131,6 @@ namespace BeldaTra.Analytics
 
 			try
 			{
-				// Appended, not read and written back, so messages logged at the same time from other
-				// threads are not lost.
 				File.AppendAllText(LogPath, "\n" + message);
 			} catch {
 

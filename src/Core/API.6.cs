@@ -499,7 +499,15 @@ namespace BeldaTra.Core
 					}
 
 					var localStorage = DependencyService.Get<ILocalStorage>();
-					var legacyUser = new UserData { Username = username, Password = loginResult["password"].ToString(), Email = loginResult["email"].ToString(), FirstName = loginResult["first_name"].ToString(), LastName = loginResult["last_name"].ToString(), Id = loginResult["id"].ToString(), MobileNumber = loginResult["mobile"].ToString() };
+					var legacyUser = new UserData {
+						Username = username,
+						Password = loginResult["password"].ToString(),
+						Email = loginResult["email"].ToString(),
+						FirstName = loginResult["first_name"].ToString(),
+						LastName = loginResult["last_name"].ToString(),
+						Id = loginResult["id"].ToString(),
+						MobileNumber = loginResult["mobile"].ToString()
+					};
 					LegacyUser.SetLegacyUser(legacyUser, loginResult.ToString(), socialAccountsJson.ToString());
 					localStorage.SaveString(socialAccountsJson.ToString(), "USER_SOCIAL_ACCOUNTS");
 					if(String.IsNullOrEmpty(loginTokenPass))

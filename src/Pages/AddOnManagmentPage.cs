@@ -20,15 +20,10 @@ namespace BeldaTra.Pages
 	
 		}
 		/// <summary>
-		/// A fresh RelativeLayout is needed because CreateInterface only adds children; reusing the
-		/// old layout would stack a second copy of every view. The parent page is refreshed too,
-		/// since it shows the same add-ons.
+		/// The parent page is refreshed too, since it shows the same add-ons.
 		/// </summary>
 		public void SetAddonData(List<HubAddon> a){
 		
-			layout = new RelativeLayout ();
-
-			layout.ForceLayout ();
 			ActiveAddons = a;
 			CreateInterface ();
 			parentView.UpdateUI ();

@@ -34,8 +34,7 @@ namespace BeldaTra.Android.Dependencies
 
         public CustomAlertView_Android()
         {
-            // The activity reaches this object through staticThis; PresentTextEntry sets it again,
-            // since it is cleared after each answer and the service is one shared instance.
+            // The activity reaches this object through staticThis.
             staticThis = this;
         }
 
