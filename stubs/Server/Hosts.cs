@@ -6,7 +6,7 @@ using Newtonsoft.Json.Linq;
 
 namespace BeldaTra.Server;
 
-// The other hosts the app's pages open: the social-account connect host and the hub site, the prospective-customer page, the Facebook login dialog, the news
+// The other hosts the app's pages open: the social-account connect host and the hub site, Facebook's pages, the news
 // article pages that articles.json links to, and the link shortener (Misc/FeedItem.cs).
 sealed partial class Routes
 {
@@ -95,23 +95,8 @@ sealed partial class Routes
             return Html(Str(site["title"]), body);
         });
 
-        // SignupPage.cs: http://redirect.example/new_customer_info?os=android
-        var redirect = app.MapGroup("").RequireHost("redirect.example");
-        On(redirect, "GET", "/new_customer_info", false, r =>
-            Html("Become a customer", "<p>Brightway Media helps local businesses tell their story on Facebook, Twitter and LinkedIn.</p>" +
-                "<p>Call 555-0100 or write to hello@brightway.example and we will set up your account.</p>"));
-        On(redirect, "GET", "/{**path}", false, r => Html("Brightway Media", "<p>Nothing here.</p>", 404));
-
-        // The Facebook login dialog (FacebookAuthenticator_Android.cs): one link per Facebook
-        // identity in the store, to redirect_uri#access_token=fbtoken-<identity>, and a cancel link.
-        var facebook = app.MapGroup("").RequireHost("m.facebook.com", "www.facebook.com");
-        On(facebook, "GET", "/dialog/oauth", false, r => {
-            var back = r.Q("redirect_uri") ?? "http://www.facebook.com/connect/login_success.html";
-            var links = string.Concat(((JArray)S.Root["facebook_identities"]).OfType<JObject>().Select(i =>
-                "<p><a href=\"" + Enc(back + "#access_token=fbtoken-" + Str(i["identity"]) + "&expires_in=5183999") + "\">Continue as " + Enc(Str(i["name"])) + "</a></p>"));
-            return Html("Log in to Facebook", links + "<p><a href=\"" + Enc(back + "?error=access_denied&error_reason=user_denied") + "\">Cancel</a></p>");
-        });
-        On(facebook, "GET", "/connect/login_success.html", false, r => Html("Success", "<p>You are logged in.</p>"));
+        // Facebook's pages that account and post links open.
+        var facebook = app.MapGroup("").RequireHost("www.facebook.com");
         On(facebook, "GET", "/{**path}", false, r => Html("Facebook", "<p>" + Enc(r.Http.Request.Path) + "</p>"));
 
         // The pages of articles.json's link_url.

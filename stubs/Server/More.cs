@@ -6,12 +6,11 @@ namespace BeldaTra.Server;
 
 // The more tab: hub site settings (API.2.cs / API.cs SetHubsiteData, SetHubsiteImage,
 // GetHubSiteData), social accounts (API.3.cs RemoveSocialAccount, API.2.cs SetReverb,
-// API_Ideas.cs SetSocialAccountSelected, API.5.cs SetNonPostingAccountURL), resources and the
+// API_Ideas.cs SetSocialAccountSelected), resources and the
 // referral inbox (API.cs).
 sealed partial class Routes
 {
     static readonly string[] SiteTextFields = { "title", "byline", "about", "hours", "address", "phone", "website", "big_image", "small_image", "background_image" };
-    static readonly string[] NonPostingPlatforms = { "Yelp", "Google", "Instagram", "Pinterest" };
 
     void MapMore(IEndpointRouteBuilder g)
     {
@@ -83,28 +82,6 @@ sealed partial class Routes
             if (account == null) return Fail("No such social account");
             if (r.Obj["reverb_enabled"] == null) return Fail("Nothing to change");
             account["reverb"] = r.B("reverb_enabled") is "1" or "True" or "true";
-            return Ok();
-        });
-
-        // Body [{platform, platform_id, link}] for Yelp, Google, Instagram and Pinterest pages.
-        On(g, "POST", "/set_non_posting_social_accounts", true, r => {
-            if (r.Body is not JArray items || items.Count == 0) return Fail("Expected a list of accounts");
-            var accounts = (JArray)r.User["social_accounts"];
-            foreach (var item in items.OfType<JObject>()) {
-                var platform = Str(item["platform"]);
-                if (!NonPostingPlatforms.Contains(platform)) return Fail("Unknown platform " + platform);
-                if (string.IsNullOrEmpty(Str(item["platform_id"]))) return Fail("Missing page name");
-                var account = accounts.OfType<JObject>().FirstOrDefault(a => Str(a["platform"]) == platform);
-                if (account == null) accounts.Add(account = new JObject {
-                    ["brand_id"] = accounts.Select(a => Str(a["brand_id"])).FirstOrDefault() ?? Str(r.User["id"]),
-                    ["platform"] = platform, ["token"] = "", ["secret"] = "", ["valid"] = true, ["selected"] = 1,
-                    ["reverb"] = false, ["avatar_url"] = "",
-                });
-                account["username"] = item["platform_id"];
-                account["platform_id"] = item["platform_id"];
-                account["link"] = item["link"];
-                account["last_authed"] = Now;
-            }
             return Ok();
         });
 

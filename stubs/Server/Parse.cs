@@ -27,15 +27,8 @@ sealed partial class Routes
         });
 
         On(g, "GET", "/1/login", false, r => ParseLogin(r.Q("username"), r.Q("password")));
-        On(g, "POST", "/1/login", false, r => ParseLogin(r.B("username"), r.B("password")));
-
-        On(g, "GET", "/1/users/me", false, r => {
-            var u = SessionUser(r);
-            return u == null ? ParseError(400, 209, "invalid session token") : WithSession(u);
-        });
 
         On(g, "GET", "/1/users", false, r => ParseQuery("_User", r));
-        On(g, "GET", "/1/users/{id}", false, r => ParseGet("_User", r));
         On(g, "PUT", "/1/users/{id}", false, r => {
             var u = ParseObjs("_User").FirstOrDefault(x => Str(x["objectId"]) == RouteId(r));
             if (u == null) return ParseError(404, 101, "Object not found.");
@@ -47,13 +40,8 @@ sealed partial class Routes
             u["updatedAt"] = ParseNow();
             return new JObject { ["updatedAt"] = u["updatedAt"] };
         });
-        On(g, "DELETE", "/1/users/{id}", false, r => ParseDelete("_User", r));
 
-        On(g, "GET", "/1/classes/{cls}", false, r => ParseQuery(RouteClass(r), r));
         On(g, "POST", "/1/classes/{cls}", false, r => ParseCreate(RouteClass(r), r));
-        On(g, "GET", "/1/classes/{cls}/{id}", false, r => ParseGet(RouteClass(r), r));
-        On(g, "PUT", "/1/classes/{cls}/{id}", false, r => ParseUpdate(RouteClass(r), r));
-        On(g, "DELETE", "/1/classes/{cls}/{id}", false, r => ParseDelete(RouteClass(r), r));
 
         // An installation with a known installationId is updated rather than added again.
         On(g, "POST", "/1/installations", false, r => {
@@ -63,8 +51,6 @@ sealed partial class Routes
             existing["updatedAt"] = ParseNow();
             return new JObject { ["objectId"] = existing["objectId"], ["createdAt"] = existing["createdAt"], ["updatedAt"] = existing["updatedAt"] };
         });
-        On(g, "GET", "/1/installations", false, r => ParseQuery("_Installation", r));
-        On(g, "GET", "/1/installations/{id}", false, r => ParseGet("_Installation", r));
         On(g, "PUT", "/1/installations/{id}", false, r => ParseUpdate("_Installation", r));
 
         // A push goes to the installations named by "where" (installationId) that have not turned
@@ -81,8 +67,6 @@ sealed partial class Routes
             S.Files["parse/" + name] = (r.Http.Request.ContentType ?? "application/octet-stream", r.Raw);
             return Json(new JObject { ["name"] = name, ["url"] = "https://" + r.Host + "/1/files/" + name }, 201);
         });
-        On(g, "GET", "/1/files/{name}", false, r =>
-            S.Files.TryGetValue("parse/" + r.Http.Request.RouteValues["name"], out var f) ? Results.Bytes(f.Data, f.Type) : ParseError(404, 101, "File not found."));
     }
 
     object ParseLogin(string name, string password)
@@ -120,12 +104,6 @@ sealed partial class Routes
         return Json(new JObject { ["objectId"] = created["objectId"], ["createdAt"] = created["createdAt"] }, 201);
     }
 
-    object ParseGet(string cls, Req r)
-    {
-        var o = ParseObjs(cls).FirstOrDefault(x => Str(x["objectId"]) == RouteId(r));
-        return o == null ? ParseError(404, 101, "Object not found.") : Store.Clean(o);
-    }
-
     object ParseUpdate(string cls, Req r)
     {
         var o = ParseObjs(cls).FirstOrDefault(x => Str(x["objectId"]) == RouteId(r));
@@ -135,15 +113,7 @@ sealed partial class Routes
         return new JObject { ["updatedAt"] = o["updatedAt"] };
     }
 
-    object ParseDelete(string cls, Req r)
-    {
-        var o = ParseObjs(cls).FirstOrDefault(x => Str(x["objectId"]) == RouteId(r));
-        if (o == null) return ParseError(404, 101, "Object not found.");
-        o.Remove();
-        return new JObject();
-    }
-
-    /// <summary>where (JSON: equality, $exists, $ne, $in, $nin, $gt, $gte, $lt, $lte, $or), order, skip, limit (100), count.</summary>
+    /// <summary>where (JSON: equality, $exists), limit (100).</summary>
     object ParseQuery(string cls, Req r)
     {
         JObject where = null;
@@ -151,37 +121,19 @@ sealed partial class Routes
             try { where = Store.ParseJson(r.Q("where")) as JObject; } catch { return ParseError(400, 107, "invalid JSON"); }
         }
         var list = ParseObjs(cls).Where(o => where == null || ParseMatch(o, where)).ToList();
-        foreach (var key in (r.Q("order") ?? "").Split(',', StringSplitOptions.RemoveEmptyEntries).Reverse()) {
-            var k = key.TrimStart('-');
-            list = key.StartsWith("-") ? list.OrderByDescending(o => o[k], ParseComparer.Instance).ToList() : list.OrderBy(o => o[k], ParseComparer.Instance).ToList();
-        }
-        int skip = int.TryParse(r.Q("skip"), out var s) ? s : 0;
         int limit = int.TryParse(r.Q("limit"), out var l) ? l : 100;
-        var result = new JObject { ["results"] = new JArray(list.Skip(skip).Take(limit).Select(o => Store.Clean(o))) };
-        if (r.Q("count") == "1") result["count"] = list.Count;
+        var result = new JObject { ["results"] = new JArray(list.Take(limit).Select(o => Store.Clean(o))) };
         return result;
     }
 
     static bool ParseMatch(JObject o, JObject where)
     {
         foreach (var p in where.Properties()) {
-            if (p.Name == "$or") {
-                if (!p.Value.OfType<JObject>().Any(w => ParseMatch(o, w))) return false;
-                continue;
-            }
             var v = o[p.Name];
             if (p.Value is JObject cond && cond.Properties().Any(c => c.Name.StartsWith("$"))) {
                 foreach (var c in cond.Properties()) {
-                    int cmp = ParseComparer.Instance.Compare(v, c.Value);
                     bool ok = c.Name switch {
                         "$exists" => (v != null && v.Type != JTokenType.Null) == c.Value.Value<bool>(),
-                        "$ne" => !ParseEq(v, c.Value),
-                        "$in" => c.Value.Any(x => ParseEq(v, x)),
-                        "$nin" => !c.Value.Any(x => ParseEq(v, x)),
-                        "$gt" => v != null && cmp > 0,
-                        "$gte" => v != null && cmp >= 0,
-                        "$lt" => v != null && cmp < 0,
-                        "$lte" => v != null && cmp <= 0,
                         _ => true,
                     };
                     if (!ok) return false;
@@ -199,20 +151,7 @@ sealed partial class Routes
         return JToken.DeepEquals(a, b) || (a is JValue && b is JValue && Str(a) == Str(b));
     }
 
-    sealed class ParseComparer : IComparer<JToken>
-    {
-        public static readonly ParseComparer Instance = new();
-        public int Compare(JToken a, JToken b)
-        {
-            static JToken Unwrap(JToken t) => t is JObject o && Str(o["__type"]) == "Date" ? o["iso"] : t;
-            a = Unwrap(a); b = Unwrap(b);
-            if (a is JValue { Type: JTokenType.Integer or JTokenType.Float } && b is JValue { Type: JTokenType.Integer or JTokenType.Float })
-                return a.Value<double>().CompareTo(b.Value<double>());
-            return string.CompareOrdinal(Str(a), Str(b));
-        }
-    }
-
-    /// <summary>Sets fields, honouring {"__op": Delete | Increment | Add | AddUnique | Remove}; a user's password is kept as a bcrypt hash.</summary>
+    /// <summary>Sets fields, honouring {"__op": Delete}; a user's password is kept as a bcrypt hash.</summary>
     static IResult ApplyParseOps(JObject target, JObject body, bool isUser)
     {
         foreach (var p in body.Properties()) {
@@ -226,13 +165,6 @@ sealed partial class Routes
             if (p.Value is JObject op && Str(op["__op"]) is string kind) {
                 switch (kind) {
                     case "Delete": target.Remove(p.Name); break;
-                    case "Increment":
-                        var sum = (target.Value<double?>(p.Name) ?? 0) + op.Value<double>("amount");
-                        target[p.Name] = sum == Math.Floor(sum) ? new JValue((long)sum) : new JValue(sum);
-                        break;
-                    case "Add": foreach (var x in op["objects"] ?? new JArray()) Store.Arr(target, p.Name).Add(x.DeepClone()); break;
-                    case "AddUnique": foreach (var x in op["objects"] ?? new JArray()) if (!Store.Arr(target, p.Name).Any(y => JToken.DeepEquals(x, y))) Store.Arr(target, p.Name).Add(x.DeepClone()); break;
-                    case "Remove": foreach (var x in op["objects"] ?? new JArray()) foreach (var y in Store.Arr(target, p.Name).Where(y => JToken.DeepEquals(x, y)).ToList()) y.Remove(); break;
                     default: return ParseError(400, 111, "unknown operation " + kind);
                 }
                 continue;
