@@ -336,20 +336,13 @@ namespace Android.App
         static readonly List<object> overlays = new List<object>();
 
         /// <summary>Everything open over the app, oldest first: Android dialogs (Dialog, AlertDialog,
-        /// ProgressDialog) and Forms alerts (AlertArguments), action sheets (ActionSheetArguments) and
-        /// prompts (PromptArguments). The last one is on top; Describe prints one, Answer answers the top.</summary>
+        /// ProgressDialog), Forms alerts (AlertArguments) and action sheets (ActionSheetArguments).
+        /// The last one is on top; Describe prints one, Answer answers the top.</summary>
         public static IReadOnlyList<object> Overlays { get { lock (gate) return overlays.ToList(); } }
         public static object TopOverlay { get { lock (gate) return overlays.LastOrDefault(); } }
 
         /// <summary>Android dialogs that are showing, oldest first.</summary>
         public static IReadOnlyList<Dialog> Dialogs { get { lock (gate) return overlays.OfType<Dialog>().ToList(); } }
-        public static Dialog TopDialog { get { lock (gate) return overlays.OfType<Dialog>().LastOrDefault(); } }
-        /// <summary>Forms alerts (Page.DisplayAlert) waiting for an answer, oldest first.</summary>
-        public static IReadOnlyList<AlertArguments> Alerts { get { lock (gate) return overlays.OfType<AlertArguments>().ToList(); } }
-        /// <summary>Forms action sheets (Page.DisplayActionSheet) waiting for an answer, oldest first.</summary>
-        public static IReadOnlyList<ActionSheetArguments> ActionSheets { get { lock (gate) return overlays.OfType<ActionSheetArguments>().ToList(); } }
-        /// <summary>Forms prompts (Page.DisplayPromptAsync) waiting for an answer, oldest first.</summary>
-        public static IReadOnlyList<PromptArguments> Prompts { get { lock (gate) return overlays.OfType<PromptArguments>().ToList(); } }
 
         /// <summary>Toast texts shown so far (the device prints and clears them).</summary>
         public static readonly List<string> Toasts = new List<string>();
@@ -360,8 +353,7 @@ namespace Android.App
 
         /// <summary>One line for an overlay (line breaks in texts become spaces):
         /// "dialog: Title | Message [Positive] [Neutral] [Negative] text: ..." (text when it holds a text field),
-        /// "alert: Title | Message [Accept] [Cancel]", "sheet: Title [Destruction] [Button]... [Cancel]",
-        /// "prompt: Title | Message [Accept] [Cancel] text: ...".</summary>
+        /// "alert: Title | Message [Accept] [Cancel]", "sheet: Title [Destruction] [Button]... [Cancel]".</summary>
         public static string Describe(object overlay)
         {
             string OneLine(string text) => string.Join(" ", (text ?? "").Split(new[] { "\r\n", "\n", "\r" }, StringSplitOptions.None));
@@ -376,7 +368,6 @@ namespace Android.App
                 case Dialog d: return Head("dialog", d.Title, d.Message);
                 case AlertArguments a: return Head("alert", a.Title, a.Message) + Buttons(new[] { a.Accept, a.Cancel });
                 case ActionSheetArguments s: return Head("sheet", s.Title, null) + Buttons(SheetButtons(s));
-                case PromptArguments p: return Head("prompt", p.Title, p.Message) + Buttons(new[] { p.Accept, p.Cancel }) + " text: " + (p.InitialValue ?? "");
                 default: return overlay?.ToString();
             }
         }
@@ -418,21 +409,13 @@ namespace Android.App
                     Close(sheet);
                     Post(() => sheet.SetResult(pick));
                     return true;
-                case PromptArguments prompt:
-                    bool accept;
-                    if (Same(button, prompt.Accept) || Contains(prompt.Accept, button)) accept = true;
-                    else if (Same(button, prompt.Cancel) || Contains(prompt.Cancel, button)) accept = false;
-                    else return false;
-                    Close(prompt);
-                    Post(() => prompt.SetResult(accept ? (text ?? prompt.InitialValue ?? "") : null));
-                    return true;
                 default:
                     return false;
             }
         }
 
         /// <summary>Back on the top overlay: a cancelable dialog is cancelled, an alert answers false, an
-        /// action sheet or prompt answers null. Returns false when nothing took it.</summary>
+        /// action sheet answers null. Returns false when nothing took it.</summary>
         static bool CancelTopOverlay()
         {
             switch (TopOverlay)
@@ -440,7 +423,6 @@ namespace Android.App
                 case Dialog d: if (d.Cancelable) d.Cancel(); return true;
                 case AlertArguments a: Close(a); a.SetResult(false); return true;
                 case ActionSheetArguments s: Close(s); s.SetResult(null); return true;
-                case PromptArguments p: Close(p); p.SetResult(null); return true;
                 default: return false;
             }
         }
@@ -451,16 +433,6 @@ namespace Android.App
             items.FirstOrDefault(i => Same(label(i), wanted)) ?? items.FirstOrDefault(i => Contains(label(i), wanted));
 
         // ---------------------------------------------------------------- touches
-
-        /// <summary>A tap on a native view: a down/up touch (touch listeners, gesture detectors); when that is
-        /// not consumed, the click listener. Returns whether something took it.</summary>
-        public static bool Tap(Android.Views.View view)
-        {
-            long t = Environment.TickCount64;
-            bool taken = view.DispatchTouchEvent(Touch(t, t, Android.Views.MotionEventActions.Down, 540, 960));
-            taken |= view.DispatchTouchEvent(Touch(t, t + 60, Android.Views.MotionEventActions.Up, 540, 960));
-            return taken || view.PerformClick();
-        }
 
         /// <summary>A long press: the long-click listener; when there is none, a touch held for 600 ms.</summary>
         public static bool LongPress(Android.Views.View view)

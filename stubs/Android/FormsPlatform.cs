@@ -1,5 +1,5 @@
 // Stand-in for the Xamarin.Forms Android platform (Xamarin.Forms.Platform.Android: Forms.Init,
-// FormsApplicationActivity, the Export*Attribute registrations), which the Xamarin.Forms package
+// FormsApplicationActivity, the ExportRenderer registrations), which the Xamarin.Forms package
 // ships only for real Android. Only what the app calls; the UI thread is DeviceHost's queue.
 using System;
 using System.Collections.Generic;
@@ -22,19 +22,6 @@ namespace Xamarin.Forms
     public sealed class ExportRendererAttribute : HandlerAttribute
     {
         public ExportRendererAttribute(Type handler, Type target) : base(handler, target) { }
-        public ExportRendererAttribute(Type handler, Type target, Type[] supportedVisuals) : base(handler, target, supportedVisuals) { }
-    }
-
-    [AttributeUsage(AttributeTargets.Assembly, AllowMultiple = true)]
-    public sealed class ExportCellAttribute : HandlerAttribute
-    {
-        public ExportCellAttribute(Type handler, Type target) : base(handler, target) { }
-    }
-
-    [AttributeUsage(AttributeTargets.Assembly, AllowMultiple = true)]
-    public sealed class ExportImageSourceHandlerAttribute : HandlerAttribute
-    {
-        public ExportImageSourceHandlerAttribute(Type handler, Type target) : base(handler, target) { }
     }
 }
 
@@ -59,11 +46,10 @@ namespace Xamarin.Forms.Platform.Android
             Device.Info = new AndroidDeviceInfo();
             Device.SetIdiom(TargetIdiom.Phone);
             DependencyService.Register<ISystemResourcesProvider, SystemResourcesProvider>();
-            Registrar.RegisterAll(new[] { typeof(ExportRendererAttribute), typeof(ExportCellAttribute), typeof(ExportImageSourceHandlerAttribute) });
+            Registrar.RegisterAll(new[] { typeof(ExportRendererAttribute) });
 
             MessagingCenter.Subscribe<Page, AlertArguments>(subscriber, Page.AlertSignalName, (page, args) => DeviceHost.Open(args));
             MessagingCenter.Subscribe<Page, ActionSheetArguments>(subscriber, Page.ActionSheetSignalName, (page, args) => DeviceHost.Open(args));
-            MessagingCenter.Subscribe<Page, PromptArguments>(subscriber, Page.PromptSignalName, (page, args) => DeviceHost.Open(args));
             IsInitialized = true;
         }
     }

@@ -252,7 +252,7 @@ namespace Xamarin.Forms.Platform.Android
     }
 
     /// <summary>Makes the native row view of a cell through the cell renderer registered for it
-    /// ([assembly: ExportRenderer]/[ExportCell]) or the stock one.</summary>
+    /// ([assembly: ExportRenderer]) or the stock one.</summary>
     public static class CellFactory
     {
         public static AView GetCell(Cell item, AView convertView, ViewGroup parent, Context context, View view)
