@@ -502,8 +502,12 @@ namespace Android.App
         /// <summary>Whether the activity's progress spinner shows (SetProgressBarIndeterminateVisibility).</summary>
         public static bool NetworkBusy { get; internal set; }
 
-        /// <summary>Text on the phone's clipboard (ClipboardManager.PrimaryClip).</summary>
-        public static string Clipboard { get; set; }
+        /// <summary>Text on the phone's clipboard (ClipboardManager.PrimaryClip); each copy is kept in Copies too.</summary>
+        public static string Clipboard { get => clipboard; set { lock (gate) { clipboard = value; if (value != null) Copies.Add(value); } Touch(); } }
+        static string clipboard;
+
+        /// <summary>Texts copied to the clipboard so far (the device prints and clears them).</summary>
+        public static readonly List<string> Copies = new List<string>();
 
         internal static Android.Content.PM.PackageInfo ReadManifest()
         {
@@ -534,7 +538,7 @@ namespace Android.App
             lock (gate)
             {
                 activities.Clear(); overlays.Clear(); requests.Clear(); notifications.Clear();
-                Toasts.Clear(); OpenedUrls.Clear(); Errors.Clear();
+                Toasts.Clear(); OpenedUrls.Clear(); Errors.Clear(); Copies.Clear();
             }
             application = null;
             Clipboard = null;

@@ -86,7 +86,8 @@ namespace BeldaTra.Device
         }
 
         /// <summary>Taps the first button, toolbar item, tab, list row, cell, image or label (with a tap
-        /// gesture) whose text is TEXT, else contains it; a switch flips.</summary>
+        /// gesture) whose text is TEXT, else contains it ("TEXT #N": the Nth); a switch flips (a switch
+        /// row's switch by the text after "switch:").</summary>
         public string Tap(string text) => Act(() =>
         {
             var target = Find(text, t => t.Tap != null);
@@ -144,10 +145,10 @@ namespace BeldaTra.Device
             }
         });
 
-        /// <summary>A long press on the first element or row whose text matches, through its renderer.</summary>
+        /// <summary>A long press on the first element or row whose text matches ("TEXT #N": the Nth), through its renderer.</summary>
         public string LongPress(string text) => Touch(text, "long press", view => DeviceHost.LongPress(view));
 
-        /// <summary>A swipe (left, right, up, down) across the first element or row whose text matches.</summary>
+        /// <summary>A swipe (left, right, up, down) across the first element or row whose text matches ("TEXT #N": the Nth).</summary>
         public string Swipe(string text, string direction)
         {
             var dir = (direction ?? "").ToLowerInvariant();
@@ -348,7 +349,7 @@ namespace BeldaTra.Device
         }
 
         /// <summary>The screen text. Showing an element creates its renderer, which may queue work: the
-        /// device lets that settle and reads again. Then toasts, opened URLs and the first error since
+        /// device lets that settle and reads again. Then toasts, opened URLs, copies and the first error since
         /// the last screen (each shown once), and the command's problem.</summary>
         string Show(string problem)
         {
@@ -363,6 +364,8 @@ namespace BeldaTra.Device
             DeviceHost.Toasts.Clear();
             foreach (var url in DeviceHost.OpenedUrls.ToList()) text.AppendLine("browser: " + url);
             DeviceHost.OpenedUrls.Clear();
+            foreach (var copy in DeviceHost.Copies.ToList()) text.AppendLine("clipboard: " + copy);
+            DeviceHost.Copies.Clear();
             var errors = DeviceHost.Errors.Select(ScreenReader.Message).Concat(reader.Problems).ToList();
             DeviceHost.Errors.Clear();
             reader.Problems.Clear();
@@ -371,15 +374,19 @@ namespace BeldaTra.Device
             return text.ToString();
         }
 
-        /// <summary>The target whose text is TEXT, else the first that contains it; none while an
-        /// alert, action sheet, prompt or dialog is open over the page.</summary>
+        /// <summary>The target whose text is TEXT, else the first that contains it; "TEXT #N" takes the
+        /// Nth of them in screen order. None while an alert, action sheet, prompt or dialog is open over the page.</summary>
         Target Find(string text, Func<Target, bool> usable)
         {
             text = (text ?? "").Trim();
+            var nth = Regex.Match(text, @"^(.*\S)\s+#(\d{1,6})$");
+            int n = nth.Success ? int.Parse(nth.Groups[2].Value) : 1;
+            if (nth.Success) text = nth.Groups[1].Value;
             if (DeviceHost.TopOverlay != null || text.Length == 0) return null;
             var targets = shown.Targets.Where(usable).ToList();
-            return targets.FirstOrDefault(t => string.Equals(t.Label.Trim(), text, StringComparison.OrdinalIgnoreCase))
-                ?? targets.FirstOrDefault(t => t.Label.IndexOf(text, StringComparison.OrdinalIgnoreCase) >= 0);
+            var same = targets.Where(t => string.Equals(t.Label.Trim(), text, StringComparison.OrdinalIgnoreCase)).ToList();
+            if (same.Count == 0) same = targets.Where(t => t.Label.IndexOf(text, StringComparison.OrdinalIgnoreCase) >= 0).ToList();
+            return same.ElementAtOrDefault(n - 1);
         }
 
         static string Missing(string problem) =>

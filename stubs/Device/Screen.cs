@@ -137,7 +137,7 @@ namespace BeldaTra.Device
                     if (!string.IsNullOrEmpty(text)) Touch(text, GestureTap(label) ?? CoveringTap(label), Native(label), "label: " + OneLine(text));
                     return;
                 case Button button:
-                    var name = !string.IsNullOrEmpty(button.Text) ? button.Text : ImageName((button as ImageButton)?.Source ?? button.ImageSource) ?? "";
+                    var name = !string.IsNullOrEmpty(button.Text) ? button.Text : ImageName((button as ImageButton)?.Source ?? button.ImageSource) ?? "(image)";
                     Touch(name, () => { if (button.IsEnabled) ((IButtonController)button).SendClicked(); }, Native(button), "button: " + OneLine(name));
                     return;
                 case Image image:
@@ -219,7 +219,7 @@ namespace BeldaTra.Device
             try { cell = make(); }
             catch (Exception e) { problems.Add(Message(e)); return; }
             var view = CellView(cell, list);
-            if (cell is SwitchCell || cell is EntryCell) { InputCell(cell, view); return; }
+            if (cell is EntryCell) { InputCell(cell, view); return; }
             var text = CellText(cell);
             Touch(text, () =>
             {
@@ -229,7 +229,7 @@ namespace BeldaTra.Device
                 else list.NotifyRowTapped(index, cell);
             }, () => view, "list row " + k + ": " + text);
             screen.Targets[screen.Targets.Count - 1].Scroll = dir => ScrollList(list, k - 1, dir);
-            AccessorySwitch(text, view);
+            AccessorySwitch(text, view, cell as SwitchCell);
         }
 
         /// <summary>A swipe up on a row scrolls the list until that row is the top one (the native list
@@ -261,7 +261,7 @@ namespace BeldaTra.Device
                 {
                     int sectionIndex = s, row = r++;
                     var view = CellView(cell, table);
-                    if (cell is SwitchCell || cell is EntryCell) { InputCell(cell, view); continue; }
+                    if (cell is EntryCell) { InputCell(cell, view); continue; }
                     if (cell is ViewCell viewCell && viewCell.View != null && HasControls(viewCell.View)) { Walk(viewCell.View); continue; }
                     var text = CellText(cell);
                     Touch(text, () =>
@@ -270,16 +270,22 @@ namespace BeldaTra.Device
                         if (view != null && view.HasOnClickListeners) view.PerformClick();
                         else model.RowSelected(sectionIndex, row);
                     }, () => view, "cell: " + text);
-                    AccessorySwitch(text, view);
+                    AccessorySwitch(text, view, cell as SwitchCell);
                 }
                 s++;
             }
         }
 
-        /// <summary>A switch that a cell's renderer puts in its row prints after the row, as
-        /// "switch: ROW on|off"; "tap ROW on|off" flips it.</summary>
-        void AccessorySwitch(string text, AView view)
+        /// <summary>A switch that a cell's renderer puts in its row, or a SwitchCell's own, prints after
+        /// the row, as "switch: ROW on|off"; "tap ROW on|off" flips it.</summary>
+        void AccessorySwitch(string text, AView view, SwitchCell cell)
         {
+            if (cell != null)
+            {
+                var state = (OneLine(text) + (cell.On ? " on" : " off")).Trim();
+                Touch(state, () => { if (cell.IsEnabled) cell.On = !cell.On; }, () => view, "switch: " + state);
+                return;
+            }
             if (!(view is AViewGroup group)) return;
             for (int i = 0; i < group.ChildCount; i++)
                 if (group.GetChildAt(i) is global::Android.Widget.CompoundButton toggle)
@@ -289,15 +295,9 @@ namespace BeldaTra.Device
                 }
         }
 
-        /// <summary>A SwitchCell prints as a switch, an EntryCell as a numbered entry.</summary>
+        /// <summary>An EntryCell prints as a numbered entry.</summary>
         void InputCell(Cell cell, AView view)
         {
-            if (cell is SwitchCell toggle)
-            {
-                Touch(toggle.Text ?? "", () => { if (toggle.IsEnabled) toggle.On = !toggle.On; }, () => view,
-                    "switch: " + (string.IsNullOrEmpty(toggle.Text) ? "" : OneLine(toggle.Text) + " ") + (toggle.On ? "on" : "off"));
-                return;
-            }
             var entry = (EntryCell)cell;
             bool password = entry is ExtendedEntryCell extended && extended.IsPassword;
             Input(entry, "entry", Quoted(string.IsNullOrEmpty(entry.Placeholder) ? entry.Label : entry.Placeholder) +
@@ -427,6 +427,9 @@ namespace BeldaTra.Device
             var parts = new List<string>();
             switch (cell)
             {
+                case SwitchCell toggle:
+                    parts.Add(toggle.Text);
+                    break;
                 case TextCell text:
                     parts.Add(text.Text);
                     parts.Add(text.Detail);

@@ -13,14 +13,15 @@ sealed partial class Routes
     void MapIdeas(IEndpointRouteBuilder g)
     {
         // limit (20 by default), before_item / after_item (sequence, exclusive), tags (comma
-        // separated; an article matches on its tags or generated_tags), lat & long (when given,
-        // articles with a location appear only within its radius_km of them; the app asks for one
-        // article by sequence without them). Highest sequence first.
+        // separated; without it, the user's saved subscriptions; an article matches on its tags or
+        // generated_tags), lat & long (when given, articles with a location appear only within its
+        // radius_km of them; the app asks for one article by sequence without them). Highest
+        // sequence first.
         On(g, "GET", "/articles.json", true, r => {
             int limit = int.TryParse(r.Q("limit"), out var l) && l > 0 ? Math.Min(l, 100) : 20;
             int? before = int.TryParse(r.Q("before_item"), out var b) ? b : null;
             int? after = int.TryParse(r.Q("after_item"), out var a) ? a : null;
-            var tags = (r.Q("tags") ?? "").Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
+            var tags = (r.Q("tags") != null ? r.Q("tags").Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries) : r.User["subscriptions"].Select(Str))
                 .Select(t => t.ToLowerInvariant()).ToHashSet();
             double? lat = double.TryParse(r.Q("lat"), NumberStyles.Float, CultureInfo.InvariantCulture, out var la) ? la : null;
             double? lng = double.TryParse(r.Q("long"), NumberStyles.Float, CultureInfo.InvariantCulture, out var lo) ? lo : null;

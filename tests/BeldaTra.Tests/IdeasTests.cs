@@ -43,7 +43,7 @@ namespace BeldaTra.Tests
         {
             using (var phone = Phone.Start())
             {
-                var screen = SignInToIdeas(phone);
+                var screen = SignInToIdeas(phone, "bob", "builder22");
                 Assert.Contains("list row 1: Holiday baking trends for 2026 | Spiced, small and shareable.", screen);
                 Assert.Contains("list row 20: Opening hours matter more than ever", screen);
                 Assert.DoesNotContain("list row 21:", screen);
@@ -68,7 +68,7 @@ namespace BeldaTra.Tests
                 (DeviceHost.Latitude, DeviceHost.Longitude) = (51.75, -1.25);
                 using (var phone = Phone.Start())
                 {
-                    var screen = SignInToIdeas(phone);
+                    var screen = SignInToIdeas(phone, "bob", "builder22");
                     Assert.Contains("Oxford markets see record footfall", screen);
                     screen = phone.Swipe("Five ways small businesses", "up");
                     Assert.Contains("list row 20:", screen);
@@ -199,6 +199,31 @@ namespace BeldaTra.Tests
                 Assert.DoesNotContain("Holiday baking trends", screen);
                 Assert.DoesNotContain("Why sourdough", screen);
             }
+        }
+
+        [Fact]
+        public void AFreshPhoneFollowsTheSavedTags()
+        {
+            var server = ServerHost.Start("http://127.0.0.1:0");
+            try
+            {
+                using (var phone = Phone.Start(serverUrl: server.Urls.First()))
+                {
+                    SignInToIdeas(phone);
+                    phone.Tap("manage_tags_icon.png");
+                    phone.Tap("technology");
+                    phone.Tap("baking");
+                    phone.Tap("Close");
+                    phone.Answer("Yes, save changes.");
+                }
+                using (var phone = Phone.Start(serverUrl: server.Urls.First()))
+                {
+                    var screen = SignInToIdeas(phone);
+                    Assert.Contains("list row 1: New phones change how customers find you", screen);
+                    Assert.DoesNotContain("Holiday baking trends", screen);
+                }
+            }
+            finally { server.StopAsync().Wait(); }
         }
 
         [Fact]

@@ -214,7 +214,7 @@ namespace BeldaTra.Tests
             using (var phone = SignIn())
             {
                 phone.Tap("Connect Social Accounts");
-                Assert.Contains("switch: Reverb Enabled on", phone.Tap("Reverb Disabled"));
+                Assert.Contains("switch: Reverb Enabled on", phone.Tap("Reverb Disabled off"));
                 phone.Back();
                 var screen = phone.Tap("Connect Social Accounts");
                 Assert.DoesNotContain("Reverb Disabled", screen);
@@ -231,10 +231,10 @@ namespace BeldaTra.Tests
                 DeviceHost.LocationEnabled = false;
                 var screen = phone.Tap("Settings");
                 Assert.Contains("switch: Use my GPS Location off", screen);
-                Assert.Contains("switch: Use my GPS Location off", phone.Tap("Use my GPS Location"));
+                Assert.Contains("switch: Use my GPS Location off", phone.Tap("Use my GPS Location off"));
                 // The first switch-on of push notifications is refused; the second is taken.
-                Assert.Contains("switch: Disabled off", phone.Tap("Disabled"));
-                Assert.Contains("switch: Enabled on", phone.Tap("Disabled"));
+                Assert.Contains("switch: Disabled off", phone.Tap("Disabled off"));
+                Assert.Contains("switch: Enabled on", phone.Tap("Disabled off"));
                 phone.Tap("Questions or Comments?");
                 Assert.Contains("alert: Empty Message", phone.Tap("Submit"));
                 phone.Answer("OK");
