@@ -145,10 +145,12 @@ namespace BeldaTra.Device
             }
         });
 
-        /// <summary>A long press on the first element or row whose text matches ("TEXT #N": the Nth), through its renderer.</summary>
+        /// <summary>A long press on the first element or row whose text matches ("TEXT #N": the Nth),
+        /// through its renderer.</summary>
         public string LongPress(string text) => Touch(text, "long press", view => DeviceHost.LongPress(view));
 
-        /// <summary>A swipe (left, right, up, down) across the first element or row whose text matches ("TEXT #N": the Nth).</summary>
+        /// <summary>A swipe (left, right, up, down) across the first element or row whose text matches
+        /// ("TEXT #N": the Nth).</summary>
         public string Swipe(string text, string direction)
         {
             var dir = (direction ?? "").ToLowerInvariant();
@@ -349,8 +351,8 @@ namespace BeldaTra.Device
         }
 
         /// <summary>The screen text. Showing an element creates its renderer, which may queue work: the
-        /// device lets that settle and reads again. Then toasts, opened URLs, copies and the first error since
-        /// the last screen (each shown once), and the command's problem.</summary>
+        /// device lets that settle and reads again. Then toasts, opened URLs, clipboard copies and the
+        /// first error since the last screen (each shown once), and the command's problem.</summary>
         string Show(string problem)
         {
             for (int i = 0; i < 3; i++)
@@ -375,7 +377,8 @@ namespace BeldaTra.Device
         }
 
         /// <summary>The target whose text is TEXT, else the first that contains it; "TEXT #N" takes the
-        /// Nth of them in screen order. None while an alert, action sheet, prompt or dialog is open over the page.</summary>
+        /// Nth of them in screen order. None while an alert, action sheet, prompt or dialog is open over
+        /// the page.</summary>
         Target Find(string text, Func<Target, bool> usable)
         {
             text = (text ?? "").Trim();
