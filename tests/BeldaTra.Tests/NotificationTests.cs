@@ -46,7 +46,7 @@ namespace BeldaTra.Tests
             {
                 Assert.Contains("(SettingsTab)", phone.Run("notify type=8 src=settings_nudge"));
                 // The first switch-on is refused: the switch stays off and pushes are turned off.
-                Assert.Contains("switch: Disabled off", phone.Tap("Disabled"));
+                Assert.Contains("switch: Disabled off", phone.Tap("Disabled off"));
 
                 var screen = phone.Run("notify type=6 src=weekly_digest");
                 Assert.Contains("no notification arrived", screen);
