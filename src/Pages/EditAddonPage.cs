@@ -103,11 +103,13 @@ namespace BeldaTra.Pages
 							// stay visible elsewhere.
 							editable.DefaultValue = oldValue;
 						}
+						allAddons.Insert (itemIndex, hubAddon);
 
 						await Navigation.PopModalAsync ();
 					}
 				});
 			} else {
+				allAddons.Insert (itemIndex, hubAddon);
 				this.Navigation.PopModalAsync ();
 			}
 		}

@@ -146,9 +146,9 @@ namespace BeldaTra.Pages
 						string url = web.Source.GetValue(UrlWebViewSource.UrlProperty).ToString();
 
 						// Drops the "?" and everything after it, so the shared link carries
-						// neither the app flags nor any login query. A URL with no "?" makes
-						// LastIndexOf return -1 and Remove throw.
-						url = url.Remove(url.LastIndexOf("?"));
+						// neither the app flags nor any login query.
+						if (url.Contains("?"))
+							url = url.Remove(url.LastIndexOf("?"));
 
 
 						var sheet = await this.DisplayActionSheet(url, "Cancel", null, new [] { "Create a Post", "Open in Browser", "Copy Link to Page"});

@@ -817,7 +817,7 @@ namespace BeldaTra.Pages
                         // At most one reply is sent per loaded list. The flag is reset when
                         // GotTwitterListeningData next renders, so repeated callbacks do not post
                         // twice.
-                        if(!hasPostedTwitter) {
+                        if(!hasPostedTwitter && !string.IsNullOrEmpty(result)) {
                             api.ReplyToTweet(item, textResult, keywords);
                             hasPostedTwitter = true;
                         }

@@ -145,6 +145,18 @@ namespace BeldaTra.Tests
         }
 
         [Fact]
+        public void PostNowShowsItsSuccess()
+        {
+            using (var phone = Phone.Start())
+            {
+                SignInToIdeas(phone);
+                phone.Tap("Holiday baking trends");
+                phone.Tap("Post");
+                Assert.Contains("toast: Success!", WaitFor(phone, phone.Answer("Post Now"), "toast:"));
+            }
+        }
+
+        [Fact]
         public void ScheduleFillsTheComposerAndAsksBeforeReplacingADraft()
         {
             using (var phone = Phone.Start())

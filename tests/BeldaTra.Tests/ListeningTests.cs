@@ -126,8 +126,8 @@ namespace BeldaTra.Tests
             }
         }
 
-        /// <summary>A reply to a retweet is addressed to the users the retweet mentions; an empty
-        /// reply is refused.</summary>
+        /// <summary>A reply to a retweet is addressed to the users the retweet mentions; a cancelled
+        /// or empty reply sends nothing.</summary>
         [Fact]
         public void TweetReplyRules()
         {
@@ -150,10 +150,12 @@ namespace BeldaTra.Tests
                 screen = phone.Answer("Submit", "cake for everyone");
                 Assert.Contains("label: @cheshirecat cake for everyone", screen);
 
-                phone.Tap("etc_icon");
-                phone.Answer("Reply");
-                screen = phone.Answer("Submit");
-                Assert.Contains("alert: Failed to Reply To Twitter Post | Please check your network settings and try again. (Error Code: bird)", screen);
+                foreach (var button in new[] { "Cancel", "Submit" })
+                {
+                    phone.Tap("etc_icon");
+                    phone.Answer("Reply");
+                    Assert.DoesNotContain("alert:", phone.Answer(button));
+                }
             }
         }
 

@@ -83,6 +83,18 @@ namespace BeldaTra.Tests
         }
 
         [Fact]
+        public void HubPageWithoutAQueryIsShared()
+        {
+            using (var phone = SignIn())
+            {
+                phone.Tap("Hub Site");
+                phone.Answer("OK");
+                phone.Go("https://hub.example/alices-bakery");
+                Assert.Contains("sheet: https://hub.example/alices-bakery [Create a Post]", phone.Tap("export"));
+            }
+        }
+
+        [Fact]
         public void HubImageUploadFromTheHubPage()
         {
             using (var phone = SignIn())
@@ -138,6 +150,28 @@ namespace BeldaTra.Tests
                 }
             }
             finally { server.StopAsync().Wait(); }
+        }
+
+        /// <summary>An add-on's edit page closed without saving, unchanged or with its change
+        /// declined, keeps the add-on, and another can still be created.</summary>
+        [Fact]
+        public void AddOnClosedWithoutSavingIsKept()
+        {
+            using (var phone = SignIn())
+            {
+                Until(phone, phone.Notify("type=5"), "button: Manage Add-Ons");
+                phone.Tap("Manage Add-Ons");
+                phone.Tap("Edit");
+                Assert.Contains("label: Reviews", phone.Tap("Close"));
+                phone.Tap("Edit");
+                phone.Type(1, "Kind words");
+                phone.Tap("Close");
+                Assert.Contains("label: Reviews", phone.Answer("No"));
+                phone.Tap("Create an Add-On");
+                var screen = phone.Answer("Menu");
+                Assert.Contains("label: Menu", screen);
+                Assert.Contains("label: Reviews", screen);
+            }
         }
 
         [Fact]
@@ -240,6 +274,21 @@ namespace BeldaTra.Tests
                 phone.Answer("OK");
                 phone.Type(1, "Could the hub show our opening hours in bold?");
                 Assert.Contains("(SettingsTab) ===", phone.Tap("Submit"));
+            }
+        }
+
+        /// <summary>Feedback names the phone's Parse installation.</summary>
+        [Fact]
+        public void FeedbackNamesThePhonesInstallation()
+        {
+            using (var phone = SignIn())
+            {
+                phone.Tap("Settings");
+                phone.Tap("Questions or Comments?");
+                phone.Type(1, "Could the hub show our opening hours in bold?");
+                phone.Tap("Submit");
+                var parse = phone.Store.Root["parse"];
+                Assert.Equal((string)parse["_Installation"][0]["objectId"], (string)parse["AppFeedback"][0]["installation"]["objectId"]);
             }
         }
 

@@ -49,6 +49,7 @@ namespace BeldaTra.Android.Dependencies
         public void Success()
         {
             End();
+            Toast.MakeText(App.AndroidMainActivity, "Success!", ToastLength.Short).Show();
         }
 
         public void Stop(string message, Action then)

@@ -31,6 +31,7 @@ namespace BeldaTra.Android.Dependencies
                 return;
             installation["enabled"] = enabled;
             await installation.SaveAsync();
+            Xamarin.Forms.DependencyService.Get<ILocalStorage>().SaveStringSecure(installation.ObjectId, "PARSE_OBJ_ID");
         }
     }
 }
