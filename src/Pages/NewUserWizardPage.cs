@@ -330,7 +330,7 @@ namespace BeldaTra.Pages
 			Navigation.PushAsync(connectPage);
 		}
 
-		void Step2ButtonClicked(object sender, EventArgs e)
+		async void Step2ButtonClicked(object sender, EventArgs e)
 		{
 			// Step 2 counts as done as soon as the hub page is opened, even though SetUpHubsite
 			// also exists.
@@ -339,7 +339,9 @@ namespace BeldaTra.Pages
 
 			hubSiteEnabled = true;
 
-			Navigation.PushAsync(hub);
+			await Navigation.PushAsync(hub);
+			hub.SetWebPageUrl(DependencyService.Get<ILocalStorage>().GetStringSecure("USERINFO_HUB_URL"));
+			hub.RefreshSite();
 		}
 
 		void Step3ButtonClicked(object sender, EventArgs e)

@@ -743,6 +743,21 @@ namespace BeldaTra.Pages
 							this.DisplayAlert ("An Error Occured", "Failed to log you in. Please check your network settings and try again.\n(Error Code: lettuce)", "OK");
 						});
 						break;
+
+					default:
+						Device.BeginInvokeOnMainThread(() => {
+							this.loadingIndicator.End ();
+							continueButton.Opacity = 1;
+							continueButton.IsEnabled = true;
+
+							if (code == -100)
+								this.DisplayAlert ("Incorrect password", "Double check what you entered and try again.", "OK");
+							else if (code == -101)
+								this.DisplayAlert ("We couldn't find that username in our records", "Please double check what you entered and try again.", "OK");
+							else
+								this.DisplayAlert ("An Error Occured", "Failed to log you in. Please check your network settings and try again.", "OK");
+						});
+						break;
 					}
 				};
 			}

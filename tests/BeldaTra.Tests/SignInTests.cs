@@ -103,6 +103,24 @@ namespace BeldaTra.Tests
             }
         }
 
+        /// <summary>A wrong password in the link form ends the loader and Continue takes the right one.</summary>
+        [Fact]
+        public void AccountSetupAnswersAWrongPassword()
+        {
+            using (var phone = Phone.Start())
+            {
+                Facebook(phone, "bob", "button: Yes, I do!");
+                phone.Tap("Yes, I do!");
+                phone.Type(1, "bob");
+                phone.Type(2, "wrong-password");
+                var screen = Expect(phone, phone.Tap("Continue"), "alert: Incorrect password");
+                Assert.DoesNotContain("dialog: Loading", screen);
+                phone.Answer("OK");
+                phone.Type(2, "builder22");
+                Expect(phone, phone.Tap("Continue"), Tabs);
+            }
+        }
+
         [Fact]
         public void AccountSetupRefusesEmptyFieldsAndAnEmailAlreadyInUse()
         {
@@ -199,6 +217,21 @@ namespace BeldaTra.Tests
                 phone.Wait(1);
                 global::Android.App.DeviceHost.Foreground();
                 Expect(phone, phone.Wait(1), Tabs);
+            }
+        }
+
+        /// <summary>The wizard's hub step loads the hub page as the More tab's Hub Site row does: a new
+        /// account has none yet.</summary>
+        [Fact]
+        public void NewUserWizardHubStepLoadsTheHubPage()
+        {
+            using (var phone = Phone.Start())
+            {
+                Facebook(phone, "carol", "button: No, not yet.");
+                Expect(phone, phone.Tap("No, not yet."), "toolbar: Next");
+                Expect(phone, phone.Tap("Next"), "(NewUserWizardPage) ===");
+                phone.Wait(3);
+                Expect(phone, phone.Tap("Create Your Likeable Hub Site"), "alert: Likeable Hub Site Not Setup");
             }
         }
 
