@@ -205,7 +205,9 @@ namespace BeldaTra.Tests
 
                 Assert.Contains("=== Accounts (ConnectSocialAccounts) ===", phone.Tap("Add Your Social Profiles"));
                 phone.Back();
-                Assert.Contains("(HubTab) ===", phone.Tap("Create Your Likeable Hub Site"));
+                // The hub page loads as the More tab's Hub Site row loads it: a new account has no site yet.
+                Assert.Contains("(HubTab) ===", Expect(phone, phone.Tap("Create Your Likeable Hub Site"), "alert: Likeable Hub Site Not Setup"));
+                phone.Answer("OK");
                 phone.Back();
                 Assert.Contains("=== Ideas (IdeasTab) ===", phone.Tap("Start Sharing!"));
                 phone.Back();
@@ -217,21 +219,6 @@ namespace BeldaTra.Tests
                 phone.Wait(1);
                 global::Android.App.DeviceHost.Foreground();
                 Expect(phone, phone.Wait(1), Tabs);
-            }
-        }
-
-        /// <summary>The wizard's hub step loads the hub page as the More tab's Hub Site row does: a new
-        /// account has none yet.</summary>
-        [Fact]
-        public void NewUserWizardHubStepLoadsTheHubPage()
-        {
-            using (var phone = Phone.Start())
-            {
-                Facebook(phone, "carol", "button: No, not yet.");
-                Expect(phone, phone.Tap("No, not yet."), "toolbar: Next");
-                Expect(phone, phone.Tap("Next"), "(NewUserWizardPage) ===");
-                phone.Wait(3);
-                Expect(phone, phone.Tap("Create Your Likeable Hub Site"), "alert: Likeable Hub Site Not Setup");
             }
         }
 
