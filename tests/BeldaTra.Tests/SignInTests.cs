@@ -103,6 +103,24 @@ namespace BeldaTra.Tests
             }
         }
 
+        /// <summary>A wrong password in the link form ends the loader and Continue takes the right one.</summary>
+        [Fact]
+        public void AccountSetupAnswersAWrongPassword()
+        {
+            using (var phone = Phone.Start())
+            {
+                Facebook(phone, "bob", "button: Yes, I do!");
+                phone.Tap("Yes, I do!");
+                phone.Type(1, "bob");
+                phone.Type(2, "wrong-password");
+                var screen = Expect(phone, phone.Tap("Continue"), "alert: Incorrect password");
+                Assert.DoesNotContain("dialog: Loading", screen);
+                phone.Answer("OK");
+                phone.Type(2, "builder22");
+                Expect(phone, phone.Tap("Continue"), Tabs);
+            }
+        }
+
         [Fact]
         public void AccountSetupRefusesEmptyFieldsAndAnEmailAlreadyInUse()
         {
@@ -187,7 +205,9 @@ namespace BeldaTra.Tests
 
                 Assert.Contains("=== Accounts (ConnectSocialAccounts) ===", phone.Tap("Add Your Social Profiles"));
                 phone.Back();
-                Assert.Contains("(HubTab) ===", phone.Tap("Create Your Likeable Hub Site"));
+                // The hub page loads as the More tab's Hub Site row loads it: a new account has no site yet.
+                Assert.Contains("(HubTab) ===", Expect(phone, phone.Tap("Create Your Likeable Hub Site"), "alert: Likeable Hub Site Not Setup"));
+                phone.Answer("OK");
                 phone.Back();
                 Assert.Contains("=== Ideas (IdeasTab) ===", phone.Tap("Start Sharing!"));
                 phone.Back();
