@@ -754,8 +754,10 @@ namespace BeldaTra.Pages
 								this.DisplayAlert ("Incorrect password", "Double check what you entered and try again.", "OK");
 							else if (code == -101)
 								this.DisplayAlert ("We couldn't find that username in our records", "Please double check what you entered and try again.", "OK");
-							else
+							else if (code == -110)
 								this.DisplayAlert ("An Error Occured", "Failed to log you in. Please check your network settings and try again.", "OK");
+							else
+								this.DisplayAlert ("An Error Occured", "Failed to log you in. Please check your network settings and try again.\n(Error Code: orange)", "OK");
 						});
 						break;
 					}
