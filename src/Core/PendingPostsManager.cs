@@ -147,10 +147,11 @@ namespace BeldaTra.Core
 						// elsewhere as the key.
 						var id = errorPost.Remove (0, errorPost.LastIndexOf ('/') + 1);
 
-						// An empty image.txt means no remote image, so it is sent as null.
+						// An empty image.txt means no remote image, so the saved photo (if any) is
+						// sent to be uploaded.
 						if (string.IsNullOrEmpty (imageUrl))
 						{
-							imageUrl = null;
+							imageUrl = File.Exists (Path.Combine (errorPost, "post_image.jpg")) ? Path.Combine (errorPost, "post_image.jpg") : null;
 						}
 
 						Dispatch.MainDispatch.LogInfo ("Submitting Pending Post...");
@@ -306,15 +307,14 @@ namespace BeldaTra.Core
 		}
 
 		/// <summary>
-		/// Queues a post that could not be sent now; it is marked failed, so TrySubmitErrorPosts
-		/// sends it to /post on the next resume.
+		/// Queues a post that could not be sent now, with each tab's text (platformMessages); it is
+		/// marked failed, so TrySubmitErrorPosts sends it to /post on the next resume.
 		/// </summary>
-		public Task AddPendingPost(string id, DateTime postDate, string message, string imageUrl, byte[] image, List<TabImageButton> activeButtons, string imageFileName)
+		public Task AddPendingPost(string id, DateTime postDate, string message, List<string> platformMessages, string imageUrl, byte[] image, List<TabImageButton> activeButtons, string imageFileName)
 		{
 			return Task.Run (() => {
-				var messages = Enumerable.Repeat (message, activeButtons.Max (b => b.PlatformMessageIndex) + 1).ToList ();
 				PrepareDirectory (id);
-				File.WriteAllText (Path.Combine (PendingPostDirectory, id, "data.json"), CreatePendingPostJson (id, message, postDate, messages, null, activeButtons, imageFileName));
+				File.WriteAllText (Path.Combine (PendingPostDirectory, id, "data.json"), CreatePendingPostJson (id, message, postDate, platformMessages, null, activeButtons, imageFileName));
 				File.WriteAllText (Path.Combine (PendingPostDirectory, id, "image.txt"), imageUrl);
 				if (image != null)
 					File.WriteAllBytes (Path.Combine (PendingPostDirectory, id, "post_image.jpg"), image);

@@ -608,9 +608,14 @@ namespace BeldaTra.Pages
 														// Each newly active tab gets its own message slot at
 														// the end of PlatformMessages. The slot is seeded
 														// with the master text (index 0) when there is one,
-														// otherwise with an empty string.
-														needsToBeActive.PlatformMessageIndex = PlatformMessages.Count;
-														if (PlatformMessages.Count > 0) {
+														// otherwise with an empty string. In edit mode line i
+														// is the post's account i, whose message
+														// RenderUpcomingPosts loaded into slot i + 1; a text
+														// other than the master's is the tab's own.
+														needsToBeActive.PlatformMessageIndex = isEditMode ? i + 1 : PlatformMessages.Count;
+														if (isEditMode) {
+																needsToBeActive.UnlinkedFromMaster = PlatformMessages [i + 1] != PlatformMessages [0];
+														} else if (PlatformMessages.Count > 0) {
 																PlatformMessages.Add (PlatformMessages [0]);
 														} else {
 																PlatformMessages.Add (string.Empty);

@@ -107,6 +107,8 @@ namespace BeldaTra.Pages
 
             datePicker.IsEnabled = true;
             datePicker.Date = DateTime.Now.ToUniversalTime();
+            timePicker.Time = DateTime.Now.TimeOfDay;
+            calendarLabel.Text = FormattedDateString(datePicker.Date);
             AddedImageByteArray = null;
 
             masterTextEditor.Text = string.Empty;

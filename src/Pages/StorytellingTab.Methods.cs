@@ -272,7 +272,7 @@ namespace BeldaTra.Pages
 				// before any HTTP call.
 				if (!CrossConnectivity.Current.IsReachable(App.MainEndpointUrl)) {
 					PrivateFileManager.SavePostToLocalStorage(imageData, postDate, pendingPostJson);
-					await PendingPostsManager.MainManager.AddPendingPost(pendingId, postDate, socialNetwork.Message, string.Empty, imageData, activeButtons, imageFileName);
+					await PendingPostsManager.MainManager.AddPendingPost(pendingId, postDate, socialNetwork.Message, PlatformMessages, string.Empty, imageData, activeButtons, imageFileName);
 					Device.BeginInvokeOnMainThread(() => {
 						loading.Stop("Post Submitted!", () => {
 							Action finishingTouches = () => {
@@ -831,9 +831,9 @@ namespace BeldaTra.Pages
 						message = PlatformMessages[0];
 					}
 					else {
-						// An unlinked tab reads its own message at Index + 1, because slot 0 is
-						// the shared master message. While linked, it reads the master text.
-						message = PlatformMessages[twitter.Index + 1];
+						// An unlinked tab reads its own slot; while linked, it reads the master
+						// text in slot 0.
+						message = PlatformMessages[twitter.PlatformMessageIndex];
 					}
 					int twitterCount = val.GetTweetLength(message);
 					if (addedImage.Source != null) {
@@ -869,7 +869,7 @@ namespace BeldaTra.Pages
 						message = PlatformMessages[0];
 					}
 					else {
-						message = PlatformMessages[linkedin.Index + 1];
+						message = PlatformMessages[linkedin.PlatformMessageIndex];
 					}
 					// LinkedIn tabs use a 600-character limit on the plain string length.
 					if (message.Length > 600) {//shouldn't occur really
@@ -965,7 +965,7 @@ namespace BeldaTra.Pages
 					upcomingPostsBar.LayoutTo(new Rectangle(0, Display.Size.Height - 320, Display.Size.Width, 44), 800, Easing.SpringOut);
 					upcomingPostsBackground.LayoutTo(new Rectangle(0, Display.Size.Height - 260, Display.Size.Width, Display.Size.Height), 800, Easing.SpringOut);
 					Device.BeginInvokeOnMainThread(() => {
-						upcomingPostsText.Text = "Upcoming Posts (3)";
+						upcomingPostsText.Text = "Upcoming Posts (" + (upcomingPosts == null ? 0 : upcomingPosts.Count) + ")";
 						if (selectedTabButton != null) {
 							upcomingPostsBar.BackgroundColor = Utilities.SocialNetworkColor(selectedTabButton.Account.Network);
 							upcomingPostsBar.Color = Utilities.SocialNetworkColor(selectedTabButton.Account.Network);

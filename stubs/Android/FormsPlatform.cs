@@ -73,7 +73,7 @@ namespace Xamarin.Forms.Platform.Android
     public class FormsApplicationActivity : Activity
     {
         Application application;
-        bool started, stopped;
+        bool started, stopped, paused;
 
         protected void LoadApplication(Application application)
         {
@@ -93,6 +93,21 @@ namespace Xamarin.Forms.Platform.Android
             if (application == null) return;
             if (!started) { started = true; application.SendStart(); }
             else if (stopped) { stopped = false; application.SendResume(); }
+        }
+
+        /// <summary>As on the AppCompat platform, the shown page gets Appearing again when the activity
+        /// resumes (back from the camera or gallery, or from the background); it had no Disappearing.</summary>
+        protected override void OnResume()
+        {
+            base.OnResume();
+            if (application != null && paused) PageLifecycle.Reappear(application);
+            paused = false;
+        }
+
+        protected override void OnPause()
+        {
+            base.OnPause();
+            paused = true;
         }
 
         protected override void OnStop()
@@ -188,6 +203,17 @@ namespace Xamarin.Forms.Platform.Android
             if (main == null) return null;
             var modals = main.Navigation.ModalStack;
             return modals.Count > 0 ? modals[modals.Count - 1] : main;
+        }
+
+        static readonly FieldInfo hasAppeared = typeof(Page).GetField("_hasAppeared", BindingFlags.Instance | BindingFlags.NonPublic);
+
+        /// <summary>The shown page and the pages it shows appear again (Forms sends Appearing only to a
+        /// page that has not appeared, so that mark is cleared first).</summary>
+        internal static void Reappear(Application app)
+        {
+            for (var page = Top(app); page != null; page = (page as IPageContainer<Page>)?.CurrentPage)
+                hasAppeared.SetValue(page, false);
+            Top(app)?.SendAppearing();
         }
 
         /// <summary>The page gets a "renderer": its elements are platform-enabled (alerts can show,

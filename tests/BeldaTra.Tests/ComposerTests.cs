@@ -278,6 +278,120 @@ namespace BeldaTra.Tests
             server.DisposeAsync().AsTask().Wait(TimeSpan.FromSeconds(5));
         }
 
+        /// <summary>The details of the user's upcoming post that has a text containing text, by platform.</summary>
+        static Dictionary<string, Newtonsoft.Json.Linq.JToken> PostDetails(Store store, string text) =>
+            store.FindUser("alice")["posts"].Where(p => (string)p["ptype"] == "Self" && ((string)p["details"]).Contains(text))
+                .SelectMany(p => Newtonsoft.Json.Linq.JArray.Parse((string)p["details"])).ToDictionary(d => (string)d["platform"]);
+
+        [Fact]
+        public void TextTypedOnTheMasterTabAfterANetworkTabReachesTheLinkedTabs()
+        {
+            using (var phone = SignedIn())
+            {
+                phone.Swipe("alicebakes", "left");
+                phone.Type(1, "Version A: plum cake on Sunday");
+                phone.Tap("alicebakes");
+                phone.Tap("white_likeable_logo.png");
+                phone.Type(1, "Version B: plum cake AND custard tart on Sunday");
+                Assert.NotNull(Row(Submit(phone), "Version B: plum cake AND custard tart on Sunday"));
+            }
+        }
+
+        [Fact]
+        public void CounterReadsATabsOwnTextAfterAnotherTabIsRemoved()
+        {
+            using (var phone = SignedIn())
+            {
+                phone.Swipe("alicebakes", "left");
+                phone.Swipe("Alice Liddell", "left");
+                phone.Tap("Alice Liddell");
+                phone.Type(1, "Plum cake for the LinkedIn crowd, fresh today");
+                phone.Swipe("alicebakes", "right");
+                var screen = phone.Type(1, "Short master text");
+                Assert.Contains("label: 17", screen);
+                Assert.DoesNotContain("error:", screen);
+            }
+        }
+
+        [Fact]
+        public void DraftAndPhotoStayAfterThePhotoPickerAndAnotherTab()
+        {
+            File.WriteAllBytes(Photo, new byte[] { 0xFF, 0xD8, 0xFF, 0xE0, 1, 2, 3, 4, 0xFF, 0xD9 });
+            using (var phone = SignedIn())
+            {
+                phone.Swipe("alicebakes", "left");
+                phone.Tap("photo_library_icon.png");
+                phone.Answer("From Library");
+                phone.Pick(Photo);
+                phone.Type(1, "Plum cake with a photo");
+                phone.Tap("More");
+                var screen = phone.Tap("Storytelling");
+                Assert.Contains("editor 1: Plum cake with a photo", screen);
+                Assert.Contains("button: x_icon.png", screen);
+                Assert.Contains("toast: Post Submitted!", Submit(phone));
+            }
+        }
+
+        [Fact]
+        public void EditedPostKeepsEachNetworksOwnText()
+        {
+            using (var phone = SignedIn())
+            {
+                phone.Tap("Mince pies");
+                Assert.Contains("editor 1: Mince pies are back this weekend! #oxfordfood", phone.Tap("alicebakes"));
+                phone.Tap("white_likeable_logo.png");
+                phone.Type(1, "Mince pies all week!");
+                Submit(phone);
+                var details = PostDetails(phone.Store, "Mince pies all week!");
+                Assert.Equal("Mince pies all week!", (string)details["Facebook page"]["message"]);
+                Assert.Equal("Mince pies are back this weekend! #oxfordfood", (string)details["Twitter"]["message"]);
+            }
+        }
+
+        [Fact]
+        public void PendingPostKeepsEachTabsTextAndItsPhoto()
+        {
+            File.WriteAllBytes(Photo, new byte[] { 0xFF, 0xD8, 0xFF, 0xE0, 1, 2, 3, 4, 0xFF, 0xD9 });
+            var server = ServerHost.Start("http://127.0.0.1:0");
+            var url = server.Urls.First();
+            try
+            {
+                using (var phone = SignedIn(serverUrl: url))
+                {
+                    phone.Swipe("Alice's Bakery", "left");
+                    phone.Swipe("alicebakes", "left");
+                    phone.Type(1, "Offline plum cake");
+                    phone.Tap("alicebakes");
+                    phone.Type(1, "Offline plum cake for Twitter");
+                    phone.Tap("photo_library_icon.png");
+                    phone.Answer("From Library");
+                    phone.Pick(Photo);
+                    Stop(server);
+                    server = null;
+                    Assert.Contains("toast: Post Submitted!", Submit(phone));
+
+                    server = ServerHost.Start(url);
+                    var store = (Store)server.Services.GetService(typeof(Store));
+                    phone.Tap("More");
+                    phone.Tap("Pending Offline Posts");
+                    for (int i = 0; i < 30 && PostDetails(store, "Offline plum cake").Count == 0; i++) phone.Wait(0.5);
+                    var details = PostDetails(store, "Offline plum cake");
+                    Assert.Equal("Offline plum cake", (string)details["Facebook page"]["message"]);
+                    Assert.Equal("Offline plum cake for Twitter", (string)details["Twitter"]["message"]);
+                    Assert.StartsWith("https://api.service.example/uploads/", (string)details["Twitter"]["image_url"]);
+
+                    phone.Back();
+                    phone.Tap("Storytelling");
+                    phone.Tap("Upcoming Posts");
+                    Assert.Contains("=== Cancel (StorytellingTab) ===", phone.Tap("Offline plum cake"));
+                }
+            }
+            finally
+            {
+                if (server != null) Stop(server);
+            }
+        }
+
         [Fact]
         public void DeepLinkFillsTheComposerWithTitleAndImage()
         {
