@@ -314,7 +314,11 @@ namespace BeldaTra.Core
 		{
 			return Task.Run (() => {
 				PrepareDirectory (id);
-				File.WriteAllText (Path.Combine (PendingPostDirectory, id, "data.json"), CreatePendingPostJson (id, message, postDate, platformMessages, null, activeButtons, imageFileName));
+				// The details are kept as an array, whose entries SendPostJSON gives the uploaded
+				// photo's address on the retry.
+				var post = JObject.Parse (CreatePendingPostJson (id, message, postDate, platformMessages, null, activeButtons, imageFileName));
+				post ["details"] = JArray.Parse ((string)post ["details"]);
+				File.WriteAllText (Path.Combine (PendingPostDirectory, id, "data.json"), post.ToString (Formatting.None));
 				File.WriteAllText (Path.Combine (PendingPostDirectory, id, "image.txt"), imageUrl);
 				if (image != null)
 					File.WriteAllBytes (Path.Combine (PendingPostDirectory, id, "post_image.jpg"), image);

@@ -338,6 +338,7 @@ namespace BeldaTra.Tests
             using (var phone = SignedIn())
             {
                 phone.Tap("Mince pies");
+                phone.Tap("white_likeable_logo.png");
                 Assert.Contains("editor 1: Mince pies are back this weekend! #oxfordfood", phone.Tap("alicebakes"));
                 phone.Tap("white_likeable_logo.png");
                 phone.Type(1, "Mince pies all week!");
