@@ -364,7 +364,6 @@ namespace BeldaTra.Pages
                     selectedTabButton.BorderColor = Color.FromHex("E5E233");
                     selectedTabButton.BorderRadius = 1;
                 }
-                // The master tab is selected as no tab, so its text goes to slot 0 and the linked tabs.
                 selectedTabButton = sender == masterTab ? null : sender;
                 sender.AddDropShadow(false);
                 sender.BorderWidth = 2;
