@@ -364,7 +364,7 @@ namespace BeldaTra.Pages
                     selectedTabButton.BorderColor = Color.FromHex("E5E233");
                     selectedTabButton.BorderRadius = 1;
                 }
-                selectedTabButton = sender;
+                selectedTabButton = sender == masterTab ? null : sender;
                 sender.AddDropShadow(false);
                 sender.BorderWidth = 2;
                 sender.BorderColor = Color.FromHex("E5E233");
