@@ -23,6 +23,7 @@ namespace BeldaTra.Pages
             activeButtons = new List<TabImageButton>();
             inactiveButtons = new List<TabImageButton>();
             gestureButtons = new List<TabImageButton>();
+            selectedTabButton = null;
 
             tabManager = manager;
             PlatformMessages = new List<string>();
