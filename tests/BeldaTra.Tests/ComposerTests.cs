@@ -334,6 +334,21 @@ namespace BeldaTra.Tests
         }
 
         [Fact]
+        public void TypingAfterAnotherTabWithANetworkTabSelected()
+        {
+            using (var phone = SignedIn())
+            {
+                phone.Swipe("alicebakes", "left");
+                phone.Tap("alicebakes");
+                phone.Tap("More");
+                phone.Tap("Storytelling");
+                var screen = phone.Type(1, "Back from More");
+                Assert.DoesNotContain("error:", screen);
+                Assert.Contains("editor 1: Back from More", screen);
+            }
+        }
+
+        [Fact]
         public void EditedPostKeepsEachNetworksOwnText()
         {
             using (var phone = SignedIn())
