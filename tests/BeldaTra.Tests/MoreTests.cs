@@ -158,7 +158,8 @@ namespace BeldaTra.Tests
         {
             using (var phone = SignIn())
             {
-                Until(phone, phone.Notify("type=5"), "button: Manage Add-Ons");
+                Until(phone, phone.Notify("type=5"), "alert: Likeable Hub Site |");
+                phone.Answer("OK");
                 phone.Tap("Manage Add-Ons");
                 phone.Tap("Edit");
                 Assert.Contains("label: Reviews", phone.Tap("Close"));
