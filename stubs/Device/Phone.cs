@@ -58,6 +58,7 @@ namespace BeldaTra.Device
         {
             DeviceHost.Reset();
             Application.Current = null;
+            App.TopPage = null; // a new process: no page of the last run is on top
             ForgetDependencyInstances();
             previousContext = SynchronizationContext.Current;
             if (dataDir == null) dataDir = tempDir = Path.Combine(Path.GetTempPath(), "beldatra-phone-" + Guid.NewGuid().ToString("N"));
