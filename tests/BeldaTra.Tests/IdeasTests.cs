@@ -136,24 +136,13 @@ namespace BeldaTra.Tests
                 SignInToIdeas(phone);
                 phone.Tap("Holiday baking trends");
                 phone.Tap("Post");
-                var screen = phone.Answer("Post Now");
+                var screen = WaitFor(phone, phone.Answer("Post Now"), "toast:");
+                Assert.Contains("toast: Success!", screen);
                 Assert.DoesNotContain("dialog: Loading...", screen);
 
                 var sent = UpcomingDetails().Where(d => (string)d["message"] == "Holiday baking trends for 2026 https://news.example/articles/art-209").ToList();
                 Assert.Equal(new[] { "Facebook page", "Twitter", "LinkedIn profile", "Yelp" }, sent.Select(d => (string)d["platform"]));
                 Assert.All(sent, d => Assert.StartsWith("https://api.service.example/uploads/", (string)d["image_url"]));
-            }
-        }
-
-        [Fact]
-        public void PostNowShowsItsSuccess()
-        {
-            using (var phone = Phone.Start())
-            {
-                SignInToIdeas(phone);
-                phone.Tap("Holiday baking trends");
-                phone.Tap("Post");
-                Assert.Contains("toast: Success!", WaitFor(phone, phone.Answer("Post Now"), "toast:"));
             }
         }
 

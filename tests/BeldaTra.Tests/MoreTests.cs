@@ -75,22 +75,12 @@ namespace BeldaTra.Tests
                 Assert.Equal("https://hub.example/alices-bakery", DeviceHost.Clipboard);
                 phone.Tap("export");
                 Assert.Contains("browser: https://hub.example/alices-bakery", phone.Answer("Open in Browser"));
-                phone.Tap("export");
+                // A page address with no query is shared as it is.
+                phone.Go("https://hub.example/alices-bakery");
+                Assert.Contains("sheet: https://hub.example/alices-bakery [Create a Post]", phone.Tap("export"));
                 var screen = phone.Answer("Create a Post");
                 Assert.Contains("(StorytellingTab) ===", screen);
                 Assert.Contains("editor 1: Check out our awesome Likeable Hub mobile site https://hub.example/alices-bakery. Let us know what you think!", screen);
-            }
-        }
-
-        [Fact]
-        public void HubPageWithoutAQueryIsShared()
-        {
-            using (var phone = SignIn())
-            {
-                phone.Tap("Hub Site");
-                phone.Answer("OK");
-                phone.Go("https://hub.example/alices-bakery");
-                Assert.Contains("sheet: https://hub.example/alices-bakery [Create a Post]", phone.Tap("export"));
             }
         }
 
