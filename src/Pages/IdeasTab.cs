@@ -110,7 +110,7 @@ namespace BeldaTra.Pages
 				int constructedNews = DependencyService.Get <ILocalStorage> ().GetIntForKey ("IDEAS_HAS_CONSTRUCTED_NEWS");
 
 				// The news view is built only while the flag reads 0. ConstructNewsView sets it to
-				// 1, so a later appearance keeps the existing news list.
+				// 1, so a later appearance keeps the existing news list; ConstructIdeasView sets 0.
 				if (constructedNews == 0) {
 					ConstructNewsView ();
 				} 
@@ -133,6 +133,9 @@ namespace BeldaTra.Pages
 
 		protected override void OnDisappearing ()
 		{
+			// The news answer is dropped once its handler is gone, so it can no longer clear this.
+			isAddingNews = false;
+
 			// Any of these fields can still be null, depending on which views have been built. The
 			// empty catch absorbs the resulting exception, and any handlers not yet removed are
 			// skipped as well.
@@ -734,6 +737,7 @@ namespace BeldaTra.Pages
 		void ConstructIdeasView ()
 		{
 			base.Content = null;
+			DependencyService.Get <ILocalStorage> ().SaveInt (0, "IDEAS_HAS_CONSTRUCTED_NEWS");
 
 			if (ToolbarItems.Count > 0) {
 				ToolbarItems.Clear ();

@@ -125,6 +125,10 @@ namespace BeldaTra.Tests
                 Assert.Contains("toolbar: Post", screen);
                 Assert.DoesNotContain("TurboPost", screen);
                 Assert.Contains("sheet: Post [Post Now] [Schedule...] [Cancel]", phone.Tap("Post"));
+
+                // The article closes as the Ideas tab starts a reload, and the composer opens at once.
+                phone.Answer("Schedule...");
+                Assert.Contains("list row 1: Holiday baking trends for 2026", phone.Tap("Ideas"));
             }
         }
 

@@ -27,7 +27,9 @@ namespace BeldaTra.Tests
         {
             using (var phone = SignedIn())
             {
-                Assert.Contains("(IdeasTab)", phone.Run("notify type=3 src=news_digest"));
+                phone.Tap("Ideas");
+                phone.Tap("Ideas");
+                Assert.Contains("list row 1: Holiday baking trends for 2026", phone.Run("notify type=3 src=news_digest"));
                 phone.Tap("Ideas");
                 phone.Tap("Storytelling");
                 Assert.Contains("list row 1: Holiday baking trends for 2026", phone.Run("notify type=3 src=news_digest"));
