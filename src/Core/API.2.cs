@@ -239,15 +239,18 @@ namespace BeldaTra.Core
 		{
 			ThreadPool.QueueUserWorkItem(new WaitCallback((a) =>
 			{				
-				// There is no try here, so a network or parse error escapes on the pool thread and
-				// GotHubSiteData is never raised; on success the event is raised on the pool
-				// thread, not the main thread.
-				JObject jsonObj = GetHubsiteDataSync();
+				// A network or parse error is logged and GotHubSiteData is not raised; on success
+				// the event is raised on the pool thread, not the main thread.
+				try {
+					JObject jsonObj = GetHubsiteDataSync();
 
-				if (GotHubSiteData != null)
-					GotHubSiteData(jsonObj);
+					if (GotHubSiteData != null)
+						GotHubSiteData(jsonObj);
 
-				MainDispatch.LogInfo("Got Hubsite Data");
+					MainDispatch.LogInfo("Got Hubsite Data");
+				} catch (Exception e) {
+					MainDispatch.LogError("Failed to Get Hubsite Data. Exception: " + e.ToString());
+				}
 			}));
 		}
 
@@ -533,6 +536,8 @@ namespace BeldaTra.Core
 			} catch (Exception e) {
 				DependencyService.Get<INetworkIndicator>().Hide();
 				MainDispatch.LogError("Failed to Reply to Tweet with Exception: " + e.ToString());
+				if (RepliedToTweet != null)
+					RepliedToTweet(false, keywords);
 			}
 		}
 

@@ -51,9 +51,9 @@ namespace BeldaTra.Core
 				newJObject.Add ("username", username);
 				newJObject.Add ("password", hashedPassword);
 
-				// The new entry is written only when this check fails, and the file is then
-				// rewritten in full.
-				if (!arr.ToString ().Contains (username)) {
+				// The new entry is written only when no entry has this username, and the file is
+				// then rewritten in full.
+				if (!arr.Any (t => t ["username"].ToString () == username)) {
 					arr.Add (newJObject);
 					string newJsonData = arr.ToString ();
 					string newEncrypedJsonData = StringCipher.Encrypt (newJsonData, StringCipher.DefaultPassword);

@@ -18,8 +18,7 @@ namespace BeldaTra.Core
         /// <summary>
         /// Queues the fetch on the thread pool and returns at once; results arrive only through
         /// GotTwitterListeningData (timeline) or GotTwitterKeywordListeningData (keywords), invoked
-        /// on the main thread. The keyword path calls the keyword handler but checks only the
-        /// timeline handler for null.
+        /// on the main thread; each path checks its own handler for null.
         /// </summary>
         public void GetTwitterListeningData(bool keywords = false){
             ThreadPool.QueueUserWorkItem (delegate(object a) {
@@ -78,7 +77,7 @@ namespace BeldaTra.Core
 							postsJson = (JArray)searchResultObject["results"];
 						}
 						
-						foreach (var item in postsJson) {
+						foreach (var item in postsJson ?? new JArray()) {
 							TwitterListeningPostData listeningData = new TwitterListeningPostData();
 							
 							listeningData.Id = item["id_str"].ToString();
@@ -154,14 +153,14 @@ namespace BeldaTra.Core
 							}
 							
 	                        // Items without either duplicate flag are always kept. An item
-	                        // carrying both flags set to false is added twice, once per check.
+	                        // carrying both flags set to false is added once.
 	                        if(item["mention_duplicate"] == null && item["retweet_duplicate"] == null) {
 								ListeningData.Add(listeningData);
 	                        }else{
 	                            if(item["mention_duplicate"] != null && !item["mention_duplicate"].ToObject<bool>()) {
 	                                ListeningData.Add(listeningData);
 	                            }
-	                            if(item["retweet_duplicate"] != null && !item["retweet_duplicate"].ToObject<bool>()) {
+	                            else if(item["retweet_duplicate"] != null && !item["retweet_duplicate"].ToObject<bool>()) {
 	                                ListeningData.Add(listeningData);
 	                            }
 	                        }
@@ -259,7 +258,7 @@ namespace BeldaTra.Core
 	        							if(item["mention_duplicate"] != null && !item["mention_duplicate"].ToObject<bool>()) {
 	        								ListeningData.Add(listeningData);
 	        							}
-	        							if(item["retweet_duplicate"] != null && !item["retweet_duplicate"].ToObject<bool>()) {
+	        							else if(item["retweet_duplicate"] != null && !item["retweet_duplicate"].ToObject<bool>()) {
 	        								ListeningData.Add(listeningData);
 	        							}
 	        						}
@@ -276,22 +275,22 @@ namespace BeldaTra.Core
 	                	MainDispatch.LogInfo("Got Twitter Keyword Listening Data.");
 	            	}
 					//Invoke completion handler
-					if(GotTwitterListeningData != null) {
-						// The indicator is hidden on the main thread only when the timeline
-						// handler is set; otherwise nothing here hides it after a successful
+					if(!keywords ? GotTwitterListeningData != null : GotTwitterKeywordListeningData != null) {
+						// The indicator is hidden on the main thread only when the handler of
+						// this path is set; otherwise nothing here hides it after a successful
 						// fetch.
 						Device.BeginInvokeOnMainThread(delegate {
 							DependencyService.Get<INetworkIndicator>().Hide();
 	                        if(!keywords) {
 								GotTwitterListeningData(ListeningData);
 	                        }else{
-	                            // Trims to 25 before shuffling, so posts from later terms are the
-	                            // ones dropped. Shuffling then mixes the terms' results together.
+	                            // Shuffles before trimming to 25, so the posts dropped come from
+	                            // every term, not only the later ones.
+	                            //Randomise results
+	                            Utilities.Shuffle(ListeningData);
 	                            if(ListeningData.Count > 25) {
 	                                ListeningData.RemoveRange(25, ListeningData.Count - 25);
 	                            }
-	                            //Randomise results
-	                            Utilities.Shuffle(ListeningData);
 								GotTwitterKeywordListeningData(ListeningData, true);
 	                        }
 						});
@@ -305,7 +304,7 @@ namespace BeldaTra.Core
 						// Hidden here on the worker thread and again inside the main-thread
 						// callback; both calls run whenever a handler is set.
 						DependencyService.Get<INetworkIndicator>().Hide();
-					if(GotTwitterListeningData != null) {
+					if(!keywords ? GotTwitterListeningData != null : GotTwitterKeywordListeningData != null) {
 						Device.BeginInvokeOnMainThread(delegate {
 	                        if(!keywords) {
 	                            GotTwitterListeningData(null);
@@ -372,10 +371,9 @@ namespace BeldaTra.Core
                                     listeningData.CreatedDate = dtDateTime;
                                     listeningData.NumberOfLikes = item["numLikes"].ToObject<long>();
                                 
-                                    // A share without a content node makes this indexer throw, so
-                                    // that item is skipped by the per-item catch. The company
-                                    // branch checks content first.
-                                    if(item["updateContent"]["person"]["currentShare"]["content"]["submittedImageUrl"] != null) {
+                                    // A share without a content node is shown without a picture,
+                                    // as in the company branch.
+                                    if(item["updateContent"]["person"]["currentShare"]["content"] != null && item["updateContent"]["person"]["currentShare"]["content"]["submittedImageUrl"] != null) {
                                         var updateContent = item["updateContent"]["person"]["currentShare"]["content"];
                                         if(updateContent["submittedImageUrl"] != null && !string.IsNullOrEmpty(updateContent["submittedImageUrl"].ToString())) {
                                             listeningData.PostPictureUrl = updateContent["submittedImageUrl"].ToString(); 

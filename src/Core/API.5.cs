@@ -254,6 +254,7 @@ namespace BeldaTra.Core
 				{
 					MainDispatch.LogError("Failed to Update Non Posting Account with Exception: " + e.ToString());
 					networkIndicator.Hide();
+					if (this.AddedNonpostingAccount != null) { this.AddedNonpostingAccount(false); }
 				}
 
       }));
@@ -276,11 +277,11 @@ namespace BeldaTra.Core
           // Save the response to DataStore
 
           string response = client.DownloadString(endpoint);
-					// The raw response is stored in the secure cache before it is parsed. After a
-					// successful parse it is stored again, and also under a non-secure key.
+					// The response is stored in the secure cache only once it parses. After the
+					// accounts are read from it, it is stored again, and also under a non-secure key.
+					JArray jarray = JArray.Parse(response);
 					localStorage.SaveStringSecure(response, "SocialAccounts");
 
-					JArray jarray = JArray.Parse(response);
 					socialAccountList = this.ParseSocialAccountJson(jarray);
 					localStorage.SaveStringSecure(response, "SocialAccounts");
           localStorage.SaveString(response, "USER_SOCIAL_ACCOUNTS");
@@ -412,6 +413,7 @@ namespace BeldaTra.Core
 					// USERINFO_HUB_URL without a request. This method blocks the calling thread,
 					// and it returns an empty string on any failure.
 					localStorage.SaveStringSecure(rootUser["hubsite_url"].ToString(), "USERINFO_HUB_URL");
+					DependencyService.Get<INetworkIndicator>().Hide();
 					return rootUser["hubsite_url"].ToString();
 				}
 			}
@@ -449,13 +451,14 @@ namespace BeldaTra.Core
 						{
 							string hubUrl = rootUser["hubsite_url"].ToString();
 							MainDispatch.LogInfo("Got Likeable Hub URL Successfully. URL = " + hubUrl);
+							DependencyService.Get<INetworkIndicator>().Hide();
 							if (this.GotLikeableHubUrl != null) { this.GotLikeableHubUrl(hubUrl); }
 						});
 					}
 				}
 				catch (System.Exception e)
 				{
-					this.GotLikeableHubUrl(string.Empty);
+					if (this.GotLikeableHubUrl != null) { this.GotLikeableHubUrl(string.Empty); }
 
 					DependencyService.Get<INetworkIndicator>().Hide();
 					MainDispatch.LogError("Failed to Get Likeable Hub URL with Exception: " + e.ToString());

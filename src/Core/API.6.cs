@@ -380,14 +380,16 @@ namespace BeldaTra.Core
 						else
 						{
 							MainDispatch.LogError("Login is invalid");
-							CheckLoginFinished(false, null);
+							if(CheckLoginFinished != null)
+								CheckLoginFinished(false, null);
 						}
 					}
 				}
 				catch(Exception ex)
 				{
 					MainDispatch.LogError("Login is invalid. Exception: " + ex.ToString());
-					CheckLoginFinished(false, null);
+					if(CheckLoginFinished != null)
+						CheckLoginFinished(false, null);
 				}
 			});
 		}

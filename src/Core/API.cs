@@ -251,6 +251,7 @@ namespace BeldaTra.Core {
                 catch (Exception ex) {
 
                     MainDispatch.LogError("Failed to Remove GPOST: " + ex);
+                    DependencyService.Get<INetworkIndicator>().Hide();
 
                     if (DidRemoveGPost != null) {
                         Device.BeginInvokeOnMainThread(() => {
@@ -308,6 +309,7 @@ namespace BeldaTra.Core {
 
                 catch (Exception ex) {
                     MainDispatch.LogError("Failed to Post Event. Exception: " + ex.ToString());
+                    DependencyService.Get<INetworkIndicator>().Hide();
                 }
             });
         }

@@ -651,14 +651,15 @@ namespace BeldaTra.Core
                 {
                     try
                     {
-                        // e.Result is read inside the main-thread callback, so a failed download
-                        // throws there and not in the try around this call.
+                        // e.Result is read here, so a failed or cancelled download throws into
+                        // the catch below, which reports null.
+                        var result = e.Result;
                         Device.BeginInvokeOnMainThread(() =>
                         {
                             if (LoadedNewsItem != null)
                             {
                                 MainDispatch.LogInfo("Loaded News Feed Item from Sequence");
-                                LoadedNewsItem(e.Result);
+                                LoadedNewsItem(result);
                             }
                             DependencyService.Get<INetworkIndicator>().Hide();
                         });

@@ -42,11 +42,11 @@ namespace BeldaTra.Core
             string[] splits = query.Split ('&');
             foreach (var split in splits) {
                 if (split.Contains ("username")) {
-                    usernameParam = split.Split ('=') [1];
+                    usernameParam = split.Split (new[] { '=' }, 2) [1];
                 } else if (split.Contains ("bcrypt_pw")) {
-                    bcryptpwParam = split.Split ('=') [1];
+                    bcryptpwParam = split.Split (new[] { '=' }, 2) [1];
                 } else if (split.Contains ("login_token")) {
-                    tokenParam = split.Split ('=') [1];
+                    tokenParam = split.Split (new[] { '=' }, 2) [1];
                 }
             }
             

@@ -3,6 +3,7 @@ using System.Net;
 using Newtonsoft.Json.Linq;
 using System.Threading;
 using System;
+using static BeldaTra.Analytics.Dispatch;
 
 namespace BeldaTra.Misc {
 	[DataContract]
@@ -92,14 +93,19 @@ namespace BeldaTra.Misc {
 		public void GetShortURL() {
 			if (LinkUrl.Length > 0 && string.IsNullOrEmpty(BitlyUrl)) {
 				Thread t = new Thread (() => {
-					using (var client = new WebClient()) {
-						var contents = client.DownloadString(string.Format("https://api-ssl.bitly.com/v3/user/link_save?access_token={0}&longUrl={1}", "YOUR_BITLY_ACCESS_TOKEN", Uri.EscapeDataString(LinkUrl)));
-						var obj = JToken.Parse(contents);
+					// A failed request or an unexpected answer is logged and leaves BitlyUrl unset.
+					try {
+						using (var client = new WebClient()) {
+							var contents = client.DownloadString(string.Format("https://api-ssl.bitly.com/v3/user/link_save?access_token={0}&longUrl={1}", "YOUR_BITLY_ACCESS_TOKEN", Uri.EscapeDataString(LinkUrl)));
+							var obj = JToken.Parse(contents);
 
-						// Both the numeric code and the status text must match before the link is
-						// read; otherwise BitlyUrl stays unset.
-						if (obj["status_code"].ToObject<int>() == 200 && obj["status_txt"].ToString() == "OK")
-							BitlyUrl = obj["data"]["link_save"]["link"].ToString();
+							// Both the numeric code and the status text must match before the link is
+							// read; otherwise BitlyUrl stays unset.
+							if (obj["status_code"].ToObject<int>() == 200 && obj["status_txt"].ToString() == "OK")
+								BitlyUrl = obj["data"]["link_save"]["link"].ToString();
+						}
+					} catch (Exception e) {
+						MainDispatch.LogError("Failed to Get Short URL. Exception: " + e.ToString());
 					}
 				});
 				t.Start ();
