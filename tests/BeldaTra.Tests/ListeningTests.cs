@@ -164,6 +164,8 @@ namespace BeldaTra.Tests
         {
             using (var phone = Phone.Start())
             {
+                // A share with no content node is shown, without a picture.
+                ((JObject)phone.Store.FindUser("alice")["linkedin_feed"].SelectTokens("$..currentShare").First(s => (string)s["id"] == "s-88003")).Remove("content");
                 SignInTo(phone, "Listening");
                 var screen = phone.Tap("listening_linkedin");
                 Assert.Contains("button: listening_linkedin_icon.png", screen);
@@ -206,10 +208,12 @@ namespace BeldaTra.Tests
         {
             using (var phone = Phone.Start())
             {
+                var thread = phone.Store.Root["tweets"].First(t => ((string)t["text"]).StartsWith("Thread:"));
+                thread["mention_duplicate"] = thread["retweet_duplicate"] = false;
                 SignInTo(phone, "Listening");
                 var screen = phone.Tap("listening_keywords");
                 Assert.Contains("toolbar: key_icon.png", screen);
-                Assert.Contains("label: Thread: how I keep my sourdough starter alive", screen);
+                Assert.Single(screen.Split('\n'), line => line.StartsWith("label: Thread: how I keep my sourdough starter alive"));
                 Assert.Contains("label: The #oxfordfood market is on this weekend", screen);
 
                 screen = phone.Tap("key_icon");
@@ -238,8 +242,14 @@ namespace BeldaTra.Tests
         {
             using (var phone = Phone.Start())
             {
+                // 25 newer sourdough tweets fill the first keyword's share; the #oxfordfood ones
+                // are still in the mix.
+                var tweets = (JArray)phone.Store.Root["tweets"];
+                var thread = tweets.First(t => ((string)t["text"]).StartsWith("Thread:"));
+                for (int i = 0; i < 25; i++)
+                    tweets.Add(new JObject((JObject)thread) { ["id_str"] = "18650000000000020" + i.ToString("00"), ["created_at"] = "Sat Dec 12 13:45:00 +0000 2026" });
                 SignInTo(phone, "Listening");
-                phone.Tap("listening_keywords");
+                Assert.Contains("#oxfordfood", phone.Tap("listening_keywords"));
                 phone.Tap("key_icon");
                 phone.Type(1, "sourdough");
                 Assert.Contains("alert: Failed to Save Keyword | Please check your network settings and try again. (Error Code: seagull)", phone.Enter(1));

@@ -48,6 +48,7 @@ namespace BeldaTra.Tests
             {
                 var screen = phone.Tap("Hub Site");
                 Assert.Contains("web: " + HubPage, screen);
+                Assert.False(DeviceHost.NetworkBusy);
                 Assert.Contains("Curiouser and curiouser cakes", screen);
                 Assert.Contains("alert: Likeable Hub Site |", screen);
                 phone.Answer("OK");
@@ -300,6 +301,14 @@ namespace BeldaTra.Tests
                 }
                 phone.Answer("OK");
                 phone.Tap("Cancel");
+                // A username inside a stored one (alice) is still a new account.
+                var ali = phone.Store.FindUser("bob").DeepClone();
+                ali["username"] = "ali";
+                phone.Store.Users.Add(ali);
+                phone.Tap("Add Likeable Hub Account");
+                phone.Type(1, "ali");
+                phone.Type(2, "builder22");
+                Assert.Contains("cell: ali\n", Until(phone, phone.Tap("Save"), "cell: ali\n"));
                 Assert.Contains("sheet: Switch Account? [Switch to bob]", phone.Tap("bob"));
                 var after = Until(phone, phone.Answer("Switch to bob"), "button: bobbuilds");
                 Assert.Contains("(StorytellingTab) ===", after);
