@@ -127,6 +127,7 @@ sealed partial class Routes
     void On(IEndpointRouteBuilder g, string verb, string pattern, bool auth, Func<Req, object> handler)
     {
         g.MapMethods(pattern, new[] { verb }, async (HttpContext ctx) => {
+            if (S.Down) return Results.Text("Service Unavailable", "text/plain; charset=utf-8", null, 503);
             var r = await Req.Read(ctx);
             object result;
             lock (S.Sync) {

@@ -17,6 +17,8 @@ public sealed class Store
     public readonly JObject Root;
     /// <summary>Uploaded files by name: /image_upload, PUT /uploads/NAME and Parse files.</summary>
     public readonly Dictionary<string, (string Type, byte[] Data)> Files = new();
+    /// <summary>While true, every route answers 503 with a plain-text page, as a server that is down does.</summary>
+    public bool Down;
     readonly Dictionary<string, HashSet<string>> verifiedHashes = new();
     long nextId;
 

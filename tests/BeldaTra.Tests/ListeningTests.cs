@@ -156,6 +156,10 @@ namespace BeldaTra.Tests
                     phone.Answer("Reply");
                     Assert.DoesNotContain("alert:", phone.Answer(button));
                 }
+                phone.Store.Down = true;
+                phone.Tap("etc_icon");
+                phone.Answer("Reply");
+                Assert.Contains("alert: Failed to Reply To Twitter Post", phone.Answer("Submit", "more cake"));
             }
         }
 
