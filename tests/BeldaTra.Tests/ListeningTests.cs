@@ -250,8 +250,9 @@ namespace BeldaTra.Tests
                 // are still in the mix.
                 var tweets = (JArray)phone.Store.Root["tweets"];
                 var thread = tweets.First(t => ((string)t["text"]).StartsWith("Thread:"));
-                for (int i = 0; i < 25; i++)
-                    tweets.Add(new JObject((JObject)thread) { ["id_str"] = "18650000000000020" + i.ToString("00"), ["created_at"] = "Sat Dec 12 13:45:00 +0000 2026" });
+                lock (phone.Store.Sync)
+                    for (int i = 0; i < 25; i++)
+                        tweets.Add(new JObject((JObject)thread) { ["id_str"] = "18650000000000020" + i.ToString("00"), ["created_at"] = "Sat Dec 12 13:45:00 +0000 2026" });
                 SignInTo(phone, "Listening");
                 Assert.Contains("#oxfordfood", phone.Tap("listening_keywords"));
                 phone.Tap("key_icon");

@@ -304,7 +304,7 @@ namespace BeldaTra.Tests
                 // A username inside a stored one (alice) is still a new account.
                 var ali = phone.Store.FindUser("bob").DeepClone();
                 ali["username"] = "ali";
-                phone.Store.Users.Add(ali);
+                lock (phone.Store.Sync) phone.Store.Users.Add(ali);
                 phone.Tap("Add Likeable Hub Account");
                 phone.Type(1, "ali");
                 phone.Type(2, "builder22");
