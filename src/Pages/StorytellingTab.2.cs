@@ -59,8 +59,9 @@ namespace BeldaTra.Pages
 				try
 				{
 					// Double angle markers: both markers are removed everywhere, and the selection
-					// starts where the first "<<" was. Example: "Try <<name>> now" gives "Try name
-					// now", with loc 4 and length 4 (index of ">>" 8 minus the 2 chars of "<<").
+					// starts where the first "<<" was. SelectText takes the start and end index.
+					// Example: "Try <<name>> now" gives "Try name now", with loc 4 and end 8
+					// (index of ">>" 10 minus the 2 chars of "<<").
 					if (message.Contains("<<") && message.Contains(">>"))
 					{
 						int loc = 0;
@@ -70,7 +71,7 @@ namespace BeldaTra.Pages
 						val = val.Replace("<<", string.Empty);
 						val = val.Replace(">>", string.Empty);
 						loc = message.IndexOf("<<");
-						// The length is measured in the original text, so it is only right when
+						// The end is measured in the original text, so it is only right when
 						// "<<" comes right before the first ">>" with no other marker between
 						// them.
 						select = message.IndexOf(">>") - 2;
@@ -83,7 +84,7 @@ namespace BeldaTra.Pages
 
 						masterTextEditor.Text = cache;
 
-						// Keeps the selection length from running past the stripped text.
+						// Keeps the selection end from running past the stripped text.
 						if (select > cache.Length)
 						{
 							select = cache.Length;
@@ -152,8 +153,8 @@ namespace BeldaTra.Pages
 						else
 						{
 							// Underscore blanks without brackets: the message is shown as is. The
-							// selection starts at the first '_' and its length is the index of the
-							// first non-underscore char after it, not the run length.
+							// selection runs from the first '_' to the first non-underscore char
+							// after it (SelectText takes the start and end index).
 							int loc = message.IndexOf('_');
 							int select = loc;
 
@@ -715,8 +716,8 @@ namespace BeldaTra.Pages
 				File.Delete(datepath);
 			}
 
-			// Resets the picker to the current time in UTC, while the other paths use local time.
-			datePicker.Date = DateTime.Now.ToUniversalTime();
+			// Resets the picker to the current local date, as the other paths do.
+			datePicker.Date = DateTime.Now;
 
 			MainDispatch.LogInfo("Deleted Post Autosave");
 
@@ -749,8 +750,9 @@ namespace BeldaTra.Pages
 
 			if (date)
 			{
-				// "F" is the full date and time pattern that LoadAutosave parses back.
-				File.WriteAllText(datepath, datePicker.Date.ToString("F"));
+				// "F" is the full date and time pattern that LoadAutosave parses back; the picked
+				// time of day is saved with the date.
+				File.WriteAllText(datepath, (datePicker.Date + timePicker.Time).ToString("F"));
 			}
 
 			if (!string.IsNullOrEmpty(message))

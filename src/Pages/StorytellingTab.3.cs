@@ -57,13 +57,13 @@ namespace BeldaTra.Pages
 										JArray parentAccounts = JArray.Parse (existingSocialAccountsString);
 										JArray savedAccounts = JArray.Parse (Xamarin.Forms.DependencyService.Get<ILocalStorage> ().GetStringSecure ("SocialAccounts"));
 										for (int i = 0; i < parentAccounts.Count; i++) {
-												JObject account = parentAccounts [i].ToObject<JObject> ();
+												JObject account = (JObject)parentAccounts [i];
 												if (account ["last_authed"] != null) {
 														account.Remove ("last_authed");
 												}
 										}
 										for (int i = 0; i < savedAccounts.Count; i++) {
-												JObject account = savedAccounts [i].ToObject<JObject> ();
+												JObject account = (JObject)savedAccounts [i];
 												if (account ["last_authed"] != null) {
 														account.Remove ("last_authed");
 												}
@@ -224,6 +224,8 @@ namespace BeldaTra.Pages
 												}
 												gestureButtons = new List<TabImageButton> ();
 												inactiveButtons = new List<TabImageButton> ();
+												activeButtons = new List<TabImageButton> ();
+												overflowActiveButtons = new List<TabImageButton> ();
 												var existingSocialAccountsString = Xamarin.Forms.DependencyService.Get<ILocalStorage> ().GetStringSecure ("SocialAccounts");
 												var selectedAccounts = Newtonsoft.Json.Linq.JArray.Parse (existingSocialAccountsString);
 												List<SocialNetwork> addedNetworks = new List<SocialNetwork> ();
@@ -471,8 +473,8 @@ namespace BeldaTra.Pages
 														selectedDateString = selectedDateString.Remove (selectedDateString.IndexOf ("-") - 1);
 												}
 												DateTime selectedDate = Convert.ToDateTime (selectedDateString);
-												calendarLabel.Text = FormattedDateString (selectedDate.ToUniversalTime ());
-												datePicker.Date = selectedDate.ToUniversalTime ();
+												calendarLabel.Text = FormattedDateString (selectedDate);
+												datePicker.Date = selectedDate;
 												timePicker.Time = selectedDate.TimeOfDay;
 										} catch (Exception e) {
 												MainDispatch.LogError ("Error displaying upcoming post: " + e.ToString ());

@@ -214,7 +214,7 @@ namespace BeldaTra.Pages
             {
                 // Picking a date immediately opens the time picker, so date and time are chosen as
                 // one step.
-                selectedDate = datePicker.Date.ToUniversalTime();
+                selectedDate = datePicker.Date;
                 timePicker.Focus();
             };
 
@@ -232,7 +232,7 @@ namespace BeldaTra.Pages
                     UpdateAutosave(masterTextEditor.Text, true, null, false);
                     // The combined value is written back so reopening the picker starts from the
                     // chosen moment.
-                    datePicker.Date = newDateTime.ToUniversalTime();
+                    datePicker.Date = newDateTime;
                     return false;
                 });
             };
@@ -375,7 +375,7 @@ namespace BeldaTra.Pages
                         }
                         Device.BeginInvokeOnMainThread(() =>
                             {
-                                datePicker.Date = postDate.ToUniversalTime();
+                                datePicker.Date = postDate;
                             });
 
                         if (!string.IsNullOrEmpty(editingTargetItem.ImageUrl))

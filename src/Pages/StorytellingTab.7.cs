@@ -106,7 +106,7 @@ namespace BeldaTra.Pages
             DeleteAutosave();
 
             datePicker.IsEnabled = true;
-            datePicker.Date = DateTime.Now.ToUniversalTime();
+            datePicker.Date = DateTime.Now;
             timePicker.Time = DateTime.Now.TimeOfDay;
             calendarLabel.Text = FormattedDateString(datePicker.Date);
             AddedImageByteArray = null;

@@ -341,7 +341,10 @@ namespace BeldaTra.Tests
                 phone.Swipe("alicebakes", "left");
                 phone.Tap("alicebakes");
                 phone.Tap("More");
+                var main = Application.Current.MainPage;
+                phone.Store.FindUser("alice")["social_accounts"][0]["last_authed"] = "2026-12-13T10:00:00Z";
                 phone.Tap("Storytelling");
+                Assert.Same(main, Application.Current.MainPage);
                 var screen = phone.Type(1, "Back from More");
                 Assert.DoesNotContain("error:", screen);
                 Assert.Contains("editor 1: Back from More", screen);
@@ -354,6 +357,8 @@ namespace BeldaTra.Tests
             using (var phone = SignedIn())
             {
                 phone.Tap("Mince pies");
+                DeviceHost.Background();
+                DeviceHost.Foreground();
                 phone.Tap("white_likeable_logo.png");
                 Assert.Contains("editor 1: Mince pies are back this weekend! #oxfordfood", phone.Tap("alicebakes"));
                 phone.Tap("white_likeable_logo.png");
@@ -430,9 +435,17 @@ namespace BeldaTra.Tests
             try
             {
                 using (var phone = SignedIn(dataDir: dir, serverUrl: server.Urls.First()))
+                {
                     phone.Type(1, "Draft about crumpets");
+                    phone.Type(3, DateTime.Now.Date.AddDays(1).ToString("yyyy-MM-dd"));
+                    phone.Type(2, "14:30");
+                }
                 using (var phone = Phone.Start(dir, server.Urls.First()))
-                    Assert.Contains("editor 1: Draft about crumpets", phone.Screen());
+                {
+                    var screen = phone.Screen();
+                    Assert.Contains("editor 1: Draft about crumpets", screen);
+                    Assert.Contains("time 2: 14:30", screen);
+                }
             }
             finally
             {
