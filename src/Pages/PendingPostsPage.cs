@@ -45,8 +45,8 @@ namespace BeldaTra.Pages
 						YAlign = TextAlignment.Center
 					};
 					noItems.SetValue (Label.FontProperty, Font.OfSize ("MuseoSlab-300", NamedSize.Default));
-					// With no posts the list is replaced by this label, so later refreshes reload
-					// a list that is not on screen.
+					// With no posts the list is replaced by this label; a later refresh puts the
+					// list back.
 					Content = noItems;
 				}
 				PendingPostsManager.MainManager.ShouldRefreshPendingPosts += RefreshPosts;
@@ -60,6 +60,7 @@ namespace BeldaTra.Pages
 			// FinishedPendingPost raises the event from whatever thread finished, so the list is
 			// updated on the UI thread.
 			Device.BeginInvokeOnMainThread (() => {
+				Content = listView;
 				listView.ForceRefresh ();
 				var items = PendingPostsManager.MainManager.GetPendingPosts ();
 				listView.Reload (items);

@@ -75,8 +75,8 @@ namespace BeldaTra.Pages {
 				camButton.Source = ImageSource.FromFile("camera_button.png");
 			}
 			
-			// Only the first appearance starts a batch. The flags stay set, so later calls,
-			// including the one from RenderImages, only refresh the camera button.
+			// Only the first appearance starts a batch. hasLoadedFirstBatch stays set, so later
+			// calls, including the one from RenderImages, only refresh the camera button.
 			if (!isLoadingImages && !hasLoadedFirstBatch) {
 				Dispatch.MainDispatch.LogInfo ("Loading User Photo Library Items...");
 				// The index grows by 10 for each batch requested.
@@ -89,6 +89,8 @@ namespace BeldaTra.Pages {
 		void RenderImages(List<ImageSource> images) {
 			var x = 0;
 			var y = 0;
+			// The batch has arrived, so LoadMoreImages may request the next one.
+			isLoadingImages = false;
 
 			// The spinner and earlier image buttons are removed before the new set is laid out.
 			layout.Children.Remove (loadingIndicator);
@@ -115,9 +117,10 @@ namespace BeldaTra.Pages {
 				imageButtons.Add(btn);
 				layout.Children.Add(btn);
 				
-				// Each multiple of three after zero starts a new row at column 0. For example, i =
-				// 3 goes to row 1, column 0, and i = 4 and 5 go to columns 1 and 2.
-				if (i % 3 == 0 && i > 0) {
+				// The camera button takes the first cell, so every third image starts a new row at
+				// column 0. For example, i = 0 and 1 go to row 0, columns 1 and 2, i = 2 goes to row
+				// 1, column 0, and i = 3 and 4 go to columns 1 and 2.
+				if ((i + 1) % 3 == 0) {
 					y += 1;
 					x = 0;
 					AbsoluteLayout.SetLayoutBounds(btn, new Rectangle((Display.Size.Width) * (1.0/3.0) * x, (Display.Size.Width) * (1.0/3.0) * y, (Display.Size.Width) * (1.0/3.0), (Display.Size.Width) * (1.0/3.0)));
@@ -127,7 +130,7 @@ namespace BeldaTra.Pages {
 				}
 			}
 			scrollView.Content = layout;
-			// This reapplies the camera button sizing; the load flags keep it from requesting
+			// This reapplies the camera button sizing; hasLoadedFirstBatch keeps it from requesting
 			// another batch.
 			OnAppearing ();
 		}

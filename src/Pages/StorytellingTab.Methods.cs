@@ -527,9 +527,16 @@ namespace BeldaTra.Pages
 												});
 												break;
 											default:
-												// An unknown message on a 200 reply throws inside
-												// this finish thread. Nothing here catches it.
-												throw new NotImplementedException("Unknown Response-Message with Server Code 200 on post finish");
+												// An unknown message on a 200 reply is shown as a
+												// failed post, as on the submit call.
+												MainDispatch.LogError("Unknown Response-Message with Server Code 200 on post finish: " + finishMessage);
+												PendingPostSubmitter.IsUploadingToS3.Remove(pendingId);
+												Device.BeginInvokeOnMainThread(() => {
+													loading.Stop(postFailed, () => {
+														ResetForm(false);
+													});
+												});
+												break;
 										}
 									} else if (finishStatus == HttpStatusCode.Forbidden) {
 										if (PendingPostSubmitter.IsUploadingToS3.Contains(pendingId)) {
@@ -754,14 +761,15 @@ namespace BeldaTra.Pages
 						break;
 				}
 
-				// The controls are enabled again here, but this runs on the submit thread and not
-				// through the main thread. The S3 and finish threads started above may still be
-				// running.
-				masterTextEditor.IsEnabled = true;
-				datePicker.IsEnabled = true;
-				foreach (var gestureButton in gestureButtons) {
-					gestureButton.IsEnabled = true;//enable ALL tabs no matter what
-				}
+				// The controls are enabled again through the main thread. The S3 and finish threads
+				// started above may still be running.
+				Device.BeginInvokeOnMainThread(() => {
+					masterTextEditor.IsEnabled = true;
+					datePicker.IsEnabled = true;
+					foreach (var gestureButton in gestureButtons) {
+						gestureButton.IsEnabled = true;//enable ALL tabs no matter what
+					}
+				});
 				timer.Stop();
 				Debug.WriteLine("TIME ELAPSED: " + timer.ElapsedMilliseconds);
 			});
@@ -1242,18 +1250,18 @@ namespace BeldaTra.Pages
 					for (int i = 0; i < activeButtons.Count; i++) {
 						TabImageButton b = activeButtons[i];
 
+						// Indices above the removed one shift down by one to follow
+						// PlatformMessages.RemoveAt, for overflow tabs too. Example: removing index
+						// 2 of [master, a, b, c] moves the tab holding index 3 to 2. This compare
+						// reads btn.PlatformMessageIndex, so that value must stay unchanged until
+						// the loop ends.
+						if (btn.PlatformMessageIndex < b.PlatformMessageIndex) {
+							b.PlatformMessageIndex--;
+						}
 						if (!overflowActiveButtons.Contains(b)) {
 							//Downing the magic number positioning by one (since the textview tab no longer occupies a position and isn't active)
 							b.Index = i + 1;
 
-							// Indices above the removed one shift down by one to follow
-							// PlatformMessages.RemoveAt. Example: removing index 2 of [master, a,
-							// b, c] moves the tab holding index 3 to 2. This compare reads
-							// btn.PlatformMessageIndex, so that value must stay unchanged until
-							// the loop ends.
-							if (btn.PlatformMessageIndex < b.PlatformMessageIndex) {
-								b.PlatformMessageIndex--;
-							}
 							Rectangle transitionaryRectangle = new Rectangle(b.Index * (SIZE_OF_TAB + PADDING_BETWEEN_TABS), 0, btn.Bounds.Height, btn.Bounds.Height);
 							b.ProperRectangle = transitionaryRectangle;
 							b.LayoutTo(transitionaryRectangle, 650, Easing.BounceOut);

@@ -259,6 +259,7 @@ namespace BeldaTra.Pages
 				if(!removeMoreButton) {
 					overflowMoreButton.FadeTo (1, 250);
 				} else {
+					overflowPanelShown = false;
 					Device.BeginInvokeOnMainThread(async () => {
 						await Task.Delay(250);
 						layout.Children.Remove(overflowMoreButton);
@@ -267,6 +268,7 @@ namespace BeldaTra.Pages
 			} else {
 				// With no overlay ever opened, only the more button needs removing.
 				if(removeMoreButton) {
+					overflowPanelShown = false;
 					Device.BeginInvokeOnMainThread(async () => {
 						await Task.Delay(250);
 						layout.Children.Remove(overflowMoreButton);
@@ -307,10 +309,9 @@ namespace BeldaTra.Pages
 			closeOverflowWindowButton.ImageHeightRequest = Convert.ToInt32 (Display.Size.Width * 0.30f);
 			closeOverflowWindowButton.ImageWidthRequest = Convert.ToInt32 (Display.Size.Width * 0.30f);
 			closeOverflowWindowButton.Clicked += (closeSender, closeE) => {
+				// The more button stays, so the flag stays set; CloseOverflowPanel clears it when it
+				// removes the more button.
 				CloseOverflowPanel();	
-				// The flag is cleared here rather than in CloseOverflowPanel, so closing with
-				// removeMoreButton from OrganizeOverflow leaves it set.
-				overflowPanelShown = false;
 			};
 			Rectangle closeButtonRectangle = new Rectangle (Display.Size.Width - ((Display.Size.Width * 0.15f + 1) * 1f + (Display.Size.Width * 0.15f + 1) * 1f), 0, Display.Size.Width * 0.15f, Display.Size.Width * 0.15f);
 			AbsoluteLayout.SetLayoutBounds (closeOverflowWindowButton, closeButtonRectangle);
