@@ -14,10 +14,11 @@ namespace BeldaTra.Tests
     {
         static readonly string Photo = Path.Combine(Path.GetTempPath(), "beldatra-composer-photo.jpg");
 
-        static Phone SignedIn(string user = "alice", string password = "wonderland1", string dataDir = null, string serverUrl = null, string plan = null)
+        static Phone SignedIn(string user = "alice", string password = "wonderland1", string dataDir = null, string serverUrl = null, string plan = null, Action<Store> before = null)
         {
             var phone = Phone.Start(dataDir, serverUrl);
             if (plan != null) phone.Store.FindUser(user)["subscription_type"] = plan;
+            before?.Invoke(phone.Store);
             phone.Type(1, user);
             phone.Type(2, password);
             var screen = phone.Tap("Sign In");
@@ -348,6 +349,34 @@ namespace BeldaTra.Tests
                 var screen = phone.Type(1, "Back from More");
                 Assert.DoesNotContain("error:", screen);
                 Assert.Contains("editor 1: Back from More", screen);
+            }
+        }
+
+        [Fact]
+        public void OverflowTabsKeepOneMoreButton()
+        {
+            using (var phone = SignedIn(before: store =>
+            {
+                var accounts = (Newtonsoft.Json.Linq.JArray)store.FindUser("alice")["social_accounts"];
+                accounts[3]["selected"] = 1;
+                accounts[3]["username"] = "Liddell Family";
+                var teaRoom = accounts[0].DeepClone();
+                teaRoom["username"] = "Alice's Tea Room";
+                teaRoom["platform_id"] = "146000000000002";
+                accounts.Add(teaRoom);
+            }))
+            {
+                phone.Tap("add_account_tab_icon_new.png");
+                foreach (var tab in new[] { "Alice's Bakery", "alicebakes", "Alice Liddell", "Liddell Family", "Alice's Tea Room" }) phone.Swipe(tab, "left");
+                phone.Tap("overflow_active_tab_icon.png");
+                phone.Tap("close_circle_button.png");
+                phone.Swipe("Alice's Tea Room", "right");
+                phone.Tap("add_account_tab_icon_new.png");
+                Assert.Single(Regex.Matches(phone.Swipe("Alice's Tea Room", "left"), "button: overflow_"));
+
+                phone.Swipe("Alice's Bakery", "right");
+                phone.Tap("add_account_tab_icon_new.png");
+                Assert.Contains("button: overflow_", phone.Swipe("Alice's Bakery", "left"));
             }
         }
 
