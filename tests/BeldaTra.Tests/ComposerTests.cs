@@ -108,23 +108,35 @@ namespace BeldaTra.Tests
         [Fact]
         public void PickedDateAndTimeScheduleThePostAndAPastTimeBecomesTwoMinutesAhead()
         {
-            using (var phone = SignedIn())
+            // The phone is set to a time zone behind UTC, where an evening is the next day in UTC.
+            var zone = Environment.GetEnvironmentVariable("TZ");
+            Environment.SetEnvironmentVariable("TZ", "America/Los_Angeles");
+            TimeZoneInfo.ClearCachedData();
+            try
             {
-                var day = DateTime.Now.Date.AddDays(7);
-                phone.Swipe("alicebakes", "left");
-                phone.Type(1, "Scones next week");
-                phone.Type(3, day.ToString("yyyy-MM-dd"));
-                phone.Type(2, "14:30");
-                var screen = Submit(phone);
-                Assert.Equal(day.AddHours(14.5), RowDate(screen, "Scones next week"));
+                using (var phone = SignedIn())
+                {
+                    var day = DateTime.Now.Date.AddDays(7);
+                    phone.Swipe("alicebakes", "left");
+                    phone.Type(1, "Scones next week");
+                    phone.Type(3, day.ToString("yyyy-MM-dd"));
+                    phone.Type(2, "20:30");
+                    var screen = Submit(phone);
+                    Assert.Equal(day.AddHours(20.5), RowDate(screen, "Scones next week"));
 
-                phone.Type(1, "Scones right away");
-                phone.Type(3, DateTime.Now.ToString("yyyy-MM-dd"));
-                phone.Type(2, "00:01");
-                var before = DateTime.Now;
-                screen = Submit(phone);
-                var when = RowDate(screen, "Scones right away");
-                Assert.InRange(when, before.AddMinutes(1), DateTime.Now.AddMinutes(2));
+                    phone.Type(1, "Scones right away");
+                    phone.Type(3, DateTime.Now.ToString("yyyy-MM-dd"));
+                    phone.Type(2, "00:01");
+                    var before = DateTime.Now;
+                    screen = Submit(phone);
+                    var when = RowDate(screen, "Scones right away");
+                    Assert.InRange(when, before.AddMinutes(1), DateTime.Now.AddMinutes(2));
+                }
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("TZ", zone);
+                TimeZoneInfo.ClearCachedData();
             }
         }
 
