@@ -365,7 +365,7 @@ namespace BeldaTra.Tests
         }
 
         [Fact]
-        public void OverflowTabsKeepOneMoreButton()
+        public void OverflowTabsKeepOneMoreButtonAndTheirOwnText()
         {
             using (var phone = SignedIn(before: store =>
             {
@@ -378,6 +378,7 @@ namespace BeldaTra.Tests
                 accounts.Add(teaRoom);
             }))
             {
+                phone.Type(1, "Five network cake");
                 phone.Tap("add_account_tab_icon_new.png");
                 foreach (var tab in new[] { "Alice's Bakery", "alicebakes", "Alice Liddell", "Liddell Family", "Alice's Tea Room" }) phone.Swipe(tab, "left");
                 phone.Tap("overflow_active_tab_icon.png");
@@ -389,6 +390,18 @@ namespace BeldaTra.Tests
                 phone.Swipe("Alice's Bakery", "right");
                 phone.Tap("add_account_tab_icon_new.png");
                 Assert.Contains("button: overflow_", phone.Swipe("Alice's Bakery", "left"));
+                Submit(phone);
+
+                // The editor puts the fourth and fifth tabs in the overflow; removing a tab keeps
+                // each tab's own text.
+                phone.Tap("Five network cake");
+                phone.Swipe("alicebakes", "right");
+                phone.Tap("Alice's Tea Room");
+                phone.Type(1, "Tea room only");
+                Submit(phone);
+                var details = phone.Store.FindUser("alice")["posts"].Where(p => ((string)p["details"]).Contains("Tea room only"))
+                    .SelectMany(p => Newtonsoft.Json.Linq.JArray.Parse((string)p["details"]));
+                Assert.Equal("Tea room only", (string)details.Single(d => (string)d["platform_name"] == "Alice's Tea Room")["message"]);
             }
         }
 
