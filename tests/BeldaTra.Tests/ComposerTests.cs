@@ -14,10 +14,11 @@ namespace BeldaTra.Tests
     {
         static readonly string Photo = Path.Combine(Path.GetTempPath(), "beldatra-composer-photo.jpg");
 
-        static Phone SignedIn(string user = "alice", string password = "wonderland1", string dataDir = null, string serverUrl = null, string plan = null)
+        static Phone SignedIn(string user = "alice", string password = "wonderland1", string dataDir = null, string serverUrl = null, string plan = null, Action<Store> before = null)
         {
             var phone = Phone.Start(dataDir, serverUrl);
             if (plan != null) phone.Store.FindUser(user)["subscription_type"] = plan;
+            before?.Invoke(phone.Store);
             phone.Type(1, user);
             phone.Type(2, password);
             var screen = phone.Tap("Sign In");
@@ -107,23 +108,35 @@ namespace BeldaTra.Tests
         [Fact]
         public void PickedDateAndTimeScheduleThePostAndAPastTimeBecomesTwoMinutesAhead()
         {
-            using (var phone = SignedIn())
+            // The phone is set to a time zone behind UTC, where an evening is the next day in UTC.
+            var zone = Environment.GetEnvironmentVariable("TZ");
+            Environment.SetEnvironmentVariable("TZ", "America/Los_Angeles");
+            TimeZoneInfo.ClearCachedData();
+            try
             {
-                var day = DateTime.Now.Date.AddDays(7);
-                phone.Swipe("alicebakes", "left");
-                phone.Type(1, "Scones next week");
-                phone.Type(3, day.ToString("yyyy-MM-dd"));
-                phone.Type(2, "14:30");
-                var screen = Submit(phone);
-                Assert.Equal(day.AddHours(14.5), RowDate(screen, "Scones next week"));
+                using (var phone = SignedIn())
+                {
+                    var day = DateTime.Now.Date.AddDays(7);
+                    phone.Swipe("alicebakes", "left");
+                    phone.Type(1, "Scones next week");
+                    phone.Type(3, day.ToString("yyyy-MM-dd"));
+                    phone.Type(2, "20:30");
+                    var screen = Submit(phone);
+                    Assert.Equal(day.AddHours(20.5), RowDate(screen, "Scones next week"));
 
-                phone.Type(1, "Scones right away");
-                phone.Type(3, DateTime.Now.ToString("yyyy-MM-dd"));
-                phone.Type(2, "00:01");
-                var before = DateTime.Now;
-                screen = Submit(phone);
-                var when = RowDate(screen, "Scones right away");
-                Assert.InRange(when, before.AddMinutes(1), DateTime.Now.AddMinutes(2));
+                    phone.Type(1, "Scones right away");
+                    phone.Type(3, DateTime.Now.ToString("yyyy-MM-dd"));
+                    phone.Type(2, "00:01");
+                    var before = DateTime.Now;
+                    screen = Submit(phone);
+                    var when = RowDate(screen, "Scones right away");
+                    Assert.InRange(when, before.AddMinutes(1), DateTime.Now.AddMinutes(2));
+                }
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("TZ", zone);
+                TimeZoneInfo.ClearCachedData();
             }
         }
 
@@ -341,10 +354,54 @@ namespace BeldaTra.Tests
                 phone.Swipe("alicebakes", "left");
                 phone.Tap("alicebakes");
                 phone.Tap("More");
+                var main = Application.Current.MainPage;
+                phone.Store.FindUser("alice")["social_accounts"][0]["last_authed"] = "2026-12-13T10:00:00Z";
                 phone.Tap("Storytelling");
+                Assert.Same(main, Application.Current.MainPage);
                 var screen = phone.Type(1, "Back from More");
                 Assert.DoesNotContain("error:", screen);
                 Assert.Contains("editor 1: Back from More", screen);
+            }
+        }
+
+        [Fact]
+        public void OverflowTabsKeepOneMoreButtonAndTheirOwnText()
+        {
+            using (var phone = SignedIn(before: store =>
+            {
+                var accounts = (Newtonsoft.Json.Linq.JArray)store.FindUser("alice")["social_accounts"];
+                accounts[3]["selected"] = 1;
+                accounts[3]["username"] = "Liddell Family";
+                var teaRoom = accounts[0].DeepClone();
+                teaRoom["username"] = "Alice's Tea Room";
+                teaRoom["platform_id"] = "146000000000002";
+                accounts.Add(teaRoom);
+            }))
+            {
+                phone.Type(1, "Five network cake");
+                phone.Tap("add_account_tab_icon_new.png");
+                foreach (var tab in new[] { "Alice's Bakery", "alicebakes", "Alice Liddell", "Liddell Family", "Alice's Tea Room" }) phone.Swipe(tab, "left");
+                phone.Tap("overflow_active_tab_icon.png");
+                phone.Tap("close_circle_button.png");
+                phone.Swipe("Alice's Tea Room", "right");
+                phone.Tap("add_account_tab_icon_new.png");
+                Assert.Single(Regex.Matches(phone.Swipe("Alice's Tea Room", "left"), "button: overflow_"));
+
+                phone.Swipe("Alice's Bakery", "right");
+                phone.Tap("add_account_tab_icon_new.png");
+                Assert.Contains("button: overflow_", phone.Swipe("Alice's Bakery", "left"));
+                Submit(phone);
+
+                // The editor puts the fourth and fifth tabs in the overflow; removing a tab keeps
+                // each tab's own text.
+                phone.Tap("Five network cake");
+                phone.Swipe("alicebakes", "right");
+                phone.Tap("Alice's Tea Room");
+                phone.Type(1, "Tea room only");
+                Submit(phone);
+                var details = phone.Store.FindUser("alice")["posts"].Where(p => ((string)p["details"]).Contains("Tea room only"))
+                    .SelectMany(p => Newtonsoft.Json.Linq.JArray.Parse((string)p["details"]));
+                Assert.Equal("Tea room only", (string)details.Single(d => (string)d["platform_name"] == "Alice's Tea Room")["message"]);
             }
         }
 
@@ -354,6 +411,8 @@ namespace BeldaTra.Tests
             using (var phone = SignedIn())
             {
                 phone.Tap("Mince pies");
+                DeviceHost.Background();
+                DeviceHost.Foreground();
                 phone.Tap("white_likeable_logo.png");
                 Assert.Contains("editor 1: Mince pies are back this weekend! #oxfordfood", phone.Tap("alicebakes"));
                 phone.Tap("white_likeable_logo.png");
@@ -430,9 +489,17 @@ namespace BeldaTra.Tests
             try
             {
                 using (var phone = SignedIn(dataDir: dir, serverUrl: server.Urls.First()))
+                {
                     phone.Type(1, "Draft about crumpets");
+                    phone.Type(3, DateTime.Now.Date.AddDays(1).ToString("yyyy-MM-dd"));
+                    phone.Type(2, "14:30");
+                }
                 using (var phone = Phone.Start(dir, server.Urls.First()))
-                    Assert.Contains("editor 1: Draft about crumpets", phone.Screen());
+                {
+                    var screen = phone.Screen();
+                    Assert.Contains("editor 1: Draft about crumpets", screen);
+                    Assert.Contains("time 2: 14:30", screen);
+                }
             }
             finally
             {
