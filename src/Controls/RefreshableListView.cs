@@ -159,11 +159,12 @@ namespace BeldaTra.Controls
 					if (_Scrolled != null)
 						_Scrolled(offset, size);
 				}
+				/// <summary>
+				/// BeginRefresh runs RefreshCommand, which raises DidRefresh.
+				/// </summary>
 				public void WillRefresh()
 				{
 					BeginRefresh();
-					if (DidRefresh != null)
-						DidRefresh();
 				}
 				public void EndRefreshing()
 				{
@@ -187,12 +188,10 @@ namespace BeldaTra.Controls
 				/// </summary>
 				public void ForceRefresh()
 				{
+						// Runs RefreshCommand, which raises DidRefresh so the controller can handle the refreshing
 						BeginRefresh();
 						// Tell the listview to start spinning properly just in case the user has gone too far between pulls
 						ShowReloadSpinner();
-						// Call delegate method so the controller can handle the refreshing
-						if (DidRefresh != null)
-								DidRefresh();
 				}
 				public void WillLongPress(FeedImageCell cell)
 				{

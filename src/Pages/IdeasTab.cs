@@ -52,6 +52,10 @@ namespace BeldaTra.Pages
 		int nextIdeasLoad;
 		ObservableCollection<IdeaDataCollection> currentIdeaCollection;
 		bool isLoadingIdeas;
+		/// <summary>
+		/// Failed ideas page loads in a row; any loaded result sets it back to 0.
+		/// </summary>
+		int failedIdeasLoads;
 
 		#region Constructors
 		/// <summary>
@@ -221,12 +225,13 @@ namespace BeldaTra.Pages
 			}
 
 			// Location is requested only once per page. The handler is removed in OnDisappearing,
-			// but the field stays set, so later builds do not subscribe again.
+			// so each build subscribes again.
 			if (locationServices == null) {
 				locationServices = DependencyService.Get <ILocationServices> ();
 				locationServices.RequestLocationServices ();
-				locationServices.LocationDidUpdate += LocationServices_LocationDidUpdate;
 			}
+			locationServices.LocationDidUpdate -= LocationServices_LocationDidUpdate;
+			locationServices.LocationDidUpdate += LocationServices_LocationDidUpdate;
 
 			BoxView backgroundView = new BoxView ();
 			backgroundView.Color = Color.White;
@@ -461,7 +466,7 @@ namespace BeldaTra.Pages
 								byte[] b = null;
 
 								using (WebClient webClient = new WebClient ()) {
-									b = webClient.DownloadData (image_url);
+									b = await webClient.DownloadDataTaskAsync (image_url);
 								}
 
 								source = (StreamImageSource)ImageSource.FromStream (() => {
@@ -518,10 +523,13 @@ namespace BeldaTra.Pages
 			
 		/// <summary>
 		/// Posts a news item to every selected account about two minutes from now. The work runs on
-		/// a background thread that is tracked in Threads.
+		/// a background thread that is tracked in Threads. It uses its own API instance, so
+		/// PostUploadCompleted fires only for this post.
 		/// </summary>
 		public void SubmitPostNow (string title, int sequence, int rowPos)
 		{
+			API api = new API ();
+
 			DependencyService.Get<INetworkIndicator> ().Show ();
 			Device.BeginInvokeOnMainThread (() => {
 				newsList.EndEditing ();
@@ -532,93 +540,102 @@ namespace BeldaTra.Pages
 			DateTime postDate = DateTime.Now.ToLocalTime () + TimeSpan.FromMinutes (2);
 
 			Thread thread = new Thread (() => {
-				ILocalStorage storage = DependencyService.Get <ILocalStorage> ();
+				try {
+					ILocalStorage storage = DependencyService.Get <ILocalStorage> ();
 
-				string item = api.LoadNewsItemWithSequence_Sync (sequence);
-				JArray itemJson = JArray.Parse (item);
+					string item = api.LoadNewsItemWithSequence_Sync (sequence);
+					JArray itemJson = JArray.Parse (item);
 
-				string image_url = itemJson [0] ["image_url"].ToString ();
-				string link_url = itemJson [0] ["link_url"].ToString ();
-				PostDetails post = new PostDetails ();
+					string image_url = itemJson [0] ["image_url"].ToString ();
+					string link_url = itemJson [0] ["link_url"].ToString ();
+					PostDetails post = new PostDetails ();
 
-				if (!string.IsNullOrEmpty (image_url)) {
-					ImageSource imageSrc = ImageSource.FromUri (new Uri (image_url));
+					if (!string.IsNullOrEmpty (image_url)) {
+						ImageSource imageSrc = ImageSource.FromUri (new Uri (image_url));
 
-					if (imageSrc != null) {
-						string local_path = Path.Combine (storage.PathToDocumentFolder (), "auto_temp_image.jpg");
-						var client = new WebClient ();
-						var image_bytes = client.DownloadData (image_url);
-						client.Dispose ();
+						if (imageSrc != null) {
+							string local_path = Path.Combine (storage.PathToDocumentFolder (), "auto_temp_image.jpg");
+							var client = new WebClient ();
+							var image_bytes = client.DownloadData (image_url);
+							client.Dispose ();
 
-						// Image bytes are uploaded only if the download is over 100 bytes and the
-						// temp file was written. image_url then holds the uploaded URL in place of
-						// the source URL.
-						if (image_bytes.Length > 100) {
-							// save to the local disk
-							File.WriteAllBytes (local_path, image_bytes);
-							if (File.Exists (local_path)) {
-								image_url = api.UploadImageSync (local_path);
+							// Image bytes are uploaded only if the download is over 100 bytes and the
+							// temp file was written. image_url then holds the uploaded URL in place of
+							// the source URL.
+							if (image_bytes.Length > 100) {
+								// save to the local disk
+								File.WriteAllBytes (local_path, image_bytes);
+								if (File.Exists (local_path)) {
+									image_url = api.UploadImageSync (local_path);
+								} else {
+									image_url = string.Empty;
+								}
 							} else {
 								image_url = string.Empty;
 							}
+
+	                    }
+	                }
+
+	                string editedPost = string.Format ("{0} {1}", title, link_url);
+
+					Validator v = new Validator ();
+					int length = v.GetTweetLength (editedPost);
+
+					if (length > 140) {
+						editedPost = string.Format ("{0}", link_url);
+					} else if ((!string.IsNullOrEmpty (image_url) && (length + 22 > 140))) {
+						editedPost = string.Format ("{0}", link_url);
+					}
+
+					// Delete the file used to upload
+					File.Delete (Path.Combine (storage.PathToDocumentFolder (), "auto_temp_image.jpg"));
+
+					List<SocialAccount> accounts = api.GetSelectedSocialAccounts_Sync ();
+
+					foreach (SocialAccount account in accounts) {
+						// Accounts with an Unknown network are skipped. If no accounts remain, the
+						// post is sent with no PostData.
+						if (account.Network != SocialNetwork.Unknown) {
+							PostData data = new PostData (account.PlatformID, account.Username, account.Platform, editedPost, image_url);
+							post.PostData.Add (data);
+						}
+					}
+
+					///NOTE: Use the ID to look up the suggested item. We can send the image url and also the SocialNetwork enum.
+					// 1: the image is already uploaded (image_url); 0 would send the pending post's image, which it has none of.
+					api.SendPost (post, postDate, null, PendingPostsManager.MainManager.GenerateId (), 1, image_url, false);
+
+					Insights.LogInfo ("Sending Immediate Post...");
+
+					// The handler is attached after SendPost, which raises a success of its own before
+					// the post is sent.
+					api.PostUploadCompleted += (bool success) => {
+						if (success) {
+							Insights.LogInfo ("Sent Immediate Post Completed.");
+
+							Device.BeginInvokeOnMainThread (async () => {
+								await DisplayAlert ("Post Submitted", string.Empty, "OK");
+
+								if (newUserWiz != null) {
+									newUserWiz.PostedContent ();
+									await Navigation.PopToRootAsync ();
+								}
+							});
 						} else {
-							image_url = string.Empty;
+							Insights.LogError ("Failed to Submit Post Now");
 						}
 
-                    }
-                }
-
-                string editedPost = string.Format ("{0} {1}", title, link_url);
-
-				Validator v = new Validator ();
-				int length = v.GetTweetLength (editedPost);
-
-				if (length > 140) {
-					editedPost = string.Format ("{0}", link_url);
-				} else if ((!string.IsNullOrEmpty (image_url) && (length + 22 > 140))) {
-					editedPost = string.Format ("{0}", link_url);
-				}
-
-				// Delete the file used to upload
-				File.Delete (Path.Combine (storage.PathToDocumentFolder (), "auto_temp_image.jpg"));
-
-				List<SocialAccount> accounts = api.GetSelectedSocialAccounts_Sync ();
-
-				foreach (SocialAccount account in accounts) {
-					// Accounts with an Unknown network are skipped. If no accounts remain, the
-					// post is sent with no PostData.
-					if (account.Network != SocialNetwork.Unknown) {
-						PostData data = new PostData (account.PlatformID, account.Username, account.Platform, editedPost, image_url);
-						post.PostData.Add (data);
-					}
-				}
-
-				///NOTE: Use the ID to look up the suggested item. We can send the image url and also the SocialNetwork enum.
-				// 1: the image is already uploaded (image_url); 0 would send the pending post's image, which it has none of.
-				api.SendPost (post, postDate, null, PendingPostsManager.MainManager.GenerateId (), 1, image_url, false);
-
-				Insights.LogInfo ("Sending Immediate Post...");
-
-				// The handler is attached after SendPost and on every call. Repeated posts add
-				// more handlers to the same api instance.
-				api.PostUploadCompleted += (bool success) => {
-					if (success) {
-						Insights.LogInfo ("Sent Immediate Post Completed.");
-
-						Device.BeginInvokeOnMainThread (async () => {
-							await DisplayAlert ("Post Submitted", string.Empty, "OK");
-
-							if (newUserWiz != null) {
-								newUserWiz.PostedContent ();
-								await Navigation.PopToRootAsync ();
-							}
-						});
-					} else {
-						Insights.LogError ("Failed to Submit Post Now");
-					}
-
+						DependencyService.Get<INetworkIndicator> ().Hide ();
+					};
+				} catch (System.Exception ex) {
+					Insights.LogError ("Failed to Submit Post Now: " + ex);
 					DependencyService.Get<INetworkIndicator> ().Hide ();
-				};
+
+					Device.BeginInvokeOnMainThread (async () => {
+						await DisplayAlert ("Failed to Submit Post", "An error occured. Please check your network settings and try again.\n(Error Code: rock)", "OK");
+					});
+				}
 			});
 			Threads.Add (thread);
 			thread.Start ();
@@ -760,6 +777,10 @@ namespace BeldaTra.Pages
 					AbsoluteLayout.SetLayoutBounds (segmentControl, new Rectangle (0, 0, Display.Size.Width, 44));
 					ideasLayout.Children.Add (segmentControl);
 					base.Content = ideasLayout;
+
+					// OnDisappearing removed it; the kept list still loads through it.
+					api.LoadedIdeasFeed -= IdeasFeedLoaded;
+					api.LoadedIdeasFeed += IdeasFeedLoaded;
 
 					if (currentIdeaCollection != null) {
 						// This assumes the first group holds at least one item. An empty first
@@ -903,11 +924,14 @@ namespace BeldaTra.Pages
 				if (ok == false && add == false) {
 					DisplayAlert ("Failed to Load Ideas", "An error occured. Please check your internet settings and try again.\n(Error Code: pepper)", "OK");
 				} else if (ok == false && add == true) {
-					Insights.LogInfo ("Failed to load more ideas. Trying again.");
-					// A failed page load is retried at once with the same offset, and there is no
-					// limit on retries.
-					api.AddIdeasFeed (currentIdeaCollection, nextIdeasLoad, 20, ideasOffset, true);
+					// A failed page load is retried at once with the same offset (nextIdeasLoad has
+					// already moved on by 20), at most 3 times in a row.
+					if (++failedIdeasLoads <= 3) {
+						Insights.LogInfo ("Failed to load more ideas. Trying again.");
+						api.AddIdeasFeed (currentIdeaCollection, nextIdeasLoad - 20, 20, ideasOffset, true);
+					}
 				} else {
+					failedIdeasLoads = 0;
 					ideasTableView.ItemsSource = collection;
 
 					currentIdeaCollection = collection;
@@ -995,17 +1019,23 @@ namespace BeldaTra.Pages
 						}
 
 						if (!imageFound && !string.IsNullOrEmpty (imageUrl)) {
-							byte[] b = null;
+							// A failed download fills the composer without the image.
+							try {
+								byte[] b = null;
 
-							using (WebClient webClient = new WebClient ()) {
-								b = await webClient.DownloadDataTaskAsync (imageUrl);
+								using (WebClient webClient = new WebClient ()) {
+									b = await webClient.DownloadDataTaskAsync (imageUrl);
+								}
+
+								imageSource = (StreamImageSource)ImageSource.FromStream (() => {
+									return new System.IO.MemoryStream (b);
+								});
+
+								File.WriteAllBytes (DependencyService.Get<ILocalStorage>().PathToDocumentFolder() + @"/_postprogress.jpg", b);
+							} catch (System.Exception ex) {
+								Insights.LogError ("Failed to download Idea image: " + ex);
+								imageSource = null;
 							}
-
-							imageSource = (StreamImageSource)ImageSource.FromStream (() => {
-								return new System.IO.MemoryStream (b);
-							});
-
-							File.WriteAllBytes (DependencyService.Get<ILocalStorage>().PathToDocumentFolder() + @"/_postprogress.jpg", b);
 						}
 					}
 
@@ -1053,69 +1083,81 @@ namespace BeldaTra.Pages
 			}
 
 			Thread thread = new Thread (() => {
-				ILocalStorage storage = DependencyService.Get <ILocalStorage> ();
+				try {
+					ILocalStorage storage = DependencyService.Get <ILocalStorage> ();
 
-				string image_url = string.Empty;
+					string image_url = string.Empty;
 
-				PostDetails post = new PostDetails ();
+					PostDetails post = new PostDetails ();
 
-				if (!string.IsNullOrEmpty (imageUrl)) {
-					string local_path = Path.Combine (storage.PathToDocumentFolder (), "auto_temp_image.jpg");
-					var client = new WebClient ();
-					var image_bytes = client.DownloadData (imageUrl);
-					client.Dispose ();
+					if (!string.IsNullOrEmpty (imageUrl)) {
+						string local_path = Path.Combine (storage.PathToDocumentFolder (), "auto_temp_image.jpg");
+						var client = new WebClient ();
+						var image_bytes = client.DownloadData (imageUrl);
+						client.Dispose ();
 
-					if (image_bytes.Length > 100) {
-						// save to the local disk
-						File.WriteAllBytes (local_path, image_bytes);
-						if (File.Exists (local_path)) {
-							image_url = api.UploadImageSync (local_path);
+						if (image_bytes.Length > 100) {
+							// save to the local disk
+							File.WriteAllBytes (local_path, image_bytes);
+							if (File.Exists (local_path)) {
+								image_url = api.UploadImageSync (local_path);
+							} else {
+								image_url = string.Empty;
+							}
 						} else {
 							image_url = string.Empty;
 						}
-					} else {
-						image_url = string.Empty;
 					}
-				}
 
-				// Delete the file used to upload
-				File.Delete (Path.Combine (storage.PathToDocumentFolder (), "auto_temp_image.jpg"));
+					// Delete the file used to upload
+					File.Delete (Path.Combine (storage.PathToDocumentFolder (), "auto_temp_image.jpg"));
 
-				List<SocialAccount> accounts = api.GetSelectedSocialAccounts_Sync ();
+					List<SocialAccount> accounts = api.GetSelectedSocialAccounts_Sync ();
 
-				foreach (SocialAccount account in accounts) {
-					if (account.Network != SocialNetwork.Unknown) {
-						PostData data = new PostData (account.PlatformID, account.Username, account.Platform, message, image_url);
-						post.PostData.Add (data);
+					foreach (SocialAccount account in accounts) {
+						if (account.Network != SocialNetwork.Unknown) {
+							PostData data = new PostData (account.PlatformID, account.Username, account.Platform, message, image_url);
+							post.PostData.Add (data);
+						}
 					}
-				}
 
-				///NOTE: Use the ID to look up the suggested item. We can send the image url and also the SocialNetwork enum.
-				// 1: the image is already uploaded (image_url); 0 would send the pending post's image, which it has none of.
-				api.SendPost (post, postDate, null, PendingPostsManager.MainManager.GenerateId (), 1, image_url, false);
+					///NOTE: Use the ID to look up the suggested item. We can send the image url and also the SocialNetwork enum.
+					// 1: the image is already uploaded (image_url); 0 would send the pending post's image, which it has none of.
+					api.SendPost (post, postDate, null, PendingPostsManager.MainManager.GenerateId (), 1, image_url, false);
 
-				api.PostUploadCompleted += (bool success) => {
-					if (success) {
-						Device.BeginInvokeOnMainThread (async () => {
-							if (newUserWiz != null) {
-								if (loader != null) {
-									loader.Success ();
+					api.PostUploadCompleted += (bool success) => {
+						if (success) {
+							Device.BeginInvokeOnMainThread (async () => {
+								if (newUserWiz != null) {
+									if (loader != null) {
+										loader.Success ();
+									}
+
+									newUserWiz.PostedContent ();
+									await Navigation.PopToRootAsync ();
+								}
+							});
+						} else {
+							Device.BeginInvokeOnMainThread (async () => {
+								if (newUserWiz != null && loader != null) {
+									loader.End ();
 								}
 
-								newUserWiz.PostedContent ();
-								await Navigation.PopToRootAsync ();
-							}
-						});
-					} else {
-						Device.BeginInvokeOnMainThread (async () => {
-							if (newUserWiz != null && loader != null) {
-								loader.End ();
-							}
+								await DisplayAlert ("Failed to Submit Post", "An error occured. Please check your network settings and try again.\n(Error Code: rock)", "OK");
+							});
+						}
+					};
+				} catch (System.Exception ex) {
+					Insights.LogError ("Failed to Submit Post: " + ex);
 
-							await DisplayAlert ("Failed to Submit Post", "An error occured. Please check your network settings and try again.\n(Error Code: rock)", "OK");
-						});
-					}
-				};
+					Device.BeginInvokeOnMainThread (async () => {
+						if (newUserWiz != null && loader != null) {
+							loader.End ();
+						}
+
+						await DisplayAlert ("Failed to Submit Post", "An error occured. Please check your network settings and try again.\n(Error Code: rock)", "OK");
+					});
+				}
 			});
 			Threads.Add (thread);
 			thread.Start ();

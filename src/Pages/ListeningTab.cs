@@ -1209,10 +1209,12 @@ namespace BeldaTra.Pages
             alertView.PresentTextEntry ("Comment on Post", "What would you like to say?", "Cancel", string.Empty, "Submit");
             alertView.TextAlertDone += (string result) => {
                 if (!string.IsNullOrEmpty (result)) {
-                    // The result handler is attached after the request is started and is added
-                    // again on every comment. Success refetches the whole Facebook feed.
-                    api.CommentFacebookPost (item.Id, result, item.SourcePlatformId);
-                    api.CommentedOnFacebookPost += (ok) => {
+                    // The result handler is attached before the request starts and removes itself
+                    // when it runs, so it answers this comment only. Success refetches the whole
+                    // Facebook feed.
+                    Core.FinishedCommentingOnFacebookPost commented = null;
+                    commented = (ok) => {
+                        api.CommentedOnFacebookPost -= commented;
                         if (ok) {
                             Device.BeginInvokeOnMainThread (() => {
                                 Content = new AbsoluteLayout ();
@@ -1226,6 +1228,8 @@ namespace BeldaTra.Pages
                             });
                         }
                     };
+                    api.CommentedOnFacebookPost += commented;
+                    api.CommentFacebookPost (item.Id, result, item.SourcePlatformId);
                 }
             };
         }
@@ -1234,8 +1238,9 @@ namespace BeldaTra.Pages
         {
             // The third argument chooses the direction: false likes and true unlikes (see
             // UnlikePost).
-            api.LikeFacebookPost (item.Id, item.SourcePlatformId, false);
-            api.LikedFacebookPost += (ok) => {
+            Core.FinishedLikeingFacebookPost liked = null;
+            liked = (ok) => {
+                api.LikedFacebookPost -= liked;
                 if (!ok) {
                     Device.BeginInvokeOnMainThread (() => {
                         DisplayAlert ("Failed to Like Facebook Post", "Please check your network settings and try again.\n(Error Code: autumn)", "OK");
@@ -1248,12 +1253,15 @@ namespace BeldaTra.Pages
                     });
                 }
             };
+            api.LikedFacebookPost += liked;
+            api.LikeFacebookPost (item.Id, item.SourcePlatformId, false);
         }
 
         private void UnlikePost(Misc.FacebookListeningPostData item)
         {
-            api.LikeFacebookPost (item.Id, item.SourcePlatformId, true);
-            api.LikedFacebookPost += (ok) => {
+            Core.FinishedLikeingFacebookPost liked = null;
+            liked = (ok) => {
+                api.LikedFacebookPost -= liked;
                 if (!ok) {
                     Device.BeginInvokeOnMainThread (() => {
                         DisplayAlert ("Failed to Unlike Facebook Post", "Please check your network settings and try again.\n(Error Code: ocean)", "OK");
@@ -1266,6 +1274,8 @@ namespace BeldaTra.Pages
                     });
                 }
             };
+            api.LikedFacebookPost += liked;
+            api.LikeFacebookPost (item.Id, item.SourcePlatformId, true);
         }
 
         /// <summary>

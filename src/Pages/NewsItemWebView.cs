@@ -274,7 +274,12 @@ namespace BeldaTra.Pages
 
 						if(!string.IsNullOrEmpty(imageUrl)){
 						    System.Net.WebClient wc = new System.Net.WebClient();
-						    bytes = wc.DownloadData(imageUrl);
+						    // Off the UI thread; a failed download schedules the post without the image.
+						    try{
+						        bytes = await wc.DownloadDataTaskAsync(imageUrl);
+						    }catch(Exception){
+						        bytes = null;
+						    }
 						    wc.Dispose();
 						}
 
@@ -344,7 +349,13 @@ namespace BeldaTra.Pages
 
 					System.Net.WebClient wc = new System.Net.WebClient();
 
-					var bytes = wc.DownloadData(imageUrl);
+					// A failed download sends the post without the image, as loading the page does.
+					byte[] bytes;
+					try{
+						bytes = wc.DownloadData(imageUrl);
+					}catch(Exception){
+						bytes = new byte[0];
+					}
 					wc.Dispose();
 
 					if(bytes.Length > 100){

@@ -90,8 +90,8 @@ namespace BeldaTra.Android.Activities
 
 
             // An AlertDialog has one neutral slot, so each call replaces the one before and only
-            // the last extra button appears. This throws if no array was passed.
-            foreach (string extraButton in otherButtons)
+            // the last extra button appears. With no array passed, there is none.
+            foreach (string extraButton in otherButtons ?? new string[0])
             {
                 builder.SetNeutralButton(extraButton, (a, b) => SelectedNeutralButton(extraButton));
             }

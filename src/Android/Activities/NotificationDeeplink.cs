@@ -23,7 +23,7 @@ namespace BeldaTra.Android.Activities
     public class NotificationDeeplink : Activity
     {
         #region Set up
-        protected override void OnCreate(Bundle savedInstanceState)
+        protected override async void OnCreate(Bundle savedInstanceState)
         {
             base.OnCreate(savedInstanceState);
 
@@ -58,7 +58,8 @@ namespace BeldaTra.Android.Activities
                             try
                             {
                                 WebClient wc = new WebClient();
-                                byte[] imgData = wc.DownloadData(storyUrl);
+                                // Off the UI thread; the prefill waits for it.
+                                byte[] imgData = await wc.DownloadDataTaskAsync(storyUrl);
                                 // The downloaded bytes are captured once, so each stream the image
                                 // source asks for is a fresh MemoryStream over the same data.
                                 img = (StreamImageSource)ImageSource.FromStream(() => new MemoryStream(imgData));

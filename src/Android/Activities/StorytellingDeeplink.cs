@@ -21,7 +21,7 @@ namespace BeldaTra.Android.Activities
         {
         }
 
-        protected override void OnCreate(global::Android.OS.Bundle savedInstanceState)
+        protected override async void OnCreate(global::Android.OS.Bundle savedInstanceState)
         {
             base.OnCreate(savedInstanceState);
 
@@ -59,9 +59,9 @@ namespace BeldaTra.Android.Activities
                         try
                         {
                             WebClient client = new WebClient();
-                            // The download is synchronous and blocks until it finishes. Any error
-                            // just drops the image.
-                            byte[] imgData = client.DownloadData(imageUri);
+                            // The download runs off the UI thread, and the prefill waits for it. Any
+                            // error just drops the image.
+                            byte[] imgData = await client.DownloadDataTaskAsync(imageUri);
                             // The bytes are captured once, and each stream request gets a fresh
                             // MemoryStream over them.
                             imageSource = (StreamImageSource)ImageSource.FromStream(() => new MemoryStream(imgData));
