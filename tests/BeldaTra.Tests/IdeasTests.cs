@@ -38,6 +38,10 @@ namespace BeldaTra.Tests
             }
         }
 
+        /// <summary>The article's image is gone from its host.</summary>
+        static void GoneImage(Phone phone, string id) =>
+            ((JArray)phone.Store.Root["articles"]).First(a => (string)a["_id"] == id)["image_url"] = "https://api.service.example/uploads/gone.png";
+
         [Fact]
         public void NewsFeedLoadsMoreAtItsEndAndReloadsWhenPulled()
         {
@@ -108,8 +112,12 @@ namespace BeldaTra.Tests
                 var screen = phone.Tap("Ideas");
                 Assert.Contains("group: This Week", screen);
 
+                // Back on the tab after another one, a pull still reloads the ideas.
+                phone.Tap("Storytelling");
+                screen = phone.Tap("Ideas");
+                ((JArray)phone.Store.Root["ideas"]).First(i => (int)i["storyfactory_id"] == 303)["title"] = "Refer a neighbour";
                 var first = System.Text.RegularExpressions.Regex.Match(screen, @"list row 1: ([^|]+) \|").Groups[1].Value;
-                phone.Swipe(first, "down");
+                Assert.Contains("Refer a neighbour |", WaitFor(phone, phone.Swipe(first, "down"), "Refer a neighbour"));
                 screen = phone.Tap("News");
                 Assert.Contains("list row 1: Holiday baking trends for 2026", screen);
             }
@@ -120,14 +128,18 @@ namespace BeldaTra.Tests
         {
             using (var phone = Phone.Start())
             {
+                GoneImage(phone, "art-202");
                 SignInToIdeas(phone, "bob", "builder22");
                 var screen = phone.Tap("Why sourdough");
                 Assert.Contains("toolbar: Post", screen);
                 Assert.DoesNotContain("TurboPost", screen);
                 Assert.Contains("sheet: Post [Post Now] [Schedule...] [Cancel]", phone.Tap("Post"));
 
-                // The article closes as the Ideas tab starts a reload, and the composer opens at once.
-                phone.Answer("Schedule...");
+                // The article closes as the Ideas tab starts a reload, and the composer opens at once,
+                // without the image that can't be fetched.
+                screen = phone.Answer("Schedule...");
+                Assert.Contains("editor 1: Why sourdough is having a moment https://news.example/articles/art-202", screen);
+                Assert.DoesNotContain("dialog: Loading", screen);
                 Assert.Contains("list row 1: Holiday baking trends for 2026", phone.Tap("Ideas"));
             }
         }
@@ -137,6 +149,7 @@ namespace BeldaTra.Tests
         {
             using (var phone = Phone.Start())
             {
+                GoneImage(phone, "art-205");
                 SignInToIdeas(phone);
                 phone.Tap("Holiday baking trends");
                 phone.Tap("Post");
@@ -147,6 +160,23 @@ namespace BeldaTra.Tests
                 var sent = UpcomingDetails().Where(d => (string)d["message"] == "Holiday baking trends for 2026 https://news.example/articles/art-209").ToList();
                 Assert.Equal(new[] { "Facebook page", "Twitter", "LinkedIn profile", "Yelp" }, sent.Select(d => (string)d["platform"]));
                 Assert.All(sent, d => Assert.StartsWith("https://api.service.example/uploads/", (string)d["image_url"]));
+
+                // From the list, each Post Now is answered once; one whose image can't be fetched fails
+                // and says so, and from its page it goes out without the image.
+                phone.Back();
+                foreach (var title in new[] { "Why sourdough", "Holiday baking trends" })
+                {
+                    phone.LongPress(title);
+                    WaitFor(phone, phone.Answer("Post Now"), "alert: Post Submitted");
+                    Assert.DoesNotContain("alert:", phone.Answer("OK"));
+                }
+                phone.LongPress("The rise of the neighbourhood");
+                Assert.Contains("alert: Failed to Submit Post", WaitFor(phone, phone.Answer("Post Now"), "alert:"));
+                phone.Answer("OK");
+                phone.Tap("The rise of the neighbourhood");
+                phone.Tap("Post");
+                Assert.Contains("toast: Success!", WaitFor(phone, phone.Answer("Post Now"), "toast:"));
+                Assert.Contains(UpcomingDetails(), d => ((string)d["message"]).StartsWith("The rise of the neighbourhood bakery") && (string)d["image_url"] == "");
             }
         }
 

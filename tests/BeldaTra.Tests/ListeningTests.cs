@@ -87,6 +87,17 @@ namespace BeldaTra.Tests
                 Assert.Contains("sheet: Dinah Cat checked in at Alice's Bakery.", phone.Tap("etc_icon"));
                 phone.Answer("Like");
                 Assert.Contains("[Unlike]", phone.Tap("etc_icon"));
+
+                // With the posts gone from the page, an unlike and a comment each fail once, as themselves.
+                ((JArray)phone.Store.FindUser("alice")["facebook_posts"]).Clear();
+                screen = phone.Answer("Unlike");
+                Assert.Contains("alert: Failed to Unlike Facebook Post", screen);
+                Assert.DoesNotContain("Failed to Like", screen);
+                phone.Answer("OK");
+                phone.Tap("etc_icon");
+                phone.Answer("Comment");
+                Assert.Contains("alert: Failed to Comment on Facebook Post", phone.Answer("Submit", "Third!"));
+                Assert.DoesNotContain("alert:", phone.Answer("OK"));
             }
         }
 
