@@ -210,6 +210,11 @@ namespace BeldaTra.Tests
                 phone.Answer("OK");
                 phone.Back();
                 Assert.Contains("=== Ideas (IdeasTab) ===", phone.Tap("Start Sharing!"));
+                // An idea whose image can't be fetched is not posted, and the page says so.
+                phone.Store.Root.SelectToken("ideas[?(@.storyfactory_id == 303)]")["image_url"] = "https://api.service.example/uploads/gone.png";
+                Expect(phone, phone.Tap("Ideas"), "Refer a friend");
+                Expect(phone, phone.Tap("Refer a friend"), "alert: Failed to Submit Post");
+                phone.Answer("OK");
                 phone.Back();
                 Assert.Contains("alert: Almost There", phone.Tap("Continue"));
                 phone.Answer("OK");
