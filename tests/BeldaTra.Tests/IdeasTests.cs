@@ -205,6 +205,8 @@ namespace BeldaTra.Tests
         {
             using (var phone = Phone.Start())
             {
+                // The special's image is gone from its host, so it is neither cached nor fetched.
+                phone.Store.Root.SelectToken("ideas[?(@.storyfactory_id == 309)]")["image_url"] = "https://api.service.example/uploads/gone.png";
                 SignInToIdeas(phone);
                 var screen = WaitFor(phone, phone.Tap("Ideas"), "list row 22:");
                 Assert.Contains("group: This Week", screen);
