@@ -153,6 +153,7 @@ namespace BeldaTra.Pages
                     });
                     accountTypes.RemoveAt(facebookIndex);
                     accountTypes.Insert(0, "Facebook");
+                    facebookIndex = 0;
                 }
                 if(accountTypes.Contains("Twitter"))
                 {

@@ -106,6 +106,11 @@ namespace BeldaTra.Tests
         {
             using (var phone = Phone.Start())
             {
+                // The Facebook page is the last of the accounts; its segment still comes first.
+                var accounts = (JArray)phone.Store.FindUser("alice")["social_accounts"];
+                var page = accounts[0];
+                page.Remove();
+                accounts.Add(page);
                 SignInTo(phone, "Listening");
                 var screen = phone.Tap("listening_twitter");
                 Assert.Contains("button: listening_twitter_icon.png", screen);
