@@ -37,7 +37,7 @@ namespace BeldaTra.Pages
 
 			// Expects a JSON array whose first element holds link_url, title and image_url; a null
 			// source shows an alert and leaves the page.
-			api.LoadedNewsItem += ((source) =>
+			api.LoadedNewsItem += (async (source) =>
 			{
 				if(source != null)
 				{
@@ -48,12 +48,12 @@ namespace BeldaTra.Pages
 					imageUrl = arr[0]["image_url"].ToString();
 
 					if(!string.IsNullOrEmpty(imageUrl)){
-						// This download runs on whatever thread raises LoadedNewsItem; any failure
-						// here just drops the image.
+						// LoadedNewsItem is raised on the UI thread, so the download is awaited off it;
+						// any failure here just drops the image.
 						try{
 							// Check to see if image is valid
 							using(var wc = new System.Net.WebClient()){
-								var b = wc.DownloadData(imageUrl);
+								var b = await wc.DownloadDataTaskAsync(imageUrl);
 
 								// A response under 100 bytes is treated as not being a usable
 								// image, so the post goes out without one.
