@@ -314,6 +314,18 @@ namespace BeldaTra.Pages
 			MainDispatch.LogInfo ("Attempting login...");
 
 			API api = new API ();
+			api.SentPasswordReset += (ok, error) => {
+				loadingIndicator.End();
+				if(ok) {
+					DisplayAlert("Check your email.", "We sent you a link to reset your password.", "OK");
+				}
+				else if(error == "That username was not found") {
+					DisplayAlert("Username not Found", "The username you entered was not found. Double check what you entered and try again.","OK");
+				}
+				else {
+					DisplayAlert("Something went wrong!", "We weren't able to send you a password reset link. Please try again later.\n(Error Code: grapes)", "OK");
+				}
+			};
 			api.LogInUser (username, password, false);
 			api.LoginCompleted += (code) => {
 
@@ -546,7 +558,7 @@ namespace BeldaTra.Pages
 						httpRequest.Headers ["X-Parse-REST-API-Key"] = "YOUR_PARSE_REST_API_KEY";
 						httpRequest.Headers ["X-Parse-Master-Key"] = "YOUR_PARSE_MASTER_KEY";
 
-						var data = Encoding.GetEncoding("UTF-8").GetBytes("{\"password\":\"" + password + "\"}");
+						var data = Encoding.GetEncoding("UTF-8").GetBytes(new JObject { ["password"] = password }.ToString(Newtonsoft.Json.Formatting.None));
 						var stream = await httpRequest.GetRequestStreamAsync();
 						stream.Write(data, 0, data.Length);
 						stream.Close();
@@ -615,7 +627,8 @@ namespace BeldaTra.Pages
 						ParseQuery<ParseUser> query = ParseUser.Query;
 						ParseQuery<ParseUser> sQuery = query.WhereEqualTo ("username", jsonObject["username"].ToString());
 						ParseUser user = await sQuery.FirstAsync ();
-						user.Add("userEmail", jsonObject["email"].ToString());
+						if (!user.ContainsKey("userEmail"))
+							user.Add("userEmail", jsonObject["email"].ToString());
 						await user.SaveAsync ();
 						userObject = user;
 
@@ -627,7 +640,7 @@ namespace BeldaTra.Pages
 						httpRequest.Headers ["X-Parse-REST-API-Key"] = "YOUR_PARSE_REST_API_KEY";
 						httpRequest.Headers ["X-Parse-Master-Key"] = "YOUR_PARSE_MASTER_KEY";
 
-						var data = Encoding.GetEncoding("UTF-8").GetBytes("{\"userEmail\":\"" + jsonObject["email"].ToString() + "\", \"password\":\"" + localStorage.GetStringSecure("USERINFO_PASS") + "\"}");
+						var data = Encoding.GetEncoding("UTF-8").GetBytes(new JObject { ["userEmail"] = jsonObject["email"].ToString(), ["password"] = localStorage.GetStringSecure("USERINFO_PASS") }.ToString(Newtonsoft.Json.Formatting.None));
 						var stream = await httpRequest.GetRequestStreamAsync();
 						stream.Write(data, 0, data.Length);
 						stream.Close();

@@ -157,6 +157,7 @@ namespace BeldaTra.Pages
 								JObject[] followUps = null;
 								String rootFollowUpTitle = null;
 
+								int pickerRow = _index;
 								Picker p = new Picker ();
 								p.Title = "Select One";
 								p.BackgroundColor = Color.White;
@@ -185,7 +186,7 @@ namespace BeldaTra.Pages
 											for (int i = 0; i < followUps.Length; i ++) {
 												JObject followUp = followUps [i];
 
-												int y = (_index - (followUps.Length + obj["questions"].ToObject<JArray>().Count)) + i;
+												int y = pickerRow + 1 + i;
 
 												if (followUp ["type"].ToString () == "entry") {
 													Entry entry = new Entry {
@@ -239,18 +240,19 @@ namespace BeldaTra.Pages
 								l.XAlign = TextAlignment.Start; // Change alignment
 
 
+								Rectangle lBounds = AbsoluteLayout.GetLayoutBounds (l);
 								AbsoluteLayout.SetLayoutBounds (l,
-									new Rectangle (l.Bounds.X,
-										l.Bounds.Y,
+									new Rectangle (lBounds.X,
+										lBounds.Y,
 										Core.Display.Size.Width * 0.7, // change layout
-										l.Bounds.Height * 2));
+										lBounds.Height * 2));
 
 								Switch s = new Switch ();
 								s.IsToggled = q ["default_value"].ToObject<Boolean> ();
 
 								AbsoluteLayout.SetLayoutBounds (s,
 									new Rectangle (Core.Display.Size.Width * 0.8 - 64,
-										l.Bounds.Y,
+										lBounds.Y,
 										128,
 										24));
 
@@ -825,7 +827,8 @@ namespace BeldaTra.Pages
 						var pUser = await ParseUser.Query
 													.WhereEqualTo ("username", user.Username)
 													.FirstAsync ();
-						pUser.Add ("userEmail", user.Email);
+						if (!pUser.ContainsKey ("userEmail"))
+							pUser.Add ("userEmail", user.Email);
 						await pUser.SaveAsync ();
 
 						// Update the USer in parse, with new metadata such as password and email.

@@ -126,7 +126,7 @@ namespace Parse
             this[key] = value;
         }
 
-        internal bool ContainsKey(string key) => values.ContainsKey(key);
+        public bool ContainsKey(string key) => values.ContainsKey(key);
         internal void Remove(string key) { values.Remove(key); dirty.Add(key); }
 
         /// <summary>The REST path of the class ("classes/Name", "users", "installations").</summary>

@@ -50,6 +50,14 @@ namespace BeldaTra.Tests
                 var screen = SignIn(phone, "alice", "wonderland1", Tabs);
                 Assert.Contains("=== Storytelling (StorytellingTab) ===", screen);
                 Assert.Contains("button: Alice's Bakery", screen);
+
+                // A password changed elsewhere (one with a quote) reaches the Parse user row, which
+                // already has its userEmail, on the next sign-in.
+                LogOut(phone);
+                phone.Store.FindUser("alice")["password"] = "wonder\"land";
+                SignIn(phone, "alice", "wonder\"land", Tabs);
+                var row = phone.Store.Root["parse"]["_User"].First(u => (string)u["username"] == "alice");
+                Assert.True(BCrypt.Net.BCrypt.Verify("wonder\"land", (string)row["_hashed_password"]));
             }
         }
 
