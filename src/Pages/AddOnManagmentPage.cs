@@ -335,9 +335,9 @@ namespace BeldaTra.Pages
 			}
 			if(options.Count > 0){
 				string choice = await DisplayActionSheet ("Which type of Add-On do you want to create?", "Cancel", null, options.ToArray ());
-				// DisplayActionSheet returns the cancel button's text when the user cancels, so
-				// the choice is compared against "Cancel".
-				if(!(choice == "Cancel")){
+				// DisplayActionSheet returns the cancel button's text when the user cancels, and
+				// null when the sheet is dismissed without a button.
+				if(!(choice == "Cancel") && choice != null){
 					HubAddon a = availableAdons[choice];
 					// State and the list change before the server replies. Only a successful save
 					// rebuilds the screen.

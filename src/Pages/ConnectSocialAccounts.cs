@@ -434,12 +434,18 @@ namespace BeldaTra.Pages
 			api.SetReverbFinished += delegate (bool ok) {
 				if(!ok)
 				{
-					// The alert text uses the switch state before it is flipped back, so it names
-					// the action that failed.
+					// The alert text names the action that failed. The switch is put back once,
+					// whatever the number of accounts that failed, without sending the old value
+					// again.
 					Device.BeginInvokeOnMainThread(() => 
 						{
-							DisplayAlert(string.Format("Unable to {0} Reverb", linkedInReverb.On ? "Enable" : "Disable"), "Please check your internet settings and try again.\n(Error Code: car)", "OK");
-							linkedInReverb.On = !linkedInReverb.On;
+							if(linkedInReverb.On != e.Value)
+								return;
+							DisplayAlert(string.Format("Unable to {0} Reverb", e.Value ? "Enable" : "Disable"), "Please check your internet settings and try again.\n(Error Code: car)", "OK");
+							linkedInReverb.OnChanged -= LinkedInReverbChanged;
+							linkedInReverb.On = !e.Value;
+							linkedInReverb.Text = e.Value ? "Reverb Disabled" : "Reverb Enabled";
+							linkedInReverb.OnChanged += LinkedInReverbChanged;
 						});
 				}
 

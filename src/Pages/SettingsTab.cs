@@ -459,10 +459,9 @@ namespace BeldaTra.Pages
             var _storage = DependencyService.Get<ILocalStorage>();
             var pushEnabled = _storage.GetStringSecure("PUSH_ENABLED");
 
-            // While PUSH_ENABLED has never been stored, turning the switch on is refused. It is
-            // forced off, "FALSE" is stored and push is unsubscribed. Only after that first write
-            // does the switch follow the user's choice.
-            if (!string.IsNullOrEmpty(pushEnabled))
+            // The switch follows the user's choice. Turning it off while PUSH_ENABLED has never
+            // been stored keeps it off, stores "FALSE" and unsubscribes push.
+            if (!string.IsNullOrEmpty(pushEnabled) || e.Value)
             {
                 if(e.Value == true)
                 {
@@ -479,8 +478,6 @@ namespace BeldaTra.Pages
             }
             else
             {
-                // Setting On here raises OnChanged again, re-entering this handler before the
-                // value below has been saved.
                 pushSwitch.On = false;
                 pushSwitch.Text = "Disabled";
                 _storage.SaveStringSecure("FALSE", "PUSH_ENABLED");

@@ -157,6 +157,9 @@ namespace BeldaTra.Tests
                 phone.Type(1, "Kind words");
                 phone.Tap("Close");
                 Assert.Contains("label: Reviews", phone.Answer("No"));
+                // The add-on sheet dismissed with the back key creates nothing.
+                phone.Tap("Create an Add-On");
+                Assert.DoesNotContain("error:", phone.Back());
                 phone.Tap("Create an Add-On");
                 var screen = phone.Answer("Menu");
                 Assert.Contains("label: Menu", screen);
@@ -242,6 +245,12 @@ namespace BeldaTra.Tests
                 phone.Back();
                 var screen = phone.Tap("Connect Social Accounts");
                 Assert.DoesNotContain("Reverb Disabled", screen);
+                // The account is removed elsewhere meanwhile: turning reverb off fails once and the switch stays on.
+                lock (phone.Store.Sync)
+                    phone.Store.FindUser("alice")["social_accounts"].First(a => (string)a["platform"] == "LinkedIn profile").Remove();
+                screen = Until(phone, phone.Tap("Reverb Enabled on #2"), "alert: Unable to");
+                Assert.Single(Regex.Matches(screen, "alert: Unable to Disable Reverb"));
+                Assert.DoesNotContain("Reverb Disabled", phone.Answer("OK"));
             }
             using (var phone = SignIn("bob", "builder22"))
                 Assert.DoesNotContain("Reverb", phone.Tap("Connect Social Accounts"));
@@ -256,8 +265,7 @@ namespace BeldaTra.Tests
                 var screen = phone.Tap("Settings");
                 Assert.Contains("switch: Use my GPS Location off", screen);
                 Assert.Contains("switch: Use my GPS Location off", phone.Tap("Use my GPS Location off"));
-                // The first switch-on of push notifications is refused (NotificationTests); the second is taken.
-                phone.Tap("Disabled off");
+                // Push notifications, never set on this phone, turn on at the first switch-on.
                 Assert.Contains("switch: Enabled on", phone.Tap("Disabled off"));
                 phone.Tap("Questions or Comments?");
                 Assert.Contains("alert: Empty Message", phone.Tap("Submit"));

@@ -47,8 +47,9 @@ namespace BeldaTra.Tests
             using (var phone = SignedIn())
             {
                 Assert.Contains("(SettingsTab)", phone.Run("notify type=8 src=settings_nudge"));
-                // The first switch-on is refused: the switch stays off and pushes are turned off.
-                Assert.Contains("switch: Disabled off", phone.Tap("Disabled off"));
+                // Turned on, then off: pushes are turned off.
+                Assert.Contains("switch: Enabled on", phone.Tap("Disabled off"));
+                Assert.Contains("switch: Disabled off", phone.Tap("Enabled on"));
 
                 var screen = phone.Run("notify type=6 src=weekly_digest");
                 Assert.Contains("no notification arrived", screen);
