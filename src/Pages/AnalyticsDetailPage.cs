@@ -22,10 +22,8 @@ namespace BeldaTra.Pages
 
 
 			var api = new API ();
-			api.GetSingleFacebookAnalytics (postId);
-			// The handler is attached after the request is started, so a response that arrives
-			// before this line runs would be missed. The count passed in overrides the fetched
-			// like count.
+			// The handler is attached before the request is started, so no response is missed.
+			// The count passed in overrides the fetched like count.
 			api.GotSingleFacebookAnalyticsItem += (data) => {
 				if(data != null)
 				{
@@ -44,6 +42,7 @@ namespace BeldaTra.Pages
 						});
 				}
 			};
+			api.GetSingleFacebookAnalytics (postId);
 		}
 			
 		public AnalyticsDetailPage(FacebookAnalyticsData item)

@@ -36,10 +36,9 @@ namespace BeldaTra.Pages
 
 			this.layout.Children.Add(spinner);
 
-			// The request is started before the GotFacebookAnalyticsData handler is attached
-			// below.
+			// The request is started after the GotFacebookAnalyticsData handler is attached
+			// below, so a quick answer is not missed.
 			var api = new API ();
-			api.GetFacebookAnalyticsData ();
 
 			api.GotFacebookAnalyticsData += delegate (List<FacebookAnalyticsData> data) {
 				// Null data means failure: an alert is shown and the page pops itself. Non-null
@@ -188,6 +187,7 @@ namespace BeldaTra.Pages
 					});
 				}
 			};
+			api.GetFacebookAnalyticsData ();
 
 			var scrollView = new ScrollView {
 				Content = layout

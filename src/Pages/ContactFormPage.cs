@@ -133,11 +133,11 @@ namespace BeldaTra.Pages
 
                         var client = new RestClient("https://api.parse.com");
                         var request = new RestRequest("1/classes/AppFeedback/", Method.POST);
+                        request.Parameters.Clear();
                         request.AddHeader("Accept", "application/json");
                         request.AddHeader("X-Parse-Application-Id", "<PARSE_APPLICATION_ID>");
                         request.AddHeader("X-Parse-REST-API-Key", "<PARSE_REST_API_KEY>");
                         request.Credentials = new NetworkCredential("<PARSE_APPLICATION_ID>", "<PARSE_CREDENTIAL_SECRET>");
-                        request.Parameters.Clear();
 
                         var username = storage.GetStringSecure("USERINFO_UN");
                         var email = string.Empty;
@@ -180,11 +180,12 @@ namespace BeldaTra.Pages
                             {
                                 if (!string.IsNullOrEmpty(response.Content))
                                 {
-                                    var json = JObject.Parse(response.Content);
+                                    JObject json = null;
+                                    try { json = JObject.Parse(response.Content); } catch (JsonReaderException) { }
                                     // Only a response containing createdAt counts as success. Any
-                                    // other JSON body is treated as a failure and the page stays
-                                    // open.
-                                    if (json["createdAt"] != null)
+                                    // other body, JSON or not, is treated as a failure and the page
+                                    // stays open.
+                                    if (json != null && json["createdAt"] != null)
                                     {
                                         MainDispatch.LogInfo("User Feedback Submitted Successfully.");
 
@@ -193,7 +194,7 @@ namespace BeldaTra.Pages
                                     }
                                     else
                                     {
-                                        MainDispatch.LogError("Error Submitting User Feedback. Parse.com did not create a row in the table. Response: " + json.ToString());
+                                        MainDispatch.LogError("Error Submitting User Feedback. Parse.com did not create a row in the table. Response: " + response.Content);
 
                                         load.End();
                                         await DisplayAlert("Failed to Send Feedback", "An error occured. Please check your internet settings and try again.\n(Error Code: spoon)", "OK");

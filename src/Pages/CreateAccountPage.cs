@@ -130,9 +130,8 @@ namespace BeldaTra.Pages
         }
 
 		/// <summary>
-		/// Ignores further Facebook auth callbacks once a token upload has started, so only the
-		/// first one uploads a token and raises the spinner. The flag is cleared nowhere in this
-		/// class.
+		/// Ignores further Facebook auth callbacks while a token upload runs, so only the first
+		/// one uploads a token and raises the spinner. The flag is cleared when the server replies.
 		/// </summary>
 		void DidAuthFacebookUser(FBUserData data) {
 			if (isUploadingToken)
@@ -159,6 +158,7 @@ namespace BeldaTra.Pages
 		/// combination does nothing, and the loader stays up.
 		/// </summary>
 		void FBTokenUploaded(bool ok, string username, string password) {
+			isUploadingToken = false;
 			// The handling is posted to the main thread because it touches navigation, the loader
 			// and alerts.
 			Device.BeginInvokeOnMainThread(async () => {
@@ -349,6 +349,7 @@ namespace BeldaTra.Pages
 
 								var rootFollowUpTitle = (string) null;
 								var followUps = (JObject[]) null;
+								var pickerRow = _index;
 								var picker = new Picker ();
 								picker.BackgroundColor = Color.White;
 								picker.BackgroundColor = Color.Transparent;
@@ -382,7 +383,7 @@ namespace BeldaTra.Pages
 										if (followUps != null && followUps.Length > 0) {
 											for (var f = 0; f < followUps.Length; f++){
 												var followup = followUps[f];
-												var aindex = _index - (followUps.Length + ((JArray)obj["questions"].ToObject<JArray>()).Count + 1) + f;
+												var aindex = pickerRow + 1 + f;
 												
 												if(followup["type"].ToString() == "entry") {
 													var entry = new Entry();
@@ -429,12 +430,13 @@ namespace BeldaTra.Pages
 								lab.XAlign = TextAlignment.Start;
 								// The label is left-aligned, narrowed to 70% of the width and
 								// given double height so the switch fits to its right.
-								AbsoluteLayout.SetLayoutBounds(lab, new Rectangle(lab.Bounds.X, lab.Bounds.Y, Display.Size.Width*0.7f, lab.Bounds.Height*2));
+								var labBounds = AbsoluteLayout.GetLayoutBounds(lab);
+								AbsoluteLayout.SetLayoutBounds(lab, new Rectangle(labBounds.X, labBounds.Y, Display.Size.Width*0.7f, labBounds.Height*2));
 								
 								Switch s = new Switch {
 									IsToggled = q["default_value"].ToObject<bool>()
 								};
-								AbsoluteLayout.SetLayoutBounds(s, new Rectangle(Display.Size.Width*0.8f - 64, lab.Bounds.Y, 128, 24));
+								AbsoluteLayout.SetLayoutBounds(s, new Rectangle(Display.Size.Width*0.8f - 64, labBounds.Y, 128, 24));
 								
 								s.Toggled += (object sender, ToggledEventArgs e) => {
 									responseDictionary[q["dbfield_name"].ToString()] = e.Value.ToString ();

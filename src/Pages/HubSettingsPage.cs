@@ -382,6 +382,9 @@ namespace BeldaTra.Pages
 
         void SetHubsiteData (bool closeWindow)
         {
+            // Nothing to save until the site data has arrived.
+            if (jsonData == null)
+                return;
             IModalLoadingIndicator loader = DependencyService.Get <IModalLoadingIndicator> ();
             loader.Start ("Saving Changes...");
 
@@ -407,6 +410,9 @@ namespace BeldaTra.Pages
 
         bool MadeChanges ()
         {
+            // Before the site data has arrived nothing can have been changed.
+            if (jsonData == null)
+                return false;
             bool hasChangedSomething = false;
             foreach (KeyValuePair <string, ExtendedEditor> kv in keyedEntries) {
                 if (kv.Key == "URL") {

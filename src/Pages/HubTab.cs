@@ -81,6 +81,8 @@ namespace BeldaTra.Pages
 				// told, and a fetch runs anyway in case the site has been set up since.
 				if (url != "_MISSING")
 				{
+					// A finished image upload reloads the page shown here.
+					loginRedirectUrl = url;
 					web.Source = url;
 					this.ToolbarItems.Clear();
 

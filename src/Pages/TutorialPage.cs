@@ -146,7 +146,9 @@ namespace BeldaTra.Pages
             }
 
             var imgCurrent = (Image)layouts[currentIdx].Children[0];
-            imgCurrent.Source = ImageSource.FromFile(String.Format("Tut_Screen{0}.jpg", currentIdx));
+            // The same files as the constructor's: the long tutorial (more than three screens)
+            // has long images for indexes 2 and 3.
+            imgCurrent.Source = ImageSource.FromFile(String.Format((currentIdx == 2 || currentIdx == 3) && layouts.Count > 3 ? "new_tut_screen_ios_{0}_long.png" : "new_tut_screen_ios_{0}.png", currentIdx));
 
             // On the last page currentIdx + 1, and on the first page currentIdx - 1, fall out of
             // range; the empty catch ignores that, so on the first page the next image is still
@@ -154,7 +156,7 @@ namespace BeldaTra.Pages
             try
             {
                 var imgNext = (Image)layouts[currentIdx + 1].Children[0];
-                imgNext.Source = ImageSource.FromFile(String.Format("Tut_Screen{0}.jpg", (currentIdx + 1)));
+                imgNext.Source = ImageSource.FromFile(String.Format((currentIdx + 1 == 2 || currentIdx + 1 == 3) && layouts.Count > 3 ? "new_tut_screen_ios_{0}_long.png" : "new_tut_screen_ios_{0}.png", (currentIdx + 1)));
 
                 var imgPrev = (Image)layouts[currentIdx - 1].Children[0];
                 imgPrev.Source = null;
