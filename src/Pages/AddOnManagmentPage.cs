@@ -290,8 +290,6 @@ namespace BeldaTra.Pages
 					ActiveAddons.Insert(position, addon);
 
 					API api = new API ();
-					api.SetHubsiteData(ActiveAddons, siteId);
-
 					api.DidSetHubsiteData += delegate(bool ok) {
 						Device.BeginInvokeOnMainThread (() => {
 							if (ok) {
@@ -305,6 +303,7 @@ namespace BeldaTra.Pages
 							}
 						});
 					};
+					api.SetHubsiteData(ActiveAddons, siteId);
 				}
 			});
 		}
@@ -344,7 +343,6 @@ namespace BeldaTra.Pages
 					a.State= true;
 					ActiveAddons.Add(a);
 					API api = new API();
-					api.SetHubsiteData(ActiveAddons, siteId);
 					api.DidSetHubsiteData += delegate(bool ok) {
 						Device.BeginInvokeOnMainThread (() => {
 							if (ok) {
@@ -354,6 +352,7 @@ namespace BeldaTra.Pages
 							}
 						});
 					};
+					api.SetHubsiteData(ActiveAddons, siteId);
 				}
 			}else{
 				await DisplayAlert("All Add-Ons Are in Use", "You are using all the available Add-ons.", "OK");

@@ -628,7 +628,6 @@ namespace BeldaTra.Pages
 				if(result)
 				{
 					API api = new API();
-					api.RemoveSocialAccount(account);
 					api.RemovedSocialAccount += delegate (bool ok) {
 						Device.BeginInvokeOnMainThread(() => 
 						{
@@ -651,6 +650,7 @@ namespace BeldaTra.Pages
 							}
 						});
 					};
+					api.RemoveSocialAccount(account);
 				}
 			});
 		}
@@ -663,7 +663,6 @@ namespace BeldaTra.Pages
 		void UpdateDataRemote()
 		{
 			API api = new API();
-			api.GetSelectedSocialAccounts();
 			api.GotSelectedSocialAccounts += delegate(List<SocialAccount> accounts) {
 				Device.BeginInvokeOnMainThread(() => 
 				{
@@ -684,6 +683,7 @@ namespace BeldaTra.Pages
 					}
 				});
 			};
+			api.GetSelectedSocialAccounts();
 		}
 
 		/// <summary>
@@ -901,7 +901,6 @@ namespace BeldaTra.Pages
             }
 
 			API api = new API();
-			api.SetSocialAccountSelected(account, state);
 			api.SetSocialAccountActive += delegate (bool ok) {
 				Device.BeginInvokeOnMainThread(() => 
 				{
@@ -940,6 +939,7 @@ namespace BeldaTra.Pages
 					}
 				});
 			};
+			api.SetSocialAccountSelected(account, state);
 		}
 	}
 }

@@ -298,7 +298,6 @@ namespace BeldaTra.Pages
 			ToolbarItems.Remove (cancelToolbarItem);
 
             API api = new API();
-            api.GetSignupQuestions();
             api.GotSignupQuestions += (JObject obj) => {
 				Device.BeginInvokeOnMainThread( async () => {
                     // A null questions object skips the questionnaire and logs the new user in
@@ -477,6 +476,7 @@ namespace BeldaTra.Pages
 					}
 				});
 			};
+            api.GetSignupQuestions();
 		}
 
 		protected override void CreateInterface ()

@@ -61,7 +61,6 @@ namespace BeldaTra.Pages
         public void UpdateUI ()
         {
             API a = new API ();
-            a.GetHubSiteData ();
             a.GotHubSiteData += (JObject rootObject) => {
                 Device.BeginInvokeOnMainThread (() => {
 					if(newUserWizard != null) {
@@ -111,6 +110,7 @@ namespace BeldaTra.Pages
                     }
                 });
             };  
+            a.GetHubSiteData ();
         }
 
         void Init ()
@@ -389,12 +389,6 @@ namespace BeldaTra.Pages
             loader.Start ("Saving Changes...");
 
             API a = new API ();
-            a.SetHubsiteData (
-                themePicker.Title,
-                jsonData ["site"] ["uuid"].ToString (),
-                keyedEntries,
-                imageFieldsAndUrls
-            );
             a.DidSetHubsiteData += (bool ok) => {
                 if (ok) {
                     loader.Success ();
@@ -406,6 +400,12 @@ namespace BeldaTra.Pages
                     DisplayAlert ("Failed to Set Hub Site Data", "Please check your internet settings and try again.\n(Error Code: airplane)", "OK");
                 }
             };
+            a.SetHubsiteData (
+                themePicker.Title,
+                jsonData ["site"] ["uuid"].ToString (),
+                keyedEntries,
+                imageFieldsAndUrls
+            );
         }
 
         bool MadeChanges ()

@@ -69,10 +69,9 @@ namespace BeldaTra.Pages
 			if (shouldFetchURL)
 			{
 				api = new API();
-				api.GetLikeableHubUrl();
-				// The handler is attached after the request has started. A result raised
-				// synchronously inside GetLikeableHubUrl would reach no handler.
+				// The handler is attached before the request starts, so no result is missed.
 				api.GotLikeableHubUrl += GotLikeableHubLink;
+				api.GetLikeableHubUrl();
 			}
 			else 
 			{
@@ -103,8 +102,8 @@ namespace BeldaTra.Pages
 				{
 					DisplayAlert ("Likeable Hub Site Not Setup", "Oops! It looks like your Likeable Hub site hasn't been set up yet. Please contact us at support@company.example to set it up.\n(Error Code: cat)", "OK");
 					api = new API();
-					api.GetLikeableHubUrl();
 					api.GotLikeableHubUrl += GotLikeableHubLink;
+					api.GetLikeableHubUrl();
 				}
 			}
 		}

@@ -226,10 +226,7 @@ namespace BeldaTra.Pages
 
 				if (File.Exists(imageFile)){
 					var Api = new API ();
-					// The handler is attached after the upload call, so a result raised during
-					// that call would not reach it.
-					Api.UploadImage (imageFile);
-
+					// The handler is attached before the upload call, so no result is missed.
 					Api.UploadedImage += delegate(string uploadedImageUrl) {
 						// The flag is cleared as soon as any reply arrives, whether or not it
 						// carries a URL.
@@ -253,6 +250,7 @@ namespace BeldaTra.Pages
 							DisplayAlert ("Failed to Upload Image", "An error occured while uploading your image. Please check your network settings and try again.\n(Error Code: park)", "OK");
 						} 
 					};
+					Api.UploadImage (imageFile);
 				} else {
 					isUploadingImage = false;
 					loader.End ();

@@ -194,7 +194,6 @@ namespace BeldaTra.Pages
 			Console.WriteLine ("UPLOAD TOKEN");
 			isUploadingToken = true;
 			API api = new API ();
-			api.UploadFacebookLoginAccessToken (data.AccessToken);
 			if (loadingIndicator == null) {
 				loadingIndicator = DependencyService.Get<IModalLoadingIndicator> ();
 			} 
@@ -225,6 +224,7 @@ namespace BeldaTra.Pages
 					}
 				});
 			};
+			api.UploadFacebookLoginAccessToken (data.AccessToken);
 		}
 
 		void FacebookButtonTapped(object sender, EventArgs e) {
@@ -326,7 +326,6 @@ namespace BeldaTra.Pages
 					DisplayAlert("Something went wrong!", "We weren't able to send you a password reset link. Please try again later.\n(Error Code: grapes)", "OK");
 				}
 			};
-			api.LogInUser (username, password, false);
 			api.LoginCompleted += (code) => {
 
 				MainDispatch.LogInfo("Brightway Login Completed. Code: " + code);
@@ -406,6 +405,7 @@ namespace BeldaTra.Pages
 					});
 				}
 			};
+			api.LogInUser (username, password, false);
 		}
 
 		void SubmitLogin() {
@@ -442,7 +442,6 @@ namespace BeldaTra.Pages
 					DisplayAlert("Something went wrong!", "We weren't able to send you a password reset link. Please try again later.\n(Error Code: grapes)", "OK");
 				}
 			};
-			api.LogInUser (emailEntry.Text, passwordEntry.Text, false);
 			api.LoginCompleted += (code) => {
 				
 				MainDispatch.LogInfo("Brightway Login Completed. Code: " + code);
@@ -521,6 +520,7 @@ namespace BeldaTra.Pages
 					});
 				}
 			};
+			api.LogInUser (emailEntry.Text, passwordEntry.Text, false);
 		}
 
 		void DoLoginActions(string username, string password) {

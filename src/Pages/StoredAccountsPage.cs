@@ -85,7 +85,6 @@ namespace BeldaTra.Pages
 					s.DeleteAllInKeychain ();
 
 					api = new BeldaTra.Core.API ();
-					api.LogInUser (username, password, true);
 					api.LoginCompleted += delegate(int code) {
 						if (code == 1) {
 							Device.BeginInvokeOnMainThread(() => {
@@ -108,6 +107,7 @@ namespace BeldaTra.Pages
 							});
 						}
 					};
+					api.LogInUser (username, password, true);
 				}
 			});
 		}

@@ -99,7 +99,6 @@ namespace BeldaTra.Pages
 		{
 			// Ask Questions
 			API api = new API ();
-			api.GetSignupQuestions ();
 			api.GotSignupQuestions += (obj) => {
 				Device.BeginInvokeOnMainThread (async () => {
 					if (obj != null) {
@@ -286,6 +285,7 @@ namespace BeldaTra.Pages
 					}
 				});
 			};
+			api.GetSignupQuestions ();
 		}
 
 		String createdUsername;
@@ -696,7 +696,6 @@ namespace BeldaTra.Pages
 					switch (code) {
 					case 1:
 						// Everything Okay
-						api.ConnectFacebookToAccount (accessToken);
 						api.ConnectedFacebook += (ok) => {
 							if (ok) {
 								MainDispatch.LogInfo ("Starting Login Actions");
@@ -716,6 +715,7 @@ namespace BeldaTra.Pages
 								});
 							}
 						};
+						api.ConnectFacebookToAccount (accessToken);
 						break;
 
 					case 0:
