@@ -114,6 +114,15 @@ namespace BeldaTra.Pages
 			}
 		}
 
+		/// <summary>
+		/// The back key closes the page as Close does, so the add-on goes back into the list.
+		/// </summary>
+		protected override bool OnBackButtonPressed ()
+		{
+			SaveAndClose ();
+			return true;
+		}
+
 		protected override void CreateInterface ()
 		{
 			var addonName = new Label {

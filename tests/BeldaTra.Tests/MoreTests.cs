@@ -154,6 +154,8 @@ namespace BeldaTra.Tests
                 phone.Tap("Edit");
                 Assert.Contains("label: Reviews", phone.Tap("Close"));
                 phone.Tap("Edit");
+                Assert.Contains("label: Reviews", phone.Back());
+                phone.Tap("Edit");
                 phone.Type(1, "Kind words");
                 phone.Tap("Close");
                 Assert.Contains("label: Reviews", phone.Answer("No"));
