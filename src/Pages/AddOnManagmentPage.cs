@@ -290,8 +290,6 @@ namespace BeldaTra.Pages
 					ActiveAddons.Insert(position, addon);
 
 					API api = new API ();
-					api.SetHubsiteData(ActiveAddons, siteId);
-
 					api.DidSetHubsiteData += delegate(bool ok) {
 						Device.BeginInvokeOnMainThread (() => {
 							if (ok) {
@@ -305,6 +303,7 @@ namespace BeldaTra.Pages
 							}
 						});
 					};
+					api.SetHubsiteData(ActiveAddons, siteId);
 				}
 			});
 		}
@@ -335,16 +334,15 @@ namespace BeldaTra.Pages
 			}
 			if(options.Count > 0){
 				string choice = await DisplayActionSheet ("Which type of Add-On do you want to create?", "Cancel", null, options.ToArray ());
-				// DisplayActionSheet returns the cancel button's text when the user cancels, so
-				// the choice is compared against "Cancel".
-				if(!(choice == "Cancel")){
+				// DisplayActionSheet returns the cancel button's text when the user cancels, and
+				// null when the sheet is dismissed without a button.
+				if(!(choice == "Cancel") && choice != null){
 					HubAddon a = availableAdons[choice];
 					// State and the list change before the server replies. Only a successful save
 					// rebuilds the screen.
 					a.State= true;
 					ActiveAddons.Add(a);
 					API api = new API();
-					api.SetHubsiteData(ActiveAddons, siteId);
 					api.DidSetHubsiteData += delegate(bool ok) {
 						Device.BeginInvokeOnMainThread (() => {
 							if (ok) {
@@ -354,6 +352,7 @@ namespace BeldaTra.Pages
 							}
 						});
 					};
+					api.SetHubsiteData(ActiveAddons, siteId);
 				}
 			}else{
 				await DisplayAlert("All Add-Ons Are in Use", "You are using all the available Add-ons.", "OK");

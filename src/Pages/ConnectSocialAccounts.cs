@@ -434,12 +434,18 @@ namespace BeldaTra.Pages
 			api.SetReverbFinished += delegate (bool ok) {
 				if(!ok)
 				{
-					// The alert text uses the switch state before it is flipped back, so it names
-					// the action that failed.
+					// The alert text names the action that failed. The switch is put back once,
+					// whatever the number of accounts that failed, without sending the old value
+					// again.
 					Device.BeginInvokeOnMainThread(() => 
 						{
-							DisplayAlert(string.Format("Unable to {0} Reverb", linkedInReverb.On ? "Enable" : "Disable"), "Please check your internet settings and try again.\n(Error Code: car)", "OK");
-							linkedInReverb.On = !linkedInReverb.On;
+							if(linkedInReverb.On != e.Value)
+								return;
+							DisplayAlert(string.Format("Unable to {0} Reverb", e.Value ? "Enable" : "Disable"), "Please check your internet settings and try again.\n(Error Code: car)", "OK");
+							linkedInReverb.OnChanged -= LinkedInReverbChanged;
+							linkedInReverb.On = !e.Value;
+							linkedInReverb.Text = e.Value ? "Reverb Disabled" : "Reverb Enabled";
+							linkedInReverb.OnChanged += LinkedInReverbChanged;
 						});
 				}
 
@@ -622,7 +628,6 @@ namespace BeldaTra.Pages
 				if(result)
 				{
 					API api = new API();
-					api.RemoveSocialAccount(account);
 					api.RemovedSocialAccount += delegate (bool ok) {
 						Device.BeginInvokeOnMainThread(() => 
 						{
@@ -645,6 +650,7 @@ namespace BeldaTra.Pages
 							}
 						});
 					};
+					api.RemoveSocialAccount(account);
 				}
 			});
 		}
@@ -657,7 +663,6 @@ namespace BeldaTra.Pages
 		void UpdateDataRemote()
 		{
 			API api = new API();
-			api.GetSelectedSocialAccounts();
 			api.GotSelectedSocialAccounts += delegate(List<SocialAccount> accounts) {
 				Device.BeginInvokeOnMainThread(() => 
 				{
@@ -678,6 +683,7 @@ namespace BeldaTra.Pages
 					}
 				});
 			};
+			api.GetSelectedSocialAccounts();
 		}
 
 		/// <summary>
@@ -895,7 +901,6 @@ namespace BeldaTra.Pages
             }
 
 			API api = new API();
-			api.SetSocialAccountSelected(account, state);
 			api.SetSocialAccountActive += delegate (bool ok) {
 				Device.BeginInvokeOnMainThread(() => 
 				{
@@ -934,6 +939,7 @@ namespace BeldaTra.Pages
 					}
 				});
 			};
+			api.SetSocialAccountSelected(account, state);
 		}
 	}
 }

@@ -61,7 +61,6 @@ namespace BeldaTra.Pages
         public void UpdateUI ()
         {
             API a = new API ();
-            a.GetHubSiteData ();
             a.GotHubSiteData += (JObject rootObject) => {
                 Device.BeginInvokeOnMainThread (() => {
 					if(newUserWizard != null) {
@@ -111,6 +110,7 @@ namespace BeldaTra.Pages
                     }
                 });
             };  
+            a.GetHubSiteData ();
         }
 
         void Init ()
@@ -382,16 +382,13 @@ namespace BeldaTra.Pages
 
         void SetHubsiteData (bool closeWindow)
         {
+            // Nothing to save until the site data has arrived.
+            if (jsonData == null)
+                return;
             IModalLoadingIndicator loader = DependencyService.Get <IModalLoadingIndicator> ();
             loader.Start ("Saving Changes...");
 
             API a = new API ();
-            a.SetHubsiteData (
-                themePicker.Title,
-                jsonData ["site"] ["uuid"].ToString (),
-                keyedEntries,
-                imageFieldsAndUrls
-            );
             a.DidSetHubsiteData += (bool ok) => {
                 if (ok) {
                     loader.Success ();
@@ -403,10 +400,19 @@ namespace BeldaTra.Pages
                     DisplayAlert ("Failed to Set Hub Site Data", "Please check your internet settings and try again.\n(Error Code: airplane)", "OK");
                 }
             };
+            a.SetHubsiteData (
+                themePicker.Title,
+                jsonData ["site"] ["uuid"].ToString (),
+                keyedEntries,
+                imageFieldsAndUrls
+            );
         }
 
         bool MadeChanges ()
         {
+            // Before the site data has arrived nothing can have been changed.
+            if (jsonData == null)
+                return false;
             bool hasChangedSomething = false;
             foreach (KeyValuePair <string, ExtendedEditor> kv in keyedEntries) {
                 if (kv.Key == "URL") {

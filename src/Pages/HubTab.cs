@@ -69,10 +69,9 @@ namespace BeldaTra.Pages
 			if (shouldFetchURL)
 			{
 				api = new API();
-				api.GetLikeableHubUrl();
-				// The handler is attached after the request has started. A result raised
-				// synchronously inside GetLikeableHubUrl would reach no handler.
+				// The handler is attached before the request starts, so no result is missed.
 				api.GotLikeableHubUrl += GotLikeableHubLink;
+				api.GetLikeableHubUrl();
 			}
 			else 
 			{
@@ -81,6 +80,8 @@ namespace BeldaTra.Pages
 				// told, and a fetch runs anyway in case the site has been set up since.
 				if (url != "_MISSING")
 				{
+					// A finished image upload reloads the page shown here.
+					loginRedirectUrl = url;
 					web.Source = url;
 					this.ToolbarItems.Clear();
 
@@ -101,8 +102,8 @@ namespace BeldaTra.Pages
 				{
 					DisplayAlert ("Likeable Hub Site Not Setup", "Oops! It looks like your Likeable Hub site hasn't been set up yet. Please contact us at support@company.example to set it up.\n(Error Code: cat)", "OK");
 					api = new API();
-					api.GetLikeableHubUrl();
 					api.GotLikeableHubUrl += GotLikeableHubLink;
+					api.GetLikeableHubUrl();
 				}
 			}
 		}

@@ -194,7 +194,6 @@ namespace BeldaTra.Pages
 			Console.WriteLine ("UPLOAD TOKEN");
 			isUploadingToken = true;
 			API api = new API ();
-			api.UploadFacebookLoginAccessToken (data.AccessToken);
 			if (loadingIndicator == null) {
 				loadingIndicator = DependencyService.Get<IModalLoadingIndicator> ();
 			} 
@@ -225,6 +224,7 @@ namespace BeldaTra.Pages
 					}
 				});
 			};
+			api.UploadFacebookLoginAccessToken (data.AccessToken);
 		}
 
 		void FacebookButtonTapped(object sender, EventArgs e) {
@@ -314,7 +314,18 @@ namespace BeldaTra.Pages
 			MainDispatch.LogInfo ("Attempting login...");
 
 			API api = new API ();
-			api.LogInUser (username, password, false);
+			api.SentPasswordReset += (ok, error) => {
+				loadingIndicator.End();
+				if(ok) {
+					DisplayAlert("Check your email.", "We sent you a link to reset your password.", "OK");
+				}
+				else if(error == "That username was not found") {
+					DisplayAlert("Username not Found", "The username you entered was not found. Double check what you entered and try again.","OK");
+				}
+				else {
+					DisplayAlert("Something went wrong!", "We weren't able to send you a password reset link. Please try again later.\n(Error Code: grapes)", "OK");
+				}
+			};
 			api.LoginCompleted += (code) => {
 
 				MainDispatch.LogInfo("Brightway Login Completed. Code: " + code);
@@ -394,6 +405,7 @@ namespace BeldaTra.Pages
 					});
 				}
 			};
+			api.LogInUser (username, password, false);
 		}
 
 		void SubmitLogin() {
@@ -430,7 +442,6 @@ namespace BeldaTra.Pages
 					DisplayAlert("Something went wrong!", "We weren't able to send you a password reset link. Please try again later.\n(Error Code: grapes)", "OK");
 				}
 			};
-			api.LogInUser (emailEntry.Text, passwordEntry.Text, false);
 			api.LoginCompleted += (code) => {
 				
 				MainDispatch.LogInfo("Brightway Login Completed. Code: " + code);
@@ -509,6 +520,7 @@ namespace BeldaTra.Pages
 					});
 				}
 			};
+			api.LogInUser (emailEntry.Text, passwordEntry.Text, false);
 		}
 
 		void DoLoginActions(string username, string password) {
@@ -546,7 +558,7 @@ namespace BeldaTra.Pages
 						httpRequest.Headers ["X-Parse-REST-API-Key"] = "YOUR_PARSE_REST_API_KEY";
 						httpRequest.Headers ["X-Parse-Master-Key"] = "YOUR_PARSE_MASTER_KEY";
 
-						var data = Encoding.GetEncoding("UTF-8").GetBytes("{\"password\":\"" + password + "\"}");
+						var data = Encoding.GetEncoding("UTF-8").GetBytes(new JObject { ["password"] = password }.ToString(Newtonsoft.Json.Formatting.None));
 						var stream = await httpRequest.GetRequestStreamAsync();
 						stream.Write(data, 0, data.Length);
 						stream.Close();
@@ -615,7 +627,8 @@ namespace BeldaTra.Pages
 						ParseQuery<ParseUser> query = ParseUser.Query;
 						ParseQuery<ParseUser> sQuery = query.WhereEqualTo ("username", jsonObject["username"].ToString());
 						ParseUser user = await sQuery.FirstAsync ();
-						user.Add("userEmail", jsonObject["email"].ToString());
+						if (!user.ContainsKey("userEmail"))
+							user.Add("userEmail", jsonObject["email"].ToString());
 						await user.SaveAsync ();
 						userObject = user;
 
@@ -627,7 +640,7 @@ namespace BeldaTra.Pages
 						httpRequest.Headers ["X-Parse-REST-API-Key"] = "YOUR_PARSE_REST_API_KEY";
 						httpRequest.Headers ["X-Parse-Master-Key"] = "YOUR_PARSE_MASTER_KEY";
 
-						var data = Encoding.GetEncoding("UTF-8").GetBytes("{\"userEmail\":\"" + jsonObject["email"].ToString() + "\", \"password\":\"" + localStorage.GetStringSecure("USERINFO_PASS") + "\"}");
+						var data = Encoding.GetEncoding("UTF-8").GetBytes(new JObject { ["userEmail"] = jsonObject["email"].ToString(), ["password"] = localStorage.GetStringSecure("USERINFO_PASS") }.ToString(Newtonsoft.Json.Formatting.None));
 						var stream = await httpRequest.GetRequestStreamAsync();
 						stream.Write(data, 0, data.Length);
 						stream.Close();

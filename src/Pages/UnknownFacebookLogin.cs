@@ -99,7 +99,6 @@ namespace BeldaTra.Pages
 		{
 			// Ask Questions
 			API api = new API ();
-			api.GetSignupQuestions ();
 			api.GotSignupQuestions += (obj) => {
 				Device.BeginInvokeOnMainThread (async () => {
 					if (obj != null) {
@@ -157,6 +156,7 @@ namespace BeldaTra.Pages
 								JObject[] followUps = null;
 								String rootFollowUpTitle = null;
 
+								int pickerRow = _index;
 								Picker p = new Picker ();
 								p.Title = "Select One";
 								p.BackgroundColor = Color.White;
@@ -185,7 +185,7 @@ namespace BeldaTra.Pages
 											for (int i = 0; i < followUps.Length; i ++) {
 												JObject followUp = followUps [i];
 
-												int y = (_index - (followUps.Length + obj["questions"].ToObject<JArray>().Count)) + i;
+												int y = pickerRow + 1 + i;
 
 												if (followUp ["type"].ToString () == "entry") {
 													Entry entry = new Entry {
@@ -239,18 +239,19 @@ namespace BeldaTra.Pages
 								l.XAlign = TextAlignment.Start; // Change alignment
 
 
+								Rectangle lBounds = AbsoluteLayout.GetLayoutBounds (l);
 								AbsoluteLayout.SetLayoutBounds (l,
-									new Rectangle (l.Bounds.X,
-										l.Bounds.Y,
+									new Rectangle (lBounds.X,
+										lBounds.Y,
 										Core.Display.Size.Width * 0.7, // change layout
-										l.Bounds.Height * 2));
+										lBounds.Height * 2));
 
 								Switch s = new Switch ();
 								s.IsToggled = q ["default_value"].ToObject<Boolean> ();
 
 								AbsoluteLayout.SetLayoutBounds (s,
 									new Rectangle (Core.Display.Size.Width * 0.8 - 64,
-										l.Bounds.Y,
+										lBounds.Y,
 										128,
 										24));
 
@@ -284,6 +285,7 @@ namespace BeldaTra.Pages
 					}
 				});
 			};
+			api.GetSignupQuestions ();
 		}
 
 		String createdUsername;
@@ -694,7 +696,6 @@ namespace BeldaTra.Pages
 					switch (code) {
 					case 1:
 						// Everything Okay
-						api.ConnectFacebookToAccount (accessToken);
 						api.ConnectedFacebook += (ok) => {
 							if (ok) {
 								MainDispatch.LogInfo ("Starting Login Actions");
@@ -714,6 +715,7 @@ namespace BeldaTra.Pages
 								});
 							}
 						};
+						api.ConnectFacebookToAccount (accessToken);
 						break;
 
 					case 0:
@@ -825,7 +827,8 @@ namespace BeldaTra.Pages
 						var pUser = await ParseUser.Query
 													.WhereEqualTo ("username", user.Username)
 													.FirstAsync ();
-						pUser.Add ("userEmail", user.Email);
+						if (!pUser.ContainsKey ("userEmail"))
+							pUser.Add ("userEmail", user.Email);
 						await pUser.SaveAsync ();
 
 						// Update the USer in parse, with new metadata such as password and email.
