@@ -93,9 +93,8 @@ namespace BeldaTra.Pages
 				});
 			};
 
-			// The first fetch starts before the GotListeingKeywords handler is attached, so a
-			// result raised before that line runs would be missed.
-			api.GetListeingKeywords ();
+			// The first fetch starts after the GotListeingKeywords handler is attached, so a
+			// quick result is not missed.
 			api.GotListeingKeywords += (keywords) =>
 			{
 				Device.BeginInvokeOnMainThread(() =>
@@ -129,6 +128,7 @@ namespace BeldaTra.Pages
 					}
 				});
 			};
+			api.GetListeingKeywords ();
 		}
 
 		private void LongTappedCell (TwitterKeyword keyword)

@@ -33,8 +33,6 @@ namespace BeldaTra.Pages
 				Progress = 0
 			};
 
-			api.LoadNewsItemWithSequence (sequence);
-
 			// Expects a JSON array whose first element holds link_url, title and image_url; a null
 			// source shows an alert and leaves the page.
 			api.LoadedNewsItem += (async (source) =>
@@ -109,6 +107,7 @@ namespace BeldaTra.Pages
 					});
 				}
 			});
+			api.LoadNewsItemWithSequence (sequence);
 		}
 
 		public NewsItemWebView(string url, string title, string img)

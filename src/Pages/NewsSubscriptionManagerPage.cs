@@ -47,12 +47,10 @@ namespace BeldaTra.Pages
 
 			api = new API ();
 
-			api.GetMyNewsSubscriptions ();
-
-			// Handlers are attached after the request is sent; a reply raised before this point
-			// would be missed.
+			// Handlers are attached before the request is sent, so a quick reply is not missed.
 			api.GotMySubscriptions += GotMySubscriptions;
 			api.GotSubscriptionTags += GotSubscriptionTags;
+			api.GetMyNewsSubscriptions ();
 
 			// Fires only after a save started in SaveAndClose, which is also where
 			// loadingIndicator gets assigned.
