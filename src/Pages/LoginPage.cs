@@ -314,18 +314,7 @@ namespace BeldaTra.Pages
 			MainDispatch.LogInfo ("Attempting login...");
 
 			API api = new API ();
-			api.SentPasswordReset += (ok, error) => {
-				loadingIndicator.End();
-				if(ok) {
-					DisplayAlert("Check your email.", "We sent you a link to reset your password.", "OK");
-				}
-				else if(error == "That username was not found") {
-					DisplayAlert("Username not Found", "The username you entered was not found. Double check what you entered and try again.","OK");
-				}
-				else {
-					DisplayAlert("Something went wrong!", "We weren't able to send you a password reset link. Please try again later.\n(Error Code: grapes)", "OK");
-				}
-			};
+			api.SentPasswordReset += PasswordResetSent;
 			api.LoginCompleted += (code) => {
 
 				MainDispatch.LogInfo("Brightway Login Completed. Code: " + code);
@@ -408,6 +397,20 @@ namespace BeldaTra.Pages
 			api.LogInUser (username, password, false);
 		}
 
+		void PasswordResetSent (bool ok, string error)
+		{
+			loadingIndicator.End();
+			if(ok) {
+				DisplayAlert("Check your email.", "We sent you a link to reset your password.", "OK");
+			}
+			else if(error == "That username was not found") {
+				DisplayAlert("Username not Found", "The username you entered was not found. Double check what you entered and try again.","OK");
+			}
+			else {
+				DisplayAlert("Something went wrong!", "We weren't able to send you a password reset link. Please try again later.\n(Error Code: grapes)", "OK");
+			}
+		}
+
 		void SubmitLogin() {
 			emailEntry.Unfocus ();
 			passwordEntry.Unfocus ();
@@ -430,18 +433,7 @@ namespace BeldaTra.Pages
 			});
 
 			API api = new API ();
-			api.SentPasswordReset += (ok, error) => {
-				loadingIndicator.End();
-				if(ok) {
-					DisplayAlert("Check your email.", "We sent you a link to reset your password.", "OK");
-				}
-				else if(error == "That username was not found") {
-					DisplayAlert("Username not Found", "The username you entered was not found. Double check what you entered and try again.","OK");
-				}
-				else {
-					DisplayAlert("Something went wrong!", "We weren't able to send you a password reset link. Please try again later.\n(Error Code: grapes)", "OK");
-				}
-			};
+			api.SentPasswordReset += PasswordResetSent;
 			api.LoginCompleted += (code) => {
 				
 				MainDispatch.LogInfo("Brightway Login Completed. Code: " + code);
