@@ -277,10 +277,9 @@ namespace BeldaTra.Core
           // Save the response to DataStore
 
           string response = client.DownloadString(endpoint);
-					// The response is stored in the secure cache only once it parses. After the
-					// accounts are read from it, it is stored again, and also under a non-secure key.
+					// The response is stored, in the secure cache and under a non-secure key, only
+					// once the accounts are read from it.
 					JArray jarray = JArray.Parse(response);
-					localStorage.SaveStringSecure(response, "SocialAccounts");
 
 					socialAccountList = this.ParseSocialAccountJson(jarray);
 					localStorage.SaveStringSecure(response, "SocialAccounts");

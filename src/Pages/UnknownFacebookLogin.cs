@@ -684,13 +684,6 @@ namespace BeldaTra.Pages
 
 				API api = new API ();
 
-				// Do login...
-				api.LogInUser (
-					emailEntry.Text,
-					passwordEntry.Text,
-					false
-				);
-
 				api.LoginCompleted += (code) => {
 					MainDispatch.LogInfo ("Likeable Login Completed. Code: " + code);
 					switch (code) {
@@ -764,6 +757,13 @@ namespace BeldaTra.Pages
 						break;
 					}
 				};
+
+				// Do login...
+				api.LogInUser (
+					emailEntry.Text,
+					passwordEntry.Text,
+					false
+				);
 			}
 		}
 

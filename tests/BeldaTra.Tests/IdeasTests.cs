@@ -170,6 +170,11 @@ namespace BeldaTra.Tests
                     WaitFor(phone, phone.Answer("Post Now"), "alert: Post Submitted");
                     Assert.DoesNotContain("alert:", phone.Answer("OK"));
                 }
+                // An account list the app can't read leaves the cached one in use.
+                ((JArray)phone.Store.FindUser("alice")["social_accounts"]).Add(new JObject { ["selected"] = 1 });
+                phone.LongPress("Why sourdough");
+                Assert.Contains("alert: Post Submitted", WaitFor(phone, phone.Answer("Post Now"), "alert:"));
+                phone.Answer("OK");
                 phone.LongPress("The rise of the neighbourhood");
                 Assert.Contains("alert: Failed to Submit Post", WaitFor(phone, phone.Answer("Post Now"), "alert:"));
                 phone.Answer("OK");
