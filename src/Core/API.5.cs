@@ -280,7 +280,6 @@ namespace BeldaTra.Core
 					// The response is stored, in the secure cache and under a non-secure key, only
 					// once the accounts are read from it.
 					JArray jarray = JArray.Parse(response);
-
 					socialAccountList = this.ParseSocialAccountJson(jarray);
 					localStorage.SaveStringSecure(response, "SocialAccounts");
           localStorage.SaveString(response, "USER_SOCIAL_ACCOUNTS");
