@@ -1,6 +1,0 @@
-using System.Runtime.CompilerServices;
-using BeldaTra.Enums;
-
-namespace BeldaTra.Controls
-{
-}

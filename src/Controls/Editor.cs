@@ -1,6 +1,0 @@
-using Xamarin.Forms;
-using System.Runtime.CompilerServices;
-
-namespace BeldaTra.Controls
-{
-}

@@ -1,6 +1,0 @@
-using Xamarin.Forms;
-using BeldaTra.Misc;
-
-namespace BeldaTra.Controls
-{
-}

@@ -1,5 +1,0 @@
-using Xamarin.Forms;
-
-namespace BeldaTra.Controls
-{
-}
