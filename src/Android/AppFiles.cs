@@ -13,7 +13,7 @@ namespace BeldaTra.Android
 	/// Static holders for a file and a directory shared across the Android app; both start null
 	/// until assigned.
 	/// </summary>
-	public static class __App
+	public static class AppFiles
 	{
 		public static Java.IO.File _file;
 		public static Java.IO.File _dir;
