@@ -29,14 +29,14 @@ namespace BeldaTra.Android.Activities
 
             try 
             {
-                ILocalStorage _store = DependencyService.Get<ILocalStorage>();
+                ILocalStorage store = DependencyService.Get<ILocalStorage>();
 
                 // Only types 1 to 8 navigate. Any other value just records the click before the
                 // activity finishes.
-                int type = _store.GetIntForKey("__DEEPLINKTYPE");
-                string story = _store.GetStringForKey("__DEEPLINK_STORY");
-                string storyUrl = _store.GetStringForKey("__DEEPLINK_STORYURL");
-                string src = _store.GetStringForKey("__DEEPLINKSRC");
+                int type = store.GetIntForKey("__DEEPLINKTYPE");
+                string story = store.GetStringForKey("__DEEPLINK_STORY");
+                string storyUrl = store.GetStringForKey("__DEEPLINK_STORYURL");
+                string src = store.GetStringForKey("__DEEPLINKSRC");
 
                 API api = new API();
                 JObject data = new JObject();
@@ -72,7 +72,6 @@ namespace BeldaTra.Android.Activities
                             }
                         }
 
-                        bool focus = false;
                         // Prefill happens only when a username is stored securely and the tab
                         // manager already exists.
                         if (!string.IsNullOrEmpty(DependencyService.Get<ILocalStorage>().GetStringSecure("USERINFO_UN")))
@@ -80,7 +79,7 @@ namespace BeldaTra.Android.Activities
                             if (App.MasterTab != null)
                             {
                                 StorytellingTab tab = (StorytellingTab)App.MasterTab.SelectTab(0);
-                                tab.PrePopulateData(story, img, null, focus);
+                                tab.PrePopulateData(story, img, null, false);
                             }
                         }
                         break;
@@ -89,7 +88,7 @@ namespace BeldaTra.Android.Activities
                         {
                             // Cases 2 and 3 both open the Ideas tab. Case 2 stores 1 here and case
                             // 3 stores 0, before the tab is selected and refreshed.
-                            _store.SaveInt(1, "IDEAS_SELECTED_TAB");
+                            store.SaveInt(1, "IDEAS_SELECTED_TAB");
                             IdeasTab tab = (IdeasTab)App.MasterTab.SelectTab(1);
                             tab.RefreshOnAppearing();                            
                         }
@@ -97,7 +96,7 @@ namespace BeldaTra.Android.Activities
                     case 3:
                         if (App.MasterTab != null)
                         {
-                            _store.SaveInt(0, "IDEAS_SELECTED_TAB");
+                            store.SaveInt(0, "IDEAS_SELECTED_TAB");
                             IdeasTab tab = (IdeasTab)App.MasterTab.SelectTab(1);
                             tab.RefreshOnAppearing();
                         }

@@ -28,7 +28,6 @@ namespace BeldaTra.Android.Activities
             try
             {
                 Intent intent = this.Intent;
-                string action = intent.Action;
                 global::Android.Net.Uri data = intent.Data;
 
                 // Throws if the link has no data; the catch below logs it.
@@ -72,15 +71,13 @@ namespace BeldaTra.Android.Activities
                         }
                     }
 
-                    bool isSharedView = false;
-
                     // The prefill happens only for a signed-in user once the main tabs exist;
                     // otherwise the link just closes.
                     if (!string.IsNullOrEmpty(DependencyService.Get<ILocalStorage>(DependencyFetchTarget.GlobalInstance).GetStringSecure("USERINFO_UN")) && App.MasterTab != null)
                     {
                         StorytellingTab storytellingTab = (StorytellingTab)App.MasterTab.SelectTab(0);
                         // The title is HTML-decoded, so "A &amp; B" becomes "A & B".
-                        storytellingTab.PrePopulateData(HttpUtility.HtmlDecode(title), imageSource, null, isSharedView);
+                        storytellingTab.PrePopulateData(HttpUtility.HtmlDecode(title), imageSource, null, false);
                     }
 
                     // Not reached after an exception, so in that case the activity stays open.
