@@ -62,7 +62,7 @@ namespace BeldaTra.Android.Renderers
                 InputMethodManager inputMethodManager = App.AndroidMainActivity.GetSystemService(global::Android.Content.Context.InputMethodService) as InputMethodManager;
                 inputMethodManager.ShowSoftInput(Control, ShowFlags.Forced);
 
-                (Control as EditText).SetSelection(from, to);
+                Control.SetSelection(from, to);
             }
             catch 
             {

@@ -72,14 +72,13 @@ namespace BeldaTra.Android.Renderers
             {
                 var list = refreshListView;
                 var feedCell = (FeedImageCell)item;
-                var rowView = cell;
                 var detector = new GestureDetector(context, new SwipeGestureListener(dir =>
                 {
                     if (dir == BeldaTra.Enums.SwipeDirection.Left)
                         list.SelectActionButton(0, list.TableItems.FindIndex(i => i.Title == feedCell.Text));
                     else if (dir == BeldaTra.Enums.SwipeDirection.Down && list.IsPullToRefreshEnabled && !list.IsRefreshing)
                         list.BeginRefresh();
-                }, () => rowView.PerformClick()));
+                }, () => cell.PerformClick()));
                 cell.SetOnTouchListener(new GestureTouchListener(detector));
             }
 
@@ -162,11 +161,7 @@ namespace BeldaTra.Android
 
             for (int i = 0; i < refreshList.TableItems.Count; i++)
             {
-                var currentItem = refreshList.TableItems[i];
-
-                string currentItemTitle = currentItem.Title;
-
-                if (currentItemTitle == feedCell.Text)
+                if (refreshList.TableItems[i].Title == feedCell.Text)
                 {
                     itemIndex = i;
                     break;
