@@ -1,9 +1,6 @@
 using System;using Xamarin.Forms;
 namespace BeldaTra.Controls
 {
-	#region M <-> V communication
-	#endregion 
-
 	public class DateTimePicker : Button
 	{
 		public DateTimePicker ()

@@ -147,10 +147,10 @@ namespace BeldaTra.Controls
 				/// </summary>
 				public void AddItems(List<FeedItem> items)
 				{
-					List<TableViewItem> Convert = Utilities.FeedItemsListToTableViewItemList(items);
-					for (int i = 0; i < Convert.Count; i++)
+					List<TableViewItem> converted = Utilities.FeedItemsListToTableViewItemList(items);
+					for (int i = 0; i < converted.Count; i++)
 					{
-						TableItems.Add(Convert[i]);
+						TableItems.Add(converted[i]);
 					}
 					Reload(this.TableItems);
 				}

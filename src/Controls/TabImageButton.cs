@@ -75,10 +75,9 @@ namespace BeldaTra.Controls
 			// A fresh GUID suffix makes every animation name unique, so a new call never replaces
 			// one already running.
 			this.Animate (name + "_" + Guid.NewGuid ().ToString(), (double obj) => {
-				var newRect = new Rectangle();
 				// Only X moves, from startRect.X to endRect.X; Y and size keep the current Bounds.
 				// For example, start 0, end 300 and progress 0.5 give X 150.
-				newRect = new Rectangle(startRect.X - ((startRect.X-endRect.X))*obj, Bounds.Y, Bounds.Width, Bounds.Height);
+				var newRect = new Rectangle(startRect.X - ((startRect.X-endRect.X))*obj, Bounds.Y, Bounds.Width, Bounds.Height);
 
 				AbsoluteLayout.SetLayoutBounds(this, newRect);
 				if (onProgress != null)
