@@ -8,7 +8,7 @@ namespace BeldaTra.Server;
 
 // The composer: scheduled posts (API.6.cs SendPost, API.5.cs SendPostJSON / DeletePost /
 // UploadImageSync, API.cs RemoveGPost, API.6.cs GetUpcomingPosts), uploaded images, and the
-// /api/post/submit and /api/post/finish calls of StorytellingTab.Methods.cs SubmitPost.
+// /api/post/submit and /api/post/finish calls of StorytellingTab.SubmitAndSwipes.cs SubmitPost.
 sealed partial class Routes
 {
     void MapCompose(IEndpointRouteBuilder g)
@@ -101,7 +101,7 @@ sealed partial class Routes
     }
 
     /// <summary>
-    /// The pending-post protocol of StorytellingTab.Methods.cs SubmitPost, answered in the
+    /// The pending-post protocol of StorytellingTab.SubmitAndSwipes.cs SubmitPost, answered in the
     /// Response-Message header. The user comes from ?auth=; the body is the pending-post JSON of
     /// PendingPostsManager.CreatePendingPostJson: post_id (the pending id), details (a JSON string of
     /// [{platform_id, platform_name, platform, message, image_url (the image's file name)}]),
