@@ -288,11 +288,10 @@ namespace BeldaTra.Pages
 			masterTextEditor.Unfocus ();
 			// A full-screen black layer faded to 30% dims the page behind the panel.
 			overflowOverlayBackground = new BoxView { Color = Color.Black, Opacity = 0 };
-			TapGestureRecognizer overflowBackgroundTouchZone;
-			(overflowOverlayBackground.GestureRecognizers) . Add ((overflowBackgroundTouchZone = new TapGestureRecognizer () {
+			overflowOverlayBackground.GestureRecognizers.Add (new TapGestureRecognizer () {
 				Command = new Command (obj => {
 				})
-			}));
+			});
 			AbsoluteLayout.SetLayoutBounds(overflowOverlayBackground, new Rectangle (0, 0, Display.Size.Width, Display.Size.Height));
 			layout.Children.Add (overflowOverlayBackground);
 			overflowOverlayBackground.FadeTo(0.3, 250);
@@ -465,7 +464,7 @@ namespace BeldaTra.Pages
 			slideInTouchZoneGest.Tapped += (object sender, EventArgs e) => {
 				SlideInRight();
 			};
-			(slideInTouchZone.GestureRecognizers).Add (slideInTouchZoneGest);
+			slideInTouchZone.GestureRecognizers.Add (slideInTouchZoneGest);
 			slideInTouchZone.Color = Color.Transparent;
 			if(isEditMode) {
 				plusButton.Source = null;
