@@ -85,8 +85,7 @@ namespace BeldaTra.Pages
             // The cast throws if the source is not a StreamImageSource, for example a file or URI
             // source.
             var imageStream = await ((StreamImageSource)image).Stream(System.Threading.CancellationToken.None);
-            var photoStream = imageStream;
-            var photoBytes = Utilities.ReadToEnd(photoStream);
+            var photoBytes = Utilities.ReadToEnd(imageStream);
             UpdateAutosave(masterTextEditor.Text, false, photoBytes, false);
         }
 
