@@ -24,8 +24,6 @@ namespace BeldaTra.Pages
 {
 	public partial class StorytellingTab : PerformantContentPage
 	{
-		//Methods
-
 		void RenderUpcomingPosts (JArray postsArray, ref string postId, ref List<SocialAccount> postAccounts)
 		{
 
@@ -128,7 +126,7 @@ namespace BeldaTra.Pages
 					JArray allPlatformsArray = new JArray ();
 
 					foreach (JObject jobj in allPlatforms) {
-						allPlatformsArray.Add ((JObject)jobj);
+						allPlatformsArray.Add (jobj);
 					}
 
 					// details is stored as a compact JSON string rather than a nested array,
