@@ -351,7 +351,7 @@ namespace BeldaTra.Pages
                 masterTextEditor.Text = editingTargetItem.Title;
                 // Edit data is parsed on a background thread. Every UI change from it is posted to
                 // the main thread.
-                Thread initialLaunchThread = new Thread(new ThreadStart(() =>
+                Thread initialLaunchThread = new Thread(() =>
                     {
                         MainDispatch.LogInfo("Fetching Data to Edit Upcoming Post.");
                         // Detail has the form "Post Date: <date>" with an optional " - ..."
@@ -387,7 +387,7 @@ namespace BeldaTra.Pages
 
 
                         MainDispatch.LogInfo("Got Editing item Data");
-                    }));
+                    });
 
                 // The thread is registered in Threads before it is started.
                 this.Threads.Add(initialLaunchThread);
@@ -415,11 +415,11 @@ namespace BeldaTra.Pages
             // The page starts invisible and fades in over 250 ms after a 0.25 s delay, once layout
             // has settled.
             layout.Opacity = 0;
-            Device.StartTimer(TimeSpan.FromSeconds(0.25), new Func<bool>(() =>
+            Device.StartTimer(TimeSpan.FromSeconds(0.25), () =>
                 {
                     layout.FadeTo(1, 250, Easing.CubicIn);
                     return false;
-                }));
+                });
         }
 
         void UpcomingPostsList__Scrolled(Point offset, Size contentSize)
