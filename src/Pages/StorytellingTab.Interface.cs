@@ -162,7 +162,6 @@ namespace BeldaTra.Pages
             calendarButton = new Image();
             calendarButton.Source = Xamarin.Forms.ImageSource.FromFile("calendar_picker_icon.png");
             calendarButton.BackgroundColor = Color.FromRgba(0, 0, 0, 0);
-            calendarButton.BackgroundColor = Color.FromRgba(0, 0, 0, 0);
 
             calendarLabel = new Label();
             calendarLabel.XAlign = TextAlignment.Center;
@@ -171,7 +170,6 @@ namespace BeldaTra.Pages
             calendarLabel.TextColor = Color.FromRgb(85, 85, 85);
 
             addedImage = new Image();
-            addedImage.BackgroundColor = Color.White;
             addedImage.BackgroundColor = Color.White;
             addedImage.IsVisible = false;
 
