@@ -46,7 +46,9 @@ namespace BeldaTra.Pages
 			// Matching is done on the displayed option text, so renaming an option in the array
 			// must be mirrored in these comparisons; Cancel or dismissal does nothing.
 			if (selectedOption == "From Library") {
-				InPhotoView = true;				this.suppressReload = true;				dependency.ShowImageLibrary (true);
+				InPhotoView = true;
+				this.suppressReload = true;
+				dependency.ShowImageLibrary (true);
 			}
 			else if (selectedOption == "From Camera")
 			{
