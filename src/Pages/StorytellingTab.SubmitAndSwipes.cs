@@ -124,8 +124,8 @@ namespace BeldaTra.Pages
 
 		const string successfulPost = "Post Submitted!";
 		const string postFailed = "We couldn't submit your post. Please try again.";
-		const string castingRunningAway = "Our server ran into a problem with your post. Please try again later.";
-		const string serverShy = "Our server couldn't read your post. Please try again.";
+		const string serverProblem = "Our server ran into a problem with your post. Please try again later.";
+		const string serverCouldNotRead = "Our server couldn't read your post. Please try again.";
 
 		/// <summary>
 		/// After a submit: a sent post clears the form and reloads the upcoming posts (an edited
@@ -675,7 +675,7 @@ namespace BeldaTra.Pages
 						//most likely caused by non post specific reason on server side
 						//tell the user it failed
 						Device.BeginInvokeOnMainThread(() => {
-							loading.Stop(castingRunningAway, () => {
+							loading.Stop(serverProblem, () => {
 								Action finishingTouches = () => {
 									ResetForm(false);
 								};
@@ -693,7 +693,7 @@ namespace BeldaTra.Pages
 						MainDispatch.LogError("POST received client side bad request error!");
 						//Say somethin bad happened. although its probably the client itself, but you never know
 						Device.BeginInvokeOnMainThread(() => {
-							loading.Stop(serverShy, () => {
+							loading.Stop(serverCouldNotRead, () => {
 								Action finishingTouches = () => {
 									ResetForm(false);
 								};
@@ -728,7 +728,7 @@ namespace BeldaTra.Pages
 					case "expired pending post":
 						MainDispatch.LogError("This post is old. Do not submit.");
 						Device.BeginInvokeOnMainThread(() => {
-							loading.Stop(castingRunningAway, () => {
+							loading.Stop(serverProblem, () => {
 								Action finishingTouches = () => {
 									ResetForm(false);
 								};
