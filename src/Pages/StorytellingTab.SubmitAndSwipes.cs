@@ -241,12 +241,12 @@ namespace BeldaTra.Pages
 					}
 				}
 				//Iterate through all the messages and use the first one that isn't empty
-				DeepLinkPostData socialNetwork = new DeepLinkPostData();
+				DeepLinkPostData summaryPost = new DeepLinkPostData();
 				// The first non-empty platform message becomes the summary text stored with the
 				// local pending post. SubmitPost already checked that at least one exists.
 				foreach (var v in PlatformMessages) {
 					if (!string.IsNullOrEmpty(v)) {
-						socialNetwork.Message = v;
+						summaryPost.Message = v;
 						break;
 					}
 				}
@@ -272,7 +272,7 @@ namespace BeldaTra.Pages
 				// before any HTTP call.
 				if (!CrossConnectivity.Current.IsReachable(App.MainEndpointUrl)) {
 					PrivateFileManager.SavePostToLocalStorage(imageData, postDate, pendingPostJson);
-					await PendingPostsManager.MainManager.AddPendingPost(pendingId, postDate, socialNetwork.Message, PlatformMessages, string.Empty, imageData, activeButtons, imageFileName);
+					await PendingPostsManager.MainManager.AddPendingPost(pendingId, postDate, summaryPost.Message, PlatformMessages, string.Empty, imageData, activeButtons, imageFileName);
 					Device.BeginInvokeOnMainThread(() => {
 						loading.Stop("Post Submitted!", () => {
 							Action finishingTouches = () => {
