@@ -180,8 +180,8 @@ namespace BeldaTra.Pages
             {
                 if (addedImage.Source != null)
                 {
-                    var abstractionPage = new PostImageViewer(addedImage.Source, true, "Added Image", false);
-                    var navPage = new NavigationPage(abstractionPage);
+                    var viewerPage = new PostImageViewer(addedImage.Source, true, "Added Image", false);
+                    var navPage = new NavigationPage(viewerPage);
 
                     Navigation.PushModalAsync(navPage);
                     // This flags the page not to reload when the modal viewer closes, keeping the

@@ -315,20 +315,20 @@ namespace BeldaTra.Pages
                     if (gestureButtons.Count > 3)
                     {
                         // Restore LAYED OUT rectangle
-                        var injector = new Rectangle(0, 0, Core.Display.Size.Width * 0.7f, Core.Display.Size.Width * 0.15f);
-                        AbsoluteLayout.SetLayoutBounds(gestureButtons[i], injector);
+                        var tabRectangle = new Rectangle(0, 0, Core.Display.Size.Width * 0.7f, Core.Display.Size.Width * 0.15f);
+                        AbsoluteLayout.SetLayoutBounds(gestureButtons[i], tabRectangle);
                         // ProperRectangle stores these bounds so ApplyProperTabRectangles can put
                         // the tab back later.
-                        gestureButtons[i].ProperRectangle = injector;
+                        gestureButtons[i].ProperRectangle = tabRectangle;
                         gestureButtons[i].Text = gestureButtons[i].Account.Username;
                         gestureButtons[i].TextColor = Color.White;
                     }
                     else
                     {
                         // Restore LAYED OUT rectangle
-                        var injector = new Rectangle(Core.Display.Size.Width - ((Core.Display.Size.Width * 0.15f) + 1) * (i + 1), 0, Core.Display.Size.Width * 0.15f, Core.Display.Size.Width * 0.15f);
-                        AbsoluteLayout.SetLayoutBounds(gestureButtons[i], injector);
-                        gestureButtons[i].ProperRectangle = injector;
+                        var tabRectangle = new Rectangle(Core.Display.Size.Width - ((Core.Display.Size.Width * 0.15f) + 1) * (i + 1), 0, Core.Display.Size.Width * 0.15f, Core.Display.Size.Width * 0.15f);
+                        AbsoluteLayout.SetLayoutBounds(gestureButtons[i], tabRectangle);
+                        gestureButtons[i].ProperRectangle = tabRectangle;
                     }
                 }
             }
