@@ -18,7 +18,7 @@ namespace BeldaTra.Pages
 			Title = "Pending";
 
 			// Null titles and colors; cells use the "pending_post_cell_id" layout.
-			listView = new RefreshableListView ((string[])null, (Color[])null, "pending_post_cell_id", false);
+			listView = new RefreshableListView (null, null, "pending_post_cell_id", false);
 
 			Content = listView;
 		}
