@@ -227,10 +227,10 @@ namespace BeldaTra.Pages
                     {
                         if (hiddenLinkedins.Count > 0)
                         {
-                            foreach (var _hiddenLinkedIn in hiddenLinkedins)
+                            foreach (var hiddenLinkedIn in hiddenLinkedins)
                             {
-                                PostData _formattedSubmission = new PostData(_hiddenLinkedIn.PlatformID, _hiddenLinkedIn.Username, _hiddenLinkedIn.Platform, linkedInUpload, imageBase64);
-                                upload.PostData.Add(_formattedSubmission);
+                                PostData hiddenSubmission = new PostData(hiddenLinkedIn.PlatformID, hiddenLinkedIn.Username, hiddenLinkedIn.Platform, linkedInUpload, imageBase64);
+                                upload.PostData.Add(hiddenSubmission);
                             }
                         }
                     }
