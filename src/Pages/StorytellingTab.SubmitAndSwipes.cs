@@ -848,7 +848,7 @@ namespace BeldaTra.Pages
 						// When an image is attached, 23 is added to the counted length before the
 						// 140 limit is checked. Example: 120 characters of text plus an image
 						// count as 143 and set the error flag.
-						twitterCount += 23;
+						twitterCount += Validator.ShortUrlLength;
 					}
 					// The tab's Error flag is set from this network's own message. The red label
 					// only shows when that network's tab is the selected one.
