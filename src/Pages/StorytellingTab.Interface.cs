@@ -162,7 +162,6 @@ namespace BeldaTra.Pages
             calendarButton = new Image();
             calendarButton.Source = Xamarin.Forms.ImageSource.FromFile("calendar_picker_icon.png");
             calendarButton.BackgroundColor = Color.FromRgba(0, 0, 0, 0);
-            calendarButton.BackgroundColor = Color.FromRgba(0, 0, 0, 0);
 
             calendarLabel = new Label();
             calendarLabel.XAlign = TextAlignment.Center;
@@ -171,7 +170,6 @@ namespace BeldaTra.Pages
             calendarLabel.TextColor = Color.FromRgb(85, 85, 85);
 
             addedImage = new Image();
-            addedImage.BackgroundColor = Color.White;
             addedImage.BackgroundColor = Color.White;
             addedImage.IsVisible = false;
 
@@ -182,8 +180,8 @@ namespace BeldaTra.Pages
             {
                 if (addedImage.Source != null)
                 {
-                    var abstractionPage = new PostImageViewer(addedImage.Source, true, "Added Image", false);
-                    var navPage = new NavigationPage(abstractionPage);
+                    var viewerPage = new PostImageViewer(addedImage.Source, true, "Added Image", false);
+                    var navPage = new NavigationPage(viewerPage);
 
                     Navigation.PushModalAsync(navPage);
                     // This flags the page not to reload when the modal viewer closes, keeping the
@@ -351,7 +349,7 @@ namespace BeldaTra.Pages
                 masterTextEditor.Text = editingTargetItem.Title;
                 // Edit data is parsed on a background thread. Every UI change from it is posted to
                 // the main thread.
-                Thread initialLaunchThread = new Thread(new ThreadStart(() =>
+                Thread initialLaunchThread = new Thread(() =>
                     {
                         MainDispatch.LogInfo("Fetching Data to Edit Upcoming Post.");
                         // Detail has the form "Post Date: <date>" with an optional " - ..."
@@ -387,7 +385,7 @@ namespace BeldaTra.Pages
 
 
                         MainDispatch.LogInfo("Got Editing item Data");
-                    }));
+                    });
 
                 // The thread is registered in Threads before it is started.
                 this.Threads.Add(initialLaunchThread);
@@ -415,11 +413,11 @@ namespace BeldaTra.Pages
             // The page starts invisible and fades in over 250 ms after a 0.25 s delay, once layout
             // has settled.
             layout.Opacity = 0;
-            Device.StartTimer(TimeSpan.FromSeconds(0.25), new Func<bool>(() =>
+            Device.StartTimer(TimeSpan.FromSeconds(0.25), () =>
                 {
                     layout.FadeTo(1, 250, Easing.CubicIn);
                     return false;
-                }));
+                });
         }
 
         void UpcomingPostsList__Scrolled(Point offset, Size contentSize)

@@ -85,8 +85,7 @@ namespace BeldaTra.Pages
             // The cast throws if the source is not a StreamImageSource, for example a file or URI
             // source.
             var imageStream = await ((StreamImageSource)image).Stream(System.Threading.CancellationToken.None);
-            var photoStream = imageStream;
-            var photoBytes = Utilities.ReadToEnd(photoStream);
+            var photoBytes = Utilities.ReadToEnd(imageStream);
             UpdateAutosave(masterTextEditor.Text, false, photoBytes, false);
         }
 
@@ -228,10 +227,10 @@ namespace BeldaTra.Pages
                     {
                         if (hiddenLinkedins.Count > 0)
                         {
-                            foreach (var _hiddenLinkedIn in hiddenLinkedins)
+                            foreach (var hiddenLinkedIn in hiddenLinkedins)
                             {
-                                PostData _formattedSubmission = new PostData(_hiddenLinkedIn.PlatformID, _hiddenLinkedIn.Username, _hiddenLinkedIn.Platform, linkedInUpload, imageBase64);
-                                upload.PostData.Add(_formattedSubmission);
+                                PostData hiddenSubmission = new PostData(hiddenLinkedIn.PlatformID, hiddenLinkedIn.Username, hiddenLinkedIn.Platform, linkedInUpload, imageBase64);
+                                upload.PostData.Add(hiddenSubmission);
                             }
                         }
                     }

@@ -124,8 +124,8 @@ namespace BeldaTra.Pages
 
 		const string successfulPost = "Post Submitted!";
 		const string postFailed = "We couldn't submit your post. Please try again.";
-		const string castingRunningAway = "Our server ran into a problem with your post. Please try again later.";
-		const string serverShy = "Our server couldn't read your post. Please try again.";
+		const string serverProblem = "Our server ran into a problem with your post. Please try again later.";
+		const string serverCouldNotRead = "Our server couldn't read your post. Please try again.";
 
 		/// <summary>
 		/// After a submit: a sent post clears the form and reloads the upcoming posts (an edited
@@ -241,12 +241,12 @@ namespace BeldaTra.Pages
 					}
 				}
 				//Iterate through all the messages and use the first one that isn't empty
-				DeepLinkPostData socialNetwork = new DeepLinkPostData();
+				DeepLinkPostData summaryPost = new DeepLinkPostData();
 				// The first non-empty platform message becomes the summary text stored with the
 				// local pending post. SubmitPost already checked that at least one exists.
 				foreach (var v in PlatformMessages) {
 					if (!string.IsNullOrEmpty(v)) {
-						socialNetwork.Message = v;
+						summaryPost.Message = v;
 						break;
 					}
 				}
@@ -272,7 +272,7 @@ namespace BeldaTra.Pages
 				// before any HTTP call.
 				if (!CrossConnectivity.Current.IsReachable(App.MainEndpointUrl)) {
 					PrivateFileManager.SavePostToLocalStorage(imageData, postDate, pendingPostJson);
-					await PendingPostsManager.MainManager.AddPendingPost(pendingId, postDate, socialNetwork.Message, PlatformMessages, string.Empty, imageData, activeButtons, imageFileName);
+					await PendingPostsManager.MainManager.AddPendingPost(pendingId, postDate, summaryPost.Message, PlatformMessages, string.Empty, imageData, activeButtons, imageFileName);
 					Device.BeginInvokeOnMainThread(() => {
 						loading.Stop("Post Submitted!", () => {
 							Action finishingTouches = () => {
@@ -675,7 +675,7 @@ namespace BeldaTra.Pages
 						//most likely caused by non post specific reason on server side
 						//tell the user it failed
 						Device.BeginInvokeOnMainThread(() => {
-							loading.Stop(castingRunningAway, () => {
+							loading.Stop(serverProblem, () => {
 								Action finishingTouches = () => {
 									ResetForm(false);
 								};
@@ -693,7 +693,7 @@ namespace BeldaTra.Pages
 						MainDispatch.LogError("POST received client side bad request error!");
 						//Say somethin bad happened. although its probably the client itself, but you never know
 						Device.BeginInvokeOnMainThread(() => {
-							loading.Stop(serverShy, () => {
+							loading.Stop(serverCouldNotRead, () => {
 								Action finishingTouches = () => {
 									ResetForm(false);
 								};
@@ -728,7 +728,7 @@ namespace BeldaTra.Pages
 					case "expired pending post":
 						MainDispatch.LogError("This post is old. Do not submit.");
 						Device.BeginInvokeOnMainThread(() => {
-							loading.Stop(castingRunningAway, () => {
+							loading.Stop(serverProblem, () => {
 								Action finishingTouches = () => {
 									ResetForm(false);
 								};
@@ -848,7 +848,7 @@ namespace BeldaTra.Pages
 						// When an image is attached, 23 is added to the counted length before the
 						// 140 limit is checked. Example: 120 characters of text plus an image
 						// count as 143 and set the error flag.
-						twitterCount += 23;
+						twitterCount += Validator.ShortUrlLength;
 					}
 					// The tab's Error flag is set from this network's own message. The red label
 					// only shows when that network's tab is the selected one.
