@@ -5,7 +5,7 @@ using Newtonsoft.Json.Linq;
 
 namespace BeldaTra.Server;
 
-// Sign-in on the API host (API.6.cs LogInUser, RequestPasswordReset, CheckValidLogin; API.5.cs
+// Sign-in on the API host (API.PostingAndAuthentication.cs LogInUser, RequestPasswordReset, CheckValidLogin; API.SocialAccounts.cs
 // facebook_login / connect_facebook_for_login; API.cs CreateAccount, GetSignupQuestions,
 // RecordEvent), and the Facebook Graph host the login dialog reads /me from.
 sealed partial class Routes

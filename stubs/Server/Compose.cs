@@ -6,8 +6,8 @@ using Newtonsoft.Json.Linq;
 
 namespace BeldaTra.Server;
 
-// The composer: scheduled posts (API.6.cs SendPost, API.5.cs SendPostJSON / DeletePost /
-// UploadImageSync, API.cs RemoveGPost, API.6.cs GetUpcomingPosts), uploaded images, and the
+// The composer: scheduled posts (API.PostingAndAuthentication.cs SendPost, API.SocialAccounts.cs SendPostJSON / DeletePost /
+// UploadImageSync, API.cs RemoveGPost, API.PostingAndAuthentication.cs GetUpcomingPosts), uploaded images, and the
 // /api/post/submit and /api/post/finish calls of StorytellingTab.Methods.cs SubmitPost.
 sealed partial class Routes
 {

@@ -5,9 +5,9 @@ using Newtonsoft.Json.Linq;
 
 namespace BeldaTra.Server;
 
-// The ideas tab: news articles (API_Ideas.cs LoadNewsFeed / LoadNewsItemWithSequence, API.6.cs
-// AddNewsFeedItems), the ideas feed (API_Ideas.cs LoadIdeasFeed / AddIdeasFeed) and the news
-// tag subscriptions (API.3.cs).
+// The ideas tab: news articles (API.IdeasAndNews.cs LoadNewsFeed / LoadNewsItemWithSequence, API.PostingAndAuthentication.cs
+// AddNewsFeedItems), the ideas feed (API.IdeasAndNews.cs LoadIdeasFeed / AddIdeasFeed) and the news
+// tag subscriptions (API.AccountsAndSubscriptions.cs).
 sealed partial class Routes
 {
     void MapIdeas(IEndpointRouteBuilder g)

@@ -5,8 +5,8 @@ using Newtonsoft.Json.Linq;
 
 namespace BeldaTra.Server;
 
-// The listening tab (API.4.cs feeds, API.2.cs / API.3.cs actions and listening keywords) and
-// the Facebook post analytics (API.2.cs GetFacebookAnalyticsData / GetSingleFacebookAnalytics).
+// The listening tab (API.Listening.cs feeds, API.HubsiteAndSocial.cs / API.AccountsAndSubscriptions.cs actions and listening keywords) and
+// the Facebook post analytics (API.HubsiteAndSocial.cs GetFacebookAnalyticsData / GetSingleFacebookAnalytics).
 sealed partial class Routes
 {
     const string TwitterDate = "ddd MMM dd HH:mm:ss +0000 yyyy";

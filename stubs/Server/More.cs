@@ -4,9 +4,9 @@ using Newtonsoft.Json.Linq;
 
 namespace BeldaTra.Server;
 
-// The more tab: hub site settings (API.2.cs / API.cs SetHubsiteData, SetHubsiteImage,
-// GetHubSiteData), social accounts (API.3.cs RemoveSocialAccount, API.2.cs SetReverb,
-// API_Ideas.cs SetSocialAccountSelected), resources and the
+// The more tab: hub site settings (API.HubsiteAndSocial.cs / API.cs SetHubsiteData, SetHubsiteImage,
+// GetHubSiteData), social accounts (API.AccountsAndSubscriptions.cs RemoveSocialAccount, API.HubsiteAndSocial.cs SetReverb,
+// API.IdeasAndNews.cs SetSocialAccountSelected), resources and the
 // referral inbox (API.cs).
 sealed partial class Routes
 {
