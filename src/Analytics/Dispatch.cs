@@ -61,7 +61,7 @@ namespace BeldaTra.Analytics
 						writer.Flush();
 						writer.Close();
 
-						return string.Format("{0}", Path.Combine(DependencyService.Get<ILocalStorage> ().PathToDocumentFolder (), "dispatch", "log.txt"));
+						return Path.Combine(DependencyService.Get<ILocalStorage> ().PathToDocumentFolder (), "dispatch", "log.txt");
 					}
 				}
 				else
@@ -71,7 +71,7 @@ namespace BeldaTra.Analytics
 					writer.Flush();
 					writer.Close();
 
-					return string.Format("{0}", Path.Combine(DependencyService.Get<ILocalStorage> ().PathToDocumentFolder (), "dispatch", "log.txt"));
+					return Path.Combine(DependencyService.Get<ILocalStorage> ().PathToDocumentFolder (), "dispatch", "log.txt");
 				}
 			}
 		}
@@ -105,7 +105,6 @@ namespace BeldaTra.Analytics
 
 			var method = frame.GetMethod ();
 			var type = method.DeclaringType;
-			var name = method.Name;
 			var message = string.Format("[DISPATCH {1}] INFO: [Called by {0}] {2}", type, DateTime.Now.ToString("O"), obj.ToString());
 
 			WriteToConsole(message);
@@ -124,7 +123,6 @@ namespace BeldaTra.Analytics
 
 			var method = frame.GetMethod ();
 			var type = method.DeclaringType;
-			var name = method.Name;
 			var message = string.Format("[DISPATCH {1}] ERROR: [Called by {0}] {2}", type, DateTime.Now.ToString("O"), obj.ToString());
 
 			WriteToConsole(message);

@@ -24,8 +24,7 @@ namespace BeldaTra.Core
 
 		public static void SetScreenSize(float width, float height)
 		{
-			Size s = new Size ((double)width, (double)height);
-			SetScreenSize (s);
+			SetScreenSize (new Size (width, height));
 		}
 
 		/// <summary>

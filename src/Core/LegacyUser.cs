@@ -27,7 +27,7 @@ namespace BeldaTra.Core
 
 		public static UserData GetLegacyUser()
 		{
-			return data != null ? data : data;
+			return data;
 		}
 
 		/// <summary>
