@@ -201,7 +201,7 @@ namespace BeldaTra
 
                         NavigationPage nav = new NavigationPage(wizard_page);
                         nav.BarTextColor = Color.White;
-                        nav.BarBackgroundColor = Color.FromHex("EF7521");    
+                        nav.BarBackgroundColor = Color.FromHex(LikeableOrange);    
 						
                         return nav;
                     }
@@ -215,7 +215,7 @@ namespace BeldaTra
                         if (RootNavigationPage == null)
                         {
                             RootNavigationPage = new NavigationPage(MasterTab);
-                            RootNavigationPage.BarBackgroundColor = Color.FromHex("EF7521");
+                            RootNavigationPage.BarBackgroundColor = Color.FromHex(LikeableOrange);
                             RootNavigationPage.BarTextColor = Color.White;
                             // These handlers are attached only when the root navigation page is
                             // created.

@@ -35,7 +35,7 @@ namespace BeldaTra.Utils
 			case SocialNetwork.LinkedIn_company:
 				return Color.FromHex ("007bb6");
 			default:
-				return Color.FromHex ("EF7521");
+				return Color.FromHex (App.LikeableOrange);
 			}
 		}
 
