@@ -8,7 +8,6 @@ using Newtonsoft.Json;
 using BeldaTra.Facebook;
 using Xamarin.Forms;
 using System.Collections.Generic;
-using Xamarin.Forms;
 using System.Runtime.CompilerServices;
 using BeldaTra.Interfaces;
 using BeldaTra.Misc;
