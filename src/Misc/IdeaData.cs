@@ -15,7 +15,17 @@ namespace BeldaTra.Misc
         /// time carries that value rather than null.
         /// </summary>
         public IdeaData(string imageUrl, string image, string twText, string fbText, string title, int id, bool isGeneral, int index, DateTime postTime = new DateTime())
-		{            ImageUrl = imageUrl;            Image = image;            TwitterText = twText;            FacebookText = fbText;            Title = title;            StoryfactoryId = id;            SuggestedPostTime = postTime;			IsGeneralIdea = isGeneral; 			Index = index;        }
+		{
+            ImageUrl = imageUrl;
+            Image = image;
+            TwitterText = twText;
+            FacebookText = fbText;
+            Title = title;
+            StoryfactoryId = id;
+            SuggestedPostTime = postTime;
+            IsGeneralIdea = isGeneral;
+            Index = index;
+        }
         public string ImageUrl {get; private set;}
         public string Image { get; private set; }
         public string TwitterText { get; private set; }
@@ -59,7 +69,9 @@ namespace BeldaTra.Misc
     public class IdeaDataCollection : System.Collections.ObjectModel.ObservableCollection<IdeaData>
     {
         public IdeaDataCollection(string title, List<IdeaData> listItems)
-        {                                    LongTitle = title;            foreach (var post in listItems)
+        {
+            LongTitle = title;
+            foreach (var post in listItems)
             {
                 Add(post);
             }
