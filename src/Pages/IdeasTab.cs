@@ -16,6 +16,7 @@ using System.Net;
 using BeldaTra.Utils;
 using BeldaTra.Twitter;
 using BeldaTra.Analytics;
+using static BeldaTra.Analytics.Dispatch;
 using BeldaTra.Enums;
 
 namespace BeldaTra.Pages
@@ -27,7 +28,6 @@ namespace BeldaTra.Pages
 	/// </summary>
 	public class IdeasTab : PerformantContentPage
 	{
-		static Dispatch Insights { get { return Dispatch.MainDispatch; } }
 		AbsoluteLayout newsLayout;
 		AbsoluteLayout ideasLayout;
 		FeedListView newsList;
@@ -484,7 +484,7 @@ namespace BeldaTra.Pages
 
 							parent.PrePopulateData (editedPost, source, null, false, default (DateTime));
 						} catch (System.Exception ex) {
-							Insights.LogError ("Failed to get Idea Data: " + ex);
+							MainDispatch.LogError ("Failed to get Idea Data: " + ex);
 							DependencyService.Get<INetworkIndicator>().Hide();
 							TabManager.SelectTab (1);
 							await DisplayAlert ("Failed to Load Idea Data", "Please try again later.\n(Error Code: scissors)", "OK");
@@ -511,13 +511,13 @@ namespace BeldaTra.Pages
 				}
 				else
 				{
-					Insights.LogInfo ("Could not delete post backup. No file exists.");
+					MainDispatch.LogInfo ("Could not delete post backup. No file exists.");
 					return;
 				}
 
-				Insights.LogInfo("Deleted Post Backup from Ideas at: " + backupPath);
+				MainDispatch.LogInfo("Deleted Post Backup from Ideas at: " + backupPath);
 			} catch (System.Exception ex) {
-				Insights.LogInfo ("Error removing post backup: " + ex);
+				MainDispatch.LogInfo ("Error removing post backup: " + ex);
 			}
 		}
 			
@@ -606,13 +606,13 @@ namespace BeldaTra.Pages
 					// 1: the image is already uploaded (image_url); 0 would send the pending post's image, which it has none of.
 					api.SendPost (post, postDate, null, PendingPostsManager.MainManager.GenerateId (), 1, image_url, false);
 
-					Insights.LogInfo ("Sending Immediate Post...");
+					MainDispatch.LogInfo ("Sending Immediate Post...");
 
 					// The handler is attached after SendPost, which raises a success of its own before
 					// the post is sent.
 					api.PostUploadCompleted += (bool success) => {
 						if (success) {
-							Insights.LogInfo ("Sent Immediate Post Completed.");
+							MainDispatch.LogInfo ("Sent Immediate Post Completed.");
 
 							Device.BeginInvokeOnMainThread (async () => {
 								await DisplayAlert ("Post Submitted", string.Empty, "OK");
@@ -623,13 +623,13 @@ namespace BeldaTra.Pages
 								}
 							});
 						} else {
-							Insights.LogError ("Failed to Submit Post Now");
+							MainDispatch.LogError ("Failed to Submit Post Now");
 						}
 
 						DependencyService.Get<INetworkIndicator> ().Hide ();
 					};
 				} catch (System.Exception ex) {
-					Insights.LogError ("Failed to Submit Post Now: " + ex);
+					MainDispatch.LogError ("Failed to Submit Post Now: " + ex);
 					DependencyService.Get<INetworkIndicator> ().Hide ();
 
 					Device.BeginInvokeOnMainThread (async () => {
@@ -705,22 +705,22 @@ namespace BeldaTra.Pages
 
 		void NewsListViewIsReloading ()
 		{
-			Insights.LogInfo ("Trying to Reload News List");
+			MainDispatch.LogInfo ("Trying to Reload News List");
 
 			if (isAddingNews) {
-				Insights.LogInfo ("Will not reload news list. News is Busy");
+				MainDispatch.LogInfo ("Will not reload news list. News is Busy");
 				return;
 			}
 
 			isAddingNews = true;
-			Insights.LogInfo ("Reloading News List");
+			MainDispatch.LogInfo ("Reloading News List");
 
 			newsList.ShowReloadSpinner ();
 
 			if (locationServices.LocationServicesEnabled () && locationServices.HasAuthorized () && currentLocation != null) {
 				api.LoadNewsFeed (currentLocation);
 			} else if (locationServices.LocationServicesEnabled () && locationServices.HasAuthorized () && newsList.TableItems.Count == 1) {
-				Insights.LogInfo ("Waiting for location update before reload news");
+				MainDispatch.LogInfo ("Waiting for location update before reload news");
 				int cycles = 0;
 
 				Device.StartTimer (TimeSpan.FromMilliseconds(200), () => {
@@ -731,7 +731,7 @@ namespace BeldaTra.Pages
 					cycles++;
 
 					if (cycles >= 5) {
-						Insights.LogInfo ("Waited " + cycles + " Cycles for Location Update. Updating News without location");
+						MainDispatch.LogInfo ("Waited " + cycles + " Cycles for Location Update. Updating News without location");
 						api.LoadNewsFeed (null);
 
 						return false;
@@ -927,7 +927,7 @@ namespace BeldaTra.Pages
 					// A failed page load is retried at once with the same offset (nextIdeasLoad has
 					// already moved on by 20), at most 3 times in a row.
 					if (++failedIdeasLoads <= 3) {
-						Insights.LogInfo ("Failed to load more ideas. Trying again.");
+						MainDispatch.LogInfo ("Failed to load more ideas. Trying again.");
 						api.AddIdeasFeed (currentIdeaCollection, nextIdeasLoad - 20, 20, ideasOffset, true);
 					}
 				} else {
@@ -1033,7 +1033,7 @@ namespace BeldaTra.Pages
 
 								File.WriteAllBytes (DependencyService.Get<ILocalStorage>().PathToDocumentFolder() + @"/_postprogress.jpg", b);
 							} catch (System.Exception ex) {
-								Insights.LogError ("Failed to download Idea image: " + ex);
+								MainDispatch.LogError ("Failed to download Idea image: " + ex);
 								imageSource = null;
 							}
 						}
@@ -1148,7 +1148,7 @@ namespace BeldaTra.Pages
 						}
 					};
 				} catch (System.Exception ex) {
-					Insights.LogError ("Failed to Submit Post: " + ex);
+					MainDispatch.LogError ("Failed to Submit Post: " + ex);
 
 					Device.BeginInvokeOnMainThread (async () => {
 						if (newUserWiz != null && loader != null) {
