@@ -378,7 +378,7 @@ namespace BeldaTra.Pages
 				if (x == 0) {
 					string title = newsList.TableItems [y].Title;
 					int seqId = (int) newsList.TableItems [y].Storage;
-					SubmitPostNow (newsList.TableItems [y].Title, seqId, y);
+					SubmitPostNow (title, seqId, y);
 				} else {
 					// A non-empty _postprogress.txt or any _postprogress.jpg means a post is
 					// already in progress. The user must confirm before it is replaced.
@@ -655,7 +655,7 @@ namespace BeldaTra.Pages
 				// The next page loads once the offset reaches 75% of the content height. For
 				// example, a 400 offset over 500 height gives 0.8. isAddingNews blocks repeat
 				// requests until LoadedNewsItems clears it.
-				double pos = (double) offset.Y / contentSize.Height;
+				double pos = offset.Y / contentSize.Height;
 
 				if (pos >= 0.75 && isAddingNews == false) {
 					isAddingNews = true;
@@ -984,7 +984,7 @@ namespace BeldaTra.Pages
 				}
 
 				string imageUrl = data.ImageUrl;
-				int id = (int) data.StoryfactoryId;
+				int id = data.StoryfactoryId;
 				string facebookText = data.FacebookText;
 				DateTime suggestedTime = data.SuggestedPostTime;
 
