@@ -365,20 +365,20 @@ namespace BeldaTra.Pages
 		}
 
 		/// <summary>
-		/// x selects the action: 0 posts now, anything else loads the item into the editor. y is
-		/// the row index in newsList.TableItems.
+		/// An action of 0 posts now, anything else loads the item into the editor. row is the index
+		/// in newsList.TableItems.
 		/// </summary>
-		void ActionButtonSelected (int x, int y)
+		void ActionButtonSelected (int action, int row)
 		{
 			DependencyService.Get<INetworkIndicator>().Show();
 
 			Device.BeginInvokeOnMainThread (async () => {
 				newsList.EndEditing ();
 
-				if (x == 0) {
-					string title = newsList.TableItems [y].Title;
-					int seqId = (int) newsList.TableItems [y].Storage;
-					SubmitPostNow (title, seqId, y);
+				if (action == 0) {
+					string title = newsList.TableItems [row].Title;
+					int seqId = (int) newsList.TableItems [row].Storage;
+					SubmitPostNow (title, seqId, row);
 				} else {
 					// A non-empty _postprogress.txt or any _postprogress.jpg means a post is
 					// already in progress. The user must confirm before it is replaced.
@@ -419,8 +419,8 @@ namespace BeldaTra.Pages
 								fi.Delete ();
 							}
 
-							string title = newsList.TableItems [y].Title;
-							int seqId = (int) newsList.TableItems [y].Storage;
+							string title = newsList.TableItems [row].Title;
+							int seqId = (int) newsList.TableItems [row].Storage;
 							string item = api.LoadNewsItemWithSequence_Sync (seqId);
 							JArray itemJson = JArray.Parse (item);
 
