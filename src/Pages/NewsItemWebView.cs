@@ -232,12 +232,12 @@ namespace BeldaTra.Pages
 				}
 				else
 				{
-					string s = "TurboPost";
+					string postButtonName = "TurboPost";
 					string subType = DependencyService.Get<ILocalStorage>().GetStringSecure("SUBSCRIPTION_TYPE");
 					if(subType == "free")
-						s = "Post";
+						postButtonName = "Post";
 					
-					var action = await DisplayActionSheet (s, "Cancel", null, "Post Now", "Schedule...");
+					var action = await DisplayActionSheet (postButtonName, "Cancel", null, "Post Now", "Schedule...");
 
 					if (action == "Post Now")
 					{
@@ -340,7 +340,7 @@ namespace BeldaTra.Pages
 			Thread t = new Thread (() => {
 				ILocalStorage storage = DependencyService.Get<ILocalStorage>();
 				string imgString = string.Empty;
-				PostDetails posty = new PostDetails ();
+				PostDetails post = new PostDetails ();
 				if(!string.IsNullOrEmpty(imageUrl)){
 					// Every post reuses the same temp file path, and it is deleted after the
 					// message is built.
@@ -382,18 +382,18 @@ namespace BeldaTra.Pages
 				File.Delete(Path.Combine(storage.PathToDocumentFolder(), "auto_temp_image.jpg"));
 
 				var accounts = api.GetSelectedSocialAccounts_Sync();
-				foreach(var x in accounts){
+				foreach(var account in accounts){
 					// Accounts whose network is Unknown are skipped, so the post may go to no
 					// accounts at all.
-					if(x.Network != BeldaTra.Enums.SocialNetwork.Unknown){
-						PostData pd = new PostData (x.PlatformID, x.Username, x.Platform, messageText, imgString);
-						posty.PostData.Add (pd);
+					if(account.Network != BeldaTra.Enums.SocialNetwork.Unknown){
+						PostData pd = new PostData (account.PlatformID, account.Username, account.Platform, messageText, imgString);
+						post.PostData.Add (pd);
 					}
 				}
 
 				// Submit post
 				// 1: the image is already uploaded (imgString); 0 would send the pending post's image, which it has none of.
-				api.SendPost(posty, postDate, null, Core.PendingPostsManager.MainManager.GenerateId(), 1, imgString);
+				api.SendPost(post, postDate, null, Core.PendingPostsManager.MainManager.GenerateId(), 1, imgString);
 
 				// The handler is attached only after SendPost returns, so a completion raised
 				// during SendPost is not seen here.
