@@ -3,7 +3,6 @@ using BeldaTra.Controls;
 using Xamarin.Forms;
 using System.Collections.Generic;
 using Newtonsoft.Json.Linq;
-using System.Globalization;
 using System.Linq;
 using BeldaTra.Core;
 using BeldaTra.Interfaces;
@@ -122,8 +121,7 @@ namespace BeldaTra.Pages
 						// alphabetical.
 						foreach (ImageButtonGesture button in this.activeTags) {
 							// Only lower-cased; the text is not trimmed.
-							string loweredAndTrimmed = button.Text.ToLower ();
-							savedSubscriptions.Add (loweredAndTrimmed);
+							savedSubscriptions.Add (button.Text.ToLower ());
 						}
 
 						loadingIndicator = Xamarin.Forms.DependencyService.Get<IModalLoadingIndicator> ();
@@ -156,8 +154,6 @@ namespace BeldaTra.Pages
 					// mySubs is set before OrderSubscriptionTags reads it.
 					api.GetNewsTagSubscriptions ();
 
-					TextInfo t = new CultureInfo ("en-US", false).TextInfo;
-
 					List<string> mySubs = new List<string> ();
 					for (int i = 0; i < tags.Count; i++) {
 						mySubs.Add (tags [i].ToString ());
@@ -176,8 +172,6 @@ namespace BeldaTra.Pages
 		{
 			Device.BeginInvokeOnMainThread (() => {
 				if (ok) {
-					TextInfo t = new CultureInfo ("en-US", false).TextInfo;
-
 					List<string> allSubs = new List<string> ();
 					for (int i = 0; i < tags.Count; i++) {
 						allSubs.Add (tags [i].ToString ());
