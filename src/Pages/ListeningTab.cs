@@ -208,9 +208,7 @@ namespace BeldaTra.Pages
             // the others use the "_unselected" variant, so an icon file must exist for each
             // lowercased type name.
             foreach (string accountType in accountTypes) {
-                int w = 30;
-
-                w = 60;
+                int w = 60;
                 if (accountType == "Facebook") {
                     segmentControl.AddSegment (string.Empty, Font.OfSize ("MuseoSlab-300", NamedSize.Small), ImageSource.FromFile (string.Format ("listening_{0}_icon.png", accountType.ToLower ())), w);
                     // Only Facebook is preselected here. If there is no Facebook account, this
@@ -283,8 +281,7 @@ namespace BeldaTra.Pages
 
                     int j = 0;
                     foreach (string accountType in this.accountTypes) {
-                        int w = 30;
-                        w = 60;
+                        int w = 60;
                         if (accountType == "Keywords") {
                             this.segmentControl.AddSegment (string.Empty, Font.OfSize ("MuseoSlab-300", NamedSize.Small), ImageSource.FromFile (string.Format ("listening_{0}_icon.png", accountType.ToLower ())), w);
                             this.segmentControl.SelectedSegment = j;
@@ -355,8 +352,7 @@ namespace BeldaTra.Pages
 
             int e = 0;
             foreach (string accountType in accountTypes) {
-                int w = 30;
-                w = 60;
+                int w = 60;
                 if (accountType == "LinkedIn") {
                     segmentControl.AddSegment (string.Empty, Font.OfSize ("MuseoSlab-300", NamedSize.Small), ImageSource.FromFile (string.Format ("listening_{0}_icon.png", accountType.ToLower ())), w);
                     segmentControl.SelectedSegment = e;
@@ -516,7 +512,7 @@ namespace BeldaTra.Pages
                         return arg2.Bounds.X + 35;
                     }),
                     Constraint.RelativeToView (postUserImage, (arg1, arg2) => {
-                        return arg2.Bounds.Y;;
+                        return arg2.Bounds.Y;
                     }),
                     Constraint.RelativeToView (postBoxView, (arg1, arg2) => {
                         return arg2.Bounds.Width;
@@ -892,8 +888,7 @@ namespace BeldaTra.Pages
 
             int e = 0;
             foreach (string accountType in accountTypes) {
-                int w = 30;
-                w = 60;
+                int w = 60;
                 if (!keywords) {
                     if (accountType == "Twitter") {
                         segmentControl.AddSegment (string.Empty, Font.OfSize ("MuseoSlab-300", NamedSize.Small), ImageSource.FromFile (string.Format ("listening_{0}_icon.png", accountType.ToLower ())), w);
@@ -1053,7 +1048,7 @@ namespace BeldaTra.Pages
                         return arg2.Bounds.X + 35;
                     }),
                     Constraint.RelativeToView (postUserImage, (arg1, arg2) => {
-                        return arg2.Bounds.Y;;
+                        return arg2.Bounds.Y;
                     }),
                     Constraint.RelativeToView (postBoxView, (arg1, arg2) => {
                         return arg2.Bounds.Width;
@@ -1310,8 +1305,7 @@ namespace BeldaTra.Pages
 
             int e = 0;
             foreach (string accountType in accountTypes) {
-                int w = 30;
-                w = 60;
+                int w = 60;
                 if (accountType == "Facebook") {
                     segmentControl.AddSegment (string.Empty, Font.OfSize ("MuseoSlab-300", NamedSize.Small), ImageSource.FromFile (string.Format ("listening_{0}_icon.png", accountType.ToLower ())), w);
                     segmentControl.SelectedSegment = e;
@@ -1444,7 +1438,7 @@ namespace BeldaTra.Pages
                         return arg2.Bounds.X + 35;
                     }),
                     Constraint.RelativeToView (postUserImage, (arg1, arg2) => {
-                        return arg2.Bounds.Y;;
+                        return arg2.Bounds.Y;
                     }),
                     Constraint.RelativeToView (postBoxView, (arg1, arg2) => {
                         return arg2.Bounds.Width;
@@ -1651,7 +1645,7 @@ namespace BeldaTra.Pages
                                 return arg2.Bounds.X + 35;
                             }),
                             Constraint.RelativeToView (commentImage, (arg1, arg2) => {
-                                return arg2.Bounds.Y;;
+                                return arg2.Bounds.Y;
                             }),
                             Constraint.RelativeToView (postBoxView, (arg1, arg2) => {
                                 return arg2.Bounds.Width;
@@ -1897,8 +1891,7 @@ namespace BeldaTra.Pages
 
                     int j = 0;
                     foreach (string accountType in accountTypes) {
-                        int w = 30;
-                        w = 60;
+                        int w = 60;
                         if (accountType == "Facebook") {
                             segmentControl.AddSegment (string.Empty, Font.OfSize ("MuseoSlab-300", NamedSize.Small), ImageSource.FromFile (string.Format ("listening_{0}_icon.png", accountType.ToLower ())), w);
                             segmentControl.SelectedSegment = j;
@@ -1937,8 +1930,7 @@ namespace BeldaTra.Pages
 
                     int j = 0;
                     foreach (string accountType in accountTypes) {
-                        int w = 30;
-                        w = 60;
+                        int w = 60;
                         if (accountType == "Twitter") {
                             segmentControl.AddSegment (string.Empty, Font.OfSize ("MuseoSlab-300", NamedSize.Small), ImageSource.FromFile (string.Format ("listening_{0}_icon.png", accountType.ToLower ())), w);
                             segmentControl.SelectedSegment = j;
@@ -1975,8 +1967,7 @@ namespace BeldaTra.Pages
 
                     int j = 0;
                     foreach (string accountType in accountTypes) {
-                        int w = 30;
-                        w = 60;
+                        int w = 60;
                         if (accountType == "LinkedIn") {
                             segmentControl.AddSegment (string.Empty, Font.OfSize ("MuseoSlab-300", NamedSize.Small), ImageSource.FromFile (string.Format ("listening_{0}_icon.png", accountType.ToLower ())), w);
                             segmentControl.SelectedSegment = j;
@@ -2012,8 +2003,7 @@ namespace BeldaTra.Pages
 
                     int j = 0;
                     foreach (string accountType in accountTypes) {
-                        int w = 30;
-                        w = 60;
+                        int w = 60;
                         if (accountType == "Keywords") {
                             segmentControl.AddSegment (string.Empty, Font.OfSize ("MuseoSlab-300", NamedSize.Small), ImageSource.FromFile (string.Format ("listening_{0}_icon.png", accountType.ToLower ())), w);
                             segmentControl.SelectedSegment = j;
