@@ -444,19 +444,19 @@ namespace BeldaTra.Pages
                 // Rough height estimate: characters times font size, divided by the usable width,
                 // times half the font size. For example, 140 chars at size 14 on a 370-wide screen
                 // gives 1960 / 320 * 7, which is about 42.9.
-                double yy = (postMessage.Text.Length * postMessage.FontSize) / (Core.Display.Size.Width - 50) * (postMessage.FontSize / 2);
+                double messageHeight = (postMessage.Text.Length * postMessage.FontSize) / (Core.Display.Size.Width - 50) * (postMessage.FontSize / 2);
 
                 // The box is at least 20% of the screen height. A longer estimate is added on top
                 // of that floor, so a 640-high screen and an estimate of 200 give 128 + 200 = 328.
-                double maxY = Core.Display.Size.Height * 0.2f;
+                double boxHeight = Core.Display.Size.Height * 0.2f;
 
-                if (yy > maxY)
+                if (messageHeight > boxHeight)
                 {
-                    maxY += yy;
+                    boxHeight += messageHeight;
                 }
-                else if (yy < maxY)
+                else if (messageHeight < boxHeight)
                 {
-                    yy = maxY;
+                    messageHeight = boxHeight;
                 }
 
                 // Each post box starts 40 below the bottom of the previous one. The first starts
@@ -468,14 +468,14 @@ namespace BeldaTra.Pages
                             return arg2.Bounds.Y + arg2.Bounds.Height + 10 + 30;
                         }),
                         Constraint.Constant (Core.Display.Size.Width),
-                        Constraint.Constant (maxY + 50)
+                        Constraint.Constant (boxHeight + 50)
                     );
                 } else {
                     layout.Children.Add (postBoxView,
                         Constraint.Constant (0),
                         Constraint.Constant (30),
                         Constraint.Constant (Core.Display.Size.Width),
-                        Constraint.Constant (maxY + 50)
+                        Constraint.Constant (boxHeight + 50)
                     );
                 }
 
@@ -986,17 +986,17 @@ namespace BeldaTra.Pages
 
                 BoxView postBoxView = new BoxView () { Color = Color.Transparent };
 
-                double yy = (postMessage.Text.Length * postMessage.FontSize) / (Core.Display.Size.Width - 50) * (postMessage.FontSize / 2);
+                double messageHeight = (postMessage.Text.Length * postMessage.FontSize) / (Core.Display.Size.Width - 50) * (postMessage.FontSize / 2);
 
-                double maxY = Core.Display.Size.Height * 0.2f;
+                double boxHeight = Core.Display.Size.Height * 0.2f;
 
-                if (yy > maxY)
+                if (messageHeight > boxHeight)
                 {
-                    maxY += yy;
+                    boxHeight += messageHeight;
                 }
-                else if (yy < maxY)
+                else if (messageHeight < boxHeight)
                 {
-                    yy = maxY;
+                    messageHeight = boxHeight;
                 }
 
                 if (prevView != null) {
@@ -1006,14 +1006,14 @@ namespace BeldaTra.Pages
                             return arg2.Bounds.Y + arg2.Bounds.Height + 10 + 30;
                         }),
                         Constraint.Constant (Core.Display.Size.Width),
-                        Constraint.Constant (maxY + 50)
+                        Constraint.Constant (boxHeight + 50)
                     );
                 } else {
                     layout.Children.Add (postBoxView,
                         Constraint.Constant (0),
                         Constraint.Constant (30),
                         Constraint.Constant (Core.Display.Size.Width),
-                        Constraint.Constant (maxY + 50)
+                        Constraint.Constant (boxHeight + 50)
                     );
                 }
 
@@ -1374,21 +1374,21 @@ namespace BeldaTra.Pages
 
                 BoxView postBoxView = new BoxView () { Color = Color.Transparent };
 
-                double yy = (postMessage.Text.Length * postMessage.FontSize) / (Core.Display.Size.Width - 50) * (postMessage.FontSize / 2);
+                double messageHeight = (postMessage.Text.Length * postMessage.FontSize) / (Core.Display.Size.Width - 50) * (postMessage.FontSize / 2);
 
-                double maxY = Core.Display.Size.Height * 0.2f;
+                double boxHeight = Core.Display.Size.Height * 0.2f;
 
-                if (yy > maxY)
+                if (messageHeight > boxHeight)
                 {
-                    maxY += yy;
+                    boxHeight += messageHeight;
                 }
-                else if (yy < maxY)
+                else if (messageHeight < boxHeight)
                 {
-                    yy = maxY;
+                    messageHeight = boxHeight;
                 }
 
-                // Facebook boxes use maxY without the extra 50 that the Twitter and LinkedIn boxes
-                // add.
+                // Facebook boxes use boxHeight without the extra 50 that the Twitter and LinkedIn
+                // boxes add.
                 if (prevView != null) {
                     layout.Children.Add (postBoxView,
                         Constraint.Constant (0),
@@ -1396,14 +1396,14 @@ namespace BeldaTra.Pages
                             return arg2.Bounds.Y + arg2.Bounds.Height + 10 + 30;
                         }),
                         Constraint.Constant (Core.Display.Size.Width),
-                        Constraint.Constant (maxY)
+                        Constraint.Constant (boxHeight)
                     );
                 } else {
                     layout.Children.Add (postBoxView,
                         Constraint.Constant (0),
                         Constraint.Constant (30),
                         Constraint.Constant (Core.Display.Size.Width),
-                        Constraint.Constant (maxY)
+                        Constraint.Constant (boxHeight)
                     );
                 }
 
@@ -1546,7 +1546,7 @@ namespace BeldaTra.Pages
                         // the floor for a post.
                         double commentOnPostBoxHeight = Core.Display.Size.Height * 0.1f;
 
-                        if (commentOnPostMessageHeight > maxY)
+                        if (commentOnPostMessageHeight > boxHeight)
                         {
                             commentOnPostBoxHeight += commentOnPostMessageHeight;
                         }
