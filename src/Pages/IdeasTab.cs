@@ -198,7 +198,7 @@ namespace BeldaTra.Pages
 					var nav = new NavigationPage (page);
 					nav.BarTextColor = Color.White;
 					nav.Title = "Manage Tags";
-					nav.BarBackgroundColor = Color.FromHex ("EF7521");
+					nav.BarBackgroundColor = Color.FromHex (App.LikeableOrange);
 					page.Title = "Manage Tags";
 					Navigation.PushModalAsync (nav);
 				}));
@@ -214,7 +214,7 @@ namespace BeldaTra.Pages
 				}
 
 				segmentControl = new SegmentControl ();
-				segmentControl.TintColor = Color.FromHex ("EF7521");
+				segmentControl.TintColor = Color.FromHex (App.LikeableOrange);
 				segmentControl.AddSegment ("News", Font.OfSize ("MuseoSlab-300", 15), null, 30);
 				segmentControl.AddSegment ("Ideas", Font.OfSize ("MuseoSlab-300", 15), null, 30);
 				segmentControl.SelectedSegment = 0;
@@ -239,7 +239,7 @@ namespace BeldaTra.Pages
 			AbsoluteLayout.SetLayoutBounds (backgroundView, new Rectangle (0, 0, Display.Size.Width, Display.Size.Height));
 
 			segmentControl = new SegmentControl ();
-			segmentControl.TintColor = Color.FromHex ("EF7521");
+			segmentControl.TintColor = Color.FromHex (App.LikeableOrange);
 			segmentControl.AddSegment ("News", Font.OfSize ("MuseoSlab-300", 15), null, 30);
 			segmentControl.AddSegment ("Ideas", Font.OfSize ("MuseoSlab-300", 15), null, 30);
 			segmentControl.SelectedSegmentChanged += SegmentSelected;
@@ -769,7 +769,7 @@ namespace BeldaTra.Pages
 					}
 
 					segmentControl = new SegmentControl ();
-					segmentControl.TintColor = Color.FromHex ("EF7521");
+					segmentControl.TintColor = Color.FromHex (App.LikeableOrange);
 					segmentControl.AddSegment ("News", Font.OfSize ("MuseoSlab-300", 15), null, 30);
 					segmentControl.AddSegment ("Ideas", Font.OfSize ("MuseoSlab-300", 15), null, 30);
 					segmentControl.SelectedSegmentChanged += SegmentSelected;
@@ -854,7 +854,7 @@ namespace BeldaTra.Pages
 			ideasLayout.Children.Add (ideasTableView);
 
 			segmentControl = new SegmentControl ();
-			segmentControl.TintColor = Color.FromHex ("EF7521");
+			segmentControl.TintColor = Color.FromHex (App.LikeableOrange);
 			segmentControl.AddSegment ("News", Font.OfSize ("MuseoSlab-300", 15), null, 30);
 			segmentControl.AddSegment ("Ideas", Font.OfSize ("MuseoSlab-300", 15), null, 30);
 			segmentControl.SelectedSegmentChanged += SegmentSelected;

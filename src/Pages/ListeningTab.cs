@@ -259,7 +259,7 @@ namespace BeldaTra.Pages
             var modalNav = new NavigationPage (modal);
             modalNav.BarTextColor = Color.White;
             modalNav.Title = "Keywords";
-            modalNav.BarBackgroundColor = Color.FromHex ("EF7521");
+            modalNav.BarBackgroundColor = Color.FromHex (App.LikeableOrange);
 
             Navigation.PushModalAsync (modalNav);
         }
@@ -277,7 +277,7 @@ namespace BeldaTra.Pages
                     // Rebuilds the segment bar with Keywords selected and the keyword tint, and
                     // shows nothing else, so the user can still switch networks or add keywords.
                     this.segmentControl = new SegmentControl ();
-                    this.segmentControl.TintColor = Color.FromHex ("EF7521");
+                    this.segmentControl.TintColor = Color.FromHex (App.LikeableOrange);
 
                     int j = 0;
                     foreach (string accountType in this.accountTypes) {
@@ -884,7 +884,7 @@ namespace BeldaTra.Pages
             if(!keywords)
                 segmentControl.TintColor = Utils.Utilities.SocialNetworkColor (Enums.SocialNetwork.Twitter);
             else
-                segmentControl.TintColor = Color.FromHex("EF7521");
+                segmentControl.TintColor = Color.FromHex(App.LikeableOrange);
 
             int e = 0;
             foreach (string accountType in accountTypes) {
@@ -1999,7 +1999,7 @@ namespace BeldaTra.Pages
                     currentSelectedSegment = accountTypes [e];
 
                     segmentControl = new SegmentControl ();
-                    segmentControl.TintColor = Color.FromHex ("EF7521");
+                    segmentControl.TintColor = Color.FromHex (App.LikeableOrange);
 
                     int j = 0;
                     foreach (string accountType in accountTypes) {

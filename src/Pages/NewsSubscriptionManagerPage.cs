@@ -75,7 +75,7 @@ namespace BeldaTra.Pages
 			explanation.SetValue (Label.FontProperty, Font.OfSize ("MuseoSlab-300", 14));
 
 			ExtendedBoxView topBox = new ExtendedBoxView ();
-			topBox.Color = Color.FromHex ("EF7521");
+			topBox.Color = Color.FromHex (App.LikeableOrange);
 
 			Label activeLabel = new Label () { Text = "Active Tags" };
 			activeLabel.XAlign = TextAlignment.End;
@@ -206,8 +206,8 @@ namespace BeldaTra.Pages
 
 				subButton.Text = leftOverSubs [i];
 				subButton.Font = Font.OfSize ("MuseoSlab-300", 15);
-				subButton.TextColor = Color.FromHex ("EF7521");
-				subButton.BorderColor = Color.FromHex ("EF7521");
+				subButton.TextColor = Color.FromHex (App.LikeableOrange);
+				subButton.BorderColor = Color.FromHex (App.LikeableOrange);
 				subButton.BorderWidth = 1;
 
 				// Row i sits at y = 90 + 52*i, a 50-unit button plus a 2-unit gap below the
@@ -227,8 +227,8 @@ namespace BeldaTra.Pages
 
 				subButton.Text = mySubs [i];
 				subButton.Font = Font.OfSize ("MuseoSlab-300", 15);
-				subButton.TextColor = Color.FromHex ("EF7521");
-				subButton.BorderColor = Color.FromHex ("EF7521");
+				subButton.TextColor = Color.FromHex (App.LikeableOrange);
+				subButton.BorderColor = Color.FromHex (App.LikeableOrange);
 				subButton.BorderWidth = 1;
 
 				// Right column: 150 wide with a 10-unit margin, so x = screen width - 160.
