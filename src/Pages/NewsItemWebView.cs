@@ -324,11 +324,10 @@ namespace BeldaTra.Pages
 			API api = new API ();
 
 			// Wizard posts are dated 10 minutes ahead; ordinary posts 1 minute ahead.
-			DateTime postDate = new DateTime ();
+			DateTime postDate;
 			if (wizard != null)
 			{
-				postDate = DateTime.Now;
-				postDate = (postDate.ToLocalTime ()) + TimeSpan.FromMinutes (10);
+				postDate = DateTime.Now.ToLocalTime () + TimeSpan.FromMinutes (10);
 			}
 			else
 			{
