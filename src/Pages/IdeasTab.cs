@@ -16,6 +16,7 @@ using System.Net;
 using BeldaTra.Utils;
 using BeldaTra.Twitter;
 using BeldaTra.Analytics;
+using static BeldaTra.Analytics.Dispatch;
 using BeldaTra.Enums;
 
 namespace BeldaTra.Pages
@@ -27,7 +28,6 @@ namespace BeldaTra.Pages
 	/// </summary>
 	public class IdeasTab : PerformantContentPage
 	{
-		static Dispatch Insights { get { return Dispatch.MainDispatch; } }
 		AbsoluteLayout newsLayout;
 		AbsoluteLayout ideasLayout;
 		FeedListView newsList;
@@ -198,7 +198,7 @@ namespace BeldaTra.Pages
 					var nav = new NavigationPage (page);
 					nav.BarTextColor = Color.White;
 					nav.Title = "Manage Tags";
-					nav.BarBackgroundColor = Color.FromHex ("EF7521");
+					nav.BarBackgroundColor = Color.FromHex (App.LikeableOrange);
 					page.Title = "Manage Tags";
 					Navigation.PushModalAsync (nav);
 				}));
@@ -214,7 +214,7 @@ namespace BeldaTra.Pages
 				}
 
 				segmentControl = new SegmentControl ();
-				segmentControl.TintColor = Color.FromHex ("EF7521");
+				segmentControl.TintColor = Color.FromHex (App.LikeableOrange);
 				segmentControl.AddSegment ("News", Font.OfSize ("MuseoSlab-300", 15), null, 30);
 				segmentControl.AddSegment ("Ideas", Font.OfSize ("MuseoSlab-300", 15), null, 30);
 				segmentControl.SelectedSegment = 0;
@@ -239,7 +239,7 @@ namespace BeldaTra.Pages
 			AbsoluteLayout.SetLayoutBounds (backgroundView, new Rectangle (0, 0, Display.Size.Width, Display.Size.Height));
 
 			segmentControl = new SegmentControl ();
-			segmentControl.TintColor = Color.FromHex ("EF7521");
+			segmentControl.TintColor = Color.FromHex (App.LikeableOrange);
 			segmentControl.AddSegment ("News", Font.OfSize ("MuseoSlab-300", 15), null, 30);
 			segmentControl.AddSegment ("Ideas", Font.OfSize ("MuseoSlab-300", 15), null, 30);
 			segmentControl.SelectedSegmentChanged += SegmentSelected;
@@ -365,20 +365,20 @@ namespace BeldaTra.Pages
 		}
 
 		/// <summary>
-		/// x selects the action: 0 posts now, anything else loads the item into the editor. y is
-		/// the row index in newsList.TableItems.
+		/// An action of 0 posts now, anything else loads the item into the editor. row is the index
+		/// in newsList.TableItems.
 		/// </summary>
-		void ActionButtonSelected (int x, int y)
+		void ActionButtonSelected (int action, int row)
 		{
 			DependencyService.Get<INetworkIndicator>().Show();
 
 			Device.BeginInvokeOnMainThread (async () => {
 				newsList.EndEditing ();
 
-				if (x == 0) {
-					string title = newsList.TableItems [y].Title;
-					int seqId = (int) newsList.TableItems [y].Storage;
-					SubmitPostNow (newsList.TableItems [y].Title, seqId, y);
+				if (action == 0) {
+					string title = newsList.TableItems [row].Title;
+					int seqId = (int) newsList.TableItems [row].Storage;
+					SubmitPostNow (title, seqId, row);
 				} else {
 					// A non-empty _postprogress.txt or any _postprogress.jpg means a post is
 					// already in progress. The user must confirm before it is replaced.
@@ -419,8 +419,8 @@ namespace BeldaTra.Pages
 								fi.Delete ();
 							}
 
-							string title = newsList.TableItems [y].Title;
-							int seqId = (int) newsList.TableItems [y].Storage;
+							string title = newsList.TableItems [row].Title;
+							int seqId = (int) newsList.TableItems [row].Storage;
 							string item = api.LoadNewsItemWithSequence_Sync (seqId);
 							JArray itemJson = JArray.Parse (item);
 
@@ -484,7 +484,7 @@ namespace BeldaTra.Pages
 
 							parent.PrePopulateData (editedPost, source, null, false, default (DateTime));
 						} catch (System.Exception ex) {
-							Insights.LogError ("Failed to get Idea Data: " + ex);
+							MainDispatch.LogError ("Failed to get Idea Data: " + ex);
 							DependencyService.Get<INetworkIndicator>().Hide();
 							TabManager.SelectTab (1);
 							await DisplayAlert ("Failed to Load Idea Data", "Please try again later.\n(Error Code: scissors)", "OK");
@@ -511,13 +511,13 @@ namespace BeldaTra.Pages
 				}
 				else
 				{
-					Insights.LogInfo ("Could not delete post backup. No file exists.");
+					MainDispatch.LogInfo ("Could not delete post backup. No file exists.");
 					return;
 				}
 
-				Insights.LogInfo("Deleted Post Backup from Ideas at: " + backupPath);
+				MainDispatch.LogInfo("Deleted Post Backup from Ideas at: " + backupPath);
 			} catch (System.Exception ex) {
-				Insights.LogInfo ("Error removing post backup: " + ex);
+				MainDispatch.LogInfo ("Error removing post backup: " + ex);
 			}
 		}
 			
@@ -606,13 +606,13 @@ namespace BeldaTra.Pages
 					// 1: the image is already uploaded (image_url); 0 would send the pending post's image, which it has none of.
 					api.SendPost (post, postDate, null, PendingPostsManager.MainManager.GenerateId (), 1, image_url, false);
 
-					Insights.LogInfo ("Sending Immediate Post...");
+					MainDispatch.LogInfo ("Sending Immediate Post...");
 
 					// The handler is attached after SendPost, which raises a success of its own before
 					// the post is sent.
 					api.PostUploadCompleted += (bool success) => {
 						if (success) {
-							Insights.LogInfo ("Sent Immediate Post Completed.");
+							MainDispatch.LogInfo ("Sent Immediate Post Completed.");
 
 							Device.BeginInvokeOnMainThread (async () => {
 								await DisplayAlert ("Post Submitted", string.Empty, "OK");
@@ -623,13 +623,13 @@ namespace BeldaTra.Pages
 								}
 							});
 						} else {
-							Insights.LogError ("Failed to Submit Post Now");
+							MainDispatch.LogError ("Failed to Submit Post Now");
 						}
 
 						DependencyService.Get<INetworkIndicator> ().Hide ();
 					};
 				} catch (System.Exception ex) {
-					Insights.LogError ("Failed to Submit Post Now: " + ex);
+					MainDispatch.LogError ("Failed to Submit Post Now: " + ex);
 					DependencyService.Get<INetworkIndicator> ().Hide ();
 
 					Device.BeginInvokeOnMainThread (async () => {
@@ -655,7 +655,7 @@ namespace BeldaTra.Pages
 				// The next page loads once the offset reaches 75% of the content height. For
 				// example, a 400 offset over 500 height gives 0.8. isAddingNews blocks repeat
 				// requests until LoadedNewsItems clears it.
-				double pos = (double) offset.Y / contentSize.Height;
+				double pos = offset.Y / contentSize.Height;
 
 				if (pos >= 0.75 && isAddingNews == false) {
 					isAddingNews = true;
@@ -705,22 +705,22 @@ namespace BeldaTra.Pages
 
 		void NewsListViewIsReloading ()
 		{
-			Insights.LogInfo ("Trying to Reload News List");
+			MainDispatch.LogInfo ("Trying to Reload News List");
 
 			if (isAddingNews) {
-				Insights.LogInfo ("Will not reload news list. News is Busy");
+				MainDispatch.LogInfo ("Will not reload news list. News is Busy");
 				return;
 			}
 
 			isAddingNews = true;
-			Insights.LogInfo ("Reloading News List");
+			MainDispatch.LogInfo ("Reloading News List");
 
 			newsList.ShowReloadSpinner ();
 
 			if (locationServices.LocationServicesEnabled () && locationServices.HasAuthorized () && currentLocation != null) {
 				api.LoadNewsFeed (currentLocation);
 			} else if (locationServices.LocationServicesEnabled () && locationServices.HasAuthorized () && newsList.TableItems.Count == 1) {
-				Insights.LogInfo ("Waiting for location update before reload news");
+				MainDispatch.LogInfo ("Waiting for location update before reload news");
 				int cycles = 0;
 
 				Device.StartTimer (TimeSpan.FromMilliseconds(200), () => {
@@ -731,7 +731,7 @@ namespace BeldaTra.Pages
 					cycles++;
 
 					if (cycles >= 5) {
-						Insights.LogInfo ("Waited " + cycles + " Cycles for Location Update. Updating News without location");
+						MainDispatch.LogInfo ("Waited " + cycles + " Cycles for Location Update. Updating News without location");
 						api.LoadNewsFeed (null);
 
 						return false;
@@ -769,7 +769,7 @@ namespace BeldaTra.Pages
 					}
 
 					segmentControl = new SegmentControl ();
-					segmentControl.TintColor = Color.FromHex ("EF7521");
+					segmentControl.TintColor = Color.FromHex (App.LikeableOrange);
 					segmentControl.AddSegment ("News", Font.OfSize ("MuseoSlab-300", 15), null, 30);
 					segmentControl.AddSegment ("Ideas", Font.OfSize ("MuseoSlab-300", 15), null, 30);
 					segmentControl.SelectedSegmentChanged += SegmentSelected;
@@ -854,7 +854,7 @@ namespace BeldaTra.Pages
 			ideasLayout.Children.Add (ideasTableView);
 
 			segmentControl = new SegmentControl ();
-			segmentControl.TintColor = Color.FromHex ("EF7521");
+			segmentControl.TintColor = Color.FromHex (App.LikeableOrange);
 			segmentControl.AddSegment ("News", Font.OfSize ("MuseoSlab-300", 15), null, 30);
 			segmentControl.AddSegment ("Ideas", Font.OfSize ("MuseoSlab-300", 15), null, 30);
 			segmentControl.SelectedSegmentChanged += SegmentSelected;
@@ -927,7 +927,7 @@ namespace BeldaTra.Pages
 					// A failed page load is retried at once with the same offset (nextIdeasLoad has
 					// already moved on by 20), at most 3 times in a row.
 					if (++failedIdeasLoads <= 3) {
-						Insights.LogInfo ("Failed to load more ideas. Trying again.");
+						MainDispatch.LogInfo ("Failed to load more ideas. Trying again.");
 						api.AddIdeasFeed (currentIdeaCollection, nextIdeasLoad - 20, 20, ideasOffset, true);
 					}
 				} else {
@@ -984,7 +984,7 @@ namespace BeldaTra.Pages
 				}
 
 				string imageUrl = data.ImageUrl;
-				int id = (int) data.StoryfactoryId;
+				int id = data.StoryfactoryId;
 				string facebookText = data.FacebookText;
 				DateTime suggestedTime = data.SuggestedPostTime;
 
@@ -1033,7 +1033,7 @@ namespace BeldaTra.Pages
 
 								File.WriteAllBytes (DependencyService.Get<ILocalStorage>().PathToDocumentFolder() + @"/_postprogress.jpg", b);
 							} catch (System.Exception ex) {
-								Insights.LogError ("Failed to download Idea image: " + ex);
+								MainDispatch.LogError ("Failed to download Idea image: " + ex);
 								imageSource = null;
 							}
 						}
@@ -1148,7 +1148,7 @@ namespace BeldaTra.Pages
 						}
 					};
 				} catch (System.Exception ex) {
-					Insights.LogError ("Failed to Submit Post: " + ex);
+					MainDispatch.LogError ("Failed to Submit Post: " + ex);
 
 					Device.BeginInvokeOnMainThread (async () => {
 						if (newUserWiz != null && loader != null) {

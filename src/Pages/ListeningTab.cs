@@ -208,9 +208,7 @@ namespace BeldaTra.Pages
             // the others use the "_unselected" variant, so an icon file must exist for each
             // lowercased type name.
             foreach (string accountType in accountTypes) {
-                int w = 30;
-
-                w = 60;
+                int w = 60;
                 if (accountType == "Facebook") {
                     segmentControl.AddSegment (string.Empty, Font.OfSize ("MuseoSlab-300", NamedSize.Small), ImageSource.FromFile (string.Format ("listening_{0}_icon.png", accountType.ToLower ())), w);
                     // Only Facebook is preselected here. If there is no Facebook account, this
@@ -261,7 +259,7 @@ namespace BeldaTra.Pages
             var modalNav = new NavigationPage (modal);
             modalNav.BarTextColor = Color.White;
             modalNav.Title = "Keywords";
-            modalNav.BarBackgroundColor = Color.FromHex ("EF7521");
+            modalNav.BarBackgroundColor = Color.FromHex (App.LikeableOrange);
 
             Navigation.PushModalAsync (modalNav);
         }
@@ -279,12 +277,11 @@ namespace BeldaTra.Pages
                     // Rebuilds the segment bar with Keywords selected and the keyword tint, and
                     // shows nothing else, so the user can still switch networks or add keywords.
                     this.segmentControl = new SegmentControl ();
-                    this.segmentControl.TintColor = Color.FromHex ("EF7521");
+                    this.segmentControl.TintColor = Color.FromHex (App.LikeableOrange);
 
                     int j = 0;
                     foreach (string accountType in this.accountTypes) {
-                        int w = 30;
-                        w = 60;
+                        int w = 60;
                         if (accountType == "Keywords") {
                             this.segmentControl.AddSegment (string.Empty, Font.OfSize ("MuseoSlab-300", NamedSize.Small), ImageSource.FromFile (string.Format ("listening_{0}_icon.png", accountType.ToLower ())), w);
                             this.segmentControl.SelectedSegment = j;
@@ -355,8 +352,7 @@ namespace BeldaTra.Pages
 
             int e = 0;
             foreach (string accountType in accountTypes) {
-                int w = 30;
-                w = 60;
+                int w = 60;
                 if (accountType == "LinkedIn") {
                     segmentControl.AddSegment (string.Empty, Font.OfSize ("MuseoSlab-300", NamedSize.Small), ImageSource.FromFile (string.Format ("listening_{0}_icon.png", accountType.ToLower ())), w);
                     segmentControl.SelectedSegment = e;
@@ -448,19 +444,19 @@ namespace BeldaTra.Pages
                 // Rough height estimate: characters times font size, divided by the usable width,
                 // times half the font size. For example, 140 chars at size 14 on a 370-wide screen
                 // gives 1960 / 320 * 7, which is about 42.9.
-                double yy = (postMessage.Text.Length * postMessage.FontSize) / (Core.Display.Size.Width - 50) * (postMessage.FontSize / 2);
+                double messageHeight = (postMessage.Text.Length * postMessage.FontSize) / (Core.Display.Size.Width - 50) * (postMessage.FontSize / 2);
 
                 // The box is at least 20% of the screen height. A longer estimate is added on top
                 // of that floor, so a 640-high screen and an estimate of 200 give 128 + 200 = 328.
-                double maxY = Core.Display.Size.Height * 0.2f;
+                double boxHeight = Core.Display.Size.Height * 0.2f;
 
-                if (yy > maxY)
+                if (messageHeight > boxHeight)
                 {
-                    maxY += yy;
+                    boxHeight += messageHeight;
                 }
-                else if (yy < maxY)
+                else if (messageHeight < boxHeight)
                 {
-                    yy = maxY;
+                    messageHeight = boxHeight;
                 }
 
                 // Each post box starts 40 below the bottom of the previous one. The first starts
@@ -472,14 +468,14 @@ namespace BeldaTra.Pages
                             return arg2.Bounds.Y + arg2.Bounds.Height + 10 + 30;
                         }),
                         Constraint.Constant (Core.Display.Size.Width),
-                        Constraint.Constant (maxY + 50)
+                        Constraint.Constant (boxHeight + 50)
                     );
                 } else {
                     layout.Children.Add (postBoxView,
                         Constraint.Constant (0),
                         Constraint.Constant (30),
                         Constraint.Constant (Core.Display.Size.Width),
-                        Constraint.Constant (maxY + 50)
+                        Constraint.Constant (boxHeight + 50)
                     );
                 }
 
@@ -516,7 +512,7 @@ namespace BeldaTra.Pages
                         return arg2.Bounds.X + 35;
                     }),
                     Constraint.RelativeToView (postUserImage, (arg1, arg2) => {
-                        return arg2.Bounds.Y;;
+                        return arg2.Bounds.Y;
                     }),
                     Constraint.RelativeToView (postBoxView, (arg1, arg2) => {
                         return arg2.Bounds.Width;
@@ -888,12 +884,11 @@ namespace BeldaTra.Pages
             if(!keywords)
                 segmentControl.TintColor = Utils.Utilities.SocialNetworkColor (Enums.SocialNetwork.Twitter);
             else
-                segmentControl.TintColor = Color.FromHex("EF7521");
+                segmentControl.TintColor = Color.FromHex(App.LikeableOrange);
 
             int e = 0;
             foreach (string accountType in accountTypes) {
-                int w = 30;
-                w = 60;
+                int w = 60;
                 if (!keywords) {
                     if (accountType == "Twitter") {
                         segmentControl.AddSegment (string.Empty, Font.OfSize ("MuseoSlab-300", NamedSize.Small), ImageSource.FromFile (string.Format ("listening_{0}_icon.png", accountType.ToLower ())), w);
@@ -991,17 +986,17 @@ namespace BeldaTra.Pages
 
                 BoxView postBoxView = new BoxView () { Color = Color.Transparent };
 
-                double yy = (postMessage.Text.Length * postMessage.FontSize) / (Core.Display.Size.Width - 50) * (postMessage.FontSize / 2);
+                double messageHeight = (postMessage.Text.Length * postMessage.FontSize) / (Core.Display.Size.Width - 50) * (postMessage.FontSize / 2);
 
-                double maxY = Core.Display.Size.Height * 0.2f;
+                double boxHeight = Core.Display.Size.Height * 0.2f;
 
-                if (yy > maxY)
+                if (messageHeight > boxHeight)
                 {
-                    maxY += yy;
+                    boxHeight += messageHeight;
                 }
-                else if (yy < maxY)
+                else if (messageHeight < boxHeight)
                 {
-                    yy = maxY;
+                    messageHeight = boxHeight;
                 }
 
                 if (prevView != null) {
@@ -1011,14 +1006,14 @@ namespace BeldaTra.Pages
                             return arg2.Bounds.Y + arg2.Bounds.Height + 10 + 30;
                         }),
                         Constraint.Constant (Core.Display.Size.Width),
-                        Constraint.Constant (maxY + 50)
+                        Constraint.Constant (boxHeight + 50)
                     );
                 } else {
                     layout.Children.Add (postBoxView,
                         Constraint.Constant (0),
                         Constraint.Constant (30),
                         Constraint.Constant (Core.Display.Size.Width),
-                        Constraint.Constant (maxY + 50)
+                        Constraint.Constant (boxHeight + 50)
                     );
                 }
 
@@ -1053,7 +1048,7 @@ namespace BeldaTra.Pages
                         return arg2.Bounds.X + 35;
                     }),
                     Constraint.RelativeToView (postUserImage, (arg1, arg2) => {
-                        return arg2.Bounds.Y;;
+                        return arg2.Bounds.Y;
                     }),
                     Constraint.RelativeToView (postBoxView, (arg1, arg2) => {
                         return arg2.Bounds.Width;
@@ -1310,8 +1305,7 @@ namespace BeldaTra.Pages
 
             int e = 0;
             foreach (string accountType in accountTypes) {
-                int w = 30;
-                w = 60;
+                int w = 60;
                 if (accountType == "Facebook") {
                     segmentControl.AddSegment (string.Empty, Font.OfSize ("MuseoSlab-300", NamedSize.Small), ImageSource.FromFile (string.Format ("listening_{0}_icon.png", accountType.ToLower ())), w);
                     segmentControl.SelectedSegment = e;
@@ -1380,21 +1374,21 @@ namespace BeldaTra.Pages
 
                 BoxView postBoxView = new BoxView () { Color = Color.Transparent };
 
-                double yy = (postMessage.Text.Length * postMessage.FontSize) / (Core.Display.Size.Width - 50) * (postMessage.FontSize / 2);
+                double messageHeight = (postMessage.Text.Length * postMessage.FontSize) / (Core.Display.Size.Width - 50) * (postMessage.FontSize / 2);
 
-                double maxY = Core.Display.Size.Height * 0.2f;
+                double boxHeight = Core.Display.Size.Height * 0.2f;
 
-                if (yy > maxY)
+                if (messageHeight > boxHeight)
                 {
-                    maxY += yy;
+                    boxHeight += messageHeight;
                 }
-                else if (yy < maxY)
+                else if (messageHeight < boxHeight)
                 {
-                    yy = maxY;
+                    messageHeight = boxHeight;
                 }
 
-                // Facebook boxes use maxY without the extra 50 that the Twitter and LinkedIn boxes
-                // add.
+                // Facebook boxes use boxHeight without the extra 50 that the Twitter and LinkedIn
+                // boxes add.
                 if (prevView != null) {
                     layout.Children.Add (postBoxView,
                         Constraint.Constant (0),
@@ -1402,14 +1396,14 @@ namespace BeldaTra.Pages
                             return arg2.Bounds.Y + arg2.Bounds.Height + 10 + 30;
                         }),
                         Constraint.Constant (Core.Display.Size.Width),
-                        Constraint.Constant (maxY)
+                        Constraint.Constant (boxHeight)
                     );
                 } else {
                     layout.Children.Add (postBoxView,
                         Constraint.Constant (0),
                         Constraint.Constant (30),
                         Constraint.Constant (Core.Display.Size.Width),
-                        Constraint.Constant (maxY)
+                        Constraint.Constant (boxHeight)
                     );
                 }
 
@@ -1444,7 +1438,7 @@ namespace BeldaTra.Pages
                         return arg2.Bounds.X + 35;
                     }),
                     Constraint.RelativeToView (postUserImage, (arg1, arg2) => {
-                        return arg2.Bounds.Y;;
+                        return arg2.Bounds.Y;
                     }),
                     Constraint.RelativeToView (postBoxView, (arg1, arg2) => {
                         return arg2.Bounds.Width;
@@ -1552,7 +1546,7 @@ namespace BeldaTra.Pages
                         // the floor for a post.
                         double commentOnPostBoxHeight = Core.Display.Size.Height * 0.1f;
 
-                        if (commentOnPostMessageHeight > maxY)
+                        if (commentOnPostMessageHeight > boxHeight)
                         {
                             commentOnPostBoxHeight += commentOnPostMessageHeight;
                         }
@@ -1651,7 +1645,7 @@ namespace BeldaTra.Pages
                                 return arg2.Bounds.X + 35;
                             }),
                             Constraint.RelativeToView (commentImage, (arg1, arg2) => {
-                                return arg2.Bounds.Y;;
+                                return arg2.Bounds.Y;
                             }),
                             Constraint.RelativeToView (postBoxView, (arg1, arg2) => {
                                 return arg2.Bounds.Width;
@@ -1897,8 +1891,7 @@ namespace BeldaTra.Pages
 
                     int j = 0;
                     foreach (string accountType in accountTypes) {
-                        int w = 30;
-                        w = 60;
+                        int w = 60;
                         if (accountType == "Facebook") {
                             segmentControl.AddSegment (string.Empty, Font.OfSize ("MuseoSlab-300", NamedSize.Small), ImageSource.FromFile (string.Format ("listening_{0}_icon.png", accountType.ToLower ())), w);
                             segmentControl.SelectedSegment = j;
@@ -1937,8 +1930,7 @@ namespace BeldaTra.Pages
 
                     int j = 0;
                     foreach (string accountType in accountTypes) {
-                        int w = 30;
-                        w = 60;
+                        int w = 60;
                         if (accountType == "Twitter") {
                             segmentControl.AddSegment (string.Empty, Font.OfSize ("MuseoSlab-300", NamedSize.Small), ImageSource.FromFile (string.Format ("listening_{0}_icon.png", accountType.ToLower ())), w);
                             segmentControl.SelectedSegment = j;
@@ -1975,8 +1967,7 @@ namespace BeldaTra.Pages
 
                     int j = 0;
                     foreach (string accountType in accountTypes) {
-                        int w = 30;
-                        w = 60;
+                        int w = 60;
                         if (accountType == "LinkedIn") {
                             segmentControl.AddSegment (string.Empty, Font.OfSize ("MuseoSlab-300", NamedSize.Small), ImageSource.FromFile (string.Format ("listening_{0}_icon.png", accountType.ToLower ())), w);
                             segmentControl.SelectedSegment = j;
@@ -2008,12 +1999,11 @@ namespace BeldaTra.Pages
                     currentSelectedSegment = accountTypes [e];
 
                     segmentControl = new SegmentControl ();
-                    segmentControl.TintColor = Color.FromHex ("EF7521");
+                    segmentControl.TintColor = Color.FromHex (App.LikeableOrange);
 
                     int j = 0;
                     foreach (string accountType in accountTypes) {
-                        int w = 30;
-                        w = 60;
+                        int w = 60;
                         if (accountType == "Keywords") {
                             segmentControl.AddSegment (string.Empty, Font.OfSize ("MuseoSlab-300", NamedSize.Small), ImageSource.FromFile (string.Format ("listening_{0}_icon.png", accountType.ToLower ())), w);
                             segmentControl.SelectedSegment = j;

@@ -3,7 +3,6 @@ using BeldaTra.Controls;
 using Xamarin.Forms;
 using System.Collections.Generic;
 using Newtonsoft.Json.Linq;
-using System.Globalization;
 using System.Linq;
 using BeldaTra.Core;
 using BeldaTra.Interfaces;
@@ -76,7 +75,7 @@ namespace BeldaTra.Pages
 			explanation.SetValue (Label.FontProperty, Font.OfSize ("MuseoSlab-300", 14));
 
 			ExtendedBoxView topBox = new ExtendedBoxView ();
-			topBox.Color = Color.FromHex ("EF7521");
+			topBox.Color = Color.FromHex (App.LikeableOrange);
 
 			Label activeLabel = new Label () { Text = "Active Tags" };
 			activeLabel.XAlign = TextAlignment.End;
@@ -122,8 +121,7 @@ namespace BeldaTra.Pages
 						// alphabetical.
 						foreach (ImageButtonGesture button in this.activeTags) {
 							// Only lower-cased; the text is not trimmed.
-							string loweredAndTrimmed = button.Text.ToLower ();
-							savedSubscriptions.Add (loweredAndTrimmed);
+							savedSubscriptions.Add (button.Text.ToLower ());
 						}
 
 						loadingIndicator = Xamarin.Forms.DependencyService.Get<IModalLoadingIndicator> ();
@@ -156,8 +154,6 @@ namespace BeldaTra.Pages
 					// mySubs is set before OrderSubscriptionTags reads it.
 					api.GetNewsTagSubscriptions ();
 
-					TextInfo t = new CultureInfo ("en-US", false).TextInfo;
-
 					List<string> mySubs = new List<string> ();
 					for (int i = 0; i < tags.Count; i++) {
 						mySubs.Add (tags [i].ToString ());
@@ -176,8 +172,6 @@ namespace BeldaTra.Pages
 		{
 			Device.BeginInvokeOnMainThread (() => {
 				if (ok) {
-					TextInfo t = new CultureInfo ("en-US", false).TextInfo;
-
 					List<string> allSubs = new List<string> ();
 					for (int i = 0; i < tags.Count; i++) {
 						allSubs.Add (tags [i].ToString ());
@@ -212,8 +206,8 @@ namespace BeldaTra.Pages
 
 				subButton.Text = leftOverSubs [i];
 				subButton.Font = Font.OfSize ("MuseoSlab-300", 15);
-				subButton.TextColor = Color.FromHex ("EF7521");
-				subButton.BorderColor = Color.FromHex ("EF7521");
+				subButton.TextColor = Color.FromHex (App.LikeableOrange);
+				subButton.BorderColor = Color.FromHex (App.LikeableOrange);
 				subButton.BorderWidth = 1;
 
 				// Row i sits at y = 90 + 52*i, a 50-unit button plus a 2-unit gap below the
@@ -233,8 +227,8 @@ namespace BeldaTra.Pages
 
 				subButton.Text = mySubs [i];
 				subButton.Font = Font.OfSize ("MuseoSlab-300", 15);
-				subButton.TextColor = Color.FromHex ("EF7521");
-				subButton.BorderColor = Color.FromHex ("EF7521");
+				subButton.TextColor = Color.FromHex (App.LikeableOrange);
+				subButton.BorderColor = Color.FromHex (App.LikeableOrange);
 				subButton.BorderWidth = 1;
 
 				// Right column: 150 wide with a 10-unit margin, so x = screen width - 160.
