@@ -49,19 +49,19 @@ namespace BeldaTra.Pages
             int numLayouts = layouts.Count;
             for (int i = 0; i < numLayouts; i++)
             {
-                Image imageStup1 = new Image();
-                AbsoluteLayout.SetLayoutBounds(imageStup1, new Rectangle(0, 0, Display.Size.Width, Display.Size.Height));
-                imageStup1.Aspect = Aspect.AspectFit;
-                layouts[i].Children.Add(imageStup1);
+                Image screenImage = new Image();
+                AbsoluteLayout.SetLayoutBounds(screenImage, new Rectangle(0, 0, Display.Size.Width, Display.Size.Height));
+                screenImage.Aspect = Aspect.AspectFit;
+                layouts[i].Children.Add(screenImage);
                 // The third and fourth screens (indexes 2 and 3) have a separate long image, used
                 // only in the long tutorial.
                 if ((i == 2 || i == 3) && !isShort)
                 {
-                    imageStup1.Source = ImageSource.FromFile(String.Format("new_tut_screen_ios_{0}_long.png", i));
+                    screenImage.Source = ImageSource.FromFile(String.Format("new_tut_screen_ios_{0}_long.png", i));
                 }
                 else
                 {
-                    imageStup1.Source = ImageSource.FromFile(String.Format("new_tut_screen_ios_{0}.png", i));
+                    screenImage.Source = ImageSource.FromFile(String.Format("new_tut_screen_ios_{0}.png", i));
 
                     Console.WriteLine("screen: " + i);
                 }
