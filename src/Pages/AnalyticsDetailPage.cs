@@ -223,7 +223,7 @@ namespace BeldaTra.Pages
 		/// </summary>
 		void CreateOtherDataTable()
 		{
-			int count2 = 0;
+			int row = 0;
 			foreach (var cell in selectedItem.Stats.GetAllDataObjects())
 			{
 				if(cell!=null  && cell.GetValue() != 0)
@@ -235,7 +235,7 @@ namespace BeldaTra.Pages
 						// becomes "Post Reach".
 						nameLabel.Text = cell.Title.Replace("Lifetime ", string.Empty);
 						nameLabel.Font = Font.OfSize("MuseoSans-300", NamedSize.Small);
-						AbsoluteLayout.SetLayoutBounds (nameLabel, new Rectangle(5, count2*44+Display.Size.Height*1, Display.Size.Width*0.6, 44));
+						AbsoluteLayout.SetLayoutBounds (nameLabel, new Rectangle(5, row*44+Display.Size.Height*1, Display.Size.Width*0.6, 44));
 						layout.Children.Add(nameLabel);
 
 						var valueLabel = new Label();
@@ -243,7 +243,7 @@ namespace BeldaTra.Pages
 						valueLabel.YAlign = TextAlignment.Center;
 						valueLabel.XAlign = TextAlignment.End;
 						valueLabel.Font = Font.OfSize("MuseoSlab-500", NamedSize.Medium);
-						AbsoluteLayout.SetLayoutBounds (valueLabel, new Rectangle(Display.Size.Width*0.6, count2*44+Display.Size.Height*1, Display.Size.Width*0.4-5, 44));
+						AbsoluteLayout.SetLayoutBounds (valueLabel, new Rectangle(Display.Size.Width*0.6, row*44+Display.Size.Height*1, Display.Size.Width*0.4-5, 44));
 						layout.Children.Add(valueLabel);
 
 						// The button has no handler. It only draws a grey 1-unit border around
@@ -255,9 +255,9 @@ namespace BeldaTra.Pages
 						buttonContainer.BorderRadius = 0;
 						buttonContainer.BackgroundColor = Color.Transparent;
 
-						AbsoluteLayout.SetLayoutBounds (buttonContainer, new Rectangle(-1, count2*44+Display.Size.Height*1, Display.Size.Width+1, 45));
+						AbsoluteLayout.SetLayoutBounds (buttonContainer, new Rectangle(-1, row*44+Display.Size.Height*1, Display.Size.Width+1, 45));
 						layout.Children.Add(buttonContainer);
-						count2++;
+						row++;
 					}
 			}
 		}
