@@ -83,8 +83,8 @@ namespace BeldaTra.Pages
 
 			TableRoot root = new TableRoot();
 
-			TableSection section = new TableSection("Facebook Page");
-            TableSection sectionTwo = new TableSection("Facebook Profile");
+			TableSection facebookPageSection = new TableSection("Facebook Page");
+            TableSection facebookProfileSection = new TableSection("Facebook Profile");
 			TableSection twitterSection = new TableSection("Twitter");
 			TableSection linkedinSection = new TableSection("LinkedIn");
 
@@ -94,9 +94,9 @@ namespace BeldaTra.Pages
 			// subscription type is not "free".
 			if (subscriptionType != "free")
             {
-                root.Add(section);
+                root.Add(facebookPageSection);
             }
-            root.Add(sectionTwo);
+            root.Add(facebookProfileSection);
 			root.Add(twitterSection);
 			root.Add(linkedinSection);
 
@@ -145,16 +145,16 @@ namespace BeldaTra.Pages
 						ChangeSelectedState(fb, val, cell);
 					};
 
-					section.Add(cell);
+					facebookPageSection.Add(cell);
 				}
                 }
 			}
-			TextCell spThree = new TextCell {
+			TextCell addFacebookPage = new TextCell {
 				Text = "Add a Facebook Page",
 				TextColor = Color.FromHex("2196F3")
 			};
-			section.Add(spThree);
-			spThree.Command = new Command(AddFacebookAccount);
+			facebookPageSection.Add(addFacebookPage);
+			addFacebookPage.Command = new Command(AddFacebookAccount);
 
 			if(facebookProfileAccounts != null)
 			{
@@ -206,16 +206,16 @@ namespace BeldaTra.Pages
 						ChangeSelectedState(fb, val, cell);
 					};
 
-					sectionTwo.Add(cell);
+					facebookProfileSection.Add(cell);
 				}
 			}
                 }
-            TextCell sp = new TextCell {
+            TextCell addFacebookProfile = new TextCell {
 				Text = "Add a Facebook Profile",
 				TextColor = Color.FromHex("2196F3")
 			};
-			sp.Command = new Command(AddFacebookAccount);
-			sectionTwo.Add(sp);
+			addFacebookProfile.Command = new Command(AddFacebookAccount);
+			facebookProfileSection.Add(addFacebookProfile);
 
 			if(twitterAccounts != null && twitterAccounts.Count > 0)
 			{
@@ -378,12 +378,12 @@ namespace BeldaTra.Pages
 					}
 				}
 			}
-			TextCell ln = new TextCell {
+			TextCell addLinkedIn = new TextCell {
 				Text = "Add a LinkedIn Account",
 				TextColor = Color.FromHex("2196F3")
 			};
-			ln.Command = new Command(AddLinkedInAccount);
-			linkedinSection.Add(ln);
+			addLinkedIn.Command = new Command(AddLinkedInAccount);
+			linkedinSection.Add(addLinkedIn);
 
 			tv.Root = root;
 			tv.BackgroundColor = Color.White;
@@ -738,30 +738,30 @@ namespace BeldaTra.Pages
 						break;
 
 						case SocialNetwork.Facebook_profile:
-							SocialAccount tempFb = new SocialAccount();
-							tempFb.BrandID = account["brand_id"].ToString();
-							tempFb.Platform = account["platform"].ToString();
-							tempFb.PlatformID = account["platform_id"].ToString();
-							tempFb.Username = account["username"].ToString();
-							tempFb.Link = account["link"].ToString();
-							tempFb.Token = account["token"].ToString();
-							tempFb.Secret = account["secret"].ToString();
-							tempFb.Valid = account["valid"].ToObject<bool>();
-							tempFb.Selected = account["selected"].ToObject<bool>();
-							tempFb.Network = network;
+							SocialAccount fbProfile = new SocialAccount();
+							fbProfile.BrandID = account["brand_id"].ToString();
+							fbProfile.Platform = account["platform"].ToString();
+							fbProfile.PlatformID = account["platform_id"].ToString();
+							fbProfile.Username = account["username"].ToString();
+							fbProfile.Link = account["link"].ToString();
+							fbProfile.Token = account["token"].ToString();
+							fbProfile.Secret = account["secret"].ToString();
+							fbProfile.Valid = account["valid"].ToObject<bool>();
+							fbProfile.Selected = account["selected"].ToObject<bool>();
+							fbProfile.Network = network;
 
 							// Profiles also fall back to the Graph picture when avatar_url is
 							// empty or holds the text "null", not only when the key is absent.
 							if (account["avatar_url"] != null && account["avatar_url"].ToString().Length > 0 && account["avatar_url"].ToString() != "null")
 							{
-								tempFb.AvatarUrl = account["avatar_url"].ToString();
+								fbProfile.AvatarUrl = account["avatar_url"].ToString();
 							}
 							else
 							{
-								tempFb.AvatarUrl = String.Format("https://graph.facebook.com/{0}/picture?type=large&width=256&height=256", tempFb.PlatformID);
+								fbProfile.AvatarUrl = String.Format("https://graph.facebook.com/{0}/picture?type=large&width=256&height=256", fbProfile.PlatformID);
 							}
 
-							facebookProfileAccounts.Add(tempFb);
+							facebookProfileAccounts.Add(fbProfile);
 							break;
 
 						case SocialNetwork.LinkedIn_page:
@@ -789,52 +789,52 @@ namespace BeldaTra.Pages
 							linkedinAccounts.Add(li);
 						break;
 						case SocialNetwork.LinkedIn_profile:
-							SocialAccount li1 = new SocialAccount();
-							li1.BrandID = account["brand_id"].ToString();
-							li1.Platform = account["platform"].ToString();
-							li1.PlatformID = account["platform_id"].ToString();
-							li1.Username = account["username"].ToString();
-							li1.Link = account["link"].ToString();
-							li1.Token = account["token"].ToString();
-							li1.Secret = account["secret"].ToString();
-							li1.Valid = account["valid"].ToObject<bool>();
-							li1.Selected = account["selected"].ToObject<bool>();
-							li1.Network = network;
+							SocialAccount liProfile = new SocialAccount();
+							liProfile.BrandID = account["brand_id"].ToString();
+							liProfile.Platform = account["platform"].ToString();
+							liProfile.PlatformID = account["platform_id"].ToString();
+							liProfile.Username = account["username"].ToString();
+							liProfile.Link = account["link"].ToString();
+							liProfile.Token = account["token"].ToString();
+							liProfile.Secret = account["secret"].ToString();
+							liProfile.Valid = account["valid"].ToObject<bool>();
+							liProfile.Selected = account["selected"].ToObject<bool>();
+							liProfile.Network = network;
 							if(account["reverb"] != null)
 							{
-								li1.ReverbEnabled = account["reverb"].ToObject<bool>();
+								liProfile.ReverbEnabled = account["reverb"].ToObject<bool>();
 							}
 							if(account["avatar_url"] != null)
 							{
-								li1.AvatarUrl = account["avatar_url"].ToString();
+								liProfile.AvatarUrl = account["avatar_url"].ToString();
 
 							}
 
-							linkedinAccounts.Add(li1);
+							linkedinAccounts.Add(liProfile);
 							break;
 						case SocialNetwork.LinkedIn_company:
-							SocialAccount li2 = new SocialAccount();
-							li2.BrandID = account["brand_id"].ToString();
-							li2.Platform = account["platform"].ToString();
-							li2.PlatformID = account["platform_id"].ToString();
-							li2.Username = account["username"].ToString();
-							li2.Link = account["link"].ToString();
-							li2.Token = account["token"].ToString();
-							li2.Secret = account["secret"].ToString();
-							li2.Valid = account["valid"].ToObject<bool>();
-							li2.Selected = account["selected"].ToObject<bool>();
-							li2.Network = network;
+							SocialAccount liCompany = new SocialAccount();
+							liCompany.BrandID = account["brand_id"].ToString();
+							liCompany.Platform = account["platform"].ToString();
+							liCompany.PlatformID = account["platform_id"].ToString();
+							liCompany.Username = account["username"].ToString();
+							liCompany.Link = account["link"].ToString();
+							liCompany.Token = account["token"].ToString();
+							liCompany.Secret = account["secret"].ToString();
+							liCompany.Valid = account["valid"].ToObject<bool>();
+							liCompany.Selected = account["selected"].ToObject<bool>();
+							liCompany.Network = network;
 							if(account["reverb"] != null)
 							{
-								li2.ReverbEnabled = account["reverb"].ToObject<bool>();
+								liCompany.ReverbEnabled = account["reverb"].ToObject<bool>();
 							}
 							if(account["avatar_url"] != null)
 							{
-								li2.AvatarUrl = account["avatar_url"].ToString();
+								liCompany.AvatarUrl = account["avatar_url"].ToString();
 
 							}
 								
-							linkedinAccounts.Add(li2);
+							linkedinAccounts.Add(liCompany);
 						break;
 						case SocialNetwork.Twitter:
 							SocialAccount tw = new SocialAccount();
