@@ -306,10 +306,10 @@ namespace BeldaTra.Pages
 						// Row counter for the question layout. Each question adds one row, a
 						// select adds one more, and each follow-up of its options adds one as
 						// well, so later rows move down past space kept for follow-ups.
-						int _index = 0;
+						int row = 0;
 						Dictionary<string, string> responseDictionary = new Dictionary<string, string>();
 						
-						Label noti = new Label {
+						Label createdLabel = new Label {
 							Text = "Account Created",
 							Font = Font.OfSize("MuseoSlab-300", NamedSize.Large),
 							TextColor = Color.White,
@@ -317,19 +317,19 @@ namespace BeldaTra.Pages
 							YAlign = TextAlignment.Center,
 							Opacity = 0
 						};
-						AbsoluteLayout.SetLayoutBounds(noti, new Rectangle(5, 0, Display.Size.Width - 10, Display.Size.Height * 0.2f));
+						AbsoluteLayout.SetLayoutBounds(createdLabel, new Rectangle(5, 0, Display.Size.Width - 10, Display.Size.Height * 0.2f));
 						
-						Label p = new Label {
+						Label introLabel = new Label {
 							Text = "To help us better serve you, please answer the following quick questions.",
 							Font = Font.OfSize("MuseoSans-300", NamedSize.Small),
 							Opacity = 0,
 							TextColor = Color.White,
 							XAlign = TextAlignment.Center
 						};
-						AbsoluteLayout.SetLayoutBounds (p, new Rectangle(5, Display.Size.Height * 0.15f, Display.Size.Width - 10, Display.Size.Height * 0.2f));
+						AbsoluteLayout.SetLayoutBounds (introLabel, new Rectangle(5, Display.Size.Height * 0.15f, Display.Size.Width - 10, Display.Size.Height * 0.2f));
 						
-						layout.Children.Add (noti);
-						layout.Children.Add (p);
+						layout.Children.Add (createdLabel);
+						layout.Children.Add (introLabel);
 						
 						foreach (JToken q in obj["questions"]) {
 							Label lab = new Label {
@@ -339,21 +339,21 @@ namespace BeldaTra.Pages
 								Text = q["label"].ToString()
 							};
 							
-							layout.Children.Add (lab, new Rectangle (5, Display.Size.Height * 0.3f + Display.Size.Height * 0.1f * _index, Display.Size.Width - 10, Display.Size.Height * 0.1f));
+							layout.Children.Add (lab, new Rectangle (5, Display.Size.Height * 0.3f + Display.Size.Height * 0.1f * row, Display.Size.Width - 10, Display.Size.Height * 0.1f));
 							
 							if(q["type"].ToString() == "select") {
 								// Dictionary.Add throws if two questions share a dbfield_name. A
 								// select starts as an empty string until the user picks something.
 								responseDictionary.Add (q["dbfield_name"].ToString(), string.Empty);
 
-								var rootFollowUpTitle = (string) null;
-								var followUps = (JObject[]) null;
-								var pickerRow = _index;
+								string rootFollowUpTitle = null;
+								JObject[] followUps = null;
+								var pickerRow = row;
 								var picker = new Picker ();
 								picker.BackgroundColor = Color.White;
 								picker.BackgroundColor = Color.Transparent;
 								picker.Title = "Select One";
-								AbsoluteLayout.SetLayoutBounds (picker, new Rectangle (20, Display.Size.Height * 0.3f + 44 * _index + 25, Display.Size.Width - 40, 44));
+								AbsoluteLayout.SetLayoutBounds (picker, new Rectangle (20, Display.Size.Height * 0.3f + 44 * row + 25, Display.Size.Width - 40, 44));
 								
 								layout.Children.Add (picker);
 
@@ -364,13 +364,13 @@ namespace BeldaTra.Pages
 									picker.Items.Add (option ["label"].ToString ());
 									
 									if (option["followups"] != null) {
-										var new_followUps = new List<JObject> ();
+										var followUpList = new List<JObject> ();
 										foreach (JObject followup in option["followups"].Children<JObject>()) {
-											new_followUps.Add (followup);
-											_index++;
+											followUpList.Add (followup);
+											row++;
 										}
 										
-										followUps = new_followUps.ToArray ();
+										followUps = followUpList.ToArray ();
 										rootFollowUpTitle = option ["label"].ToString ();
 									}
 								}
@@ -382,7 +382,7 @@ namespace BeldaTra.Pages
 										if (followUps != null && followUps.Length > 0) {
 											for (var f = 0; f < followUps.Length; f++){
 												var followup = followUps[f];
-												var aindex = pickerRow + 1 + f;
+												var followUpRow = pickerRow + 1 + f;
 												
 												if(followup["type"].ToString() == "entry") {
 													var entry = new Entry();
@@ -392,7 +392,7 @@ namespace BeldaTra.Pages
 													entry.Placeholder = followup["label"].ToString();
 													entry.Text = string.Empty;
 													
-													AbsoluteLayout.SetLayoutBounds(entry, new Rectangle(20, Display.Size.Height * 0.3f + 44 * aindex + 25, Display.Size.Width - 40, 44));
+													AbsoluteLayout.SetLayoutBounds(entry, new Rectangle(20, Display.Size.Height * 0.3f + 44 * followUpRow + 25, Display.Size.Width - 40, 44));
 													responseDictionary[q["dbfield_name"].ToString()] = picker.Items[picker.SelectedIndex];
 													
 													entry.TextChanged += (s, arg) => {
@@ -419,7 +419,7 @@ namespace BeldaTra.Pages
 									}
 								};
 								
-								_index++;
+								row++;
 							}
 							else if(q["type"].ToString() == "radio") {
 								// A switch answer is stored as bool.ToString(), so "True" or
@@ -444,7 +444,7 @@ namespace BeldaTra.Pages
 								layout.Children.Add(s);
 							}
 							
-							_index++;
+							row++;
 						};
 						
 						// The fades run in parallel. Only the last one is awaited, but all take
@@ -462,8 +462,8 @@ namespace BeldaTra.Pages
 						layout.Children.Remove(emailSkin);
 						layout.Children.Remove(submitButton);
 						
-						await noti.FadeTo(1, 250);
-						await p.FadeTo(1, 250);
+						await createdLabel.FadeTo(1, 250);
+						await introLabel.FadeTo(1, 250);
 						
 						// Next submits whatever is in responseDictionary at tap time, including
 						// empty strings for selects the user never changed.
