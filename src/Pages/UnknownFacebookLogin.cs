@@ -102,7 +102,7 @@ namespace BeldaTra.Pages
 			api.GotSignupQuestions += (obj) => {
 				Device.BeginInvokeOnMainThread (async () => {
 					if (obj != null) {
-						Label label = new Label {
+						Label createdLabel = new Label {
 							Text = "Account Created",
 							Font = Font.OfSize ("MuseoSlab-300", NamedSize.Large),
 							TextColor = Color.White,
@@ -111,13 +111,13 @@ namespace BeldaTra.Pages
 							Opacity = 0
 						};
 
-						AbsoluteLayout.SetLayoutBounds (label,
+						AbsoluteLayout.SetLayoutBounds (createdLabel,
 							new Rectangle (5, 
 								0, 
 								Core.Display.Size.Width - 10, 
 								Core.Display.Size.Height * 0.2));
 
-						Label label2 = new Label {
+						Label introLabel = new Label {
 							Text = "To help us better serve you, please answer the following quick questions.",
 							Font = Font.OfSize ("MuseoSans-300", NamedSize.Small),
 							Opacity = 0,
@@ -125,16 +125,16 @@ namespace BeldaTra.Pages
 							XAlign = TextAlignment.Center
 						};
 
-						AbsoluteLayout.SetLayoutBounds (label2,
+						AbsoluteLayout.SetLayoutBounds (introLabel,
 							new Rectangle (5, 
 								Core.Display.Size.Height * 0.15, 
 								Core.Display.Size.Width - 10, 
 								Core.Display.Size.Height * 0.2));
 
-						layout.Children.Add (label);
-						layout.Children.Add (label2);
+						layout.Children.Add (createdLabel);
+						layout.Children.Add (introLabel);
 
-						int _index = 0;
+						int row = 0;
 						var responseDictionary = new Dictionary<String, String> ();
 
 						foreach (JToken q in obj ["questions"]) {
@@ -146,7 +146,7 @@ namespace BeldaTra.Pages
 							l.Text = q["label"].ToString ();
 
 							layout.Children.Add (l, new Rectangle (5, 
-								Core.Display.Size.Height * 0.30 + Core.Display.Size.Height * 0.1 * _index, 
+								Core.Display.Size.Height * 0.30 + Core.Display.Size.Height * 0.1 * row, 
 								Core.Display.Size.Width - 10, 
 								Core.Display.Size.Height * 0.1));
 
@@ -156,25 +156,25 @@ namespace BeldaTra.Pages
 								JObject[] followUps = null;
 								String rootFollowUpTitle = null;
 
-								int pickerRow = _index;
+								int pickerRow = row;
 								Picker p = new Picker ();
 								p.Title = "Select One";
 								p.BackgroundColor = Color.White;
 
 								layout.Children.Add (p, new Rectangle (20, 
-									Core.Display.Size.Height * 0.30 + (44 * _index) + 25,
+									Core.Display.Size.Height * 0.30 + (44 * row) + 25,
 									Core.Display.Size.Width - 40,
 									44));
 
 								foreach (JObject option in q["options"].Values<JObject>()) {
 									p.Items.Add (option ["label"].ToString ());
 									if (option ["followups"] != null) {
-										List<JObject> length = new List<JObject> ();
+										List<JObject> followUpList = new List<JObject> ();
 										foreach (JObject o in option["followups"].Children<JObject>()) {
-											length.Add (o);
-											_index = _index + 1;
+											followUpList.Add (o);
+											row = row + 1;
 										}
-										followUps = length.ToArray ();
+										followUps = followUpList.ToArray ();
 										rootFollowUpTitle = option ["label"].ToString ();
 									}
 								}
@@ -230,7 +230,7 @@ namespace BeldaTra.Pages
 									}
 								};
 
-								_index = _index + 1;
+								row = row + 1;
 							}
 							else if (q["type"].ToString () == "radio") {
 
@@ -262,7 +262,7 @@ namespace BeldaTra.Pages
 								layout.Children.Add (s);
 							}
 
-							_index = _index + 1;
+							row = row + 1;
 						} 
 
 
@@ -270,8 +270,8 @@ namespace BeldaTra.Pages
 						await creatinglabel.FadeTo (0, 250);
 						layout.Children.Remove (creatinglabel);
 						layout.Children.Remove (creatingSpinner);
-						label.FadeTo (1, 250);
-						label2.FadeTo (1, 250);
+						createdLabel.FadeTo (1, 250);
+						introLabel.FadeTo (1, 250);
 						this.ToolbarItems.Add (new ToolbarItem ("Next", null, 
 							() => {
 								SubmitSignupQuestions (responseDictionary);
