@@ -16,8 +16,6 @@ using Parse;
 using BeldaTra.Core;
 using BeldaTra.Controls;
 
-using Android.Content;
-
 namespace BeldaTra.Pages
 {
     /// <summary>
@@ -155,9 +153,7 @@ namespace BeldaTra.Pages
                         {
                             email = storage.GetStringSecure("USERINFO_EMAIL");
                         }
-                        string appVersion = string.Empty;
-
-                        appVersion = ((Context)App.AndroidMainActivity).ApplicationContext.PackageManager.GetPackageInfo(((Context)App.AndroidMainActivity).ApplicationContext.PackageName, 0).VersionName + " (Android)";
+                        string appVersion = App.AndroidMainActivity.ApplicationContext.PackageManager.GetPackageInfo(App.AndroidMainActivity.ApplicationContext.PackageName, 0).VersionName + " (Android)";
 
                         text = text + "\\n\\n" + "======================" + "\\n\\n" + "Username: " + username + "\\n" + "Email: " + email + "\\n" + "App Version: " + appVersion + "\\n";
 
