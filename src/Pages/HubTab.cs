@@ -6,7 +6,6 @@ using System.Collections.Specialized;
 using Xamarin.Forms;
 
 using BeldaTra.Controls;
-using BeldaTra.Pages;
 using BeldaTra.Core;
 using BeldaTra.Misc;
 using BeldaTra.Interfaces;
@@ -166,14 +165,14 @@ namespace BeldaTra.Pages
 						{
 							Device.BeginInvokeOnMainThread(async () => 
 							{
-								var StoryText = "Check out our awesome Likeable Hub mobile site "+url+". Let us know what you think!";
+								var storyText = "Check out our awesome Likeable Hub mobile site "+url+". Let us know what you think!";
 
 
 								await Navigation.PopAsync();
 
 								var storyTab = ((StorytellingTab)tabManager.Children[0]);
 
-								storyTab.PrePopulateData(StoryText, null, null, false, new DateTime());
+								storyTab.PrePopulateData(storyText, null, null, false, new DateTime());
 								tabManager.SelectTab(0);
 							});
 						}
@@ -333,14 +332,14 @@ namespace BeldaTra.Pages
 
 				// The temp file is deleted whatever the result. The page then reloads through the
 				// login redirect so the new image appears.
-				api.DidSetHubsiteData += new SetHubsiteDataDelegate((bool ok) => {
+				api.DidSetHubsiteData += (bool ok) => {
 					System.IO.File.Delete (dest);
 
 					Device.BeginInvokeOnMainThread (() => {
 						load.End ();
 						web.Source = loginRedirectUrl;
 					});
-				});
+				};
 
 					// The upload is synchronous, so it runs on a pool thread to keep the UI thread
 					// free.
