@@ -87,8 +87,8 @@ namespace BeldaTra.Pages
 						// without it.
 						allAddons.Insert (itemIndex, hubAddon);
 						//Make the actual API call requried to store these changes on the server
-						var Api = new API ();
-						Api.SetHubsiteData (allAddons, siteId);
+						var api = new API ();
+						api.SetHubsiteData (allAddons, siteId);
 
 						await Navigation.PopModalAsync ();
 						// The parent page gets the same list instance, now holding the edited
@@ -190,10 +190,10 @@ namespace BeldaTra.Pages
 
 					prevView = entry;
 
-					entry.TextChanged += (object sender, TextChangedEventArgs _e) => {
+					entry.TextChanged += (object sender, TextChangedEventArgs e) => {
 						// Edits go into DefaultValue itself, which is why the snapshot is needed
 						// to tell whether anything changed.
-						editable.DefaultValue = _e.NewTextValue;
+						editable.DefaultValue = e.NewTextValue;
 					};
 				} else if (editable.InputType == "area") {
 					var editor = new Editor {
@@ -209,8 +209,8 @@ namespace BeldaTra.Pages
 						Constraint.Constant (200)
 					);
 
-					editor.TextChanged += (object sender, TextChangedEventArgs _e) => {
-						editable.DefaultValue = _e.NewTextValue;
+					editor.TextChanged += (object sender, TextChangedEventArgs e) => {
+						editable.DefaultValue = e.NewTextValue;
 					};
 
 					// A grey box one unit larger on every side, pushed behind the editor, draws a

@@ -63,7 +63,7 @@ namespace BeldaTra.Pages
 				if (!String.IsNullOrEmpty (kvp.Value)) {
 					// Non-empty values are used as image URIs; empty or null ones show a bundled
 					// placeholder instead.
-					currentImage.Source = (ImageSource)kvp.Value;
+					currentImage.Source = kvp.Value;
 				} else {
 					currentImage.Source = ImageSource.FromFile ("empty_hub_image.png");
 				}
@@ -225,9 +225,9 @@ namespace BeldaTra.Pages
 				loader.Start ("Uploading Image...");
 
 				if (File.Exists(imageFile)){
-					var Api = new API ();
+					var api = new API ();
 					// The handler is attached before the upload call, so no result is missed.
-					Api.UploadedImage += delegate(string uploadedImageUrl) {
+					api.UploadedImage += delegate(string uploadedImageUrl) {
 						// The flag is cleared as soon as any reply arrives, whether or not it
 						// carries a URL.
 						isUploadingImage = false;
@@ -250,7 +250,7 @@ namespace BeldaTra.Pages
 							DisplayAlert ("Failed to Upload Image", "An error occured while uploading your image. Please check your network settings and try again.\n(Error Code: park)", "OK");
 						} 
 					};
-					Api.UploadImage (imageFile);
+					api.UploadImage (imageFile);
 				} else {
 					isUploadingImage = false;
 					loader.End ();
