@@ -36,7 +36,7 @@ namespace BeldaTra.Pages
 			api = new API();
 			api.LoadInbox ();
 
-			listView = new RefreshableListView ((string[])null, (Color[])null, "inbox_cell_id", true);
+			listView = new RefreshableListView (null, null, "inbox_cell_id", true);
 			listView.TableItems = new List<TableViewItem>{ new TableViewItem () };
 			listView.IsRefreshing = true;
 			Content = listView;

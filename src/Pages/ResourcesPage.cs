@@ -31,7 +31,7 @@ namespace BeldaTra.Pages
 			api = new API();
 			api.LoadResourcesPage ();
 
-			listView = new RefreshableListView ((string[])null, (Color[])null, "inbox_cell_id", true);
+			listView = new RefreshableListView (null, null, "inbox_cell_id", true);
 			listView.TableItems = new List<TableViewItem>{ new TableViewItem () };
 			listView.IsRefreshing = true;
 			Content = listView;
@@ -93,13 +93,12 @@ namespace BeldaTra.Pages
 						else if(action == options[0])
 						{
 							Device.BeginInvokeOnMainThread (async () => {
-							var uploadedStr = string.Format("{0}", url);
 							// Pops the viewer first, then fills the first tab and switches to it;
 							// that tab must be a StorytellingTab or the cast throws.
 							await Navigation.PopAsync();
 
 							var page = (StorytellingTab)tabManager.Children[0];
-							page.PrePopulateData(uploadedStr, null, null, false);
+							page.PrePopulateData(url, null, null, false);
 							tabManager.SelectTab(0);
 							});
 						}
