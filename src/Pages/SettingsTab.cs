@@ -91,7 +91,7 @@ namespace BeldaTra.Pages
             };
 
             tabManager = manager;
-            var _storage = DependencyService.Get<ILocalStorage>();
+            var storage = DependencyService.Get<ILocalStorage>();
 
             this.Title = "Settings";
             this.Icon = (FileImageSource)ImageSource.FromFile("settings_icon.png");
@@ -151,23 +151,23 @@ namespace BeldaTra.Pages
 
                     uniqueZone.Sort();
 
-                    var IDs = new List<string>();
+                    var ids = new List<string>();
                     
-                    // After splitting, uniqueZone and IDs are parallel lists: the name at index i
+                    // After splitting, uniqueZone and ids are parallel lists: the name at index i
                     // belongs to the Id at index i. The picker relies on this pairing.
                     for(var i = 0; i < uniqueZone.Count; i++)
                     {
                         var split = uniqueZone[i].Split('|');
 
                         uniqueZone[i] = split[0];
-                        IDs.Add(split[1]);
+                        ids.Add(split[1]);
                     }
                     
-                    Navigation.PushAsync(new AndroidTimeZonePicker(uniqueZone.ToArray(), IDs.ToArray(), this));
+                    Navigation.PushAsync(new AndroidTimeZonePicker(uniqueZone.ToArray(), ids.ToArray(), this));
                 }
             };
 
-            var pushEnabled = _storage.GetStringSecure("PUSH_ENABLED");
+            var pushEnabled = storage.GetStringSecure("PUSH_ENABLED");
             if (!string.IsNullOrEmpty(pushEnabled))
             {
                 // Convert.ToBoolean accepts "True"/"False" in any case, matching the
@@ -193,17 +193,17 @@ namespace BeldaTra.Pages
 
             pushSwitch.OnChanged += PushToggleChanged;
 
-            var ResetDefaultCell = new TextCell
+            var resetDefaultCell = new TextCell
             {
                 Text = "Reset Defaults",
                 TextColor = Color.Black
             };
 
-            ResetDefaultCell.Tapped += (o, e) =>
+            resetDefaultCell.Tapped += (o, e) =>
                 {
                     // Resetting stores the device's local zone Id, so later loads resolve it
                     // through the saved-value path.
-                    _storage.SaveString(TimeZoneInfo.Local.Id, "USER_DEFAULT_TIMEZONE");
+                    storage.SaveString(TimeZoneInfo.Local.Id, "USER_DEFAULT_TIMEZONE");
                     timeZoneCell.Text = string.Format("Post Time Zone: {0}", TimeZoneInfo.Local.StandardName);
                     timeZoneCell.TextColor = Color.Black;
 
@@ -227,7 +227,7 @@ namespace BeldaTra.Pages
             tutorialCell.Tapped += (o, e) =>
                 {
                     // Zeroing this flag makes the tutorial flow start from the beginning.
-                    _storage.SaveInt(0, "IDEAS_HAS_CONSTRUCTED_NEWS");
+                    storage.SaveInt(0, "IDEAS_HAS_CONSTRUCTED_NEWS");
 
                     Navigation.PushModalAsync(new TutorialPage(false));
                 };
@@ -306,9 +306,9 @@ namespace BeldaTra.Pages
             // Leaving and returning to the page discards partial taps toward developer mode.
             devTapCount = 0;
 
-            var _storage = DependencyService.Get<ILocalStorage>();
+            var storage = DependencyService.Get<ILocalStorage>();
 
-            var pushEnabled = _storage.GetStringSecure("PUSH_ENABLED");
+            var pushEnabled = storage.GetStringSecure("PUSH_ENABLED");
             if (!string.IsNullOrEmpty(pushEnabled))
             {
                 var value = Convert.ToBoolean(pushEnabled);
@@ -456,8 +456,8 @@ namespace BeldaTra.Pages
                 timeZonePicker = null;
             }
 
-            var _storage = DependencyService.Get<ILocalStorage>();
-            var pushEnabled = _storage.GetStringSecure("PUSH_ENABLED");
+            var storage = DependencyService.Get<ILocalStorage>();
+            var pushEnabled = storage.GetStringSecure("PUSH_ENABLED");
 
             // The switch follows the user's choice. Turning it off while PUSH_ENABLED has never
             // been stored keeps it off, stores "FALSE" and unsubscribes push.
@@ -466,13 +466,13 @@ namespace BeldaTra.Pages
                 if(e.Value == true)
                 {
                     pushSwitch.Text = "Enabled";
-                    _storage.SaveStringSecure("TRUE", "PUSH_ENABLED");
+                    storage.SaveStringSecure("TRUE", "PUSH_ENABLED");
                     DependencyService.Get<IPushNotifications>().Subscribe();
                 }
                 else
                 {
                     pushSwitch.Text = "Disabled";
-                    _storage.SaveStringSecure("FALSE", "PUSH_ENABLED");
+                    storage.SaveStringSecure("FALSE", "PUSH_ENABLED");
                     DependencyService.Get<IPushNotifications>().Unsubscribe();
                 }
             }
@@ -480,7 +480,7 @@ namespace BeldaTra.Pages
             {
                 pushSwitch.On = false;
                 pushSwitch.Text = "Disabled";
-                _storage.SaveStringSecure("FALSE", "PUSH_ENABLED");
+                storage.SaveStringSecure("FALSE", "PUSH_ENABLED");
 
                 DependencyService.Get<IPushNotifications>().Unsubscribe();
             }
