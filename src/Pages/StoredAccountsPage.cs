@@ -19,11 +19,11 @@ namespace BeldaTra.Pages
 		{
 			this.signedInAccount = signedInAccount;
 			api = new BeldaTra.Core.API ();
-			string p = System.IO.Path.Combine(DependencyService.Get<BeldaTra.Interfaces.ILocalStorage> ().PathToDocumentFolder (), "saved_accounts.likeable");
-			if(!System.IO.File.Exists(p)){
-				var s = DependencyService.Get<ILocalStorage> ();
+			string savedAccountsPath = System.IO.Path.Combine(DependencyService.Get<BeldaTra.Interfaces.ILocalStorage> ().PathToDocumentFolder (), "saved_accounts.likeable");
+			if(!System.IO.File.Exists(savedAccountsPath)){
+				var storage = DependencyService.Get<ILocalStorage> ();
 
-				api.SaveAccountLocally (s.GetStringSecure ("USERINFO_UN"), s.GetStringSecure ("USERINFO_BPASS"));
+				api.SaveAccountLocally (storage.GetStringSecure ("USERINFO_UN"), storage.GetStringSecure ("USERINFO_BPASS"));
 			}
 			this.Title = "Saved Accounts";
 			TableView tableview = new TableView ();
@@ -74,32 +74,32 @@ namespace BeldaTra.Pages
 				if (acceptString == "Switch to " + username) {
 					loading.Start();
 					MainDispatch.LogInfo ("Switching to Account: " + username);
-					var s = DependencyService.Get<ILocalStorage> ();
-					string un = s.GetStringSecure ("USERINFO_UN");
-					string bpass = s.GetStringSecure ("USERINFO_BPASS");
-					string token = s.GetStringSecure ("USERINFO_TOKENPASS");
-					string pass = s.GetStringSecure ("USERINFO_PASS");
-					string legUser = s.GetStringSecure ("LegacyUser");
-					string social = s.GetStringSecure ("SocialAccounts");
+					var storage = DependencyService.Get<ILocalStorage> ();
+					string un = storage.GetStringSecure ("USERINFO_UN");
+					string bpass = storage.GetStringSecure ("USERINFO_BPASS");
+					string token = storage.GetStringSecure ("USERINFO_TOKENPASS");
+					string pass = storage.GetStringSecure ("USERINFO_PASS");
+					string legUser = storage.GetStringSecure ("LegacyUser");
+					string social = storage.GetStringSecure ("SocialAccounts");
 
-					s.DeleteAllInKeychain ();
+					storage.DeleteAllInKeychain ();
 
 					api = new BeldaTra.Core.API ();
 					api.LoginCompleted += delegate(int code) {
 						if (code == 1) {
 							Device.BeginInvokeOnMainThread(() => {
-								DeleteUneededFiles(); // We delete ones prior account's news, posts, etc so we dont use up space on the device.
+								DeleteUnneededFiles(); // We delete ones prior account's news, posts, etc so we dont use up space on the device.
 								loading.End();
 								DependencyService.Get<IRecreateMainPage>().ReloadMainPage();
 							});
 						} else {
 							Device.BeginInvokeOnMainThread(() => {
-								s.SaveStringSecure(un, "USERINFO_UN");
-								s.SaveStringSecure(bpass, "USERINFO_BPASS");
-								s.SaveStringSecure(token, "USERINFO_TOKENPASS");
-								s.SaveStringSecure(pass, "USERINFO_PASS");
-								s.SaveStringSecure(legUser, "LegacyUser");
-								s.SaveStringSecure(social, "SocialAccounts");
+								storage.SaveStringSecure(un, "USERINFO_UN");
+								storage.SaveStringSecure(bpass, "USERINFO_BPASS");
+								storage.SaveStringSecure(token, "USERINFO_TOKENPASS");
+								storage.SaveStringSecure(pass, "USERINFO_PASS");
+								storage.SaveStringSecure(legUser, "LegacyUser");
+								storage.SaveStringSecure(social, "SocialAccounts");
 								MainDispatch.LogError("Failed to Switch User's Account to " + username + ". Error Code: " + code);
 								loading.End();
 								DisplayAlert("Failed to Switch Account", "An error occured. Please check your internet settings and try again.\n" +
@@ -123,7 +123,7 @@ namespace BeldaTra.Pages
 			});
 		}
 
-		void DeleteUneededFiles(){
+		void DeleteUnneededFiles(){
 			var local = DependencyService.Get<ILocalStorage> ();
 			var path = local.PathToDocumentFolder ();
 
