@@ -22,9 +22,9 @@ namespace BeldaTra.Pages
 		/// <summary>
 		/// The parent page is refreshed too, since it shows the same add-ons.
 		/// </summary>
-		public void SetAddonData(List<HubAddon> a){
+		public void SetAddonData(List<HubAddon> addons){
 		
-			ActiveAddons = a;
+			ActiveAddons = addons;
 			CreateInterface ();
 			parentView.UpdateUI ();
 		
@@ -321,7 +321,7 @@ namespace BeldaTra.Pages
 
 			// Keyed by Name so the text the action sheet returns maps back to its HubAddon.
 			// Dictionary.Add throws if two free add-ons share a name.
-			Dictionary<string, HubAddon> availableAdons = new Dictionary<string, HubAddon>();
+			Dictionary<string, HubAddon> availableAddons = new Dictionary<string, HubAddon>();
 			List<string> options = new List<string>();
 			// Check to see if they have any add ons available
 			foreach (HubAddon addon in Addons){
@@ -329,15 +329,15 @@ namespace BeldaTra.Pages
 				// same instances, so enabling or removing one elsewhere changes what appears here.
 				if(addon.State==false){
 					options.Add(addon.Name);
-					availableAdons.Add(addon.Name, addon);
+					availableAddons.Add(addon.Name, addon);
 				}
 			}
 			if(options.Count > 0){
 				string choice = await DisplayActionSheet ("Which type of Add-On do you want to create?", "Cancel", null, options.ToArray ());
 				// DisplayActionSheet returns the cancel button's text when the user cancels, and
 				// null when the sheet is dismissed without a button.
-				if(!(choice == "Cancel") && choice != null){
-					HubAddon a = availableAdons[choice];
+				if(choice != "Cancel" && choice != null){
+					HubAddon a = availableAddons[choice];
 					// State and the list change before the server replies. Only a successful save
 					// rebuilds the screen.
 					a.State= true;
