@@ -37,10 +37,10 @@ namespace BeldaTra.Pages {
 			// This is an exact type match, so subclasses are skipped. The hub URL is read again
 			// from storage on every switch.
 			if (CurrentPage.GetType () == typeof(HubTab)) {
-				var _page = (HubTab)CurrentPage;
+				var hubTab = (HubTab)CurrentPage;
 				var url = DependencyService.Get<BeldaTra.Interfaces.ILocalStorage>().GetStringSecure("USERINFO_HUB_URL");
-				_page.SetWebPageUrl(url);
-				_page.RefreshSite();
+				hubTab.SetWebPageUrl(url);
+				hubTab.RefreshSite();
 			}
 		}
 
