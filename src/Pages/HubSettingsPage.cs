@@ -60,8 +60,8 @@ namespace BeldaTra.Pages
 
         public void UpdateUI ()
         {
-            API a = new API ();
-            a.GotHubSiteData += (JObject rootObject) => {
+            API api = new API ();
+            api.GotHubSiteData += (JObject rootObject) => {
                 Device.BeginInvokeOnMainThread (() => {
 					if(newUserWizard != null) {
 						newUserWizard.SetUpHubsite ();
@@ -96,21 +96,21 @@ namespace BeldaTra.Pages
                         }
                         themePicker.Items.Clear ();
 						foreach (JToken j in rootObject["themes"]) {
-							string temp = j.ToString ();
-							temp = temp.Replace ('_', ' ');
+							string themeName = j.ToString ();
+							themeName = themeName.Replace ('_', ' ');
 							TextInfo ti = new CultureInfo ("en-US", false).TextInfo;
-							temp = ti.ToTitleCase (temp);
+							themeName = ti.ToTitleCase (themeName);
 
-							themePicker.Items.Add (temp);
+							themePicker.Items.Add (themeName);
 							if (j.ToString () == rootObject ["site"] ["theme"].ToString ()) {
-								themePicker.Title = temp;
+								themePicker.Title = themeName;
 							}
 						}
 						layout.RaiseChild (themePicker);
                     }
                 });
             };  
-            a.GetHubSiteData ();
+            api.GetHubSiteData ();
         }
 
         void Init ()
@@ -388,8 +388,8 @@ namespace BeldaTra.Pages
             IModalLoadingIndicator loader = DependencyService.Get <IModalLoadingIndicator> ();
             loader.Start ("Saving Changes...");
 
-            API a = new API ();
-            a.DidSetHubsiteData += (bool ok) => {
+            API api = new API ();
+            api.DidSetHubsiteData += (bool ok) => {
                 if (ok) {
                     loader.Success ();
 					if(closeWindow) {
@@ -400,7 +400,7 @@ namespace BeldaTra.Pages
                     DisplayAlert ("Failed to Set Hub Site Data", "Please check your internet settings and try again.\n(Error Code: airplane)", "OK");
                 }
             };
-            a.SetHubsiteData (
+            api.SetHubsiteData (
                 themePicker.Title,
                 jsonData ["site"] ["uuid"].ToString (),
                 keyedEntries,
