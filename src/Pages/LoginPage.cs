@@ -533,7 +533,7 @@ namespace BeldaTra.Pages
 					MainDispatch.LogInfo ("Trying to Log User into Parse...");
 					await ParseUser.LogInAsync (fixedUsername, password);
 					MainDispatch.LogInfo ("User Signed into Parse.");
-				} catch (Exception pEx) {
+				} catch (Exception) {
 					MainDispatch.LogInfo ("User could log into Brightway, but not into Parse. Perhaps the Password in Parse is outdated...");
 					MainDispatch.LogInfo ("Trying to query and update the Parse User's row...");
 					try {
@@ -612,7 +612,7 @@ namespace BeldaTra.Pages
 						MainDispatch.LogInfo("'userEmail' Field is already up to date.");
 					}
 
-				} catch (Exception pEx) {
+				} catch (Exception) {
 					MainDispatch.LogInfo ("User could log into Brightway, but not into Parse. Perhaps the Password in Parse is outdated...");
 					MainDispatch.LogInfo ("Trying to query and update the Parse User's row...");
 					try {
