@@ -266,13 +266,13 @@ namespace BeldaTra.Pages
 			// Without this check the alert is shown instead of leaving the wizard.
 			if (canContinue == true)
 			{
-				var ls = DependencyService.Get<ILocalStorage>();
+				var storage = DependencyService.Get<ILocalStorage>();
 				// Clearing NEW_ACCOUNT before reloading keeps the rebuilt main page from showing
 				// this wizard again.
-				ls.SaveBool(false, "NEW_ACCOUNT");
+				storage.SaveBool(false, "NEW_ACCOUNT");
 
-				var rs = DependencyService.Get<IRecreateMainPage>();
-				rs.ReloadMainPage();
+				var recreateMainPage = DependencyService.Get<IRecreateMainPage>();
+				recreateMainPage.ReloadMainPage();
 			}
 			else
 			{
