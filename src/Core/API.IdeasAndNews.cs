@@ -58,21 +58,21 @@ namespace BeldaTra.Core
             {
                 try
                 {
-                    string isrdt = DependencyService.Get<ILocalStorage>().GetStringForKey("IDEAS_SEED_REFRESH_DATE");
+                    string seedRefreshDate = DependencyService.Get<ILocalStorage>().GetStringForKey("IDEAS_SEED_REFRESH_DATE");
                     // This seed must be the one LoadIdeasFeed stored. If it were different, the
                     // server would order the pages differently and offset paging could repeat or
                     // skip ideas.
                     int ids = DependencyService.Get<ILocalStorage>().GetIntForKey("IDEAS_SEED");
 
-                    if (string.IsNullOrEmpty(isrdt))
+                    if (string.IsNullOrEmpty(seedRefreshDate))
                     {
                         // On first run there is no stored date, so a new seed is made and saved
                         // together with the date it was made.
-                        isrdt = DateTime.Now.ToString("U");
+                        seedRefreshDate = DateTime.Now.ToString("U");
                         ids = new Random().Next();
 
                         DependencyService.Get<ILocalStorage>().SaveInt(ids, "IDEAS_SEED");
-                        DependencyService.Get<ILocalStorage>().SaveString(isrdt, "IDEAS_SEED_REFRESH_DATE");
+                        DependencyService.Get<ILocalStorage>().SaveString(seedRefreshDate, "IDEAS_SEED_REFRESH_DATE");
                     }
                     else
                     {
@@ -80,27 +80,27 @@ namespace BeldaTra.Core
                         {
                             // A stored date that cannot be parsed is handled by the catch below,
                             // which starts a new seed instead of failing the feed load.
-                            DateTime prev = DateTime.Parse(isrdt);
+                            DateTime prev = DateTime.Parse(seedRefreshDate);
 
                             // The seed is reused until a full day has passed since it was stored.
                             // Every page requested during that time gets the same server-side
                             // ordering, so offset paging lines up with earlier pages.
                             if (DateTime.Now >= prev.AddDays(1))
                             {
-                                isrdt = DateTime.Now.ToString("U");
+                                seedRefreshDate = DateTime.Now.ToString("U");
                                 ids = new Random().Next();
 
                                 DependencyService.Get<ILocalStorage>().SaveInt(ids, "IDEAS_SEED");
-                                DependencyService.Get<ILocalStorage>().SaveString(isrdt, "IDEAS_SEED_REFRESH_DATE");
+                                DependencyService.Get<ILocalStorage>().SaveString(seedRefreshDate, "IDEAS_SEED_REFRESH_DATE");
                             }
                         }
                         catch
                         {
-                            isrdt = DateTime.Now.ToString("U");
+                            seedRefreshDate = DateTime.Now.ToString("U");
                             ids = new Random().Next();
 
                             DependencyService.Get<ILocalStorage>().SaveInt(ids, "IDEAS_SEED");
-                            DependencyService.Get<ILocalStorage>().SaveString(isrdt, "IDEAS_SEED_REFRESH_DATE");
+                            DependencyService.Get<ILocalStorage>().SaveString(seedRefreshDate, "IDEAS_SEED_REFRESH_DATE");
                         }
                     }
 
@@ -110,7 +110,7 @@ namespace BeldaTra.Core
                     var allListItemGroups = currentCollection;
 
                     string qs = string.Format("{0}/ordered_infinite_ideas.json?{1}&limit={2}&offset={3}&seed={4}", url, QueryStringAuth, limit, offset, ids);
-                    Dictionary<int, Dictionary<string, List<IdeaData>>> dd = new Dictionary<int, Dictionary<string, List<IdeaData>>>();
+                    Dictionary<int, Dictionary<string, List<IdeaData>>> groupsByOrder = new Dictionary<int, Dictionary<string, List<IdeaData>>>();
 
                     using (var dl = new WebClient())
                     {
@@ -131,10 +131,10 @@ namespace BeldaTra.Core
                                 int count = iteration * 20;
                                 foreach (var data in jt["data"])
                                 {
-                                    string piu = string.Empty;
+                                    string imageUrl = string.Empty;
                                     string imageid = string.Empty;
-                                    string twt = string.Empty;
-                                    string fbt = string.Empty;
+                                    string twText = string.Empty;
+                                    string fbText = string.Empty;
                                     string title = string.Empty;
                                     int sfid = 0;
                                     bool isGeneral = false;
@@ -151,14 +151,14 @@ namespace BeldaTra.Core
 
                                     if (data["image_url"] != null)
                                     {
-                                        piu = data["image_url"].ToString();
+                                        imageUrl = data["image_url"].ToString();
 
                                         if(saveImages)
                                         {
                                             // Images are downloaded on this background thread
                                             // while each idea is parsed, so a large page waits for
                                             // every image download.
-                                            DownloadAndSaveIdeasImage(piu, sfid.ToString());
+                                            DownloadAndSaveIdeasImage(imageUrl, sfid.ToString());
                                         }
                                     }
 
@@ -169,12 +169,12 @@ namespace BeldaTra.Core
 
                                     if (data["tw_text"] != null)
                                     {
-                                        twt = ParseIdeasMessage(data["tw_text"].ToString());
+                                        twText = ParseIdeasMessage(data["tw_text"].ToString());
                                     }
 
                                     if (data["fb_text"] != null)
                                     {
-                                        fbt = ParseIdeasMessage(data["fb_text"].ToString());
+                                        fbText = ParseIdeasMessage(data["fb_text"].ToString());
                                     }
 
                                     if (data["title"] != null)
@@ -201,7 +201,7 @@ namespace BeldaTra.Core
                                         }
                                     }
 
-                                    IdeaData id = new IdeaData(piu, imageid, twt, fbt, title, sfid, isGeneral, count, dt);
+                                    IdeaData id = new IdeaData(imageUrl, imageid, twText, fbText, title, sfid, isGeneral, count, dt);
                                     items.Add(id);
 
                                     count++;
@@ -219,9 +219,9 @@ namespace BeldaTra.Core
 
                                 allListItemGroups[allListItemGroups.Count - 1] = idc;
 
-                                // dd is keyed by the server's order value, so a repeated order in
+                                // groupsByOrder is keyed by the server's order value, so a repeated order in
                                 // one response throws here. The entries it holds are never filled.
-                                dd.Add(jt["order"].ToObject<int>(), sub);                                
+                                groupsByOrder.Add(jt["order"].ToObject<int>(), sub);                                
                             }
                         }
 
@@ -270,42 +270,42 @@ namespace BeldaTra.Core
                 try
                 {
                     int offset = 0;
-                    string isrdt = DependencyService.Get<ILocalStorage>().GetStringForKey("IDEAS_SEED_REFRESH_DATE");
+                    string seedRefreshDate = DependencyService.Get<ILocalStorage>().GetStringForKey("IDEAS_SEED_REFRESH_DATE");
                     int ids = DependencyService.Get<ILocalStorage>().GetIntForKey("IDEAS_SEED");
 
-                    if (string.IsNullOrEmpty(isrdt))
+                    if (string.IsNullOrEmpty(seedRefreshDate))
                     {
-                        isrdt = DateTime.Now.ToString("U");
+                        seedRefreshDate = DateTime.Now.ToString("U");
                         ids = new Random().Next();
 
                         DependencyService.Get<ILocalStorage>().SaveInt(ids, "IDEAS_SEED");
-                        DependencyService.Get<ILocalStorage>().SaveString(isrdt, "IDEAS_SEED_REFRESH_DATE");
+                        DependencyService.Get<ILocalStorage>().SaveString(seedRefreshDate, "IDEAS_SEED_REFRESH_DATE");
                     }
                     else
                     {
                         try
                         {
-                            DateTime prev = DateTime.Parse(isrdt);
+                            DateTime prev = DateTime.Parse(seedRefreshDate);
 
                             // The seed is reused until a full day has passed since it was stored.
                             // That keeps the first page in the same order as later pages fetched
                             // by AddIdeasFeed with the same stored seed.
                             if (DateTime.Now >= prev.AddDays(1)) 
                             {
-                                isrdt = DateTime.Now.ToString("U");
+                                seedRefreshDate = DateTime.Now.ToString("U");
                                 ids = new Random().Next();
 
                                 DependencyService.Get<ILocalStorage>().SaveInt(ids, "IDEAS_SEED");
-                                DependencyService.Get<ILocalStorage>().SaveString(isrdt, "IDEAS_SEED_REFRESH_DATE");
+                                DependencyService.Get<ILocalStorage>().SaveString(seedRefreshDate, "IDEAS_SEED_REFRESH_DATE");
                             }
                         }
                         catch
                         {
-                            isrdt = DateTime.Now.ToString("U");
+                            seedRefreshDate = DateTime.Now.ToString("U");
                             ids = new Random().Next();
 
                             DependencyService.Get<ILocalStorage>().SaveInt(ids, "IDEAS_SEED");
-                            DependencyService.Get<ILocalStorage>().SaveString(isrdt, "IDEAS_SEED_REFRESH_DATE");
+                            DependencyService.Get<ILocalStorage>().SaveString(seedRefreshDate, "IDEAS_SEED_REFRESH_DATE");
                         }
                     }
                     
@@ -315,7 +315,7 @@ namespace BeldaTra.Core
                     var allListItemGroups = new ObservableCollection<IdeaDataCollection>();
 
                     string qs = string.Format("{0}/ordered_infinite_ideas.json?{1}&limit={2}&offset={3}&seed={4}", url, QueryStringAuth, limit, offset, ids);
-                    Dictionary<int, Dictionary<string, List<IdeaData>>> dd = new Dictionary<int, Dictionary<string, List<IdeaData>>>();
+                    Dictionary<int, Dictionary<string, List<IdeaData>>> groupsByOrder = new Dictionary<int, Dictionary<string, List<IdeaData>>>();
 
                     using (var dl = new WebClient())
                     {
@@ -352,10 +352,10 @@ namespace BeldaTra.Core
                                 int count = 1;
                                 foreach (var data in jd)
                                 {
-                                    string piu = string.Empty;
+                                    string imageUrl = string.Empty;
                                     string imageid = string.Empty;
-                                    string twt = string.Empty;
-                                    string fbt = string.Empty;
+                                    string twText = string.Empty;
+                                    string fbText = string.Empty;
                                     string title = string.Empty;
                                     int sfid = 0;
                                     bool isGeneral = false;
@@ -370,11 +370,11 @@ namespace BeldaTra.Core
 
                                     if (data["image_url"] != null)
                                     {
-                                        piu = data["image_url"].ToString();
+                                        imageUrl = data["image_url"].ToString();
 
                                         if (saveImages)
                                         {
-                                            DownloadAndSaveIdeasImage(piu, sfid.ToString());
+                                            DownloadAndSaveIdeasImage(imageUrl, sfid.ToString());
                                         }
                                     }
 
@@ -385,12 +385,12 @@ namespace BeldaTra.Core
 
                                     if (data["tw_text"] != null)
                                     {
-                                        twt = ParseIdeasMessage(data["tw_text"].ToString());
+                                        twText = ParseIdeasMessage(data["tw_text"].ToString());
                                     }
 
                                     if (data["fb_text"] != null)
                                     {
-                                        fbt = ParseIdeasMessage(data["fb_text"].ToString());
+                                        fbText = ParseIdeasMessage(data["fb_text"].ToString());
                                     }
 
                                     if (data["title"] != null)
@@ -418,12 +418,12 @@ namespace BeldaTra.Core
                                     // When an idea has no Facebook text, the Twitter text is
                                     // reused so the Facebook post is not empty. AddIdeasFeed does
                                     // not make this fallback.
-                                    if(string.IsNullOrEmpty(fbt) && !string.IsNullOrEmpty(twt))
+                                    if(string.IsNullOrEmpty(fbText) && !string.IsNullOrEmpty(twText))
                                     {
-                                        fbt = twt;
+                                        fbText = twText;
                                     }
 
-                                    IdeaData id = new IdeaData(piu, imageid, twt, fbt, title, sfid, isGeneral, count, dt);
+                                    IdeaData id = new IdeaData(imageUrl, imageid, twText, fbText, title, sfid, isGeneral, count, dt);
                                     items.Add(id);
 
                                     count++;
@@ -433,7 +433,7 @@ namespace BeldaTra.Core
                                 allListItemGroups.Add(idc);
                                 // If two groups share an order value this throws, and the whole
                                 // load is reported as failed.
-                                dd.Add(jt["order"].ToObject<int>(), sub);
+                                groupsByOrder.Add(jt["order"].ToObject<int>(), sub);
                             }                            
                         }
                     }

@@ -518,19 +518,19 @@ namespace BeldaTra.Core
 						SaveAccountLocally(username, loginTokenPass);
 
 
-					var nesaryUserData = new JObject();
+					var userData = new JObject();
 
-					nesaryUserData.Add("username", username);
-					nesaryUserData.Add("email", loginResult["email"].ToString());
-					nesaryUserData.Add("first_name", loginResult["first_name"].ToString());
-					nesaryUserData.Add("last_name", loginResult["last_name"].ToString());
-					nesaryUserData.Add("id", loginResult["id"].ToString());
-					nesaryUserData.Add("mobile", loginResult["mobile"].ToString());
+					userData.Add("username", username);
+					userData.Add("email", loginResult["email"].ToString());
+					userData.Add("first_name", loginResult["first_name"].ToString());
+					userData.Add("last_name", loginResult["last_name"].ToString());
+					userData.Add("id", loginResult["id"].ToString());
+					userData.Add("mobile", loginResult["mobile"].ToString());
 
 					var userDataPath = System.IO.Path.Combine(localStorage.PathToDocumentFolder(), "user.json");
 					if(File.Exists(userDataPath))
 						File.Delete(userDataPath);
-					File.WriteAllText(userDataPath, nesaryUserData.ToString());
+					File.WriteAllText(userDataPath, userData.ToString());
 					MainDispatch.LogInfo("User logged in successfully and set User data successfully.");
 					if(LoginCompleted != null)
 						LoginCompleted(1);
