@@ -125,8 +125,8 @@ namespace BeldaTra.Pages
 					editButton.Text = "Edit";
 					editButton.BorderRadius = 5;
 					editButton.BorderWidth = 2;
-					editButton.BorderColor = Color.FromHex ("EF7521");
-					editButton.BackgroundColor = Color.FromHex ("EF7521");
+					editButton.BorderColor = Color.FromHex (App.LikeableOrange);
+					editButton.BackgroundColor = Color.FromHex (App.LikeableOrange);
 					editButton.TextColor = Color.White;
 					editButton.Font = Font.OfSize ("MuseoSlab-700", NamedSize.Medium);
 
@@ -202,8 +202,8 @@ namespace BeldaTra.Pages
 				createNewButton.Text = "Create an Add-On";
 				createNewButton.BorderRadius = 5;
 				createNewButton.BorderWidth = 2;
-				createNewButton.BorderColor = Color.FromHex ("EF7521");
-				createNewButton.BackgroundColor = Color.FromHex ("EF7521");
+				createNewButton.BorderColor = Color.FromHex (App.LikeableOrange);
+				createNewButton.BackgroundColor = Color.FromHex (App.LikeableOrange);
 				createNewButton.TextColor = Color.White;
 				createNewButton.Font = Font.OfSize ("MuseoSlab-700", NamedSize.Medium);
 				createNewButton.Clicked += CreateNewAddon;
@@ -272,7 +272,7 @@ namespace BeldaTra.Pages
 		private void EditAddon(HubAddon addon){
 			EditAddonPage editPage = new EditAddonPage (addon, ActiveAddons, siteId, this);
 			NavigationPage navigationPage = new NavigationPage (editPage);
-			navigationPage.BarBackgroundColor = Color.FromHex ("EF7521");
+			navigationPage.BarBackgroundColor = Color.FromHex (App.LikeableOrange);
 			navigationPage.BarTextColor = Color.White;
 			Navigation.PushModalAsync (navigationPage);
 		}

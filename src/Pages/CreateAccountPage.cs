@@ -113,8 +113,8 @@ namespace BeldaTra.Pages
 				Text = "Submit",
 				BorderRadius = 5,
 				BorderWidth = 2,
-				BorderColor = Color.FromHex("EF7521"),
-				BackgroundColor = Color.FromHex("EF7521"),
+				BorderColor = Color.FromHex(App.LikeableOrange),
+				BackgroundColor = Color.FromHex(App.LikeableOrange),
 				TextColor = Color.White,
 				Font = Font.OfSize("MuseoSlab-700", NamedSize.Medium)
 			};
@@ -176,7 +176,7 @@ namespace BeldaTra.Pages
 					fbPage.Title = "Account Setup";
 					var fbNavController = new NavigationPage(fbPage);
 					fbNavController.BarTextColor = Color.White;
-					fbNavController.BarBackgroundColor = Color.FromHex("EF7521");
+					fbNavController.BarBackgroundColor = Color.FromHex(App.LikeableOrange);
 					
 					await Navigation.PopModalAsync();
 					await this.loginPage.Navigation.PushModalAsync(fbNavController);

@@ -128,7 +128,7 @@ namespace BeldaTra.Pages
 			var addonName = new Label {
 				Text = hubAddon.Name,
 				Font = Font.OfSize ("MuseoSans-700", NamedSize.Large),
-				TextColor = Color.FromHex ("EF7521"),
+				TextColor = Color.FromHex (App.LikeableOrange),
 				XAlign = TextAlignment.Center,
 				YAlign = TextAlignment.Center,
 			};

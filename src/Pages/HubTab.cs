@@ -205,7 +205,7 @@ namespace BeldaTra.Pages
 			var page = new HubSettingsPage();
 			var nav = new NavigationPage(page);
 			nav.BarTextColor = Color.White;
-			nav.BarBackgroundColor = Color.FromHex("EF7521");
+			nav.BarBackgroundColor = Color.FromHex(App.LikeableOrange);
 			Navigation.PushModalAsync(nav);
 
 			return page;

@@ -123,8 +123,8 @@ namespace BeldaTra.Pages
 					Text = "Change",
 					BorderRadius = 5,
 					BorderWidth = 2,
-					BorderColor = Color.FromHex ("EF7521"),
-					BackgroundColor = Color.FromHex ("EF7521"),
+					BorderColor = Color.FromHex (App.LikeableOrange),
+					BackgroundColor = Color.FromHex (App.LikeableOrange),
 					TextColor = Color.White,
 					Font = Font.OfSize ("MuseoSlab-700", NamedSize.Medium)
 				};

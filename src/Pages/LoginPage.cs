@@ -116,8 +116,8 @@ namespace BeldaTra.Pages
 			createAccountButton.Text = "Create Account";
 			createAccountButton.BorderRadius = 5;
 			createAccountButton.BorderWidth = 2;
-			createAccountButton.BorderColor = Color.FromHex ("EF7521");
-			createAccountButton.BackgroundColor = Color.FromHex ("EF7521");
+			createAccountButton.BorderColor = Color.FromHex (App.LikeableOrange);
+			createAccountButton.BackgroundColor = Color.FromHex (App.LikeableOrange);
 			createAccountButton.TextColor = Color.White;
 			createAccountButton.Font = Font.OfSize ("MuseoSlab-700", NamedSize.Medium);
 			createAccountButton.Clicked += CreateAccountButtonClicked;
@@ -213,7 +213,7 @@ namespace BeldaTra.Pages
 						MainDispatch.LogInfo ("User's Facebook is unknown to the server");
 						NavigationPage nav = new NavigationPage (new UnknownFacebookLogin (this, data) { Title = "Account Setup" });
 						nav.BarTextColor = Color.White;
-						nav.BarBackgroundColor = Color.FromHex ("EF7521");
+						nav.BarBackgroundColor = Color.FromHex (App.LikeableOrange);
 						Navigation.PushModalAsync (nav);
 					}
 					else if (username == string.Empty && password == string.Empty) {
@@ -236,7 +236,7 @@ namespace BeldaTra.Pages
 			facebookAuth.DidAuthUser -= DidAuthFacebookUser;
 			CreateAccountPage page = new CreateAccountPage (this);
 			NavigationPage nav = new NavigationPage (page);
-			nav.BarBackgroundColor = Color.FromHex ("EF7521");
+			nav.BarBackgroundColor = Color.FromHex (App.LikeableOrange);
 			nav.BarTextColor = Color.White;
 			Navigation.PushModalAsync (nav);
 		}

@@ -126,7 +126,7 @@ namespace BeldaTra.Pages
 
 			step1 = new Button ();
 			step1.Text = "1";
-			step1.BackgroundColor = Color.FromHex("EF7521");
+			step1.BackgroundColor = Color.FromHex(App.LikeableOrange);
 			step1.TextColor = Color.White;
 			step1.BorderRadius = 25;
 			step1.Font = Font.OfSize ("MuseoSlab-300", NamedSize.Large);
@@ -136,7 +136,7 @@ namespace BeldaTra.Pages
 
 			step2 = new Button ();
 			step2.Text = "2";
-			step2.BackgroundColor = Color.FromHex("EF7521");
+			step2.BackgroundColor = Color.FromHex(App.LikeableOrange);
 			step2.TextColor = Color.White;
 			step2.BorderRadius = 25;
 			step2.Font = Font.OfSize ("MuseoSlab-300", NamedSize.Large);
@@ -145,7 +145,7 @@ namespace BeldaTra.Pages
 
 			step3 = new Button ();
 			step3.Text = "3";
-			step3.BackgroundColor = Color.FromHex("EF7521");
+			step3.BackgroundColor = Color.FromHex(App.LikeableOrange);
 			step3.TextColor = Color.White;
 			step3.BorderRadius = 25;
 			step3.Font = Font.OfSize ("MuseoSlab-300", NamedSize.Large);
@@ -157,7 +157,7 @@ namespace BeldaTra.Pages
 			step1Label = new Label ();
 			step1Label.Text = "Add Your Social Profiles";
 			step1Label.YAlign = TextAlignment.Center;
-			step1Label.TextColor = Color.FromHex("EF7521");
+			step1Label.TextColor = Color.FromHex(App.LikeableOrange);
 			step1Label.Font = Font.OfSize ("MuseoSans-300", NamedSize.Medium);
 			step1Label.Opacity = 0;
 			AbsoluteLayout.SetLayoutBounds (step1Label, new Rectangle (70, (Display.Size.Height * 0.2), Display.Size.Width * 0.8, 50));
@@ -165,7 +165,7 @@ namespace BeldaTra.Pages
 			step2Label = new Label ();
 			step2Label.Text = "Create Your Likeable Hub Site";
 			step2Label.YAlign = TextAlignment.Center;
-			step2Label.TextColor = Color.FromHex("EF7521");
+			step2Label.TextColor = Color.FromHex(App.LikeableOrange);
 			step2Label.Font = Font.OfSize ("MuseoSans-300", NamedSize.Medium);
 			step2Label.Opacity = 0;
 			AbsoluteLayout.SetLayoutBounds (step2Label, new Rectangle (70, (Display.Size.Height * 0.4), Display.Size.Width * 0.8, 50));
@@ -173,7 +173,7 @@ namespace BeldaTra.Pages
 			step3Label = new Label ();
 			step3Label.Text = "Start Sharing!";
 			step3Label.YAlign = TextAlignment.Center;
-			step3Label.TextColor = Color.FromHex("EF7521");
+			step3Label.TextColor = Color.FromHex(App.LikeableOrange);
 			step3Label.Font = Font.OfSize ("MuseoSans-300", NamedSize.Medium);
 			step3Label.Opacity = 0;
 			AbsoluteLayout.SetLayoutBounds (step3Label, new Rectangle (70, (Display.Size.Height * 0.6), Display.Size.Width * 0.8, 50));
@@ -186,7 +186,7 @@ namespace BeldaTra.Pages
 			step1Button.BorderWidth = 2;
 			step1Button.BorderRadius = 25;
 			step1Button.BackgroundColor = Color.Transparent;
-			step1Button.BorderColor = Color.FromHex("EF7521");
+			step1Button.BorderColor = Color.FromHex(App.LikeableOrange);
 			step1Button.Clicked += Step1ButtonClicked;
 			step1Button.Opacity = 0;
 			// The outline button sits over both the number and the label, so tapping anywhere on
@@ -198,7 +198,7 @@ namespace BeldaTra.Pages
 			step2Button.BorderWidth = 2;
 			step2Button.BorderRadius = 25;
 			step2Button.BackgroundColor = Color.Transparent;
-			step2Button.BorderColor = Color.FromHex("EF7521");
+			step2Button.BorderColor = Color.FromHex(App.LikeableOrange);
 			step2Button.Clicked += Step2ButtonClicked;
 			step2Button.Opacity = 0;
 			AbsoluteLayout.SetLayoutBounds (step2Button, new Rectangle (10, (Display.Size.Height * 0.4), Display.Size.Width * 0.7 + 80, 50));
@@ -208,7 +208,7 @@ namespace BeldaTra.Pages
 			step3Button.BorderWidth = 2;
 			step3Button.BorderRadius = 25;
 			step3Button.BackgroundColor = Color.Transparent;
-			step3Button.BorderColor = Color.FromHex("EF7521");
+			step3Button.BorderColor = Color.FromHex(App.LikeableOrange);
 			step3Button.Clicked += Step3ButtonClicked;
 			step3Button.Opacity = 0;
 			AbsoluteLayout.SetLayoutBounds (step3Button, new Rectangle (10, (Display.Size.Height * 0.6), Display.Size.Width * 0.7 + 80, 50));
@@ -222,7 +222,7 @@ namespace BeldaTra.Pages
 			continueButton = new Button ();
 			continueButton.Text = "Continue";
 			continueButton.BorderRadius = 25;
-			continueButton.BackgroundColor = Color.FromHex("EF7521");
+			continueButton.BackgroundColor = Color.FromHex(App.LikeableOrange);
 			// Continue stays hidden until the intro animation dims it to 0.6, or OnAppearing
 			// raises it to 1 once all steps are done.
 			continueButton.Opacity = 0;

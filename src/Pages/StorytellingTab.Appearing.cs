@@ -121,9 +121,9 @@ namespace BeldaTra.Pages
 
 
 
-						upcomingPostsBar.BackgroundColor = Xamarin.Forms.Color.FromHex ("EF7521");
-						upcomingPostsBar.Color = Xamarin.Forms.Color.FromHex ("EF7521");
-						App.RootNavigationPage.BarBackgroundColor = Xamarin.Forms.Color.FromHex ("EF7521");
+						upcomingPostsBar.BackgroundColor = Xamarin.Forms.Color.FromHex (App.LikeableOrange);
+						upcomingPostsBar.Color = Xamarin.Forms.Color.FromHex (App.LikeableOrange);
+						App.RootNavigationPage.BarBackgroundColor = Xamarin.Forms.Color.FromHex (App.LikeableOrange);
 						// The saved-account file is written only when it is absent, so it is never
 						// overwritten here.
 						AddCurrentAccountToStore ();
@@ -195,7 +195,7 @@ namespace BeldaTra.Pages
 						if (!isEditMode) {
 								tabManager.Title = "Storytelling";
 								this.Title = "Storytelling";
-								App.RootNavigationPage.BarBackgroundColor = Xamarin.Forms.Color.FromHex ("EF7521");
+								App.RootNavigationPage.BarBackgroundColor = Xamarin.Forms.Color.FromHex (App.LikeableOrange);
 								UpdateTabButtonPlacement ();
 						} else {
 								if (editingTargetItem != null) {

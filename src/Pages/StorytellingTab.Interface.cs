@@ -46,7 +46,7 @@ namespace BeldaTra.Pages
 
             masterTab = new TabImageButton(true);
             masterTab.Source = ImageSource.FromFile("white_likeable_logo.png");
-            masterTab.BackgroundColor = Color.FromHex("EF7521");
+            masterTab.BackgroundColor = Color.FromHex(App.LikeableOrange);
             masterTab.BorderRadius = 0;
             masterTab.IsActive = true;
             masterTab.UnlinkedFromMaster = false;
@@ -118,8 +118,8 @@ namespace BeldaTra.Pages
 
             // Upcoming posts
             upcomingPostsBar = new ExtendedBoxView();
-            upcomingPostsBar.BackgroundColor = Color.FromHex("EF7521");
-            upcomingPostsBar.Color = Color.FromHex("EF7521");
+            upcomingPostsBar.BackgroundColor = Color.FromHex(App.LikeableOrange);
+            upcomingPostsBar.Color = Color.FromHex(App.LikeableOrange);
 
             upcomingPostsText = new TabImageButton(true);
             upcomingPostsText.Text = "Upcoming Posts";

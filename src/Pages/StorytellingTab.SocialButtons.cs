@@ -375,7 +375,7 @@ namespace BeldaTra.Pages
                 }
 
                 // Update upcoming posts color stripe
-                Color col = Color.FromHex("EF7521");
+                Color col = Color.FromHex(App.LikeableOrange);
                 // When no account is given, the stripe and navigation bar fall back to the EF7521
                 // colour.
                 if (account != null)

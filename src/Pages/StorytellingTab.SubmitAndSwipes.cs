@@ -1018,9 +1018,9 @@ namespace BeldaTra.Pages
 			// Swiping the selected tab clears the selection and sets the bars back to the default
 			// colour before any other check.
 			if (selectedTabButton == btn) {
-				upcomingPostsBar.BackgroundColor = Color.FromHex("EF7521");
-				upcomingPostsBar.Color = Color.FromHex("EF7521");
-				App.RootNavigationPage.BarBackgroundColor = Color.FromHex("EF7521");
+				upcomingPostsBar.BackgroundColor = Color.FromHex(App.LikeableOrange);
+				upcomingPostsBar.Color = Color.FromHex(App.LikeableOrange);
+				App.RootNavigationPage.BarBackgroundColor = Color.FromHex(App.LikeableOrange);
 				selectedTabButton = null;
 			}
 			masterTextEditor.Unfocus();
@@ -1217,9 +1217,9 @@ namespace BeldaTra.Pages
 						}
 					}
 					if (btn.DefaultColor == upcomingPostsBar.BackgroundColor) {
-						upcomingPostsBar.BackgroundColor = Color.FromHex("EF7521");
-						upcomingPostsBar.Color = Color.FromHex("EF7521");
-						App.RootNavigationPage.BarBackgroundColor = Color.FromHex("EF7521");
+						upcomingPostsBar.BackgroundColor = Color.FromHex(App.LikeableOrange);
+						upcomingPostsBar.Color = Color.FromHex(App.LikeableOrange);
+						App.RootNavigationPage.BarBackgroundColor = Color.FromHex(App.LikeableOrange);
 					}
 
 					if (overflowActiveButtons.Contains(btn)) {

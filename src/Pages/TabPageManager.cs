@@ -32,7 +32,7 @@ namespace BeldaTra.Pages {
 			var t = (StorytellingTab)Children[0];
 
 			if (App.RootNavigationPage != null)
-				App.RootNavigationPage.BarBackgroundColor = Color.FromHex ("EF7521");
+				App.RootNavigationPage.BarBackgroundColor = Color.FromHex (App.LikeableOrange);
 
 			// This is an exact type match, so subclasses are skipped. The hub URL is read again
 			// from storage on every switch.

@@ -73,7 +73,7 @@ namespace BeldaTra.Pages
                     Button tutBtn = new Button();
                     tutBtn.Text = "Got It!";
                     tutBtn.Font = Font.OfSize("Museo Slab", 25);
-                    tutBtn.BackgroundColor = Color.FromHex("EF7521");
+                    tutBtn.BackgroundColor = Color.FromHex(App.LikeableOrange);
                     tutBtn.TextColor = Color.White;
                     tutBtn.Clicked += (object sender, EventArgs e) =>
                     {

@@ -376,12 +376,12 @@ namespace BeldaTra.Pages
 					Core.Display.Size.Height * 0.25));
 
 			yesButton = new Button {
-				BorderColor = Color.FromHex ("EF7521"),
+				BorderColor = Color.FromHex (App.LikeableOrange),
 				BorderRadius = 10,
 				Text = "Yes, I do!",
 				Opacity = 0.9,
 				Font = Font.OfSize ("MuseoSans-500", 23),
-				TextColor = Color.FromHex ("EF7521"),
+				TextColor = Color.FromHex (App.LikeableOrange),
 				BackgroundColor = Color.White
 			};
 
@@ -394,12 +394,12 @@ namespace BeldaTra.Pages
 					Core.Display.Size.Height * 0.125));
 			
 			noButton = new Button {
-				BorderColor = Color.FromHex ("EF7521"),
+				BorderColor = Color.FromHex (App.LikeableOrange),
 				BorderRadius = 10,
 				Opacity = 0.9,
 				Text = "No, not yet.",
 				Font = Font.OfSize ("MuseoSans-500", 23),
-				TextColor = Color.FromHex ("EF7521"),
+				TextColor = Color.FromHex (App.LikeableOrange),
 				BackgroundColor = Color.White
 			};
 
@@ -440,8 +440,8 @@ namespace BeldaTra.Pages
 				Text = "Continue",
 				BorderRadius = 5,
 				BorderWidth = 2,
-				BorderColor = Color.FromHex ("EF7521"),
-				BackgroundColor = Color.FromHex ("EF7521"),
+				BorderColor = Color.FromHex (App.LikeableOrange),
+				BackgroundColor = Color.FromHex (App.LikeableOrange),
 				TextColor = Color.White,
 				Font = Font.OfSize ("MuseoSlab-700", NamedSize.Medium),
 				Opacity = 0
